@@ -1,0 +1,40 @@
+using Ixrito.Chat.Application;
+
+namespace BriraBex;
+
+/// <summary>
+/// The two hosted applications' startup descriptions (AB#3393): the same
+/// installation composes differently for its two audiences.
+/// </summary>
+public static class DrayageApps
+{
+    /// <summary>The administration host's caption.</summary>
+    public const string AdminTitle = "BriraBex Admin";
+
+    /// <summary>
+    /// The user host (AB#3368).
+    /// </summary>
+    public static DrayageAppManifest User { get; } = new(
+        Title: "BriraBex",
+        InstallationFolder: "drayage",
+        Modules: [DrayageModules.Drayage, DrayageModules.Accounting, DrayageModules.Chat],
+        HeadlessModules: [HeadlessModules.Communications, HeadlessModules.MonitorStorage]);
+
+    /// <summary>
+    /// The administration host (AB#3368): its module set, its home folder,
+    /// the shared data-factory content (AB#3349/#3354/#3357), and nothing of
+    /// the user host's.
+    /// </summary>
+    public static DrayageAppManifest Admin { get; } = new(
+        Title: AdminTitle,
+        InstallationFolder: "drayage-admin",
+        Modules:
+        [
+            DrayageModules.Administration,
+            DrayageModules.DataFactory,
+            DrayageModules.Monitor,
+            DrayageModules.Communications,
+            // The administration host also registers the chat assistant.
+            DrayageModules.Chat,
+        ]);
+}

@@ -1,0 +1,18 @@
+using BriraBex.Application;
+
+namespace BriraBex;
+
+/// <summary>
+/// A profile whose threads or communication names reach remote — Ixrito storage OR SMTP —
+/// and that holds no environment name: one opener of such a profile
+/// cannot say which store every thread in it talks to. What used to happen instead is that
+/// the OTHER opener's world quietly won; now one named launch and one explicit variable end
+/// it for all of them — including a serviced installation opened from a hand-started launch.
+/// </summary>
+public sealed class MissingEnvironmentException : InvalidOperationException
+{
+    /// <summary>
+    /// The profile folder whose settings lacked an environment name.
+    /// </summary>
+    public string DataDir { get; }
+}

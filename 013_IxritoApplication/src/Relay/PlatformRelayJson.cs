@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
+namespace Ixrito.Application.Relay
+{
+    [JsonSourceGenerationOptions(IncludeFields=true)]
+    [JsonSerializable(typeof(global::System.String))]
+    [JsonSerializable(typeof(global::System.Int32))]
+    [JsonSerializable(typeof(global::System.Boolean))]
+    [JsonSerializable(typeof(global::Ixrito.Application.Relay.GeoBounds))]
+    [JsonSerializable(typeof(global::System.Collections.Generic.IReadOnlyList<global::System.String>))]
+    [JsonSerializable(typeof(global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Application.Relay.GeometryFeature>))]
+    [JsonSerializable(typeof(global::Ixrito.Application.Relay.MapTile))]
+    public sealed partial class PlatformRelayJson : global::System.Text.Json.Serialization.JsonSerializerContext
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using SkiaSharp;
+
+namespace Ixrito.Communications.Shared;
+
+/// <summary>
+/// ChannelsPage uses only Pass, Waiting and FailedByUs.
+/// </summary>
+public enum StatusDotTone
+{
+    Pass,
+    Waiting,
+    RefusedByThem,
+    FailedByUs
+}

@@ -1,0 +1,4 @@
+namespace Ixrito.Data;
+
+/// <summary>Boolean combinator for grouped conditions.</summary>
+public enum LogicalOperator { And, Or }

@@ -1,0 +1,12 @@
+namespace Ixrito.DataFactory.Application.Alerts;
+
+/// <summary>How serious an alert is.</summary>
+public enum AlertSeverity
+{
+    /// <summary>
+    /// Error is the first member, so a default AlertSeverity is Error.
+    /// </summary>
+    Error,
+    Warning,
+    Info,
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using Ixrito.Application;
+
+namespace Ixrito.Drayage.Application;
+
+// Source-generated System.Text.Json context: only the types listed here get compile-time metadata,
+// so serializing an unlisted type through this context throws at run time rather than falling back
+// to reflection. Each element type and each list shape must be registered separately; a type
+// listed only as IReadOnlyList<T> (for example CatalogueTerminal or CityLocation) is still covered
+// as the element of that list, but asking the context for it on its own needs its own entry. The
+// camel-case policy applies to property names only, so "TripId" is written as "tripId"; dictionary
+// keys such as those of IReadOnlyDictionary<string, CityLocation> keep their casing unless a
+// dictionary key policy is set. GeoBounds is fully qualified because it lives in
+// Ixrito.Application. The primitive entries let single values such as a DateOnly or a bool be
+// read and written through this same context.
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(ShippingLine))]
+[JsonSerializable(typeof(Terminal))]
+[JsonSerializable(typeof(LineTerminal))]
+[JsonSerializable(typeof(Yard))]
+[JsonSerializable(typeof(DrayageDriver))]
+[JsonSerializable(typeof(EquipmentUnit))]
+[JsonSerializable(typeof(YardPosition))]
+[JsonSerializable(typeof(Booking))]
+[JsonSerializable(typeof(CatalogueTerminalPage))]
+[JsonSerializable(typeof(BookingContainer))]
+[JsonSerializable(typeof(Container))]
+[JsonSerializable(typeof(Appointment))]
+[JsonSerializable(typeof(Trip))]
+[JsonSerializable(typeof(Tariff))]
+[JsonSerializable(typeof(Rate))]
+[JsonSerializable(typeof(CityPostalCode))]
+[JsonSerializable(typeof(ServiceAreaRule))]
+[JsonSerializable(typeof(Zone))]
+[JsonSerializable(typeof(ZoneMembership))]
+[JsonSerializable(typeof(Ixrito.Application.GeoBounds))]
+[JsonSerializable(typeof(Lane))]
+[JsonSerializable(typeof(Quote))]
+[JsonSerializable(typeof(QuoteContainer))]
+[JsonSerializable(typeof(Order))]
+[JsonSerializable(typeof(Charge))]
+[JsonSerializable(typeof(ChargeOwnerKind))]
+[JsonSerializable(typeof(LocodeEntry))]
+[JsonSerializable(typeof(LocodePage))]
+[JsonSerializable(typeof(LocodeQuery))]
+[JsonSerializable(typeof(Place))]
+[JsonSerializable(typeof(IReadOnlyList<ShippingLine>))]
+[JsonSerializable(typeof(IReadOnlyList<Terminal>))]
+[JsonSerializable(typeof(IReadOnlyList<LineTerminal>))]
+[JsonSerializable(typeof(IReadOnlyList<Yard>))]
+[JsonSerializable(typeof(IReadOnlyList<DrayageDriver>))]
+[JsonSerializable(typeof(IReadOnlyList<EquipmentUnit>))]
+[JsonSerializable(typeof(IReadOnlyList<YardPosition>))]
+[JsonSerializable(typeof(IReadOnlyList<Booking>))]
+[JsonSerializable(typeof(IReadOnlyList<CatalogueTerminal>))]
+[JsonSerializable(typeof(IReadOnlyList<BookingContainer>))]
+[JsonSerializable(typeof(IReadOnlyList<Container>))]
+[JsonSerializable(typeof(IReadOnlyList<Appointment>))]
+[JsonSerializable(typeof(IReadOnlyList<Trip>))]
+[JsonSerializable(typeof(IReadOnlyList<Tariff>))]
+[JsonSerializable(typeof(IReadOnlyList<Rate>))]
+[JsonSerializable(typeof(IReadOnlyList<CityPostalCode>))]
+[JsonSerializable(typeof(IReadOnlyList<CityLocation>))]
+[JsonSerializable(typeof(IReadOnlyDictionary<string, CityLocation>))]
+[JsonSerializable(typeof(IReadOnlyList<ServiceAreaRule>))]
+[JsonSerializable(typeof(IReadOnlyList<Zone>))]
+[JsonSerializable(typeof(IReadOnlyList<ZoneMembership>))]
+[JsonSerializable(typeof(IReadOnlyList<TruckNetworkSegment>))]
+[JsonSerializable(typeof(IReadOnlyList<TruckParking>))]
+[JsonSerializable(typeof(IReadOnlyList<WeighStation>))]
+[JsonSerializable(typeof(IReadOnlyList<LowBridge>))]
+[JsonSerializable(typeof(IReadOnlyList<HazmatRoute>))]
+[JsonSerializable(typeof(IReadOnlyList<RailCrossing>))]
+[JsonSerializable(typeof(IReadOnlyList<Lane>))]
+[JsonSerializable(typeof(IReadOnlyList<ServiceAreaCity>))]
+[JsonSerializable(typeof(IReadOnlyList<ServiceAreaMarket>))]
+[JsonSerializable(typeof(IReadOnlyList<ServiceAreaCounty>))]
+[JsonSerializable(typeof(IReadOnlyList<IsoCountry>))]
+[JsonSerializable(typeof(IReadOnlyList<Quote>))]
+[JsonSerializable(typeof(IReadOnlyList<QuoteContainer>))]
+[JsonSerializable(typeof(IReadOnlyList<Order>))]
+[JsonSerializable(typeof(IReadOnlyList<Charge>))]
+[JsonSerializable(typeof(IReadOnlyList<LocodeEntry>))]
+[JsonSerializable(typeof(IReadOnlyList<PostalCity>))]
+[JsonSerializable(typeof(IReadOnlyList<Place>))]
+[JsonSerializable(typeof(IReadOnlyList<string>))]
+[JsonSerializable(typeof(IReadOnlyCollection<string>))]
+[JsonSerializable(typeof(DateOnly))]
+[JsonSerializable(typeof(bool))]
+[JsonSerializable(typeof(double))]
+[JsonSerializable(typeof(int))]
+[JsonSerializable(typeof(string))]
+public sealed partial class DrayageRelayJson : JsonSerializerContext;

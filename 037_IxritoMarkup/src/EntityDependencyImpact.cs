@@ -1,0 +1,11 @@
+namespace Ixrito.Markup;
+
+/// <summary>
+/// Effect a dependency has on a dependent entity.
+/// </summary>
+public enum EntityDependencyImpact
+{
+    Blocks,
+    Cascades,
+    Regenerates,
+}

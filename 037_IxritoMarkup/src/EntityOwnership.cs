@@ -1,0 +1,10 @@
+namespace Ixrito.Markup;
+
+/// <summary>
+/// Ownership model of an entity.
+/// </summary>
+public enum EntityOwnership
+{
+    None,
+    UserOrTeam,
+}

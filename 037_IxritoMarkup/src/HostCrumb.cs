@@ -1,0 +1,4 @@
+namespace Ixrito.Markup;
+
+/// <summary>Host location crumb.</summary>
+public sealed record HostCrumb(string Label, string? Target = null);
