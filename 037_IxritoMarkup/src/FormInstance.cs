@@ -2,7 +2,6 @@ namespace Ixrito.Markup;
 
 using System.ComponentModel;
 using System.Reflection;
-using Ixrito.Connect;
 
 /// <summary>
 /// A loaded form: the element tree plus name → element and binding resolution.

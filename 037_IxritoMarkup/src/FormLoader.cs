@@ -1,7 +1,5 @@
 namespace Ixrito.Markup;
 
-using Ixrito.Connect;
-
 using System.Reflection;
 using System.Text.Json;
 

@@ -1,5 +1,3 @@
-using Ixrito.Core;
-
 namespace Ixrito.Markup;
 
 /// <summary>Dashed-border placeholder.</summary>

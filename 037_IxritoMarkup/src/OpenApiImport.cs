@@ -80,7 +80,7 @@ namespace Ixrito.Markup
             {
                 // Marks every imported endpoint before reconciliation, so only manual endpoints
                 // differ in origin afterward.
-                endpoint.Origin = EndpointOrigin.OpenApi;
+                endpoint.Origin = EndpointOrigin.Imported;
             }
 
             if (existing is not null)

@@ -257,9 +257,9 @@ public sealed partial class RecordForm
     private UiElement CollectionBody(string label, RecordFormCollection collection)
     {
         var header = collection.Header is { } h ? this.HeaderFields(h) : null;
-        // Rows are editable only on the create surface, and only when the collection is not
-        // embedded.
-        var control = new CollectionTab(label, collection, readOnly: !IsCreate || collection.Embedded, header);
+        // The parent counts as saved on the edit surface; on the create surface only an embedded
+        // collection, whose rows are written with the record itself, takes rows before the save.
+        var control = new CollectionTab(label, collection, parentSaved: !IsCreate || collection.Embedded, header);
         // A header strip's fields are ordinary record fields, so their edits mark the frame dirty
         // like any field tab.
         if (header is not null) Frame.TrackEdits(header);
@@ -363,7 +363,7 @@ public sealed partial class RecordForm
         // ready.
         if (RuleRefusal is { } refusal)
         {
-            Frame.ShowSaveRule(refusal, ready: false);
+            Frame.ShowSaveRule(refusal, canSave: false);
             return;
         }
         // This checks whether anything is required at all, not what is missing. A contract with no
@@ -378,12 +378,12 @@ public sealed partial class RecordForm
             // required.".
             Frame.ShowSaveRule(missing.Count == 0
                 ? Contract.Footer ?? ""
-                : Contract.SaveRule ?? $"{LabelFor(missing[0])} is required.", ready: missing.Count == 0);
+                : Contract.SaveRule ?? $"{LabelFor(missing[0])} is required.", canSave: missing.Count == 0);
         }
         else if (IsCreate && Contract.SaveRule is { } rule)
-            Frame.ShowSaveRule(rule, ready: false);
+            Frame.ShowSaveRule(rule, canSave: false);
         else
-            Frame.ShowFooter(Contract.Footer ?? "", informational: true);
+            Frame.ShowFooter(Contract.Footer ?? "", canSave: true);
     }
 
     private void Wire()

@@ -26,21 +26,21 @@ public static class ShellDescribe
                 pair => pair.Key,
                 IReadOnlyList<ShellRailEntry> (pair) => [.. pair.Value.Select(Entry)],
                 StringComparer.OrdinalIgnoreCase),
-            Badges = [.. document.Header.Badges]
+            Badges = [.. document.Header.Badges],
+            // Header actions with no action id are dropped, because a button must have something to
+            // dispatch. Rail lead actions are filtered the same way.
+            Actions = [
+                ..document.Header.Actions
+                    .Where(a => !string.IsNullOrEmpty(a.Action))
+                    .Select(a => new ShellHeaderAction(a.Action!, a.Label, a.Glyph))
+            ],
+            Default = document.Body.Default?.Section,
+            Lead = [
+                ..document.Rail.Lead
+                    .Where(a => !string.IsNullOrEmpty(a.Action))
+                    .Select(a => new ShellHeaderAction(a.Action!, a.Label, a.Glyph))
+            ]
         };
-        // Header actions with no action id are dropped, because a button must have something to
-        // dispatch. Rail lead actions are filtered the same way.
-        description.Actions = [
-            ..document.Header.Actions
-                .Where(a => !string.IsNullOrEmpty(a.Action))
-                .Select(a => new ShellHeaderAction(a.Action!, a.Label, a.Glyph))
-        ];
-        description.Default = document.Body.Default?.Section;
-        description.Lead = [
-            ..document.Rail.Lead
-                .Where(a => !string.IsNullOrEmpty(a.Action))
-                .Select(a => new ShellHeaderAction(a.Action!, a.Label, a.Glyph))
-        ];
         return description;
     }
 

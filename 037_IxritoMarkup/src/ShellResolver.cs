@@ -6,7 +6,7 @@ namespace Ixrito.Markup;
 public sealed record ShellResolution(
     ShellTargetKind Kind,
     string Target,
-    EntityRouteLayer? Layer);
+    EntityRouteLayer? Layer = null);
 
 public sealed record ShellProblem(
     string Code,

@@ -84,7 +84,7 @@ public sealed class WorkbenchFrame
     }
 
     /// <summary>The content root — the frame's Grid, ready to mount.</summary>
-    public Ixrito.Layout.Grid Root => _frame.Root;
+    public Ixrito.Grid Root => _frame.Root;
 
     /// <summary>The composed frame, escape hatch for host-level access.</summary>
     public PatternFrameV2 Frame => _frame;

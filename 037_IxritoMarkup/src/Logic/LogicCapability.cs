@@ -11,7 +11,7 @@ public static class LogicCapability
     /// This has to match the interpreter's lifecycle test, including its case-sensitive comparison
     /// of event names.
     /// </summary>
-    private static bool IsLifecycle(Ixrito.Markup.Logic.FormEvent e)
+    private static bool IsLifecycle(Ixrito.Markup.FormEvent e)
         => string.IsNullOrEmpty(e.Control) && (e.Event == "Load" || e.Event == "Refresh");
 
     public static LogicSupport Inspect(FormLogic? logic)
@@ -55,7 +55,7 @@ public static class LogicCapability
         return LogicSupport.Yes;
     }
 
-    private static string Describe(Ixrito.Markup.Logic.FormEvent e)
+    private static string Describe(Ixrito.Markup.FormEvent e)
         => IsLifecycle(e) ? e.Event : e.Control + "." + e.Event;
 
     private static string Arg(FormAction a, string key)

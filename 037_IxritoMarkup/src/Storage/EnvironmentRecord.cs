@@ -1,5 +1,3 @@
-using Ixrito.Markup.Models;
-
 namespace Ixrito.Markup.Storage;
 
 public sealed class EnvironmentRecord
