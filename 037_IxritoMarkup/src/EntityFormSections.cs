@@ -80,7 +80,7 @@ public static class EntityFormSections
                     continue;
                 }
                 var attr = new EntityAttribute { Name = name, Type = type };
-                fields.Add(EntityFormRules.FieldFor(attr, seen, keepIdentity: false));
+                fields.Add(EntityFormRules.FieldFor(attr, seen));
             }
             if (fields.Count == 0)
                 continue;

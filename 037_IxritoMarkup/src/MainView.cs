@@ -358,10 +358,10 @@ public sealed class MainView : Grid, ICollapseAware
         // Empty parts are dropped so the separator never dangles. With no shown line and an empty
         // FootRight, FootLine is "".
         FootLine = string.Join(Separator,
-            (string?[])[
+            new string?[] {
                 Contract.ShownLine is { } line ? MainViewContract.Fill(line, Reflect) : null,
                 Contract.FootRight.Length > 0 ? MainViewContract.Fill(Contract.FootRight, Reflect) : null,
-            ]
+            }
             .Where(s => s is { Length: > 0 }));
 
         Frame.ShowHeader(Contract.Plural, Counts);

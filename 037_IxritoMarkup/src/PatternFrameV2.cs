@@ -111,7 +111,7 @@ public sealed class PatternFrameV2
                 row:     region.Row,
                 column:  region.Column,
                 rowSpan: Math.Max(1, region.RowSpan),
-                colSpan: Math.Max(1, region.ColumnSpan));
+                columnSpan: Math.Max(1, region.ColumnSpan));
         }
         return frame;
     }
@@ -189,7 +189,7 @@ public sealed class PatternFrameV2
             if (_rowMap[i] >= row) _rowMap[i]++;
 
         var rule = new Separator { Orientation = Orientation.Horizontal, Thickness = 1 };
-        Root.Add(rule, row: row, column: 0, rowSpan: 1, colSpan: Math.Max(1, Root.Columns.Count));
+        Root.Add(rule, row: row, column: 0, rowSpan: 1, columnSpan: Math.Max(1, Root.Columns.Count));
         _rules.Add(rule);
         return rule;
     }
@@ -216,7 +216,7 @@ public sealed class PatternFrameV2
 
         var pane = new SplitPane { Orientation = Orientation.Horizontal, First = one, Second = two };
         Root.Add(pane, row: rowStart, column: a.Column, rowSpan: rowSpan,
-            colSpan: b.Column + Math.Max(1, b.ColumnSpan) - a.Column);
+            columnSpan: b.Column + Math.Max(1, b.ColumnSpan) - a.Column);
         _split = (a, b, pane);
         return pane;
     }
