@@ -493,7 +493,7 @@ public sealed class MainViewFrame
     /// CommandBar item of the same name. The tuple forms read here with
     /// <see cref="IconGlyph.None"/>.
     /// </summary>
-    public void ShowActions(IReadOnlyList<BladeAction> actions, IReadOnlyList<BladeAction> overflow)
+    public void ShowActions(IReadOnlyList<BladeAction> actions, IReadOnlyList<BladeAction>? overflow = null)
     {
         ArgumentNullException.ThrowIfNull(actions);
         overflow ??= Array.Empty<BladeAction>();
@@ -819,7 +819,7 @@ public sealed class MainViewFrame
 
     /// <summary>Blade record notice: title, rule text, and the patternlet's
     /// own InfoBar severity default.</summary>
-    public void ShowNotice(string title, string message, InfoBarSeverity? level = null)
+    public void ShowNotice(string title, string message = null, InfoBarSeverity? level = null)
     {
         // Empty message: no notice, so the bar (and its row) drop away.
         bool show = message is { Length: > 0 };

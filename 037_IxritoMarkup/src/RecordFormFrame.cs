@@ -198,7 +198,7 @@ public sealed class RecordFormFrame
 
     /// <summary>Sets the dirty latch and the header's dirty label (DESIGN.md §30.7,
     /// PR-0068-19), then re-applies whether Save is enabled.</summary>
-    public void ShowDirty(bool dirty, string text = null)
+    public void ShowDirty(bool dirty = true, string text = null)
     {
         IsDirty = dirty;
         Set("header", "dirty", dirty ? text ?? "unsaved changes" : "");
@@ -439,7 +439,7 @@ public sealed class RecordFormFrame
 
     /// <summary>The form's standing save rule (DESIGN.md §36.24, AK-911): the footer's
     /// hint and whether saving is allowed.</summary>
-    public void ShowSaveRule(string rule, bool canSave) => ShowFooter(rule, canSave);
+    public void ShowSaveRule(string rule, bool canSave = false) => ShowFooter(rule, canSave);
 
     /// <summary>Fills the shape's header inputs. The state badge shows only when
     /// a state is named (ADR-0068 refinement #3).</summary>
