@@ -19,7 +19,19 @@ public sealed class Commands(Store store)
     private readonly DateTime _started = DateTime.UtcNow;
     private const int BatchBytes = 8 * 1024 * 1024;
 
+    /// <summary>With MONGO_STANDIN_LOG=1 each command and its answer are written to standard error.</summary>
+    private static readonly bool Log = Environment.GetEnvironmentVariable("MONGO_STANDIN_LOG") == "1";
+
     public BsonDocument Run(BsonDocument command, string db, int connectionId)
+    {
+        var reply = Execute(command, db, connectionId);
+        if (Log) Console.Error.WriteLine($"[{connectionId}] {db} {Shorten(command.ToJson())}\n    -> {Shorten(reply.ToJson())}");
+        return reply;
+    }
+
+    private static string Shorten(string text) => text.Length > 2000 ? text[..2000] + "..." : text;
+
+    private BsonDocument Execute(BsonDocument command, string db, int connectionId)
     {
         lock (_gate)
         {

@@ -325,7 +325,7 @@ public static class Query
     public static BsonDocument Project(BsonDocument doc, BsonDocument projection)
     {
         if (projection.ElementCount == 0) return doc;
-        bool inclusion = projection.Any(e => e.Name != "_id" && (!IsFlag(e.Value) || Expr.Truthy(e.Value)));
+        bool inclusion = projection.Any(e => (e.Name != "_id" || projection.ElementCount == 1) && (!IsFlag(e.Value) || Expr.Truthy(e.Value)));
         bool keepId = !projection.TryGetValue("_id", out var idSpec) || !IsFlag(idSpec) || Expr.Truthy(idSpec);
         if (!inclusion)
         {

@@ -71,12 +71,14 @@ public sealed class Server : IDisposable
                 if (length < 16 || length > 64 * 1024 * 1024) return;
                 var body = new byte[length - 16];
                 if (await stream.ReadAtLeastAsync(body, body.Length, false, _stop.Token) < body.Length) return;
-                byte[]? reply = opCode switch
+                var (reply, wait) = opCode switch
                 {
                     OpMsg => HandleMsg(body, requestId, connectionId),
-                    OpQuery => HandleQuery(body, requestId, connectionId),
+                    OpQuery => (HandleQuery(body, requestId, connectionId), 0),
                     _ => throw new IOException($"unsupported opCode {opCode}"),
                 };
+                // A monitor's awaitable hello is answered after its maxAwaitTimeMS, as nothing here ever changes.
+                if (wait > 0) await Task.Delay(wait, _stop.Token);
                 if (reply is not null) await stream.WriteAsync(reply, _stop.Token);
             }
         }
@@ -84,7 +86,7 @@ public sealed class Server : IDisposable
         finally { lock (_clients) _clients.Remove(client); }
     }
 
-    private byte[]? HandleMsg(byte[] body, int requestId, int connectionId)
+    private (byte[]?, int) HandleMsg(byte[] body, int requestId, int connectionId)
     {
         uint flags = BinaryPrimitives.ReadUInt32LittleEndian(body);
         int end = body.Length - ((flags & 1) != 0 ? 4 : 0);
@@ -122,14 +124,15 @@ public sealed class Server : IDisposable
         foreach (var (identifier, docs) in sequences) command[identifier] = docs;
         var db = command.GetValue("$db", "admin").AsString;
         var result = _commands.Run(command, db, connectionId);
-        if ((flags & 2) != 0) return null; // moreToCome: the client wants no answer
+        if ((flags & 2) != 0) return (null, 0); // moreToCome: the client wants no answer
+        int wait = command.Contains("topologyVersion") && command.GetValue("maxAwaitTimeMS", 0).ToInt32() is int ms ? ms : 0;
 
         var doc = result.ToBson();
         var reply = new byte[16 + 4 + 1 + doc.Length];
         WriteHeader(reply, requestId, OpMsg);
         reply[20] = 0;
         doc.CopyTo(reply, 21);
-        return reply;
+        return (reply, wait);
     }
 
     private byte[] HandleQuery(byte[] body, int requestId, int connectionId)
