@@ -62,7 +62,12 @@ public sealed record SeedStep(
     /// module-level mark speaks for it without a step row of its own — skipping
     /// the step cannot resolve an install the module mark already claims done.
     /// </summary>
-    bool ImpliedByModuleMark = false);
+    bool ImpliedByModuleMark = false,
+    /// <summary>
+    /// True when the step is run on a module already marked installed whose record has no row
+    /// for it yet (a step added since the install); false keeps such a module's step untouched.
+    /// </summary>
+    bool ValidateOnOpen = true);
 
 /// <summary>
 /// What one step of an install did, as the install record keeps it
@@ -161,7 +166,7 @@ public sealed record InstallMark(
 public interface IInstallRecord
 {
     /// <summary>The module's module-level claim — its row with no step.</summary>
-    Task<InstallMark> ReadAsync(string module, CancellationToken ct = default);
+    Task<InstallMark?> ReadAsync(string module, CancellationToken ct = default);
     /// <summary>
     /// This records the module-level claim that ReadAsync reads back. Step rows go through
     /// WriteStepAsync instead, whose default writes nothing and returns false, so a record that

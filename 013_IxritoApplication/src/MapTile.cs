@@ -7,7 +7,7 @@ public sealed record MapTileFeature(
     string Id,
     string Name,
     string? PropertiesJson,
-    IReadOnlyList<IReadOnlyList<(int X, int Y)>> Parts,
+    IReadOnlyList<IReadOnlyList<(int Ix, int Iy)>> Parts,
     bool Closed);
 
 public sealed record MapTile(

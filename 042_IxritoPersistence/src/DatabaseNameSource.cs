@@ -10,4 +10,14 @@ public enum DatabaseNameSource
     Shared = 1,
     Product = 2,
     Default = 3,
+    /// <summary>The caller named the database itself (an argument or its own setting).</summary>
+    CallerOverride = 4,
+
+    // Names the modules use for the same sources.
+    EnvironmentVariable = PerModule,
+    PerProduct = Product,
+    Derived = Default,
+    Configured = CallerOverride,
+    RecordStore = CallerOverride,
+    ConnectionStringOrDefault = CallerOverride,
 }

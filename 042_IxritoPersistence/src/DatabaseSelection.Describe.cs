@@ -21,6 +21,9 @@ public sealed partial record DatabaseSelection
                 ? "; IXRITO_DATABASE ignored: product set"
                 : ""),
 
+        DatabaseNameSource.CallerOverride =>
+            $"{Module}: database {Name} (named by the caller)",
+
         _ => Module + ": database " + Name + " — nothing configured, so this name " +
              "is the same in every environment. Set IXRITO_PRODUCT" +
              " and IXRITO_ENVIRONMENT to place it deliberately.",

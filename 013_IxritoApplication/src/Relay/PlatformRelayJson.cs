@@ -10,10 +10,10 @@ namespace Ixrito.Application.Relay
     [JsonSerializable(typeof(global::System.String))]
     [JsonSerializable(typeof(global::System.Int32))]
     [JsonSerializable(typeof(global::System.Boolean))]
-    [JsonSerializable(typeof(global::Ixrito.Application.Relay.GeoBounds))]
+    [JsonSerializable(typeof(global::Ixrito.Application.GeoBounds))]
     [JsonSerializable(typeof(global::System.Collections.Generic.IReadOnlyList<global::System.String>))]
-    [JsonSerializable(typeof(global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Application.Relay.GeometryFeature>))]
-    [JsonSerializable(typeof(global::Ixrito.Application.Relay.MapTile))]
+    [JsonSerializable(typeof(global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Application.GeometryFeature>))]
+    [JsonSerializable(typeof(global::Ixrito.Application.MapTile))]
     public sealed partial class PlatformRelayJson : global::System.Text.Json.Serialization.JsonSerializerContext
     {
     }
