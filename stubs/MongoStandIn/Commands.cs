@@ -47,9 +47,10 @@ public sealed class Commands(Store store)
                 if (e.Extra is not null) reply.Merge(e.Extra);
                 return reply;
             }
-            catch (Exception e) when (e is InvalidCastException or KeyNotFoundException or ArgumentException or FormatException or InvalidOperationException)
+            catch (Exception e)
             {
-                return new BsonDocument { { "ok", 0.0 }, { "errmsg", e.Message }, { "code", 2 }, { "codeName", "BadValue" } };
+                // A command this stand-in cannot read (a missing field, a value of the wrong type) is answered as a bad value.
+                return new BsonDocument { { "ok", 0.0 }, { "errmsg", $"{e.GetType().Name}: {e.Message}" }, { "code", 2 }, { "codeName", "BadValue" } };
             }
             finally
             {
@@ -112,7 +113,7 @@ public sealed class Commands(Store store)
             case "findandmodify": return FindAndModify(cmd, db, arg.AsString);
             case "count":
             {
-                var docs = Matching(db, arg.AsString, cmd.GetValue("query", new BsonDocument()) as BsonDocument ?? new BsonDocument());
+                var docs = Matching(db, arg.AsString, cmd.GetValue("query", new BsonDocument()).AsBsonDocument);
                 var n = docs.Skip(cmd.GetValue("skip", 0).ToInt32()).Count();
                 var limit = Math.Abs(cmd.GetValue("limit", 0).ToInt32());
                 return new BsonDocument("n", limit > 0 ? Math.Min(n, limit) : n);
@@ -185,7 +186,7 @@ public sealed class Commands(Store store)
 
     private BsonDocument Find(BsonDocument cmd, string db, string collection)
     {
-        var docs = Matching(db, collection, cmd.GetValue("filter", new BsonDocument()) as BsonDocument ?? new BsonDocument());
+        var docs = Matching(db, collection, cmd.GetValue("filter", new BsonDocument()).AsBsonDocument);
         if (cmd.GetValue("sort", BsonNull.Value) is BsonDocument sort) docs = Query.Sort(docs, sort);
         int skip = (int)cmd.GetValue("skip", 0).ToInt64();
         long limit = cmd.GetValue("limit", 0).ToInt64();
@@ -259,7 +260,7 @@ public sealed class Commands(Store store)
         var key = cmd["key"].AsString;
         var values = new List<BsonValue>();
         var seen = new HashSet<string>();
-        foreach (var doc in Matching(db, collection, cmd.GetValue("query", new BsonDocument()) as BsonDocument ?? new BsonDocument()))
+        foreach (var doc in Matching(db, collection, cmd.GetValue("query", new BsonDocument()).AsBsonDocument))
             foreach (var v in Query.Resolve(doc, key))
                 foreach (var item in v is BsonArray a ? a.ToList() : [v])
                     if (seen.Add(Query.Canon(item))) values.Add(item);
@@ -397,7 +398,7 @@ public sealed class Commands(Store store)
 
     private BsonDocument FindAndModify(BsonDocument cmd, string db, string collection)
     {
-        var filter = cmd.GetValue("query", new BsonDocument()) as BsonDocument ?? new BsonDocument();
+        var filter = cmd.GetValue("query", new BsonDocument()).AsBsonDocument;
         var docs = Matching(db, collection, filter);
         if (cmd.GetValue("sort", BsonNull.Value) is BsonDocument sort) docs = Query.Sort(docs, sort);
         var doc = docs.FirstOrDefault();

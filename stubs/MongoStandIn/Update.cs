@@ -26,7 +26,7 @@ public static class Update
         else
         {
             result = doc.DeepClone().AsBsonDocument;
-            var ctx = new Context(filter, arrayFilters);
+            var ctx = new Context(filter, arrayFilters) { Original = doc };
             foreach (var op in update.AsBsonDocument)
             {
                 if (op.Name == "$setOnInsert" && !inserting) continue;
@@ -83,6 +83,8 @@ public static class Update
         public BsonDocument Filter { get; } = filter;
         public BsonArray? ArrayFilters { get; } = arrayFilters;
         public BsonDocument? Root { get; set; }
+        /// <summary>The document as it was before the update: "$" positions are found in it.</summary>
+        public BsonDocument? Original { get; init; }
         public string[]? Parts { get; set; }
     }
 
@@ -120,11 +122,12 @@ public static class Update
     private static int Position(Context ctx, string[] parts, int i)
     {
         var arrayPath = string.Join('.', parts.Take(i));
-        var array = Query.Resolve(ctx.Root!, arrayPath).OfType<BsonArray>().FirstOrDefault();
+        var original = ctx.Original ?? ctx.Root!;
+        var array = Query.Resolve(original, arrayPath).OfType<BsonArray>().FirstOrDefault();
         if (array is not null)
             for (int n = 0; n < array.Count; n++)
             {
-                var probe = ctx.Root!.DeepClone().AsBsonDocument;
+                var probe = original.DeepClone().AsBsonDocument;
                 foreach (var (c, k) in Targets(probe, arrayPath, false, new Context(new BsonDocument(), null)))
                     Put(c, k, new BsonArray { array[n] });
                 if (Query.Match(probe, ctx.Filter)) return n;
