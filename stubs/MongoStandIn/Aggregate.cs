@@ -10,7 +10,7 @@ public static class Aggregate
     /// <summary>The score a $search stage gave each document, read back by {$meta: "searchScore"}.</summary>
     internal static readonly ConditionalWeakTable<BsonDocument, BsonValue> Scores = new();
 
-    public static List<BsonDocument> Run(List<BsonDocument> docs, BsonArray pipeline, string? ns)
+    public static List<BsonDocument> Run(List<BsonDocument> docs, BsonArray pipeline)
     {
         foreach (var stageValue in pipeline)
         {

@@ -122,7 +122,7 @@ public sealed class Commands(Store store)
             case "aggregate":
             {
                 var source = arg.IsString ? Matching(db, arg.AsString, new BsonDocument()) : [];
-                var docs = Aggregate.Run(source, cmd["pipeline"].AsBsonArray, null);
+                var docs = Aggregate.Run(source, cmd["pipeline"].AsBsonArray);
                 var batch = cmd.GetValue("cursor", new BsonDocument()).AsBsonDocument.GetValue("batchSize", BsonNull.Value);
                 return CursorReply(db + "." + (arg.IsString ? arg.AsString : "$cmd.aggregate"), docs, batch.IsNumeric ? batch.ToInt32() : 101, false);
             }

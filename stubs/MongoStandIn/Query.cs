@@ -231,7 +231,7 @@ public static class Query
     {
         switch (op)
         {
-            case "$eq": return arg is BsonRegularExpression ? Equals(values, arg) : Equals(values, arg);
+            case "$eq": return Equals(values, arg);
             case "$ne": return !Equals(values, arg);
             case "$gt": return AnyElement(values, v => Comparable(v, arg) && Compare(v, arg) > 0);
             case "$gte": return (arg.IsBsonNull && values.Count == 0) || AnyElement(values, v => Comparable(v, arg) && Compare(v, arg) >= 0);

@@ -15,7 +15,7 @@ public static class Update
     {
         BsonDocument result;
         if (update is BsonArray pipeline)
-            result = Aggregate.Run([doc.DeepClone().AsBsonDocument], pipeline, null).FirstOrDefault() ?? new BsonDocument();
+            result = Aggregate.Run([doc.DeepClone().AsBsonDocument], pipeline).FirstOrDefault() ?? new BsonDocument();
         else if (!IsOperatorUpdate(update))
         {
             var replacement = update.AsBsonDocument;
