@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using SkiaSharp;
 using System.Globalization;
 
@@ -118,7 +119,7 @@ public class DatePicker : UiElement
             return;
         }
         _isOpen = true;
-        Scene.OpenPopup(new CalendarPopup(this), () => _isOpen = false, closeOnEscape: true);
+        Scene.OpenPopup(new CalendarPopup(this), () => _isOpen = false, lightDismiss: true);
     }
 
     protected override void OnDraw(SKCanvas canvas)

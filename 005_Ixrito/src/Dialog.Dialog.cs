@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using SkiaSharp;
 
 namespace Ixrito;

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using SkiaSharp;
 
 namespace Ixrito;
@@ -37,7 +38,7 @@ public class DropDownButton : UiElement
         Scene.OpenPopup(
             new MenuPopup(Items, placement: MenuPopup.MenuPlacement.Below, anchor: this, fontSize: FontSize),
             onClosed: () => _isOpen = false,
-            closeOnEscape: true);
+            lightDismiss: true);
     }
 
     protected override void OnDraw(SKCanvas canvas)

@@ -42,13 +42,6 @@ public enum Orientation {
     Vertical
 }
 
-public enum InfoBarSeverity {
-    Info,
-    Success,
-    Warning,
-    Error
-}
-
 /// <summary>
 /// A keyboard key, layout-independent (US PC key names).
 /// Punctuation is named by where it sits on a US board: <see cref="Comma"/>, <see cref="Slash"/>…
@@ -74,7 +67,12 @@ public enum Key {
 
     // Punctuation, where it sits on a US board.
     Comma, Period, Slash, Semicolon, Apostrophe,
-    BracketLeft, BracketRight, Backslash, Minus, Equal, Grave
+    BracketLeft, BracketRight, Backslash, Minus, Equal, Grave,
+
+    // Other names callers use for the same keys.
+    Return = Enter,
+    LeftBracket = BracketLeft,
+    RightBracket = BracketRight
 }
 
 /// <summary>Modifier keys held alongside a key or a pointer button, as bit flags.</summary>
@@ -91,25 +89,29 @@ public enum KeyModifiers {
     Shift = 1 << 0,
     Control = 1 << 1,
     Alt = 1 << 2,
-    Super = 1 << 3
+    Super = 1 << 3,
+    /// <summary>The Super key under the names other platforms give it (⌘ on a Mac).</summary>
+    Meta = Super,
+    Command = Super
 }
 
 public enum PointerButton {
     Left,
     Right,
-    Middle
+    Middle,
+    /// <summary>The main button, whichever hand it sits under.</summary>
+    Primary = Left
 }
 
 public enum SizeUnit {
     Pixels,
-    Percent
-}
-
-public enum Stretch {
-    None,
-    Fill,
-    Uniform,
-    UniformToFill
+    Percent,
+    // Other names callers use for a share of the offered slot (100 = fill).
+    Star = Percent,
+    Fill = Percent,
+    Fraction = Percent,
+    Percentage = Percent,
+    Relative = Percent
 }
 
 public enum SortDirection {
@@ -299,6 +301,9 @@ public enum IconGlyph {
     /// numbers.
     /// </summary>
     Map,
+
+    /// <summary>No glyph set (the same value as <see cref="None"/>).</summary>
+    Missing = None,
 }
 
 public enum LineDirection {
@@ -386,9 +391,3 @@ public enum PostalCodePickerRowKind {
     Code
 }
 
-/// <summary>How a MapWarning's severity reads.</summary>
-public enum MapWarningSeverity {
-    Info,
-    Warn,
-    Fail
-}

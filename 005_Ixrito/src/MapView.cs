@@ -626,7 +626,7 @@ public class MapView : UiElement
 
     protected internal override void OnPointerDown(PointerEvent e)
     {
-        if (IsReadOnly || e.Button != MouseButton.Left) return;
+        if (IsReadOnly || e.Button != PointerButton.Left) return;
         // A press on a zoom button is remembered as that button; the action waits for the release,
         // and the press never pans.
         _pressedButton = ZoomInButtonBounds.Contains(e.Position) ? 1
@@ -1043,7 +1043,7 @@ public class MapView : UiElement
             else if (HoveredFeature == f)
                 using (var edge = Stroke(new SKPaint(), MapTones.Resolve(MapTone.TextMuted, theme), 1))
                     canvas.DrawCircle(p, SelectionRingRadius, edge);
-            DrawPin(canvas, theme, f.Glyph, f.Tone, p, r, selected);
+            DrawPin(canvas, theme, f.Glyph, f.Tone ?? MapTone.None, p, r, selected);
             if (wanted || selected)
             {
                 var text = f.Label;
@@ -1138,7 +1138,7 @@ public class MapView : UiElement
     {
         // The feature's own tone when it has one, else the glyph's default.
         MapTone Ink(MapTone own) => tone == MapTone.None ? own : tone;
-        var accent = MapTones.Resolve(selected ? MapTone.Text : MapTone.Tone700, theme);
+        var accent = MapTones.Resolve(selected ? MapTone.Text : MapTone.Accent, theme);
         switch (glyph)
         {
             case PinGlyph.Dot:

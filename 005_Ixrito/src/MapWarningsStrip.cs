@@ -160,7 +160,7 @@ public class MapWarningsStrip : UiElement
 
     protected internal override void OnPointerUp(PointerEvent e)
     {
-        if (e.Button != MouseButton.Left) return;
+        if (e.Button != PointerButton.Left) return;
         int i = RowAt(e.Position);
         if (i >= 0) Activate(Warnings[i]);
     }

@@ -235,7 +235,7 @@ internal sealed class MenuPopup : Panel
 	/// <summary>
 	/// point is used only for AtPoint placement; the menu bar passes default.
 	/// </summary>
-	public MenuPopup(IReadOnlyList<MenuItem> items, MenuPlacement placement, UiElement? anchor, SKPoint point, float fontSize = 12.5f)
+	public MenuPopup(IReadOnlyList<MenuItem> items, MenuPlacement placement, UiElement? anchor = null, SKPoint point = default, float fontSize = 12.5f)
 	{
 		_items = items;
 		_placement = placement;

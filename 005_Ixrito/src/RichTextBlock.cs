@@ -405,7 +405,7 @@ public class RichTextBlock : UiElement
         {
             _caret = IndexAt(e.Position);
         }
-        Cursor = LinkAt(e.Position) is null ? CursorType.Pointer : CursorType.Hand;
+        Cursor = LinkAt(e.Position) is null ? CursorType.Arrow : CursorType.Hand;
     }
 
     protected internal override void OnClick()

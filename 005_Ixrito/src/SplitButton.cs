@@ -44,11 +44,11 @@ public class SplitButton : UiElement
         _pressOnChevron = e.Position.X >= ChevronZoneLeft;
         // The menu opens only for a left press on the chevron zone. A second press while it is
         // open, an element not yet in a scene, or an empty item list does nothing.
-        if (!_pressOnChevron || e.Button != MouseButton.Left || _isOpen || Scene == null || Items.Count == 0)
+        if (!_pressOnChevron || e.Button != PointerButton.Left || _isOpen || Scene == null || Items.Count == 0)
             return;
         _isOpen = true;
         Scene.OpenPopup(new MenuPopup(Items, MenuPopup.MenuPlacement.Below, this, default, FontSize),
-            onClose: () => _isOpen = false, true);
+            onClosed: () => _isOpen = false, true);
     }
 
     /// <summary>

@@ -29,7 +29,7 @@ namespace Ixrito
             Active[scene] = toast;
             // The dismiss callback removes by scene key, not by toast; if a closed toast's
             // callback runs after its replacement is stored, it drops the replacement's entry too.
-            scene.OpenPopup(toast, light: false, onDismissed: () => Active.Remove(scene));
+            scene.OpenPopup(toast, lightDismiss: false, onClosed: () => Active.Remove(scene));
         }
 
         /// <summary>

@@ -687,7 +687,7 @@ public sealed class UiScene
     public void OpenContextMenu(IReadOnlyList<MenuItem> items, SKPoint position)
     {
         if (items.Count == 0) return;
-        OpenPopup(new MenuPopup(items, MenuPopup.MenuPlacement.AtPoint, position: position));
+        OpenPopup(new MenuPopup(items, MenuPopup.MenuPlacement.AtPoint, point: position));
     }
 
     public void PointerScroll(SKPoint position, float delta)

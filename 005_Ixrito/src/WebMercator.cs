@@ -22,6 +22,10 @@ public static class WebMercator
 
     public const double MetresPerMile = 1609.344;
 
+    public const double FeetPerMile = 5280;
+
+    public const double MetresPerFoot = 0.3048;
+
     /// <summary>
     /// The edge of the whole map, in pixels, at a (whole or fractional) zoom.
     /// At zoom 0 the world is one tile; each level deeper doubles the edge.
