@@ -137,7 +137,23 @@ public enum StatusTone {
     Pass,
     Warn,
     Fail,
-    New
+    New,
+
+    // Other names callers use for the same tones.
+    Quiet = Neutral,
+    Medium = Neutral,
+    Good = Pass,
+    Ok = Pass,
+    Positive = Pass,
+    Success = Pass,
+    Warning = Warn,
+    Busy = Warn,
+    Bad = Fail,
+    Negative = Fail,
+    Alert = Fail,
+    Info = New,
+    Primary = New,
+    Working = New
 }
 
 public enum NotebookCellKind {
@@ -154,7 +170,12 @@ public enum NotebookCellState {
 
 public enum NavigationDisplayMode {
     Expanded,
-    Compact
+    Compact,
+
+    // Other names callers use for the same two rails.
+    ExpandetteDocked = Expanded,
+    LeftCompact = Compact,
+    LeftHover = Compact
 }
 
 /// <summary>
@@ -304,6 +325,75 @@ public enum IconGlyph {
 
     /// <summary>No glyph set (the same value as <see cref="None"/>).</summary>
     Missing = None,
+
+    // Other names callers use, each for the glyph that draws what it names.
+    Accept = Check,
+    Checklist = Check,
+    Add = Plus,
+    PlusBoldHalf = Plus,
+    NewChat = Chat,
+    Clear = Close,
+    Cancel = Close,
+    CloseOutline27 = Close,
+    Delete = Trash,
+    Gear = Settings,
+    Settings_Gear_2_Outline = Settings,
+    Pencil = Edit,
+    SquareEditDuotone = Edit,
+    EditContract = Edit,
+    ArrowUndo = Undo,
+    Recover = Undo,
+    Attach = AttachFile,
+    Paperclip = AttachFile,
+    Home = Cottage,
+    Signin = SignIn,
+    User = Person,
+    People = Person,
+    Repositories = Person,
+    Bubble = Chat,
+    ChatBubbles = Chat,
+    MoreHorizontal = More,
+    AlertTriangle = Warning,
+    AlertOctagon = Error,
+    Bell = Notifications,
+    Calendar_1 = Calendar,
+    Robot2_Outline = Agent,
+    Sparkle = Agent,
+    AddMessageAi = Agent,
+    Cloud_Outline = Cloud,
+    Globe_2_Outline = Map,
+    File = Document,
+    File_Outline = Document,
+    Ledger = Document,
+    Orders = Document,
+    BookDocumented = Document,
+    Folder_Outline = Folder,
+    Project = Folder,
+    Code = Api,
+    Json = Api,
+    Stop = Square,
+    Refresh = Replay,
+    Sync = Replay,
+    Runs = Play,
+    Workflow = Schema,
+    Pipeline = ConveyorBelt,
+    Table = GridLayout,
+    Chart = Dashboard,
+    Reports = Dashboard,
+    RowSplit3Half = SplitScreen,
+    Download = ArrowDown,
+    Incoming = ArrowDown,
+    Outgoing = ArrowUp,
+    SwapHorizontal = CallMerge,
+    OpenInNewWindow = Link,
+    Tag = Sell,
+    Certificates = Sell,
+    Licenses = Token,
+    Accounts = List,
+    Log = History,
+    Console = Inbox,
+    Series = LocationCity,
+    Brightness = Palette,
 }
 
 public enum LineDirection {
@@ -348,7 +438,28 @@ public enum MapTone {
     StatusWarnText,
     StatusFail,
     StatusNew,
-    StatusMismatch
+    StatusMismatch,
+
+    // Other names callers use, each for the design face it is drawn in.
+    Transparent = None,
+    Primary = Accent,
+    Info = Accent,
+    Inside = Accent,
+    Highlight = AccentText,
+    CoastalBlue = Water,
+    Secondary = TextMuted,
+    Muted = TextMuted,
+    Excluded = TextDisabled,
+    Caution = StatusWarnText,
+    Warning = StatusWarnText,
+    Danger = StatusFail,
+    Critical = StatusFail,
+    Red = StatusFail,
+    Amber = StatusNew,
+    Orange = StatusNew,
+    Duration = StatusNew,
+    FunctionalLocalOrRural = StatusPassText,
+    CrumbTertiary = StatusMismatch
 }
 
 /// <summary>The basemap shown behind a shape canvas.</summary>
@@ -367,7 +478,14 @@ public enum PinGlyph {
     HollowDot,
     ExcludedDot,
     Diamond,
-    Square
+    Square,
+
+    // Other names callers use for the same shapes.
+    Round = Dot,
+    City = Dot,
+    Town = HollowDot,
+    Anchor = Diamond,
+    Gate = Square
 }
 
 /// <summary>A legend glyph tile's shape (distinct from <see cref="PinGlyph"/>, plus the line family).</summary>
@@ -381,7 +499,15 @@ public enum MapLegendGlyph {
     DashedDot,
     Diamond,
     Square,
-    Hatch
+    Hatch,
+
+    // Other names callers use for the same tiles.
+    Area = Swatch,
+    Band = Line,
+    Border = DottedLine,
+    WavyLine = DottedLine,
+    Pin = Dot,
+    Ring = HollowDot
 }
 
 /// <summary>What a row under a postal-code Popup's type-ahead represents.</summary>

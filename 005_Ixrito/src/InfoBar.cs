@@ -3,7 +3,7 @@ using SkiaSharp;
 
 namespace Ixrito;
 
-public enum InfoBarSeverity { Info, Success, Warning, Error }
+public enum InfoBarSeverity { Info, Success, Warning, Error, Informational = Info, Information = Info, Critical = Error }
 
 /// <summary>
 /// A contextual notification strip: a tinted bar with a severity glyph, a title,

@@ -257,7 +257,7 @@ public class PropertyGrid : Panel
         }
         if (underlying.IsEnum)
         {
-            var values = Enum.GetValues(underlying).Cast<object>().ToList();
+            var values = Enum.GetValues(underlying).Cast<object>().Distinct().ToList();
             var dropdown = new ComboBox { FontSize = 12.5f, Bounds = SKRect.Create(0, 0, 0, 28) };
             dropdown.Items.AddRange(values.Select(v => v.ToString() ?? ""));
             // Gives -1, so nothing is selected, for a value that is not exactly one declared
