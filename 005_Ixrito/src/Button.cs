@@ -18,7 +18,7 @@ public class Button : UiElement
     private float _hoverMix;
     private float _pressMix;
 
-    [Description("Visual role: Primary fills with Accent, Secondary with Surface, Subtle fills with nothing until hovered. Explicit color properties override any of them.")]
+    [Description("Visual role: Primary fills with Accent, Secondary with Surface, Subtle fills with nothing until hovered, Destructive is a Secondary in the failure colour. Explicit color properties override any of them.")]
     public ButtonVariant Variant { get; set; } = ButtonVariant.Primary;
 
     /// <summary>The label. Placement follows <see cref="ContentAlignment"/> (Center by default).</summary>
@@ -144,7 +144,7 @@ public class Button : UiElement
             // Explicit Background/HoverBackground/PressedBackground/TextColor win; the
             // Variant tokens are the fallback.
             from = Background ?? (subtle ? SKColors.Transparent : primary ? theme.Color.Accent : theme.Color.Surface);
-            text = TextColor ?? (primary ? theme.Color.TextOnAccent : theme.Color.Text);
+            text = TextColor ?? (primary ? theme.Color.TextOnAccent : Variant == ButtonVariant.Destructive ? theme.Color.StatusFail : theme.Color.Text);
             // Subtle uses the explicit or Surface hover colour as is; other variants pass it
             // through theme.Interaction with the idle fill and text colour.
             hoverColor = subtle ? (HoverBackground ?? theme.Color.SurfaceHover)
@@ -169,7 +169,7 @@ public class Button : UiElement
         float r = Math.Min(CornerRadius ?? theme.CornerRadius.Button, Bounds.Height / 2f);
         using var shell = new SKPaint { Color = fill, IsAntialias = true };
         canvas.DrawRoundRect(Bounds, r, r, shell);
-        if (Variant == ButtonVariant.Secondary)
+        if (Variant is ButtonVariant.Secondary or ButtonVariant.Destructive)
         {
             using var border = new SKPaint
             {

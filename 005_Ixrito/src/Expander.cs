@@ -83,13 +83,13 @@ public class Expander : UiElement, IMarkupChildren
 
     /// <summary>The header label's Left coordinate.</summary>
     public float HeaderLabelLeft => HeaderStyle == ExpanderHeaderStyle.SectionLabel
-        ? Bounds.Left + (Glyph == IconGlyph.Missing ? 0f : SectionLabelMeasures.GlyphSize + SectionLabelMeasures.GlyphGap)
-        : Bounds.Left + (Glyph == IconGlyph.Missing
+        ? Bounds.Left + (Glyph == IconGlyph.None ? 0f : SectionLabelMeasures.GlyphSize + SectionLabelMeasures.GlyphGap)
+        : Bounds.Left + (Glyph == IconGlyph.None
             ? CardMeasures.TitleLeft
             : CardMeasures.GlyphLeft + CardMeasures.GlyphSize + CardMeasures.Gap);
 
     /// <summary>The leading glyph's rect, or empty when no glyph is set.</summary>
-    public SKRect HeaderGlyphBounds => Glyph == IconGlyph.Missing
+    public SKRect HeaderGlyphBounds => Glyph == IconGlyph.None
         ? SKRect.Empty
         : HeaderStyle == ExpanderHeaderStyle.SectionLabel
             ? SKRect.Create(Bounds.Left, Bounds.Top + ((HeaderHeight - SectionLabelMeasures.GlyphSize) / 2f),
@@ -351,7 +351,7 @@ public class Expander : UiElement, IMarkupChildren
             canvas.DrawLine(x - 2f, y - 4f, x + 2f, y, chevronPaint);
             canvas.DrawLine(x + 2f, y, x - 2f, y + 4f, chevronPaint);
             canvas.Restore();
-            if (_owner.Glyph != IconGlyph.Missing)
+            if (_owner.Glyph != IconGlyph.None)
             {
                 IconRenderer.Draw(canvas, _owner.Glyph, _owner.HeaderGlyphBounds, chevronPaint.Color, 1.6f);
             }
@@ -393,7 +393,7 @@ public class Expander : UiElement, IMarkupChildren
             var theme = Theme.Current;
             DrawFill(canvas, false);
             var color = IsEffectivelyEnabled ? theme.Color.TextMuted : theme.Color.TextDisabled;
-            if (_owner.Glyph != IconGlyph.Missing)
+            if (_owner.Glyph != IconGlyph.None)
             {
                 IconRenderer.Draw(canvas, _owner.Glyph, _owner.HeaderGlyphBounds, color, 1.6f);
             }

@@ -323,9 +323,6 @@ public enum IconGlyph {
     /// </summary>
     Map,
 
-    /// <summary>No glyph set (the same value as <see cref="None"/>).</summary>
-    Missing = None,
-
     // Other names callers use, each for the glyph that draws what it names.
     Accept = Check,
     Checklist = Check,
@@ -381,7 +378,7 @@ public enum IconGlyph {
     Chart = Dashboard,
     Reports = Dashboard,
     RowSplit3Half = SplitScreen,
-    Download = ArrowDown,
+    Download = Fetch,
     Incoming = ArrowDown,
     Outgoing = ArrowUp,
     SwapHorizontal = CallMerge,

@@ -14,9 +14,10 @@ public static class IconGlyphNames
     {
         var dict = new Dictionary<string, IconGlyph>(System.StringComparer.OrdinalIgnoreCase);
 
-        // Enum names first (authored `Glyph="Close"` still wins)…
-        foreach (var glyph in System.Enum.GetValues<IconGlyph>())
-            dict.TryAdd(glyph.ToString(), glyph);
+        // Enum names first (authored `Glyph="Close"` still wins)… Every declared name, not
+        // ToString: names other callers use share their glyph's value, and ToString gives only one.
+        foreach (var field in typeof(IconGlyph).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+            dict.TryAdd(field.Name, (IconGlyph)field.GetValue(null)!);
 
         // …then the Material names from both tables.
         foreach (var (glyph, (_, materialName)) in IconFont.Map)

@@ -17,8 +17,6 @@ public readonly struct KeyEvent
 
     /// <summary>True when Ctrl or Super (⌘) is held: the key is a command shortcut, not text.</summary>
     public bool IsShortcut => (Modifiers & (KeyModifiers.Control | KeyModifiers.Super)) != 0;
-
-    public override string ToString() => Modifiers == KeyModifiers.None ? Key.ToString() : $"{Modifiers}+{Key}";
 }
 
 /// <summary>The host's system clipboard, as plain text.</summary>

@@ -248,6 +248,67 @@ internal sealed class MenuPopup : Panel
 
 	protected override SKColor ResolveBackground(ThemeData theme) => Background ?? theme.Color.Surface;
 
+	/// <summary>
+	/// Sizes the menu to its widest row (at least MinWidth) and its rows, places it by
+	/// placement — under the anchor (left- or right-aligned), right of a submenu row, or at the
+	/// point — and keeps it inside the scene root, flipping up or left where it would run off.
+	/// </summary>
+	public override void Layout()
+	{
+		CornerRadius = Theme.Current.CornerRadius.Medium;
+		using var font = Theme.Current.Typography.Font(_fontSize);
+		bool hasIcons = _items.Any(i => i.IsCheckable || i.Glyph != IconGlyph.None);
+		float width = MinWidth, height = Inset * 2;
+		foreach (var item in _items)
+		{
+			height += item.IsSeparator ? SeparatorHeight : RowHeight;
+			if (item.IsSeparator) continue;
+			// Label padding 8 each side, the icon gutter, and room for a shortcut or caret.
+			float row = 16 + (hasIcons ? 22 : 0) + font.MeasureText(item.Text)
+				+ (item.ShortcutText is { } s ? 24 + font.MeasureText(s) : item.Items.Count > 0 ? 24 : 0);
+			width = Math.Max(width, row + Inset * 2);
+		}
+		var anchor = _anchor?.Bounds ?? SKRect.Create(_point.X, _point.Y, 0, 0);
+		var root = Scene?.Root?.Bounds ?? SKRect.Create(0, 0, float.MaxValue / 4, float.MaxValue / 4);
+		float x, y;
+		switch (_placement)
+		{
+			case MenuPlacement.RightOf:
+				x = anchor.Right + 2;
+				y = anchor.Top - Inset;
+				// No room on the right: the submenu opens to the left of its row instead.
+				if (x + width > root.Right && anchor.Left - 2 - width >= root.Left) x = anchor.Left - 2 - width;
+				break;
+			case MenuPlacement.AtPoint:
+				x = _point.X;
+				y = _point.Y;
+				if (x + width > root.Right && _point.X - width >= root.Left) x = _point.X - width;
+				if (y + height > root.Bottom && _point.Y - height >= root.Top) y = _point.Y - height;
+				break;
+			case MenuPlacement.BelowAlignRight:
+				x = anchor.Right - width;
+				y = anchor.Bottom + 2;
+				if (y + height > root.Bottom && anchor.Top - 2 - height >= root.Top) y = anchor.Top - 2 - height;
+				break;
+			default:
+				x = anchor.Left;
+				y = anchor.Bottom + 2;
+				if (y + height > root.Bottom && anchor.Top - 2 - height >= root.Top) y = anchor.Top - 2 - height;
+				break;
+		}
+		x = Math.Clamp(x, root.Left, Math.Max(root.Left, root.Right - width));
+		y = Math.Clamp(y, root.Top, Math.Max(root.Top, root.Bottom - height));
+		Place(SKRect.Create(x, y, width, height));
+		float top = Bounds.Top + Inset;
+		foreach (var row in Children.OfType<MenuItemRow>())
+		{
+			float h = row.Item.IsSeparator ? SeparatorHeight : RowHeight;
+			row.ArrangeExact(SKRect.Create(Bounds.Left + Inset, top, width - Inset * 2, h));
+			top += h;
+		}
+		base.Layout();
+	}
+
 	protected override void OnDraw(SKCanvas canvas)
 	{
 		// The standard popup shadow.

@@ -259,7 +259,11 @@ public class PropertyGrid : Panel
         {
             var values = Enum.GetValues(underlying).Cast<object>().Distinct().ToList();
             var dropdown = new ComboBox { FontSize = 12.5f, Bounds = SKRect.Create(0, 0, 0, 28) };
-            dropdown.Items.AddRange(values.Select(v => v.ToString() ?? ""));
+            // Names callers use for the same member share its value; each value shows under the
+            // name declared first, which ToString does not promise.
+            var declared = underlying.GetFields(BindingFlags.Public | BindingFlags.Static)
+                .GroupBy(f => f.GetValue(null)!).ToDictionary(g => g.Key, g => g.First().Name);
+            dropdown.Items.AddRange(values.Select(v => declared.TryGetValue(v, out var name) ? name : v.ToString() ?? ""));
             // Gives -1, so nothing is selected, for a value that is not exactly one declared
             // member, such as a combination of flags.
             dropdown.SelectedIndex = current is null ? -1 : values.FindIndex(v => v.Equals(current));
