@@ -34,7 +34,7 @@ public class TextArea : UiElement
         base.Layout();
     }
 
-    private string _text;
+    private string _text = "";
     /// <summary>
     /// Holds the offset just after each '\n', with 0 always first. The count is always the line
     /// count, so an empty text still has one line.
@@ -100,7 +100,7 @@ public class TextArea : UiElement
 
     /// <summary>Hint text shown muted while empty and unfocused.</summary>
     [System.ComponentModel.Description("Hint text shown muted while empty and unfocused.")]
-    public string Placeholder { get; set; }
+    public string Placeholder { get; set; } = "";
 
     /// <summary>Paints the disabled surface and keeps the placeholder visible, while the box stays fully interactive — for a busy state that must not eat keystrokes.</summary>
     [System.ComponentModel.Description("Paints the disabled surface and keeps the placeholder visible, while the box stays fully interactive — for a busy state that must not eat keystrokes.")]
@@ -108,7 +108,7 @@ public class TextArea : UiElement
 
     /// <summary>Text size in logical pixels.</summary>
     [System.ComponentModel.Description("Text size in logical pixels.")]
-    public float FontSize { get; set; }
+    public float FontSize { get; set; } = 13f;
 
     /// <summary>Render in a monospace (code) font — for JSON/code editing.</summary>
     [System.ComponentModel.Description("Render in a monospace (code) font — for JSON/code editing.")]
@@ -124,7 +124,7 @@ public class TextArea : UiElement
 
     /// <summary>The string inserted for one indentation level (spaces or a tab).</summary>
     [System.ComponentModel.Description("The string inserted for one indentation level (spaces or a tab).")]
-    public string IndentUnit { get; set; }
+    public string IndentUnit { get; set; } = "    ";
 
     /// <summary>Draw faint vertical guides at each indentation level (code editing).</summary>
     [System.ComponentModel.Description("Draw faint vertical guides at each indentation level (code editing).")]
