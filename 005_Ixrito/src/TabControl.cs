@@ -25,6 +25,7 @@ public class TabControl : UiElement
     private int _selectedIndex;
     private SKPoint _press;
     private int _hovered = -1;
+    private UiElement? _shown;
 
     public TabControl()
     {
@@ -92,10 +93,11 @@ public class TabControl : UiElement
     {
         // Only the selected tab's content is a child, so the others are neither drawn nor hit.
         var content = SelectedTab?.Content;
-        if (Children.Count != (content is null ? 0 : 1) || (content is not null && !ReferenceEquals(Children[0], content)))
+        if (!ReferenceEquals(_shown, content))
         {
-            Children.Clear();
+            if (_shown is not null) Children.Remove(_shown);
             if (content is not null) Children.Add(content);
+            _shown = content;
         }
         content?.ArrangeExact(new SKRect(Bounds.Left, StripRect.Bottom, Bounds.Right, Math.Max(StripRect.Bottom, Bounds.Bottom)));
         base.Layout();
