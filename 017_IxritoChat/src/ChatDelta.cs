@@ -6,7 +6,7 @@ namespace Ixrito.Chat;
 /// Yes / No decision.
 /// </summary>
 public readonly record struct ChatDelta(
-    string? TextDelta,
+    string? TextDelta = null,
     string? FinishReason = null,
     ChatToolEvent? Tool = null,
     ChatApproval? Approval = null);

@@ -25,7 +25,13 @@ public enum ChatInteractionMode
 {
     Manual,
     Auto,
-    Plan
+    Plan,
+
+    /// <summary>The same as <see cref="Auto"/>: acts, approving read-only calls by itself.</summary>
+    Guided = Auto,
+
+    /// <summary>The same as <see cref="Plan"/>: proposes without acting.</summary>
+    Planning = Plan
 }
 
 /// <summary>
@@ -43,7 +49,10 @@ public enum ScheduleCadence
     Weekly,
 
     /// <summary>Never on its own; fired from the app or a hook.</summary>
-    OnDemand
+    OnDemand,
+
+    /// <summary>The same as <see cref="Interval"/>, whose interval defaults to 60 minutes.</summary>
+    Hourly = Interval
 }
 
 /// <summary>Where one tool step stands.</summary>
@@ -56,5 +65,11 @@ public enum ChatToolPhase
     Completed,
 
     /// <summary>The tool faulted.</summary>
-    Failed
+    Failed,
+
+    /// <summary>The same as <see cref="Started"/>.</summary>
+    Running = Started,
+
+    /// <summary>The same as <see cref="Completed"/>.</summary>
+    Done = Completed
 }

@@ -9,7 +9,7 @@ public sealed record AccountRow(
     string Detail,
     bool IsActive,
     bool CanRemove,
-    bool IsDraft)
+    bool IsDraft = false)
 {
     /// <summary>
     /// Not positional, so Deconstruct skips it, but record equality still compares it.

@@ -53,7 +53,7 @@ public sealed class AccountsEditor
         if (Draft is { } draft)
         {
             rows.Add(new AccountRow(draft.Id, "New account", "unsaved · pick a provider to begin",
-                Active: false, CanRemove: true, IsDraft: true));
+                IsActive: false, CanRemove: true, IsDraft: true));
         }
         return rows;
     }

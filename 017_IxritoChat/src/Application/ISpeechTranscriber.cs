@@ -19,5 +19,11 @@ public enum DictationOutcome
     /// </summary>
     Text,
     NothingHeard,
-    TooShort
+    TooShort,
+
+    /// <summary>The same as <see cref="Text"/>.</summary>
+    Transcribed = Text,
+
+    /// <summary>The same as <see cref="NothingHeard"/>.</summary>
+    NoSpeech = NothingHeard
 }

@@ -1,3 +1,5 @@
+using Ixrito.Chat.Storage;
+
 namespace Ixrito.Chat.Application;
 
 /// <summary>

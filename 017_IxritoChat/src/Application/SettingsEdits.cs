@@ -1,4 +1,3 @@
-using Ixrito.Chat.Settings;
 using Ixrito.Chat.Storage;
 
 namespace Ixrito.Chat.Application;

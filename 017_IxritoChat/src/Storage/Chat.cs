@@ -2,7 +2,11 @@ using System;
 
 namespace Ixrito.Chat.Storage;
 
-public sealed record RagHit(string Title, string Source, string Text, double Score);
+public sealed record RagHit(string Title, string Source, string Text, double Score)
+{
+    /// <summary>How a passage is cited: its title and where it came from.</summary>
+    public string Citation => $"{Title} [{Source}]";
+}
 
 public sealed record RunnerData(string Id, string DisplayName, string BaseUrl)
 {

@@ -12,7 +12,10 @@ public enum AgentRunStatus
     /// <summary>A person or a schedule asked it to stop between steps.</summary>
     Stopped,
     /// <summary>Timed out, was interrupted, was refused, or faulted.</summary>
-    Failed
+    Failed,
+
+    /// <summary>The same as <see cref="Done"/>.</summary>
+    Completed = Done
 }
 
 /// <summary>What started a run.</summary>

@@ -16,7 +16,8 @@ public sealed record ProviderAccount(
     string DisplayName,
     string BaseUrl,
     ProviderCapabilities Capabilities,
-    bool RequiresApiKey = true)
+    bool RequiresApiKey = true,
+    bool AgentModeUserTouched = false)
 {
     /// <summary>
     /// The Id that Spark(baseUrl) always assigns, so every account built by that factory shares

@@ -13,7 +13,9 @@ public sealed record ProviderCapabilities(
     bool AgentMode = false,
     bool Tools = false,
     bool InlineImages = false,
-    bool ImageAttach = false)
+    bool ImageAttach = false,
+    bool ModelEnumeration = false,
+    bool Streaming = false)
 {
     /// <summary>Local endpoints that implement the full OpenAI superset (vLLM,
     /// Ollama, Spark): native tools, multimodal chat.</summary>

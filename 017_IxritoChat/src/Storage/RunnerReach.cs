@@ -70,7 +70,7 @@ public static class RunnerReach
     {
         // An offline runner, or one with no reported roots, is unknown rather than refused, so
         // only a known negative blocks a start.
-        if (health.Status == RunnerHealthStatus.Offline || health.ReachableRoots.Count == 0)
+        if (health.Status == RunnerStatus.Offline || health.ReachableRoots.Count == 0)
         {
             return null;
         }

@@ -16,7 +16,7 @@ namespace Ixrito.Chat.Storage;
 /// </para>
 /// <para>
 /// <b>One resting case.</b> A schedule or a runner with no human behind it has nobody to answer a
-/// permission prompt, so <see cref="SchedulePolicy.Refusal"/> rejects <see cref="ExecutionMode.Approve"/>.
+/// permission prompt, so <see cref="SchedulePolicy.Refusal"/> rejects <see cref="ChatInteractionMode.Manual"/>.
 /// </para>
 /// </remarks>
 public static class SchedulePolicy
@@ -32,7 +32,7 @@ public static class SchedulePolicy
     {
         // Checks run in order and the first failure wins, so an Approve schedule with an empty
         // prompt is told about the mode only.
-        return schedule.Mode == ExecutionMode.Approve
+        return schedule.Mode == ChatInteractionMode.Manual
             ? "A schedule cannot ask for approval on every call — nobody is watching when it runs. Choose Auto or Plan."
             : string.IsNullOrWhiteSpace(schedule.Prompt)
                 ? "A schedule needs a prompt: there is nobody to type one when it fires."
