@@ -7,12 +7,25 @@ namespace Ixrito.Chat.OpenAI;
 //ChatModelNotServedException reports that the server does not serve the requested model, along with the models it does serve.
 public sealed class ChatHttpException : Exception
 {
+    public ChatHttpException(int statusCode, string bodySnippet)
+        : base($"the server answered {statusCode}" + (bodySnippet.Length == 0 ? "" : $": {bodySnippet}"))
+    {
+        StatusCode = statusCode;
+        BodySnippet = bodySnippet;
+    }
+
     public int StatusCode { get; }
     public string BodySnippet { get; }
 }
 
 public sealed class ChatModelNotServedException : Exception
 {
+    public ChatModelNotServedException(string model, IReadOnlyList<string> served) : base(Describe(model, served))
+    {
+        Model = model;
+        Served = served;
+    }
+
     public string Model { get; }
     public IReadOnlyList<string> Served { get; }
 
