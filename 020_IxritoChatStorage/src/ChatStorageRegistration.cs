@@ -63,8 +63,8 @@ public static class ChatStorageRegistration
         // name: environment variable, then product, else derived.
         return new DatabaseSelection(
             Module,
-            fallback: DocumentDatabaseName.ResolveUnbundled(Module),
-            source: named
+            Name: DocumentDatabaseName.ResolveUnbundled(Module),
+            Source: named
                 ? DatabaseNameSource.EnvironmentVariable
                 : DocumentDatabaseName.Product() is not null
                     ? DatabaseNameSource.PerProduct

@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Ixrito.Persistence;
+using Ixrito.Chat.Application;
 
 namespace Ixrito.Chat.Storage;
 
@@ -66,7 +67,7 @@ public sealed class RagRetriever : IDisposable
                $"re-run 'rag index' after deliberately changing the embedder, never mix.";
     }
 
-    public async Task<IReadOnlyList<RagHit>> SearchAsync(string query, int k, CancellationToken ct)
+    public async Task<IReadOnlyList<RagHit>> SearchAsync(string query, int k = 4, CancellationToken ct = default)
     {
         var meta = await _meta.Find(Builders<BsonDocument>.Filter.Eq("_id", "corpus"))
             .FirstOrDefaultAsync(ct).ConfigureAwait(false);
