@@ -1,3 +1,4 @@
+using Ixrito.Chat.Application;
 using Ixrito.Chat.Storage;
 using Microsoft.Agents.AI;
 using Microsoft.Extensions.AI;

@@ -40,7 +40,7 @@ public sealed class FolderToolset
                 (string path) => ReadFile(path)),
             new AgentTool("write_file",
                 "Writes a text file. Only allowed inside linked folders whose Write toggle is on.",
-                (string path, string content) => WriteFile(path, content), ConsentPrompt: "Write to a linked folder — allow write_file?"),
+                (string path, string content) => WriteFile(path, content), ApprovalQuestion: "Write to a linked folder — allow write_file?"),
         ];
     }
 
