@@ -63,7 +63,7 @@ namespace Ixrito.Chat.Application
             return written;
         }
 
-        public async Task DeleteAsync(string agentId, CancellationToken ct)
+        public async Task DeleteAsync(string agentId, CancellationToken ct = default)
         {
             // Local delete, then remote delete, then sync; reversing the last two could pull the
             // agent back before the remote knows it is gone.
@@ -76,7 +76,7 @@ namespace Ixrito.Chat.Application
         /// Flips an agent's lifecycle — disabling is the reversible alternative to
         /// deleting. Returns the changed agent, or null when the id is unknown.
         /// </summary>
-        public async Task<ChatAgentData> SetEnabledAsync(string agentId, bool enabled, CancellationToken ct)
+        public async Task<ChatAgentData> SetEnabledAsync(string agentId, bool enabled, CancellationToken ct = default)
         {
             var all = await store.ListAgentsAsync(ct);
             var agent = all.FirstOrDefault(a => a.Id == agentId);
@@ -98,7 +98,7 @@ namespace Ixrito.Chat.Application
 
         /// <summary>Plugin-aware duplicate: the contributed grants are passed along to the copy.</summary>
         public async Task<ChatAgentData> DuplicateAsync(ChatAgentData source, IEnumerable<string> takenNames,
-                                                        IReadOnlyList<ChatToolGrant> contributed, CancellationToken ct)
+                                                        IReadOnlyList<ChatToolGrant> contributed, CancellationToken ct = default)
         {
             // A fresh GUID in "n" form (32 hex digits, no dashes) gives the copy its own identity,
             // so syncing never merges it with the source.
@@ -113,7 +113,7 @@ namespace Ixrito.Chat.Application
         /// <see cref="ChatProjectData.DefaultAgentId"/> — which agent a new chat in this
         /// project starts as. Returns the updated Project, or null if no such Project exists.
         /// </summary>
-        public async Task<ChatProjectData> SetDefaultAgentAsync(string projectId, string agentId, bool isDefault, CancellationToken ct)
+        public async Task<ChatProjectData> SetDefaultAgentAsync(string projectId, string agentId, bool isDefault, CancellationToken ct = default)
         {
             var project = (await store.ListProjectsAsync(ct)).FirstOrDefault(p => p.Id == projectId);
             if (project is null) return null;

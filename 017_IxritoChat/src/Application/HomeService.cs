@@ -33,7 +33,7 @@ public sealed class HomeService
     /// <summary>
     /// Loads the three columns together.
     /// </summary>
-    public async Task<HomeColumns> ColumnsAsync(CancellationToken ct)
+    public async Task<HomeColumns> ColumnsAsync(CancellationToken ct = default)
     {
         IReadOnlyList<ChatSessionHeader> sessions = await _store.ListSessionsAsync(ct);
         IReadOnlyList<ChatProjectData> projects = await _store.ListProjectsAsync(ct);
@@ -68,7 +68,7 @@ public sealed class HomeService
     /// plus the strip’s caption, resolved against the current agents and sessions.
     /// </summary>
     /// <param name="since">The recorded last activity, or <see langword="null"/> for a clean start.</param>
-    public async Task<HomeAway> AwayAsync(DateTime? since, CancellationToken ct)
+    public async Task<HomeAway> AwayAsync(DateTime? since, CancellationToken ct = default)
     {
         IReadOnlyList<AgentRunData> runs = await _store.ListRunsAsync(ct);
         List<AgentRunData> away = runs
@@ -90,7 +90,7 @@ public sealed class HomeService
     /// The name an agent is shown under, or <see cref="NoAgent"/> when none matches.
     /// </summary>
     /// <param name="agentId">The agent.</param>
-    public async Task<string> AgentLabelAsync(string? agentId, CancellationToken ct)
+    public async Task<string> AgentLabelAsync(string? agentId, CancellationToken ct = default)
     {
         IReadOnlyList<ChatAgentData> agents = await _store.ListAgentsAsync(ct);
         // A null id matches only an agent whose id is also null; otherwise it falls back to the

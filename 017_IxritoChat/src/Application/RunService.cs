@@ -17,7 +17,7 @@ public sealed class RunService
         this.clock = clock;
     }
 
-    public async Task<bool> StopAsync(string runId, CancellationToken ct)
+    public async Task<bool> StopAsync(string runId, CancellationToken ct = default)
     {
         var run = (await store.ListRunsAsync(ct)).FirstOrDefault(r => r.Id == runId);
         // Only a running run can be stopped; unknown or finished runs report false and nothing is

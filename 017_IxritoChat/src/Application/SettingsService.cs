@@ -23,7 +23,7 @@ public sealed class SettingsService
     /// last control touched is the one that ends up on disk.</item>
     /// </list>
     /// </summary>
-    public async Task SaveAsync(ChatSettingsData settings, CancellationToken ct)
+    public async Task SaveAsync(ChatSettingsData settings, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(settings);
         // The stamp is taken before waiting, so issue order decides which save wins, not the order
