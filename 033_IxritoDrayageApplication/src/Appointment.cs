@@ -1,4 +1,3 @@
-using Ixrito.Drayage.Domain;
 
 namespace Ixrito.Drayage.Application;
 

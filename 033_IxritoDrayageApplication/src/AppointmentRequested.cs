@@ -1,5 +1,4 @@
 using Ixrito.Application;
-using Ixrito.Domain;
 
 namespace Ixrito.Drayage.Application;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Ixrito.Drayage.Domain;
 
 namespace Ixrito.Drayage.Application;
 

@@ -11,7 +11,6 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>Relay codec root for the drayage module.</summary>
-[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
 [JsonSerializable(typeof(string))]
 [JsonSerializable(typeof(Quote))]
 [JsonSerializable(typeof(IReadOnlyList<Quote>))]

@@ -1,6 +1,5 @@
 using Ixrito.Application;
 using Ixrito.Drayage.Application;
-using Ixrito.Drayage.Domain;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 

@@ -6,7 +6,7 @@ namespace Ixrito.Drayage.Application;
 /// Which marine terminal a steamship line serves. Edited from the
 /// terminal pages, where the whole set of lines at once is on view.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface ILineTerminalStore
 {
     /// <summary>

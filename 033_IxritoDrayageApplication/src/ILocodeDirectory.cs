@@ -7,7 +7,7 @@ namespace Ixrito.Drayage.Application;
 /// catalogue page uses. A library feature the drayage pages depend on, so
 /// it's relayed: a local main service still serves it from its own copy.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface ILocodeDirectory
 {
     /// <summary>

@@ -3,7 +3,7 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>A job.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IOrderStore
 {
     /// <summary>

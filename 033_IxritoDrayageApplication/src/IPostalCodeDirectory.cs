@@ -7,7 +7,7 @@ namespace Ixrito.Drayage.Application;
 /// city names its postal codes, and the canonical spelling of both. A
 /// consulted library feature, so relayed like the other directories.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IPostalCodeDirectory
 {
     /// <summary>The cities a state contains, alphabetical by city.</summary>

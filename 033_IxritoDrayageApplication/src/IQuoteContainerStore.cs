@@ -4,7 +4,7 @@ namespace Ixrito.Drayage.Application;
 
 /// <summary>A quote's loads — saved and removed as rows, with no aggregate method,
 /// because its reference is both key and owner.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IQuoteContainerStore
 {
     Task<IReadOnlyList<QuoteContainer>> ListAsync(CancellationToken ct = default);

@@ -9,7 +9,7 @@ namespace Ixrito.Drayage.Application;
 /// Does not carry the container lines — that is <see cref="IQuoteContainerStore"/>,
 /// the same ownership-not-nesting separation as trips.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IQuoteStore
 {
     /// <summary>

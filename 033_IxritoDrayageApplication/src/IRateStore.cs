@@ -3,7 +3,7 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>Cost rows — grids of money per lane, not per-row aggregates.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IRateStore
 {
     Task<IReadOnlyList<Rate>> ListAsync(CancellationToken ct = default);

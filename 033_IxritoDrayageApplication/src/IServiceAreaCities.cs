@@ -10,7 +10,7 @@ namespace Ixrito.Drayage.Application;
 /// A consulted library feature, so relayed: a main service still serves it
 /// from its own copy of the library, a plain host from a forwarded connection.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IServiceAreaCities
 {
     /// <summary>A market, alphabetical by state and then city.</summary>

@@ -3,7 +3,7 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>What the study takes in, and what it leaves out of what it took in.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IServiceAreaRuleStore
 {
     /// <summary>

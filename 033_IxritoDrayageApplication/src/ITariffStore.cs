@@ -3,7 +3,7 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>Price sheets.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface ITariffStore
 {
     Task<IReadOnlyList<Tariff>> ListAsync(CancellationToken ct = default);

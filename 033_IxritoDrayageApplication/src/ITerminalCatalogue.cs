@@ -9,7 +9,7 @@ namespace Ixrito.Drayage.Application;
 /// Relayed like the other captured catalogues: a plain host forwards rather
 /// than answering from one it does not have.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface ITerminalCatalogue
 {
     /// <summary>A page of terminals matching <paramref name="text"/>.</summary>

@@ -5,7 +5,7 @@ namespace Ixrito.Drayage.Application;
 /// <summary>
 /// Terminals the page keeps, as opposed to the catalogue searched outside the study's region.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface ITerminalStore
 {
     Task<Terminal?> GetAsync(string id, CancellationToken ct = default);

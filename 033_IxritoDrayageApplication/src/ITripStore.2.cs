@@ -6,7 +6,7 @@ namespace Ixrito.Drayage.Application;
 /// Trips. Top level rather than beneath a job, so <see cref="ForOrderAsync"/>
 /// relates the two without either owning the other.
 /// </summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface ITripStore
 {
     Task<IReadOnlyList<Trip>> ListAsync(CancellationToken ct = default);

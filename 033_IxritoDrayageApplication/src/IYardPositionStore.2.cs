@@ -3,7 +3,7 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>Map placements — one row per placed cell. <c>(yard_id, position)</c> is the key.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IYardPositionStore
 {
     Task<IReadOnlyList<YardPosition>> ListAsync(CancellationToken ct = default);

@@ -3,7 +3,7 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>Yards — the places units and equipment stand. Top level, saved in full.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IYardStore
 {
     Task<IReadOnlyList<Yard>> ListAsync(CancellationToken ct = default);

@@ -3,7 +3,7 @@ using Ixrito.Application.Relay;
 namespace Ixrito.Drayage.Application;
 
 /// <summary>Zones, and the one mapping that decides which of them a postal code is in.</summary>
-[Relayed("drayage", relayType: typeof(DrayageRelayJson))]
+[Relayed("drayage", json: typeof(DrayageRelayJson))]
 public interface IZoneStore
 {
     Task<IReadOnlyList<Zone>> ListAsync(CancellationToken ct = default);

@@ -1,4 +1,3 @@
-using Ixrito.Drayage.Domain.Geography;
 
 namespace Ixrito.Drayage.Application;
 

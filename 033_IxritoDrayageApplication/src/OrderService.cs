@@ -1,4 +1,3 @@
-using Ixrito.Accounting;
 
 namespace Ixrito.Drayage.Application;
 

@@ -1,6 +1,5 @@
 namespace Ixrito.Drayage.Application;
 
-using Ixrito.Domain;
 
 /// <summary>
 /// A container order: its ref, booking, customer and lane, its one container line or a twin's two, when it

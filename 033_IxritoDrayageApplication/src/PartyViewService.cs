@@ -1,5 +1,3 @@
-using Ixrito.Drayage.Domain.Places;
-using Ixrito.Drayage.Domain.Records;
 
 namespace Ixrito.Drayage.Application;
 

@@ -1,4 +1,3 @@
-using Ixrito.Drayage.Domain.Places;
 
 namespace Ixrito.Drayage.Application;
 

@@ -1,4 +1,3 @@
-using Ixrito.Drayage.Application.Drayage;
 
 namespace Ixrito.Drayage.Application;
 

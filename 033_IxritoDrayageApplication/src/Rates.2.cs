@@ -1,6 +1,3 @@
-using Ixrito.Accounting.Domain;
-using Ixrito.Common.Di;
-using Ixrito.MultiTenancy;
 
 namespace Ixrito.Drayage.Application;
 

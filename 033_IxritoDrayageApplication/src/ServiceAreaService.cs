@@ -1,6 +1,3 @@
-using Ixrito.Drayage.Domain.Accounts;
-using Ixrito.Drayage.Domain.Geo;
-using Locode = Ixrito.Drayage.Domain.Ports.Locode;
 
 namespace Ixrito.Drayage.Application;
 

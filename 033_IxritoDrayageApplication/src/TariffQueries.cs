@@ -1,5 +1,4 @@
 using Ixrito.Application;
-using Ixrito.Drayage.Domain;
 
 namespace Ixrito.Drayage.Application;
 

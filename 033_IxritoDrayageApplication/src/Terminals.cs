@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using Ixrito.Messaging;
-using Ixrito.Json;
 
 namespace Ixrito.Drayage.Application;
 

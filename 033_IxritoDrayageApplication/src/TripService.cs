@@ -1,6 +1,5 @@
 namespace Ixrito.Drayage.Application;
 
-using Ixrito.Drayage.Domain;
 
 public sealed class TripService
 {
