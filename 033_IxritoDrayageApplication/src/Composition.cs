@@ -55,3 +55,19 @@ public sealed class NoOrganizationRegistrar : IOrganizationRegistrar
     public Task<VendorEnabled> EnableVendorAsync(string organizationId, CancellationToken ct = default) =>
         AccountingNotComposedException.Faulted<VendorEnabled>();
 }
+
+/// <summary>
+/// Every contact lookup faults, so a missing Accounting module is never mistaken for "nobody acts for this
+/// organization".
+/// </summary>
+public sealed class NoContactDirectory : IContactDirectory
+{
+    public Task<IReadOnlyList<ContactRecord>> ForOrganizationAsync(string organizationId, CancellationToken ct = default) =>
+        AccountingNotComposedException.Faulted<IReadOnlyList<ContactRecord>>();
+
+    public Task<ContactRecord?> ByIdAsync(string id, CancellationToken ct = default) =>
+        AccountingNotComposedException.Faulted<ContactRecord?>();
+
+    public Task<IReadOnlyList<ContactRecord>> AllAsync(CancellationToken ct = default) =>
+        AccountingNotComposedException.Faulted<IReadOnlyList<ContactRecord>>();
+}

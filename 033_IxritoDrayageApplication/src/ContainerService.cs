@@ -194,7 +194,7 @@ public sealed class ContainerService(
 
         // The chassis and genset are looked up by their normalised numbers. A blank field skips
         // its lookup entirely.
-        var chassisNum = Container.Normalise(container.ChassisNum);
+        var chassisNum = Container.Normalise(container.Chassis);
         // Both a unit missing from Equipment and a unit of another kind refuse. The chassis is
         // checked before the genset, so only the first refusal is reported.
         if (chassisNum.Length > 0 && await equipment.FindAsync(chassisNum, ct).ConfigureAwait(false) is not { Kind: "Chassis" })
@@ -202,7 +202,7 @@ public sealed class ContainerService(
             return NotAChassis(chassisNum);
         }
 
-        var gensetNum = Container.Normalise(container.GensetNum);
+        var gensetNum = Container.Normalise(container.Genset);
         return gensetNum.Length > 0 && await equipment.FindAsync(gensetNum, ct).ConfigureAwait(false) is not { Kind: "Genset" }
             ? NotAGenset(gensetNum)
             : null;

@@ -10,22 +10,6 @@ using Ixrito.Application.Relay;
 
 namespace Ixrito.Drayage.Application;
 
-/// <summary>Relay codec root for the drayage module.</summary>
-[JsonSerializable(typeof(string))]
-[JsonSerializable(typeof(Quote))]
-[JsonSerializable(typeof(IReadOnlyList<Quote>))]
-[JsonSerializable(typeof(bool))]
-[JsonSerializable(typeof(QuoteContainer))]
-[JsonSerializable(typeof(IReadOnlyList<QuoteContainer>))]
-[JsonSerializable(typeof(Rate))]
-[JsonSerializable(typeof(IReadOnlyList<Rate>))]
-[JsonSerializable(typeof(Tariff))]
-[JsonSerializable(typeof(IReadOnlyList<Tariff>))]
-[JsonSerializable(typeof(int))]
-public sealed partial class DrayageRelayJson : JsonSerializerContext
-{
-}
-
 /// <summary><see cref="IQuoteStore"/> over the relay (generated).</summary>
 [GeneratedCode("Ixrito.Application.Relay.Generator", "1.0")]
 public sealed class QuoteStoreRelayClient : IQuoteStore

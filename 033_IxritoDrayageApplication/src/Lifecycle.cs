@@ -125,6 +125,18 @@ public static partial class Lifecycle
             : Graph[from];
 
     /// <summary>
+    /// The statuses a person may move a container to from where it stands: the next steps that are
+    /// <see cref="ByPerson"/>'s (place a hold, mark it available), and, for a held container, the
+    /// release back to where the hold found it.
+    /// </summary>
+    public static IReadOnlyList<ContainerStatus> PersonMoves(
+        ContainerStatus from,
+        ContainerStatus? prior) =>
+        from is ContainerStatus.Held
+            ? Next(from, prior)
+            : [.. Next(from, prior).Where(ByPerson.Contains)];
+
+    /// <summary>
     /// Refuses a move a person may not make: the status must be next from where the container
     /// stands, and one a person sets rather than an event.
     /// </summary>

@@ -14,7 +14,7 @@ public sealed class QuoteService
     readonly IChargeCodeDirectory _chargeCodes;
     readonly IContactDirectory _partyContacts;
     /// <summary>
-    /// Read through a TimeProvider so the "today" used for ExpiredYet and every ChangedAt stamp can
+    /// Read through a TimeProvider so the "today" used for PastValid and every ChangedAt stamp can
     /// be pinned to a fixed instant.
     /// </summary>
     readonly global::System.TimeProvider _clock;
@@ -98,7 +98,7 @@ public sealed class QuoteService
                 Charge.Net(lines),
                 Charge.Net(pending),
                 containers.Count(c => c.QuoteRef == q.Ref),
-                ExpiredYet: q.Status == QuoteStatus.Sent && q.ValidUntil is { } v && v < today);
+                PastValid: q.Status == QuoteStatus.Sent && q.ValidUntil is { } v && v < today);
         }).ToList();
     }
 
