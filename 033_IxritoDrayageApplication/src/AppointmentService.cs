@@ -194,7 +194,7 @@ public sealed class AppointmentService(
             _clock.GetUtcNow());
         // This check-then-save runs without a lock, so two concurrent requests can both pass the
         // slot check above.
-        await appointments.SaveAsync(created, overwrite: true, ct).ConfigureAwait(false);
+        await appointments.SaveAsync(created, create: true, ct).ConfigureAwait(false);
         return new AppointmentRequested(created, null);
     }
 
@@ -229,7 +229,7 @@ public sealed class AppointmentService(
         // The container is saved before the trip and the appointment. The writes are separate
         // calls, so a failure after this line leaves the container in Appt_Set while the
         // appointment still reads Requested.
-        await containers.SaveAsync(moved, cas: false, ct).ConfigureAwait(false);
+        await containers.SaveAsync(moved, create: false, ct).ConfigureAwait(false);
 
         // The pending delivery trip goes out to this window in the same write (§2.6 C, OVERSEAS-84).
         Trip? windowed = null;
@@ -246,14 +246,14 @@ public sealed class AppointmentService(
             };
             // PullTripAsync returns null whenever trips is null, so a trip reaching here means the
             // store is present.
-            await trips!.SaveAsync(windowed, cas: false, ct).ConfigureAwait(false);
+            await trips!.SaveAsync(windowed, create: false, ct).ConfigureAwait(false);
         }
 
         var confirmed = a with { Status = AppointmentStatus.Confirmed, ChangedAt = now };
         // Written last, once the container and trip are already saved. Because the appointment is
         // still Requested until here, a second confirm is not refused as AlreadyConfirmed before
         // this write lands.
-        await appointments.SaveAsync(confirmed, overwrite: false, ct).ConfigureAwait(false);
+        await appointments.SaveAsync(confirmed, create: false, ct).ConfigureAwait(false);
         return new AppointmentConfirmed(confirmed, moved, windowed, null);
     }
 
@@ -307,10 +307,10 @@ public sealed class AppointmentService(
         if (await PullTripAsync(appointment.ContainerNum, ct).ConfigureAwait(false) is { } trip)
         {
             windowed = trip with { Date = moved.Date, Start = moved.Window, End = moved.End };
-            await trips!.SaveAsync(windowed, cas: false, ct).ConfigureAwait(false);
+            await trips!.SaveAsync(windowed, create: false, ct).ConfigureAwait(false);
         }
 
-        await appointments.SaveAsync(moved, overwrite: false, ct).ConfigureAwait(false);
+        await appointments.SaveAsync(moved, create: false, ct).ConfigureAwait(false);
         return (moved, windowed, null);
     }
 
@@ -336,7 +336,7 @@ public sealed class AppointmentService(
         if (open is null)
             return null;
         return (await trips.ForOrderAsync(open.Ref, ct).ConfigureAwait(false))
-            .Where(t => t.Type == TripType.Delivery && t.Status == TripStatus.Pending)
+            .Where(t => t.Type == TripType.PullFromTerminal && t.Status == TripStatus.Pending)
             .OrderBy(t => t.Seq)
             .FirstOrDefault();
     }

@@ -251,7 +251,7 @@ public sealed class BookingService
                 string.Format(CultureInfo.InvariantCulture, AlreadyBooked, quote.BookingRef ?? "a booking"));
         }
 
-        if (quote.Kind == DocumentKind.PriceSheet)
+        if (quote.Kind == QuoteKind.PriceSheet)
         {
             return new BookingSaved(null, PriceSheetNotBooked);
         }
@@ -273,7 +273,7 @@ public sealed class BookingService
                 quote.CustomerRef,
                 quote.CustomerOrganizationId,
                 quote.LaneCode,
-                InvoiceWhen.OnDelivery,
+                InvoiceWhen.OnEachOrderCompleted,
                 quote.Ref,
                 "",
                 "",

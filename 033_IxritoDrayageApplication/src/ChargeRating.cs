@@ -145,7 +145,7 @@ public sealed class ChargeRating
         if (lane is null)
         {
             var blank = new List<(RatedLine, RateResolution?)>();
-            blank.AddRange(lines.Select(l => (new RatedLine(l.Key, null, NoLane, Refusal: NoLane), (RateResolution?)null)));
+            blank.AddRange(lines.Select(l => (new RatedLine(l.Row, null, NoLane, Refusal: NoLane), (RateResolution?)null)));
             return blank;
         }
 
@@ -167,7 +167,7 @@ public sealed class ChargeRating
                 codeById.GetValueOrDefault(line.ChargeCodeId, line.ChargeCodeId),
                 customer,
                 today,
-                line.Size,
+                line.Equipment,
                 lane.Miles is { } m ? m : null), ct: ct).ConfigureAwait(false);
 
             // A single match wins even if candidates exist; a pick needs both NeedsPick and a
@@ -176,13 +176,13 @@ public sealed class ChargeRating
             byKey.Add(resolved switch
             {
                 { Resolution: { } one } => (
-                    new RatedLine(line.Key, one.Amount, RatedBy(one.RateId), Candidates: [one]),
+                    new RatedLine(line.Row, one.Amount, RatedBy(one.RateId), Candidates: [one]),
                     (RateResolution?)one),
                 { NeedsPick: true, Candidates: { } close } => (
-                    new RatedLine(line.Key, null, ToPick(close.Count), Candidates: close),
+                    new RatedLine(line.Row, null, ToPick(close.Count), Candidates: close),
                     null),
                 _ => (
-                    new RatedLine(line.Key, null, $"{UnratedPrefix} — {resolved.Refusal}", Refusal: resolved.Refusal),
+                    new RatedLine(line.Row, null, $"{UnratedPrefix} — {resolved.Refusal}", Refusal: resolved.Refusal),
                     null),
             });
         }
@@ -200,13 +200,13 @@ public sealed class ChargeRating
         ArgumentNullException.ThrowIfNull(lane);
         // The origin is always a terminal together with the lane's port code; only the destination
         // shape varies.
-        var origin = new RatePlace("", Terminal: lane.OriginTerminalId, Port: lane.PortLocode);
+        var origin = new RatePlace("", TerminalId: lane.OriginTerminalId, PortLocode: lane.PortLocode);
 
-        // A Node destination is a CFS warehouse; every other destination kind is treated as a
+        // A Zone destination is a zone; every other destination kind is treated as a
         // terminal.
-        return lane.DestinationKind == DestinationKind.Node
-            ? (origin, new RatePlace("", CfsWarehouse: lane.DestinationRef))
-            : (origin, new RatePlace("", Terminal: lane.DestinationRef));
+        return lane.DestinationKind == LaneDestinationKind.Zone
+            ? (origin, new RatePlace("", ZoneId: lane.DestinationRef))
+            : (origin, new RatePlace("", TerminalId: lane.DestinationRef));
     }
 
     // ── Provenance (rating.md §4.1, §6.3) ─────────────────────────────────────
@@ -246,11 +246,11 @@ public sealed class ChargeRating
     }
 
     /// <summary>
-    /// A line the rating has not resolved: derived, a cost, and carrying the provenance
+    /// A line the rating has not resolved: still pending, an income, and carrying the provenance
     /// the rule writes when it refuses (rating.md §6.1, §6.3).
     /// </summary>
     public static bool IsUnrated(Charge line) =>
-        line.State == ChargeState.Derived
-            && line.Direction == ChargeDirection.Cost
+        line.State == ChargeState.Pending
+            && line.Direction == ChargeDirection.Income
             && line.Provenance.StartsWith(UnratedPrefix, StringComparison.Ordinal);
 }

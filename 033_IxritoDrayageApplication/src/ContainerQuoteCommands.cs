@@ -130,7 +130,7 @@ public static class ChargeLines
                 // starts open and takes "Unrated" when no provenance is sent.
                 await store.SaveAsync(new Charge(
                     Charge.NewId(kind, ownerRef), kind, ownerRef, line, input.ChargeCodeId, scope,
-                    direction, input.Qty * input.Rate, ChargeState.Open, input.Provenance ?? "Unrated", null,
+                    direction, input.Qty * input.Rate, ChargeState.Pending, input.Provenance ?? "Unrated", null,
                     input.Description.Trim(), input.Qty, input.Unit.Trim(), input.Rate, null, payee, container), ct).ConfigureAwait(false);
             }
             // An id that is not one of ours is dropped rather than guessed at.

@@ -197,13 +197,13 @@ public sealed class ContainerService(
         var chassisNum = Container.Normalise(container.Chassis);
         // Both a unit missing from Equipment and a unit of another kind refuse. The chassis is
         // checked before the genset, so only the first refusal is reported.
-        if (chassisNum.Length > 0 && await equipment.FindAsync(chassisNum, ct).ConfigureAwait(false) is not { Kind: "Chassis" })
+        if (chassisNum.Length > 0 && await equipment.GetAsync(chassisNum, ct).ConfigureAwait(false) is not { Kind: "Chassis" })
         {
             return NotAChassis(chassisNum);
         }
 
         var gensetNum = Container.Normalise(container.Genset);
-        return gensetNum.Length > 0 && await equipment.FindAsync(gensetNum, ct).ConfigureAwait(false) is not { Kind: "Genset" }
+        return gensetNum.Length > 0 && await equipment.GetAsync(gensetNum, ct).ConfigureAwait(false) is not { Kind: "Genset" }
             ? NotAGenset(gensetNum)
             : null;
     }

@@ -181,7 +181,7 @@ public sealed class DriverService
             OffDutyOn = driver.OffDutyOn == Today ? null : Today,
             ChangedAt = _clock.GetUtcNow(),
         };
-        await _drivers.SaveAsync(saved, isNew: false, ct).ConfigureAwait(false);
+        await _drivers.SaveAsync(saved, create: false, ct).ConfigureAwait(false);
         return saved;
     }
 

@@ -26,11 +26,11 @@ public sealed record Lane(
 {
     /// <summary>
     /// The service type this lane bills under, derived from where the container ends
-    /// up: <c>CY</c> for a terminal drop (<see cref="LaneDestinationKind.Terminal"/>), and
+    /// up: <c>CY</c> for a terminal drop (<see cref="LaneDestinationKind.Facility"/>), and
     /// <c>SD</c> for every other destination. Reads the destination rather than storing
     /// the type separately, so the two cannot disagree.
     /// </summary>
-    public string ServiceType => DestinationKind == LaneDestinationKind.Terminal ? "CY" : "SD";
+    public string ServiceType => DestinationKind == LaneDestinationKind.Facility ? "CY" : "SD";
 }
 
 /// <summary>

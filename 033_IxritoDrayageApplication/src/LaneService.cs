@@ -46,7 +46,7 @@ public sealed class LaneService(ILaneStore lanes, ITerminalStore terminals, IPla
             l => new LaneRow(
                 l,
                 byID.GetValueOrDefault(l.OriginTerminalId),
-                l.DestinationKind == LaneDestinationKind.Terminal
+                l.DestinationKind == LaneDestinationKind.Facility
                     ? byID.GetValueOrDefault(l.DestinationRef) : (Terminal?)null,
                 ports.GetValueOrDefault(l.PortLocode))),
         ];
@@ -65,7 +65,7 @@ public sealed class LaneService(ILaneStore lanes, ITerminalStore terminals, IPla
         var originId = lane.OriginTerminalId.Trim();
         // The destination is required only for a terminal lane; a zone lane with no destination
         // falls through to the zone refusal, which is the truer answer.
-        if (originId.Length == 0 || (lane.DestinationRef.Trim().Length == 0 && lane.DestinationKind == LaneDestinationKind.Terminal))
+        if (originId.Length == 0 || (lane.DestinationRef.Trim().Length == 0 && lane.DestinationKind == LaneDestinationKind.Facility))
             return new LaneSaved(null, PairRequired);
 
         // The origin is checked against the store before the zone test, so an unknown origin is

@@ -356,7 +356,7 @@ public sealed class MapService
             foreach (var place in await _places.ListAsync(ct).ConfigureAwait(false))
             {
                 // LOCODEs are matched ignoring case. Placement tries, in order, the terminals'
-                // average point, then the LOCODE entry, then the city set, and the Anchor field
+                // average point, then the LOCODE entry, then the city set, and the PlacedBy field
                 // records which one was used.
                 var alongside = terminalPins.Where(t =>
                     string.Equals(t.PortLocode, place.Locode, StringComparison.OrdinalIgnoreCase))
@@ -365,7 +365,7 @@ public sealed class MapService
                 {
                     ports.Add(new PortPin(place.Locode, place.Name,
                         alongside.Average(t => t.Latitude), alongside.Average(t => t.Longitude),
-                        Anchor: "terminals"));
+                        PlacedBy: "terminals"));
                     continue;
                 }
                 var entry = _locodes is null
@@ -373,7 +373,7 @@ public sealed class MapService
                     : await _locodes.FindAsync(place.Locode, ct).ConfigureAwait(false);
                 if (entry is { Latitude: { } lat, Longitude: { } lon })
                 {
-                    ports.Add(new PortPin(place.Locode, place.Name, lat, lon, Anchor: "locode"));
+                    ports.Add(new PortPin(place.Locode, place.Name, lat, lon, PlacedBy: "locode"));
                 }
                 else
                 {
@@ -396,7 +396,7 @@ public sealed class MapService
                     if (located.TryGetValue(place.Locode, out var at))
                     {
                         ports.Add(new PortPin(place.Locode, place.Name,
-                            at.Latitude, at.Longitude, Anchor: "city"));
+                            at.Latitude, at.Longitude, PlacedBy: "city"));
                     }
                     else
                     {

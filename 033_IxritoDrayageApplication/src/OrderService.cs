@@ -206,7 +206,7 @@ public sealed class OrderService
         };
         try
         {
-            await _orders.SaveAsync(raised, overwrite: true, ct).ConfigureAwait(false);
+            await _orders.SaveAsync(raised, create: true, ct).ConfigureAwait(false);
         }
         catch (OrderRefTakenException)
         {
@@ -279,7 +279,7 @@ public sealed class OrderService
             ChangedAt = _clock.GetUtcNow(),
         };
         // _containers cannot be null here, because a null store leaves box null and returns above.
-        await _containers!.SaveAsync(moved, overwrite: false, ct).ConfigureAwait(false);
+        await _containers!.SaveAsync(moved, create: false, ct).ConfigureAwait(false);
         return new(moved, null);
     }
 
@@ -306,7 +306,7 @@ public sealed class OrderService
         // held by another order.
         if (await LinesRefusalAsync(order, stored.Ref, ct).ConfigureAwait(false) is { } lines) { return new(null, lines); }
 
-        await _orders.SaveAsync(order, overwrite: false, ct).ConfigureAwait(false);
+        await _orders.SaveAsync(order, create: false, ct).ConfigureAwait(false);
         return new(order, null);
     }
 
@@ -472,7 +472,7 @@ public sealed class OrderService
     /// those whose next leg is waiting on someone to give it a truck. The two are
     /// different tasks for a different desk, so they are counted apart.
     /// </summary>
-    public async Task<(int, IReadOnlyList<(Order, TripRow, ContainerStatus?, IReadOnlyList<string>)>)?> BoardAsync(
+    public async Task<(int OnBoard, IReadOnlyList<(Order, TripRow, ContainerStatus?, IReadOnlyList<string>)> WithoutDriver)?> BoardAsync(
         CancellationToken ct = default)
     {
         // Without a trip store there is no board; null tells the page apart from an empty board.

@@ -185,7 +185,7 @@ public sealed class PlaceService(IPlaceStore places, ILocodeDirectory? directory
         await _places.SaveAsync(stored, ct).ConfigureAwait(false);
         // The directory entry is returned alongside the saved place even when it filled nothing,
         // and it is null when there was no match or no directory.
-        return new PlaceSaved(stored, entry: entry);
+        return new PlaceSaved(stored, ReferenceEntry: entry);
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ public sealed record RailCrossing(
     /// <inheritdoc />
     public RoadFeature Feature => new(
         Id, Kind,
-        Title: Street ?? "Crossing " + CrossingId,
+        Label: Street ?? "Crossing " + CrossingId,
         Fields: LowBridge.Fields(
             ("Status", Open ? "open" : "closed", false),
             ("Type", Public is null ? null : (bool)Public ? "public" : "private", false),

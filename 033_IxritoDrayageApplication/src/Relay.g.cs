@@ -114,13 +114,13 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaRule>> global::Ixrito.Drayage.Application.IServiceAreaRuleStore.ListAsync(global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = global::Ixrito.Application.Relay.RelayArgs.None;
+            global::System.Text.Json.JsonElement __args = global::Ixrito.Application.Relay.RelayArgs.None;
             return __relay.InvokeAsync<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaRule>>(__Module, __Port, "ListAsync", __args, __T0, __Declared, ct);
         }
 
         global::System.Threading.Tasks.Task global::Ixrito.Drayage.Application.IServiceAreaRuleStore.SaveAsync(global::Ixrito.Drayage.Application.ServiceAreaRule rule, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("rule", rule, __T1)
                 .Build();
             return __relay.InvokeAsync(__Module, __Port, "SaveAsync", __args, __Declared, ct);
@@ -128,7 +128,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task global::Ixrito.Drayage.Application.IServiceAreaRuleStore.RemoveAsync(string id, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("id", id, __T2)
                 .Build();
             return __relay.InvokeAsync(__Module, __Port, "RemoveAsync", __args, __Declared, ct);
@@ -251,7 +251,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>> global::Ixrito.Drayage.Application.IServiceAreaCities.InMarketAsync(string cbsa, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("cbsa", cbsa, __T0)
                 .Build();
             return __relay.InvokeAsync<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>>(__Module, __Port, "InMarketAsync", __args, __T1, __Declared, ct);
@@ -259,7 +259,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>> global::Ixrito.Drayage.Application.IServiceAreaCities.InCountyAsync(string countyGeoid, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("countyGeoid", countyGeoid, __T0)
                 .Build();
             return __relay.InvokeAsync<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>>(__Module, __Port, "InCountyAsync", __args, __T1, __Declared, ct);
@@ -267,7 +267,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>> global::Ixrito.Drayage.Application.IServiceAreaCities.WithinAsync(double latitude, double longitude, double miles, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("latitude", latitude, __T2)
                 .Add("longitude", longitude, __T2)
                 .Add("miles", miles, __T2)
@@ -277,7 +277,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>> global::Ixrito.Drayage.Application.IServiceAreaCities.FindAsync(global::System.Collections.Generic.IReadOnlyCollection<string> placeGeoids, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("placeGeoids", placeGeoids, __T3)
                 .Build();
             return __relay.InvokeAsync<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>>(__Module, __Port, "FindAsync", __args, __T1, __Declared, ct);
@@ -285,7 +285,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>> global::Ixrito.Drayage.Application.IServiceAreaCities.SearchAsync(string text, int limit, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("text", text, __T0)
                 .Add("limit", limit, __T4)
                 .Build();
@@ -294,7 +294,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCity>> global::Ixrito.Drayage.Application.IServiceAreaCities.InBoxAsync(double south, double west, double north, double east, int limit, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("south", south, __T2)
                 .Add("west", west, __T2)
                 .Add("north", north, __T2)
@@ -306,7 +306,7 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaMarket>> global::Ixrito.Drayage.Application.IServiceAreaCities.MarketsAsync(string text, int limit, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("text", text, __T0)
                 .Add("limit", limit, __T4)
                 .Build();
@@ -315,13 +315,13 @@ namespace Ixrito.Drayage.Application
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<string>> global::Ixrito.Drayage.Application.IServiceAreaCities.StatesAsync(global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = global::Ixrito.Application.Relay.RelayArgs.None;
+            global::System.Text.Json.JsonElement __args = global::Ixrito.Application.Relay.RelayArgs.None;
             return __relay.InvokeAsync<global::System.Collections.Generic.IReadOnlyList<string>>(__Module, __Port, "StatesAsync", __args, __T6, __Declared, ct);
         }
 
         global::System.Threading.Tasks.Task<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCounty>> global::Ixrito.Drayage.Application.IServiceAreaCities.CountiesAsync(string state, global::System.Threading.CancellationToken ct)
         {
-            global::Ixrito.Application.Relay.RelayArgs __args = new global::Ixrito.Application.Relay.RelayArgs()
+            global::System.Text.Json.JsonElement __args = new global::Ixrito.Application.Relay.RelayArgs()
                 .Add("state", state, __T0)
                 .Build();
             return __relay.InvokeAsync<global::System.Collections.Generic.IReadOnlyList<global::Ixrito.Drayage.Application.ServiceAreaCounty>>(__Module, __Port, "CountiesAsync", __args, __T7, __Declared, ct);

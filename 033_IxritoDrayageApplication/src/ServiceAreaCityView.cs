@@ -18,7 +18,7 @@ public sealed record CityView(
 }
 
 public sealed record CityListing(
-    IReadOnlyList<CityView> Rows, int Inside, int Rules, string Edition, string Note)
+    IReadOnlyList<CityView> Rows, int Inside, int Rules, string Edition, string Note = "")
 {
     public static CityListing Empty(string note) => new([], 0, 0, "", note);
 }

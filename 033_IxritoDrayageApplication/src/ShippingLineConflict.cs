@@ -7,3 +7,15 @@ namespace Ixrito.Drayage.Application;
 /// prose, which it only ever spells in English.
 /// </summary>
 public enum ShippingLineConflict { Organization, Scac }
+
+/// <summary>What each <see cref="ShippingLineConflict"/> says when it is raised.</summary>
+public static class ShippingLineConflicts
+{
+    extension(ShippingLineConflict conflict)
+    {
+        /// <summary>The conflict in words: the message a <see cref="ShippingLineConflictException"/> carries.</summary>
+        public string Message => conflict == ShippingLineConflict.Scac
+            ? "Another shipping line already holds that SCAC. A SCAC names one line."
+            : ShippingLineService.AlreadyALine;
+    }
+}

@@ -154,7 +154,7 @@ public sealed class TariffService
         if (!create)
         {
             await _tariffs.SaveAsync(tariff, false, ct).ConfigureAwait(false);
-            return new TariffSaved(tariff, Error: null);
+            return new TariffSaved(tariff, Refusal: null);
         }
 
         for (int attempt = 0; ; attempt++)
@@ -166,7 +166,7 @@ public sealed class TariffService
             try
             {
                 await _tariffs.SaveAsync(withId, true, ct).ConfigureAwait(false);
-                return new TariffSaved(withId, Error: null);
+                return new TariffSaved(withId, Refusal: null);
             }
             catch (TariffIdTakenException) when (attempt < MaxReferenceAttempts)
             {
@@ -207,7 +207,7 @@ public sealed class TariffService
         }
 
         await _tariffs.SaveAsync(moved, false, ct).ConfigureAwait(false);
-        return new TariffSaved(moved, Error: null);
+        return new TariffSaved(moved, Refusal: null);
     }
 
     /// <summary>Removes a tariff that has nothing priced under it (RF-06, DC-3, BR-27); otherwise says how many rates are on it.</summary>
@@ -253,8 +253,8 @@ public sealed class TariffService
             return [];
         }
 
-        // Income tariffs offer agencies, and every other direction offers vendors.
-        OrganizationRole role = direction == TariffDirection.Income ? OrganizationRole.Agency : OrganizationRole.Vendor;
+        // Income tariffs offer customers, and every other direction offers vendors.
+        OrganizationRole role = direction == TariffDirection.Income ? OrganizationRole.Customer : OrganizationRole.Vendor;
         try
         {
             return [.. (await _organizations.AllAsync(ct).ConfigureAwait(false)).Where(o => o.Roles.Contains(role))];

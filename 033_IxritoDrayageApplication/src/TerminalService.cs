@@ -117,14 +117,14 @@ private IPlaceStore? places;
             operators.GetValueOrDefault(t.OperatorOrganizationId),
             Port: t.PortLocode.Length == 0 ? null : ports.GetValueOrDefault(Place.NormaliseLocode(t.PortLocode)),
             // The other terminals the same operator runs.
-            SameNameSiblings: all.Where(o => o.Id != t.Id && o.OperatorOrganizationId == t.OperatorOrganizationId)
+            AlsoOperates: all.Where(o => o.Id != t.Id && o.OperatorOrganizationId == t.OperatorOrganizationId)
                 .Select(o => o.Name).ToList(),
             GateContact: gateContacts.GetValueOrDefault(t.GateContactId),
             // The lines that call here, by their recorded organisation id — resolved to a current name
             // through Accounting, so renaming the company updates the label on every existing call.
-            LinesWhoCalled: allLinks.Where(k => k.TerminalId == t.Id)
+            LinesCalling: allLinks.Where(k => k.TerminalId == t.Id)
                 .Select(k => operators.TryGetValue(k.LineOrganizationId, out var her) ? her.Name : k.LineOrganizationId).ToList(),
-            LineCalls: allLinks.Where(k => k.TerminalId == t.Id)
+            Calls: allLinks.Where(k => k.TerminalId == t.Id)
                 .Select(k => new LineCall(
                     operators.TryGetValue(k.LineOrganizationId, out var her)
                         ? her.TradingName ?? her.Name : k.LineOrganizationId,
@@ -299,9 +299,9 @@ private IPlaceStore? places;
         // The seaport set is built even when no port filter is asked for, because every row is
         // still marked against it below.
         var seaports = (await PortChoicesAsync(ct).ConfigureAwait(false)).Select(p => p.Locode).ToHashSet(StringComparer.Ordinal);
-        // A null set means no port filter. Only CataloguePorts.Seaports narrows the page to codes
+        // A null set means no port filter. Only CataloguePorts.InYourList narrows the page to codes
         // already on file as seaports.
-        var page = await catalogue.ListAsync(text, ports == CataloguePorts.Seaports ? seaports : null, skip, take, ct)
+        var page = await catalogue.ListAsync(text, ports == CataloguePorts.InYourList ? seaports : null, skip, take, ct)
             .ConfigureAwait(false);
         var allTerminals = await _terminals.ListAsync(ct).ConfigureAwait(false);
         // Terminals added by hand have an empty catalogue id and are not counted as held.
@@ -351,7 +351,7 @@ private IPlaceStore? places;
             // This save bypasses SaveAsync's checks. The terminal is filed with no operator, no
             // gate contact and an empty id for the store to fill. Its zone is empty whenever the
             // port was new or had none, so StillMissing will list operator and time zone.
-            added.Add(await _terminals.SaveAsync(new Terminal("", entry.Name, "", "", TerminalKind.WaterSide, entry.Locode,
+            added.Add(await _terminals.SaveAsync(new Terminal("", entry.Name, "", "", TerminalKind.Marine, entry.Locode,
                 "", "", "", null, "", zone, entry.Id, entry.Code, entry.Address, entry.Latitude, entry.Longitude), ct).ConfigureAwait(false));
         }
         return added;

@@ -108,7 +108,7 @@ public sealed class TripService
         // The null-forgiving operators rest on Refusal having passed. Date, times and driver are
         // left null here and filled by Apply.
         var trip = Apply(new Trip(reference, orderRef, seq, draft.Type!.Value, draft.From!, draft.To!, null, null, null, null, TripStatus.Pending), draft);
-        await _trips.SaveAsync(trip, isNew: true, ct).ConfigureAwait(false);
+        await _trips.SaveAsync(trip, create: true, ct).ConfigureAwait(false);
         return new TripSaved(trip, null);
     }
 
@@ -137,7 +137,7 @@ public sealed class TripService
 
         // Only type and ends are replaced here; the ref, order, seq and status stay as held.
         var trip = Apply(held with { Type = draft.Type!.Value, From = draft.From!, To = draft.To! }, draft);
-        await _trips.SaveAsync(trip, isNew: false, ct).ConfigureAwait(false);
+        await _trips.SaveAsync(trip, create: false, ct).ConfigureAwait(false);
         return new TripSaved(trip, null);
     }
 

@@ -21,9 +21,9 @@ public sealed record TruckNetworkSegment(
     /// <inheritdoc />
     public RoadFeature Feature => new(
         Id, Kind,
-        Title: Route ?? LocalName ?? Id,
+        Label: Route ?? LocalName ?? Id,
         Fields: LowBridge.Fields(
-            ("Network", Designation == TruckNetworkDesignation.FullNationalNetwork
+            ("Network", Designation == TruckNetworkDesignation.NationalNetwork
                 ? "national network" : "state reported", false),
             ("Name", LocalName, false),
             ("Basis", DesignationLabel, false)),

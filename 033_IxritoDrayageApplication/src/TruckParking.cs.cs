@@ -21,7 +21,7 @@ public sealed record TruckParking(
     /// <inheritdoc />
     public RoadFeature Feature => new(
         Id, Kind,
-        Title: Name ?? HighwayRoute ?? "Truck parking",
+        Label: Name ?? HighwayRoute ?? "Truck parking",
         Fields: LowBridge.Fields(
             ("Spaces", Spaces?.ToString(CultureInfo.InvariantCulture), false),
             ("Highway", HighwayRoute, false),

@@ -96,7 +96,7 @@ public sealed class YardService
             for (var n = 1; n <= yard.PositionsIn(block); n++)
             {
                 var id = Yards.PositionId(block, n);
-                tiles.Add(here.TryGetValue(id, out var p) ? Tile(block, p, boxes.GetValueOrDefault(p.UnitNum), today) : new YardTile(id, null, OpenPosition, YardDot.Muted));
+                tiles.Add(here.TryGetValue(id, out var p) ? Tile(block, p, boxes.GetValueOrDefault(p.UnitNum), today) : new YardTile(id, null, OpenPosition, YardDot.Muted, null, null));
             }
             blocks.Add(new YardBlockView(block, tiles));
         }
@@ -119,9 +119,9 @@ public sealed class YardService
         // The LFD shows only when it is today or past. Zero reads "LFD today"; a negative value
         // shows the date with invariant culture, e.g. " · LFD 4 Mar".
         var subtitle = $"{box.Size}" + $" · {Order.Label(box.Status)}" + (lfd == 0 ? " · LFD today" : lfd < 0 ? " · LFD " + box.LastFreeDay!.Value.ToString("d MMM", CultureInfo.InvariantCulture) : "");
-        // Order matters. PastReturnBy or Held always gives Signal, whatever the LFD. Otherwise an
-        // LFD of today or earlier, or any unit in block B, gives Amber. Everything else is Pass.
-        var dot = box.Status is ContainerStatus.PastReturnBy or ContainerStatus.Held ? YardDot.Signal : lfd <= 0 || block == YardBlock.B ? YardDot.Amber : YardDot.Pass;
+        // Order matters. PastReturnBy or Held always gives Fail, whatever the LFD. Otherwise an
+        // LFD of today or earlier, or any unit in block B, gives Warn. Everything else is Pass.
+        var dot = box.Status is ContainerStatus.PastReturnBy or ContainerStatus.Held ? YardDot.Fail : lfd <= 0 || block == YardBlock.B ? YardDot.Warn : YardDot.Pass;
 
         return new YardTile(p.Position, box.Num, subtitle, dot, p.GatedInAt, d);
     }
@@ -184,10 +184,10 @@ public sealed class YardService
         // Only a new yard takes a fresh id; an edit keeps the draft's id and replaces the stored
         // yard.
         var id = create ? await _yards.NextReferenceAsync(ct).ConfigureAwait(false) : draft.Id;
-        var saved = draft with { Id = id, Name = name, PlaceLocode = locode };
-        // Blocks are stored in enum order whatever order the editor sent them.
-        saved.Blocks = [.. draft.Blocks.OrderBy(b => b.Block)];
-        saved.ChangedAt = _clock.GetUtcNow();
+        var saved = draft with { Id = id, Name = name, PlaceLocode = locode,
+            // Blocks are stored in enum order whatever order the editor sent them.
+            Blocks = [.. draft.Blocks.OrderBy(b => b.Block)],
+            ChangedAt = _clock.GetUtcNow() };
 
         await _yards.SaveAsync(saved, ct).ConfigureAwait(false);
         return (saved, null);
