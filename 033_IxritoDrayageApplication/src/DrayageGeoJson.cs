@@ -4,6 +4,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>Native-AOT JSON for geo payloads.</summary>
 [JsonSerializable(typeof(Place))]
 [JsonSerializable(typeof(Zone))]

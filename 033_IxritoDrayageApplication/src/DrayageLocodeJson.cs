@@ -3,6 +3,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>Runtime UN/LOCODE and geography seam; complete source-generated resolver.</summary>
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
 [JsonSerializable(typeof(CatalogueTerminalPage))]

@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// A geographic store that can be drawn: every record carries a point or a
 /// line, and the layer answers by viewport.

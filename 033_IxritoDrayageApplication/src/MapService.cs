@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 public sealed class MapService
 {
     private readonly PlaceService? _places;

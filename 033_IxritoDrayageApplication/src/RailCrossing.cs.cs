@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// A public highway-rail grade crossing: the places a closed gate, an out-of-
 /// service crossing signal or a queued freight train interrupts a drayage

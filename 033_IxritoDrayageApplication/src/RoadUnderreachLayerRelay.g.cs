@@ -15,6 +15,8 @@ using Ixrito.Drayage.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Ixrito.Application.Relay.Generator", "1.0")]
 public sealed class LowBridgeLayerRelayClient : ILowBridgeLayer
 {

@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// A segment of the federal primary truck "national network": the recognized
 /// surface routes a heavy truck is meant to move on.

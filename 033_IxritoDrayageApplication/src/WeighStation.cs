@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>A weigh station or enforcement site. One sealed record covers both kinds.</summary>
 public sealed record WeighStation(string Id, WeighStationKind Kind, string? Name, string? Roadway, string? Direction,
     string? StationType, GeoBounds Bounds, string GeometryJson) : IRoadLayerRecord
