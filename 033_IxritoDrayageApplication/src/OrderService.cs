@@ -524,7 +524,7 @@ public sealed class OrderService
     }
 
     /// <summary>A booking's orders, each with its current trip, container status and numbers.</summary>
-    public async Task<IReadOnlyList<(Order, Trip?, ContainerStatus?, IReadOnlyList<string>)>> ForBookingWithTripsAsync(
+    public async Task<IReadOnlyList<(Order Order, Trip? HoldingTrip, ContainerStatus? Container, IReadOnlyList<string> ContainerNumbers)>> ForBookingWithTripsAsync(
         string bookingRef, CancellationToken ct = default)
     {
         var raised = await ForBookingAsync(bookingRef, ct).ConfigureAwait(false);
