@@ -273,9 +273,9 @@ public sealed class AppointmentService(
     /// <summary>
     /// Move a confirmed window — by the terminal, not the trucker. The container's status does not
     /// move (OVERSEAS-84); the pending trip is windowed only if the server still reads it Pending,
-    /// and the caller's <c>Reason</c> owns both results.
+    /// and the caller's <c>Refusal</c> owns both results.
     /// </summary>
-    public async Task<(Appointment? Moved, Trip? Trip, string? Reason)> MoveAsync(
+    public async Task<(Appointment? Moved, Trip? Trip, string? Refusal)> MoveAsync(
         string appointmentRef,
         TimeOnly window,
         CancellationToken ct = default)

@@ -193,7 +193,7 @@ public sealed class BookingService
     /// Every steamship line, named. Empty when the host wired none — the picker
     /// then offers no choice rather than failing.
     /// </summary>
-    public async Task<IReadOnlyList<(string Id, string Name, string Scac)>> SteamshipLineChoicesAsync(
+    public async Task<IReadOnlyList<(string OrganizationId, string Name, string Scac)>> SteamshipLineChoicesAsync(
         CancellationToken ct = default)
     {
         if (_shippingLines is null)

@@ -2,15 +2,15 @@ namespace Ixrito.Drayage.Application;
 
 /// <summary>One row of the container listings: the container, its line, its consignee and its last free day.</summary>
 public sealed record ContainerRow(
-    Container Box,
+    Container Container,
     OrganizationSummary? Line,
-    OrganizationSummary? Consignee,
-    Terminal? AtTerminal,
-    int? FreeDaysLeft,
+    OrganizationSummary? Customer,
+    Terminal? Terminal,
+    int? LfdDays,
     IReadOnlyList<Order> Orders);
 
-/// <summary>A container save's outcome. Exactly one of Box and Error is set.</summary>
-public sealed record ContainerSaved(Container? Box, string? Error);
+/// <summary>A container save's outcome. Exactly one of Container and Refusal is set.</summary>
+public sealed record ContainerSaved(Container? Container, string? Refusal);
 
 /// <summary>
 /// The containers worked at the yard. The status is the container's own, and saving a container never raises

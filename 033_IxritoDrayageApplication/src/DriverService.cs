@@ -303,7 +303,7 @@ public sealed class DriverService
 
     /// <summary>The organization's current people a driver's contact can be
     /// picked from, with the role each has for that organization.</summary>
-    public async Task<IReadOnlyList<(string Id, string Name, string Role)>> ContactChoicesAsync(
+    public async Task<IReadOnlyList<(string ContactId, string Name, string Role)>> ContactChoicesAsync(
         string? organizationId, CancellationToken ct = default)
     {
         if (_contacts is null || string.IsNullOrWhiteSpace(organizationId))

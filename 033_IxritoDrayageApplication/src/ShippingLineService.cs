@@ -342,7 +342,7 @@ public sealed class ShippingLineService
 
     // The people under one organization, as choices for the desk contact,
     // each with their role at that organization.
-    public async Task<IReadOnlyList<(string Id, string Name, string Role)>> DeskChoicesAsync(
+    public async Task<IReadOnlyList<(string ContactId, string Name, string Role)>> DeskChoicesAsync(
         string organizationId,
         CancellationToken ct = default)
     {
@@ -353,7 +353,7 @@ public sealed class ShippingLineService
 
         var reachable = await contacts.ForOrganizationAsync(organizationId, ct).ConfigureAwait(false);
 
-        List<(string Id, string Name, string Role)> viable = [];
+        List<(string ContactId, string Name, string Role)> viable = [];
         // Archived people are left out, matching the rule SaveAsync applies to the desk contact.
         foreach (var person in reachable.Where(p => p.Contact.IsArchived is false))
         {
@@ -367,7 +367,7 @@ public sealed class ShippingLineService
 
     // Phone and email of a picked desk contact, so the form can show where the
     // person reaches rather than only their name.
-    public async Task<(string Phone, string Email)> DeskReachAsync(
+    public async Task<(string ContactPhone, string ContactEmail)> DeskReachAsync(
         string contactId,
         CancellationToken ct = default)
     {

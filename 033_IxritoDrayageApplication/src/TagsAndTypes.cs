@@ -40,11 +40,12 @@ public enum CataloguePorts
     All,
 }
 
-/// <summary>Whether a charge is income or expense.</summary>
+/// <summary>Whether a charge is income, expense or a discount; a discount counts against the total.</summary>
 public enum ChargeDirection
 {
     Income,
     Expense,
+    Discount,
 }
 
 /// <summary>The kind of owner a charge is filed against.</summary>
