@@ -2,15 +2,15 @@ namespace Ixrito.Drayage.Application;
 
 /// <summary>One row of the container listings: the container, its line, its consignee and its last free day.</summary>
 public sealed record ContainerRow(
-    Container Box,
+    Container Container,
     OrganizationSummary? Line,
-    OrganizationSummary? Consignee,
-    Terminal? AtTerminal,
-    int? FreeDaysLeft,
+    OrganizationSummary? Customer,
+    Terminal? Terminal,
+    int? LfdDays,
     IReadOnlyList<Order> Orders);
 
-/// <summary>A container save's outcome. Exactly one of Box and Error is set.</summary>
-public sealed record ContainerSaved(Container? Box, string? Error);
+/// <summary>A container save's outcome. Exactly one of Container and Refusal is set.</summary>
+public sealed record ContainerSaved(Container? Container, string? Refusal);
 
 /// <summary>
 /// The containers worked at the yard. The status is the container's own, and saving a container never raises
@@ -194,16 +194,16 @@ public sealed class ContainerService(
 
         // The chassis and genset are looked up by their normalised numbers. A blank field skips
         // its lookup entirely.
-        var chassisNum = Container.Normalise(container.ChassisNum);
+        var chassisNum = Container.Normalise(container.Chassis);
         // Both a unit missing from Equipment and a unit of another kind refuse. The chassis is
         // checked before the genset, so only the first refusal is reported.
-        if (chassisNum.Length > 0 && await equipment.FindAsync(chassisNum, ct).ConfigureAwait(false) is not { Kind: "Chassis" })
+        if (chassisNum.Length > 0 && await equipment.GetAsync(chassisNum, ct).ConfigureAwait(false) is not { Kind: "Chassis" })
         {
             return NotAChassis(chassisNum);
         }
 
-        var gensetNum = Container.Normalise(container.GensetNum);
-        return gensetNum.Length > 0 && await equipment.FindAsync(gensetNum, ct).ConfigureAwait(false) is not { Kind: "Genset" }
+        var gensetNum = Container.Normalise(container.Genset);
+        return gensetNum.Length > 0 && await equipment.GetAsync(gensetNum, ct).ConfigureAwait(false) is not { Kind: "Genset" }
             ? NotAGenset(gensetNum)
             : null;
     }

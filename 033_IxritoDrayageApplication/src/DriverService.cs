@@ -1,4 +1,3 @@
-using Ixrito.Drayage.Domain;
 
 namespace Ixrito.Drayage.Application;
 
@@ -182,7 +181,7 @@ public sealed class DriverService
             OffDutyOn = driver.OffDutyOn == Today ? null : Today,
             ChangedAt = _clock.GetUtcNow(),
         };
-        await _drivers.SaveAsync(saved, isNew: false, ct).ConfigureAwait(false);
+        await _drivers.SaveAsync(saved, create: false, ct).ConfigureAwait(false);
         return saved;
     }
 
@@ -304,7 +303,7 @@ public sealed class DriverService
 
     /// <summary>The organization's current people a driver's contact can be
     /// picked from, with the role each has for that organization.</summary>
-    public async Task<IReadOnlyList<(string Id, string Name, string Role)>> ContactChoicesAsync(
+    public async Task<IReadOnlyList<(string ContactId, string Name, string Role)>> ContactChoicesAsync(
         string? organizationId, CancellationToken ct = default)
     {
         if (_contacts is null || string.IsNullOrWhiteSpace(organizationId))

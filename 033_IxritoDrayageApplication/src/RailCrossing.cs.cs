@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// A public highway-rail grade crossing: the places a closed gate, an out-of-
 /// service crossing signal or a queued freight train interrupts a drayage
@@ -24,7 +26,7 @@ public sealed record RailCrossing(
     /// <inheritdoc />
     public RoadFeature Feature => new(
         Id, Kind,
-        Title: Street ?? "Crossing " + CrossingId,
+        Label: Street ?? "Crossing " + CrossingId,
         Fields: LowBridge.Fields(
             ("Status", Open ? "open" : "closed", false),
             ("Type", Public is null ? null : (bool)Public ? "public" : "private", false),

@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// A segment of the federal primary truck "national network": the recognized
 /// surface routes a heavy truck is meant to move on.
@@ -21,9 +23,9 @@ public sealed record TruckNetworkSegment(
     /// <inheritdoc />
     public RoadFeature Feature => new(
         Id, Kind,
-        Title: Route ?? LocalName ?? Id,
+        Label: Route ?? LocalName ?? Id,
         Fields: LowBridge.Fields(
-            ("Network", Designation == TruckNetworkDesignation.FullNationalNetwork
+            ("Network", Designation == TruckNetworkDesignation.NationalNetwork
                 ? "national network" : "state reported", false),
             ("Name", LocalName, false),
             ("Basis", DesignationLabel, false)),
