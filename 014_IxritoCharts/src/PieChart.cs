@@ -77,7 +77,7 @@ public class PieChart : ChartBase
         var layerBounds = SKRect.Create(center.X - radius - 1f, center.Y - radius - 1f, radius * 2f + 2f, radius * 2f + 2f);
         // The Clear blend only erases within this layer, so the hole removes slice pixels without
         // wiping what was drawn beneath the chart.
-        canvas.SaveLayer(layerBounds);
+        canvas.SaveLayer(layerBounds, null);
         double acc = 0;
         for (int i = 0; i < slices.Count; i++)
         {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Ixrito.Rendering;
 using SkiaSharp;
 
 namespace Ixrito.Settings;

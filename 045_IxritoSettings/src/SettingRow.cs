@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ixrito.Rendering;
 using SkiaSharp;
 
 namespace Ixrito.Settings;
@@ -15,6 +14,8 @@ internal sealed class SettingRow : Panel
     private readonly UiElement _control;
     private readonly TextBlock _source = new() { FontSize = 10.5f, IsHitTestVisible = false, Color = Theme.Current.Color.TextMuted };
     private readonly Button _reset = new() { Text = "Reset", FontSize = 10.5f, Variant = ButtonVariant.Ghost };
+    // Set while RefreshState reloads the control, whose setters raise their change events.
+    private bool _refreshing;
 
     public string Id => _def.Id;
     public UiElement ControlForTest => _control;
@@ -72,11 +73,11 @@ internal sealed class SettingRow : Panel
                 return t;
             case SettingKind.Int:
                 var ni = new NumericUpDown { Value = _store.GetInt(_def.Id), Minimum = 0, Maximum = 400, Step = 1, Decimals = 0, FontSize = 12 };
-                ni.ValueChanged += v => { _store.Set(_def.Id, (int)v, SettingsStore.Layer.User); onEdited(); };
+                ni.ValueChanged += v => { if (_refreshing) return; _store.Set(_def.Id, (int)v, SettingsStore.Layer.User); onEdited(); };
                 return ni;
             case SettingKind.Double:
                 var nd = new NumericUpDown { Value = (float)_store.GetDouble(_def.Id), Minimum = 0, Maximum = 400, Step = 0.5f, Decimals = 2, FontSize = 12 };
-                nd.ValueChanged += v => { _store.Set(_def.Id, (double)v, SettingsStore.Layer.User); onEdited(); };
+                nd.ValueChanged += v => { if (_refreshing) return; _store.Set(_def.Id, (double)v, SettingsStore.Layer.User); onEdited(); };
                 return nd;
             case SettingKind.Enum:
                 var cb = new ComboBox { FontSize = 11.5f };
@@ -87,7 +88,7 @@ internal sealed class SettingRow : Panel
                 cb.SelectedIndex = Math.Max(0, values2.ToList().IndexOf(_store.GetString(_def.Id)));
                 // Indexes that fall outside the list are ignored, so a cleared or out-of-range
                 // selection never writes a user value.
-                cb.SelectionChanged += i => { if (i >= 0 && i < values2.Count) { _store.Set(_def.Id, values2[i], SettingsStore.Layer.User); onEdited(); } };
+                cb.SelectionChanged += i => { if (!_refreshing && i >= 0 && i < values2.Count) { _store.Set(_def.Id, values2[i], SettingsStore.Layer.User); onEdited(); } };
                 return cb;
             default:
                 var box = new TextBox { Text = _store.GetString(_def.Id), FontSize = 12 };
@@ -107,6 +108,7 @@ internal sealed class SettingRow : Panel
         bool overridden = src != "Default";
         _source.Text = overridden ? "· " + src : "";
         _reset.IsEnabled = overridden;
+        _refreshing = true;
         switch (_control)
         {
             case ToggleSwitch ts: ts.IsOn = _store.GetBool(_def.Id); break;
@@ -116,6 +118,7 @@ internal sealed class SettingRow : Panel
             case ComboBox cb when _def.EnumValues is { } values: cb.SelectedIndex = Math.Max(0, values.ToList().IndexOf(_store.GetString(_def.Id))); break;
             case TextBox tb: tb.Text = _store.GetString(_def.Id); break;
         }
+        _refreshing = false;
     }
 
     public override void Layout()
