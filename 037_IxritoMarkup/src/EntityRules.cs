@@ -49,7 +49,7 @@ public static class EntityRules
 
     /// <summary>
     /// The shape of an entity's record ids: the name's initials (at least three letters, upper
-    /// case) and a running number — "Sales Office" → <c>SAO-{n}</c>, "Order" → <c>ORD-{n}</c>.
+    /// case) and a running number — "Sales Office" → <c>SOF-{n}</c>, "Order" → <c>ORD-{n}</c>.
     /// </summary>
     public static string IdPatternFor(string entityName)
     {
