@@ -819,7 +819,7 @@ public sealed class MainViewFrame
 
     /// <summary>Blade record notice: title, rule text, and the patternlet's
     /// own InfoBar severity default.</summary>
-    public void ShowNotice(string title, string message = null, InfoBarSeverity? level = null)
+    public void ShowNotice(string title = null, string message = null, InfoBarSeverity? level = null)
     {
         // Empty message: no notice, so the bar (and its row) drop away.
         bool show = message is { Length: > 0 };
