@@ -35,13 +35,22 @@ namespace Ixrito.Markup;
 ///   "removedColumns": [], "designNotes": [] }
 /// </code>
 /// Section kinds: <c>pairs</c> (default), <c>rows</c>, <c>note</c>, <c>stanzas</c>, <c>component</c>.
-/// Templates (<c>{count}</c>, <c>{shown}</c>, <c>{key}</c>) are filled by <see cref="Fill"/>.
+/// Templates (<c>{count}</c>, <c>{shown}</c>, <c>{key}</c>) are filled by <see cref="Fill"/>. A top-level
+/// member the view does not read is listed in <see cref="NotDrawn"/>, as are undrawn section kinds.
 /// </remarks>
 public sealed class MainViewContract
 {
     /// <summary>The section kinds the blade draws; any other kind is listed in <see cref="NotDrawn"/>.</summary>
     public static IReadOnlySet<string> DrawnSectionKinds { get; } =
         new HashSet<string>(StringComparer.Ordinal) { "pairs", "rows", "note", "stanzas", "component" };
+
+    /// <summary>The top-level members the view reads; any other is listed in <see cref="NotDrawn"/>.</summary>
+    static readonly HashSet<string> Known = new(StringComparer.Ordinal)
+    {
+        "$schema", "plural", "singular", "subhead", "searchHint", "kinds", "kindsFilter", "columns", "ticks", "footAction",
+        "foot", "derived", "canCreate", "newLabel", "headerActions", "readOnly", "readOnlyNote", "blade",
+        "removedColumns", "designNotes",
+    };
 
     static readonly Regex Placeholder = new(@"\{([^{}]+)\}", RegexOptions.CultureInvariant);
 
@@ -199,6 +208,9 @@ public sealed class MainViewContract
                 headerActions.Add(new MainViewHeaderAction(label, Str(a, "glyph") ?? "", Str(a, "variant") ?? "Secondary"));
 
         var blade = ReadBlade(Obj(root, "blade"), plural, singular, columns, problems, notDrawn);
+        foreach (var member in root.EnumerateObject())
+            if (!Known.Contains(member.Name))
+                notDrawn.Add(member.Name + ": " + Shown(member.Value));
         foreach (var removed in Strings(root, "removedColumns") ?? []) notDrawn.Add("removedColumns: " + removed);
         foreach (var note in Strings(root, "designNotes") ?? []) notDrawn.Add("designNotes: " + note);
 
@@ -303,6 +315,14 @@ public sealed class MainViewContract
             EmptyTitleFrom = titleFrom,
             Incomplete = incomplete,
         };
+    }
+
+    /// <summary>A member's value as one short line.</summary>
+    internal static string Shown(JsonElement value)
+    {
+        var text = value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : value.GetRawText();
+        text = string.Join(" ", text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        return text.Length > 80 ? text[..79] + "…" : text;
     }
 
     // ---- JSON reading: a missing member, or one of another kind, reads as absent ----

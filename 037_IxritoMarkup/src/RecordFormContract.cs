@@ -105,7 +105,7 @@ public sealed class RecordFormContract
             var label = Str(root, "label");
             if (string.IsNullOrWhiteSpace(label))
                 throw new MarkupException($"{Where(at, "label")}: a form contract names its record (\"label\").");
-            Unread(root, at, "label", "subline", "footer", "saveRule", "status", "tabs");
+            Unread(root, at, "$schema", "label", "subline", "footer", "saveRule", "status", "tabs");
 
             var tabs = new List<RecordFormTab>();
             var i = 0;
@@ -411,12 +411,7 @@ public sealed class RecordFormContract
                     _notDrawn.Add($"{Where(at, member.Name)}: {Shown(member.Value)}");
         }
 
-        private static string Shown(JsonElement value)
-        {
-            var text = value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : value.GetRawText();
-            text = string.Join(" ", text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
-            return text.Length > 80 ? text[..79] + "…" : text;
-        }
+        private static string Shown(JsonElement value) => MainViewContract.Shown(value);
 
         private static string Where(string at, string member) => at.Length == 0 ? member : at + "." + member;
     }
