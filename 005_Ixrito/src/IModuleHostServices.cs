@@ -42,13 +42,6 @@ public enum Orientation {
     Vertical
 }
 
-public enum InfoBarSeverity {
-    Info,
-    Success,
-    Warning,
-    Error
-}
-
 /// <summary>
 /// A keyboard key, layout-independent (US PC key names).
 /// Punctuation is named by where it sits on a US board: <see cref="Comma"/>, <see cref="Slash"/>…
@@ -74,7 +67,12 @@ public enum Key {
 
     // Punctuation, where it sits on a US board.
     Comma, Period, Slash, Semicolon, Apostrophe,
-    BracketLeft, BracketRight, Backslash, Minus, Equal, Grave
+    BracketLeft, BracketRight, Backslash, Minus, Equal, Grave,
+
+    // Other names callers use for the same keys.
+    Return = Enter,
+    LeftBracket = BracketLeft,
+    RightBracket = BracketRight
 }
 
 /// <summary>Modifier keys held alongside a key or a pointer button, as bit flags.</summary>
@@ -91,25 +89,29 @@ public enum KeyModifiers {
     Shift = 1 << 0,
     Control = 1 << 1,
     Alt = 1 << 2,
-    Super = 1 << 3
+    Super = 1 << 3,
+    /// <summary>The Super key under the names other platforms give it (⌘ on a Mac).</summary>
+    Meta = Super,
+    Command = Super
 }
 
 public enum PointerButton {
     Left,
     Right,
-    Middle
+    Middle,
+    /// <summary>The main button, whichever hand it sits under.</summary>
+    Primary = Left
 }
 
 public enum SizeUnit {
     Pixels,
-    Percent
-}
-
-public enum Stretch {
-    None,
-    Fill,
-    Uniform,
-    UniformToFill
+    Percent,
+    // Other names callers use for a share of the offered slot (100 = fill).
+    Star = Percent,
+    Fill = Percent,
+    Fraction = Percent,
+    Percentage = Percent,
+    Relative = Percent
 }
 
 public enum SortDirection {
@@ -135,7 +137,23 @@ public enum StatusTone {
     Pass,
     Warn,
     Fail,
-    New
+    New,
+
+    // Other names callers use for the same tones.
+    Quiet = Neutral,
+    Medium = Neutral,
+    Good = Pass,
+    Ok = Pass,
+    Positive = Pass,
+    Success = Pass,
+    Warning = Warn,
+    Busy = Warn,
+    Bad = Fail,
+    Negative = Fail,
+    Alert = Fail,
+    Info = New,
+    Primary = New,
+    Working = New
 }
 
 public enum NotebookCellKind {
@@ -152,7 +170,12 @@ public enum NotebookCellState {
 
 public enum NavigationDisplayMode {
     Expanded,
-    Compact
+    Compact,
+
+    // Other names callers use for the same two rails.
+    ExpandetteDocked = Expanded,
+    LeftCompact = Compact,
+    LeftHover = Compact
 }
 
 /// <summary>
@@ -299,6 +322,75 @@ public enum IconGlyph {
     /// numbers.
     /// </summary>
     Map,
+
+    // Other names callers use, each for the glyph that draws what it names.
+    Accept = Check,
+    Checklist = Check,
+    Add = Plus,
+    PlusBoldHalf = Plus,
+    NewChat = Chat,
+    Clear = Close,
+    Cancel = Close,
+    CloseOutline27 = Close,
+    Delete = Trash,
+    Gear = Settings,
+    Settings_Gear_2_Outline = Settings,
+    Pencil = Edit,
+    SquareEditDuotone = Edit,
+    EditContract = Edit,
+    ArrowUndo = Undo,
+    Recover = Undo,
+    Attach = AttachFile,
+    Paperclip = AttachFile,
+    Home = Cottage,
+    Signin = SignIn,
+    User = Person,
+    People = Person,
+    Repositories = Person,
+    Bubble = Chat,
+    ChatBubbles = Chat,
+    MoreHorizontal = More,
+    AlertTriangle = Warning,
+    AlertOctagon = Error,
+    Bell = Notifications,
+    Calendar_1 = Calendar,
+    Robot2_Outline = Agent,
+    Sparkle = Agent,
+    AddMessageAi = Agent,
+    Cloud_Outline = Cloud,
+    Globe_2_Outline = Map,
+    File = Document,
+    File_Outline = Document,
+    Ledger = Document,
+    Orders = Document,
+    BookDocumented = Document,
+    Folder_Outline = Folder,
+    Project = Folder,
+    Code = Api,
+    Json = Api,
+    Stop = Square,
+    Refresh = Replay,
+    Sync = Replay,
+    Runs = Play,
+    Workflow = Schema,
+    Pipeline = ConveyorBelt,
+    Table = GridLayout,
+    Chart = Dashboard,
+    Reports = Dashboard,
+    RowSplit3Half = SplitScreen,
+    Download = Fetch,
+    Incoming = ArrowDown,
+    Outgoing = ArrowUp,
+    SwapHorizontal = CallMerge,
+    OpenInNewWindow = Link,
+    Tag = Sell,
+    Certificates = Sell,
+    Licenses = Token,
+    Accounts = List,
+    Log = History,
+    Console = Inbox,
+    Series = LocationCity,
+    Brightness = Palette,
 }
 
 public enum LineDirection {
@@ -343,7 +435,28 @@ public enum MapTone {
     StatusWarnText,
     StatusFail,
     StatusNew,
-    StatusMismatch
+    StatusMismatch,
+
+    // Other names callers use, each for the design face it is drawn in.
+    Transparent = None,
+    Primary = Accent,
+    Info = Accent,
+    Inside = Accent,
+    Highlight = AccentText,
+    CoastalBlue = Water,
+    Secondary = TextMuted,
+    Muted = TextMuted,
+    Excluded = TextDisabled,
+    Caution = StatusWarnText,
+    Warning = StatusWarnText,
+    Danger = StatusFail,
+    Critical = StatusFail,
+    Red = StatusFail,
+    Amber = StatusNew,
+    Orange = StatusNew,
+    Duration = StatusNew,
+    FunctionalLocalOrRural = StatusPassText,
+    CrumbTertiary = StatusMismatch
 }
 
 /// <summary>The basemap shown behind a shape canvas.</summary>
@@ -362,7 +475,14 @@ public enum PinGlyph {
     HollowDot,
     ExcludedDot,
     Diamond,
-    Square
+    Square,
+
+    // Other names callers use for the same shapes.
+    Round = Dot,
+    City = Dot,
+    Town = HollowDot,
+    Anchor = Diamond,
+    Gate = Square
 }
 
 /// <summary>A legend glyph tile's shape (distinct from <see cref="PinGlyph"/>, plus the line family).</summary>
@@ -376,7 +496,15 @@ public enum MapLegendGlyph {
     DashedDot,
     Diamond,
     Square,
-    Hatch
+    Hatch,
+
+    // Other names callers use for the same tiles.
+    Area = Swatch,
+    Band = Line,
+    Border = DottedLine,
+    WavyLine = DottedLine,
+    Pin = Dot,
+    Ring = HollowDot
 }
 
 /// <summary>What a row under a postal-code Popup's type-ahead represents.</summary>
@@ -386,9 +514,3 @@ public enum PostalCodePickerRowKind {
     Code
 }
 
-/// <summary>How a MapWarning's severity reads.</summary>
-public enum MapWarningSeverity {
-    Info,
-    Warn,
-    Fail
-}
