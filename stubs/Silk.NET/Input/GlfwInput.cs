@@ -51,20 +51,14 @@ internal sealed class GlfwMouse : IMouse
 
 internal sealed class GlfwCursor(GlfwWindow window) : ICursor
 {
-    private StandardCursor _standard;
-
     public CursorType Type { get; set { field = value; Apply(); } } = CursorType.Standard;
 
-    public StandardCursor StandardCursor
-    {
-        get => _standard;
-        set { _standard = value; Apply(); }
-    }
+    public StandardCursor StandardCursor { get; set { field = value; Apply(); } }
 
     private void Apply()
     {
         if (Type != CursorType.Standard) return;
-        window.SetStandardCursor(_standard switch
+        window.SetStandardCursor(StandardCursor switch
         {
             StandardCursor.IBeam => G.IBeamCursor,
             StandardCursor.Crosshair => G.CrosshairCursor,
