@@ -1,4 +1,3 @@
-using Ixrito.Accounting.Domain.Basis;
 
 namespace Ixrito.Accounting.Application.Books;
 

@@ -9,5 +9,13 @@ public enum AttentionKind
 	Invoices,
 	Bills,
 	Reconcile,
-	Journal
+	Journal,
+	None = All,
+	OverdueInvoice = Invoices,
+	InvoiceOverdue = Invoices,
+	BillToApprove = Bills,
+	BillDue = Bills,
+	ReconciliationOpen = Reconcile,
+	Unbalanced = Journal,
+	UnbalancedEntry = Journal
 }

@@ -1,5 +1,3 @@
-using Ixrito.Accounting.Application.Posting;
-using Ixrito.Accounting.Domain.Catalog;
 
 namespace Ixrito.Accounting.Application.Dashboard;
 

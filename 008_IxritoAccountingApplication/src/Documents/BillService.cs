@@ -26,8 +26,8 @@ public sealed class BillService(IBook book, TimeProvider? clock = null)
         {
             return BillCreateOutcome.Refused(whoFails);
         }
-        // Bill lines are charged without tax, unlike invoice lines.
-        var (charged, fails) = await DocumentLines.WithChargeCodesAsync(book, lines, taxable: false, ct).ConfigureAwait(false);
+        // Bill lines are charged to cost accounts, unlike invoice lines.
+        var (charged, fails) = await DocumentLines.WithChargeCodesAsync(book, lines, income: false, ct).ConfigureAwait(false);
         if (fails is not null)
         {
             return BillCreateOutcome.Refused(fails);

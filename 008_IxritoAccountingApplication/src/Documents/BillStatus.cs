@@ -8,5 +8,7 @@ public enum BillStatus
 	ToApprove,
 	Approved,
 	Scheduled,
-	Paid
+	Paid,
+	Draft = ToApprove,
+	Pending = ToApprove
 }

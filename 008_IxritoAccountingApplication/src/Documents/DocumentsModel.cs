@@ -1,4 +1,3 @@
-using Ixrito.Accounting.Application.Expenses;
 using Ixrito.Accounting.Application.Settlement;
 
 namespace Ixrito.Accounting.Application.Documents;

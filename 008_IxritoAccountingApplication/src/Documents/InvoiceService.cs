@@ -149,8 +149,8 @@ public sealed class InvoiceService(IBook book, IInvoiceDelivery? delivery = null
         {
             return (null, null, whoFails);
         }
-        // Invoice lines are charged as taxable; bills use the same helper with taxable off.
-        var (charged, chargeFails) = await DocumentLines.WithChargeCodesAsync(book, lines, taxable: true, ct).ConfigureAwait(false);
+        // Invoice lines are charged to income accounts; bills use the same helper with income off.
+        var (charged, chargeFails) = await DocumentLines.WithChargeCodesAsync(book, lines, income: true, ct).ConfigureAwait(false);
         if (chargeFails is not null)
         {
             return (null, null, chargeFails);

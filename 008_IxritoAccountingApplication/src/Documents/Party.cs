@@ -1,4 +1,5 @@
 using Ixrito.Accounting.Application.Parties;
+using LifecycleStatus = Ixrito.Accounting.Application.Parties.PartyStatus;
 
 namespace Ixrito.Accounting.Application.Documents;
 

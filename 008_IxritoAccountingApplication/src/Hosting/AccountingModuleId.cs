@@ -20,5 +20,10 @@ public enum AccountingModuleId
 	SampleLedgers,
 	ReceivePayments,
 	SendPayments,
-	Offsets
+	Offsets,
+	RecordIncome = Invoices,
+	RecordPayables = Bills,
+	IncomeAndExpenses = Reports,
+	ManageAccountsAndTax = SampleLedgers,
+	RecordPayments = ReceivePayments
 }

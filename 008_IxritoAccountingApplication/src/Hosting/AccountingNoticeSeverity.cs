@@ -8,5 +8,8 @@ public enum AccountingNoticeSeverity
 	Info,
 	Success,
 	Warning,
-	Error
+	Error,
+	Attention = Warning,
+	Confirmation = Success,
+	Refused = Warning
 }

@@ -1,4 +1,3 @@
-using Ixrito.Accounting.Domain.Ledger;
 
 namespace Ixrito.Accounting.Application.Ledger;
 

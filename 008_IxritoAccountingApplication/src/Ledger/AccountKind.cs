@@ -9,5 +9,8 @@ public enum AccountKind
 	Liability,
 	Equity,
 	Income,
-	Expense
+	Expense,
+	Revenue = Income,
+	OperatingIncome = Income,
+	CostOfRevenue = Expense
 }

@@ -85,10 +85,10 @@ public sealed class OrganizationService
 	/// balance; the address is filled in later, for example through CopyAddressToRole.
 	/// </summary>
 	private static PartyRole NewRole(PartyRoleKind kind) => new(
-		kind, Enabled: true, PartyStatus.Active,
-		PrintName: "Net 30",
+		kind, IsEnabled: true, PartyStatus.Active,
+		Terms: "Net 30",
 		Address: new Address("", "", "", "", "", "", "", "", ""),
-		BalanceSummary: 0m);
+		Balance: 0m);
 
 	/// <summary>
 	/// Archive the organization if nothing still names it, the organization

@@ -7,5 +7,8 @@ public enum PartyShown
 {
 	All,
 	Active,
-	Archived
+	Archived,
+	Everything = All,
+	ArchivedOnly = Archived,
+	Inactive = Archived
 }

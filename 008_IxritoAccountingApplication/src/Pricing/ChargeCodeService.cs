@@ -104,7 +104,7 @@ public sealed class ChargeCodeService(IBook book)
 
             // A new code's id and code are both the upper-cased typed text, so the two never
             // differ for codes created here.
-            toSave = new ChargeCode(upper, upper, name, income, expense);
+            toSave = new ChargeCode(upper, upper, name, income, expense, IsRetired: false, TariffCount: 0);
         }
         else
         {

@@ -1,6 +1,3 @@
-using Ixrito.Accounting.Application.Abstractions;
-using Ixrito.Accounting.Domain.Calendar;
-using Ixrito.Accounting.Domain.Pricing;
 
 namespace Ixrito.Accounting.Application.Pricing;
 

@@ -1,4 +1,3 @@
-using Ixrito.Accounting.Application.Payments;
 
 namespace Ixrito.Accounting.Application.Settlement;
 

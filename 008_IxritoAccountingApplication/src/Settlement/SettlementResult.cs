@@ -1,4 +1,3 @@
-using Ixrito.Accounting.Domain.Entities;
 
 namespace Ixrito.Accounting.Application.Settlement;
 
