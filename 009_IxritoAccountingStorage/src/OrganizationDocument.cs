@@ -35,11 +35,11 @@ public sealed class OrganizationDocument
     public Organization ToDomain()
     {
         var org = new Organization(Id, Name, Enum.Parse<PartyStatus>(Status)) { Address = Address.ToDomain() };
-        org.Roles = [.. Roles.Select(r => r.ToDomain())];
-        org.TradingName = TradingName ?? "";
-        org.TaxId = TaxId ?? "";
-        org.Phone = Phone ?? "";
-        org.Email = Email ?? "";
+        org = org with { Roles = [.. Roles.Select(r => r.ToDomain())] };
+        org = org with { TradingName = TradingName ?? "" };
+        org = org with { TaxId = TaxId ?? "" };
+        org = org with { Phone = Phone ?? "" };
+        org = org with { Email = Email ?? "" };
         return org;
     }
 
