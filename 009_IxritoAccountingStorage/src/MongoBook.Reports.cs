@@ -34,7 +34,7 @@ public sealed partial class MongoBook
         {
             ReportStatement.ProfitAndLoss => new[] { AccountKind.Income, AccountKind.Expense },
             ReportStatement.BalanceSheet => new[] { AccountKind.Asset, AccountKind.Liability, AccountKind.Equity },
-            _ => Enum.GetValues<AccountKind>()
+            _ => Enum.GetValues<AccountKind>().Distinct().ToArray()
         };
         foreach (var kind in kinds)
         {
