@@ -3,6 +3,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Application;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// A truck parking stop along a highway.
 /// </summary>
@@ -21,7 +23,7 @@ public sealed record TruckParking(
     /// <inheritdoc />
     public RoadFeature Feature => new(
         Id, Kind,
-        Title: Name ?? HighwayRoute ?? "Truck parking",
+        Label: Name ?? HighwayRoute ?? "Truck parking",
         Fields: LowBridge.Fields(
             ("Spaces", Spaces?.ToString(CultureInfo.InvariantCulture), false),
             ("Highway", HighwayRoute, false),
