@@ -132,7 +132,7 @@ public sealed class AccountingHostedModule : IHostedModule
         InvoiceTotals invoiceTotals = await invoices.TotalsAsync(ct).ConfigureAwait(false);
 
         IReadOnlyList<BillSummary> bills = await new BillService(_book)
-            .RosterAsync(filter: null, string.Empty, ct).ConfigureAwait(false);
+            .RosterAsync(status: null, string.Empty, ct).ConfigureAwait(false);
         IReadOnlyList<Contact> contacts = await new ContactService(_book).RosterAsync(string.Empty, ct).ConfigureAwait(false);
 
         IReadOnlyList<AccountTreeNode> accounts = await new AccountService(_book)
@@ -164,7 +164,7 @@ public sealed class AccountingHostedModule : IHostedModule
 
         // The startup report is always profit and loss on a cash basis for the opening period.
         Report report = await new ReportService(_book).RunAsync(
-            ReportStatement.ProfitAndLoss, opening.Label, ReportBasis.Cash, ct: ct).ConfigureAwait(false);
+            ReportStatement.ProfitAndLoss, opening.Label, ReportBasis.Cash, comparative: false, ct: ct).ConfigureAwait(false);
 
         SettingsService settingsService = new(_book);
         BookSettings settings = await settingsService.SettingsAsync(ct).ConfigureAwait(false);
@@ -206,7 +206,7 @@ public sealed class AccountingHostedModule : IHostedModule
         _app.Reports.SetPeriods(choices);
         // Summary columns are used only when there is more than one real period. A fallback period
         // counts as zero, so it does not turn them on.
-        _app.Reports.Show(report, summaryColumns: periods.Count > 1);
+        _app.Reports.Show(report, hasPriorPeriod: periods.Count > 1);
         _app.Settings.Show(settings, permissions);
         _app.SampleLedgers.Show(templates);
         if (settled is { } rows)

@@ -134,7 +134,7 @@ public sealed class ReportsPage : Panel, ICollapseAware
         var hasPrior = HasPriorPeriod;
         // Comparative is asked for only if it is switched on and the statement allows it now, so a
         // toggle left on from another tab does not request a comparison.
-        var comparative = Comparative.IsChecked && ReportService.ComparativeState(statement, hasPrior).Enabled;
+        var comparative = Comparative.IsChecked && ReportService.ComparativeState(statement, hasPrior).ComparativeAvailable;
         var report = await _service.RunAsync(statement, period, SelectedBasis, comparative, ct).ConfigureAwait(false);
         // The statement runs off the UI thread; Show has to run back on it, so Ui must be set.
         await FrameSwitch.SwitchTo(Ui!);

@@ -2,8 +2,6 @@ using Ixrito.Accounting.Application.Dashboard;
 using Ixrito.Accounting.Application.Hosting;
 using Ixrito.Accounting.Shared;
 using Ixrito.Charts;
-using Ixrito.Controls;
-using Ixrito.Toolkit;
 using SkiaSharp;
 
 namespace Ixrito.Accounting.Dashboard;

@@ -29,7 +29,7 @@ public sealed class InvoiceEditorPage : Grid
         "Adding an organization from here arrives with the loader's add dialog. Create it under Organizations meanwhile.";
 
     /// Frame's marshalled collaborators.
-    public Ixrito.Markup.FrameDispatcher? Ui { get; set; }
+    public FrameDispatcher? Ui { get; set; }
     public event Action<bool>? Closed;
     public event Action<Task>? Working;
 
@@ -149,7 +149,7 @@ public sealed class InvoiceEditorPage : Grid
     {
         var customers = await _invoices.CustomerChoicesAsync(ct).ConfigureAwait(false);
         // Retired charge codes are dropped, so the charge-code column only offers current ones.
-        var codes = (await _chargeCodes.RosterAsync(ct: ct).ConfigureAwait(false)).Where(c => !c.IsRetired).ToList();
+        var codes = (await _chargeCodes.RosterAsync("", ct).ConfigureAwait(false)).Where(c => !c.IsRetired).ToList();
         var detail = Editing is null ? null : await _invoices.OpenAsync(Editing.Number, ct).ConfigureAwait(false);
         // The three reads run off the UI context; everything from here touches controls, so it
         // must come after the switch back.

@@ -480,7 +480,7 @@ public sealed class InvoicesPage : Grid, ICollapseAware
         _host.Notify(result.Refused.Count == 0
             ? $"{sent}."
             : $"{sent}; {result.Refused.Count} not sent — "
-                + string.Join("; ", result.Refused.Select(r => $"{r.Number}: {r.Detail}")),
+                + string.Join("; ", result.Refused.Select(r => $"{r.Number}: {r.Reason}")),
             result.Refused.Count == 0 ? AccountingNoticeSeverity.Info : AccountingNoticeSeverity.Warning);
         // The requery rebinds the page on the UI thread itself, so this method needs no switch of
         // its own.

@@ -1,6 +1,5 @@
 using Ixrito.Accounting.Application;
 using Ixrito.Accounting.Application.Hosting;
-using Ixrito.Accounting.Application.Reconciliation;
 using Ixrito.Accounting.Application.Settlement;
 using Ixrito.Accounting.Shared;
 using Ixrito.Markup;

@@ -281,7 +281,7 @@ public sealed class InvoiceService(IBook book, IInvoiceDelivery? delivery = null
     }
 
     /// <summary>Whether an invoice may be sent, and why not when it may not.</summary>
-    public static (bool Allowed, string? Refusal) SendState(InvoiceSummary invoice) => invoice.Status switch
+    public static (bool Enabled, string? Refusal) SendState(InvoiceSummary invoice) => invoice.Status switch
     {
         InvoiceStatus.Paid => (false, "A paid invoice is settled: there is nothing left to ask the customer for."),
         InvoiceStatus.Void => (false, "A void invoice is kept for the record and is not sent."),
@@ -289,7 +289,7 @@ public sealed class InvoiceService(IBook book, IInvoiceDelivery? delivery = null
     };
 
     /// <summary>Whether a payment can be recorded, and why not when it cannot.</summary>
-    public static (bool Allowed, string? Refusal) RecordPaymentState(InvoiceSummary? invoice) =>
+    public static (bool Enabled, string? Refusal) RecordPaymentState(InvoiceSummary? invoice) =>
         invoice switch
         {
             null => (true, null),
@@ -299,7 +299,7 @@ public sealed class InvoiceService(IBook book, IInvoiceDelivery? delivery = null
         };
 
     /// <summary>Whether an invoice may be taken back, and why not when it may not.</summary>
-    public static (bool Allowed, string? Refusal) VoidState(InvoiceSummary invoice) => invoice.Status switch
+    public static (bool Enabled, string? Refusal) VoidState(InvoiceSummary invoice) => invoice.Status switch
     {
         InvoiceStatus.Draft => (false, "A draft is deleted instead."),
         InvoiceStatus.Paid => (false, "A paid invoice is reversed by credit note."),
@@ -308,7 +308,7 @@ public sealed class InvoiceService(IBook book, IInvoiceDelivery? delivery = null
     };
 
     /// <summary>Whether an invoice may be taken away, and why not when it may not.</summary>
-    public static (bool Allowed, string? Refusal) DeleteState(InvoiceSummary invoice) => invoice.Status switch
+    public static (bool Enabled, string? Refusal) DeleteState(InvoiceSummary invoice) => invoice.Status switch
     {
         InvoiceStatus.Draft => (true, null),
         InvoiceStatus.Sent => (false, "Only a draft can be deleted; void it instead."),
@@ -317,7 +317,7 @@ public sealed class InvoiceService(IBook book, IInvoiceDelivery? delivery = null
     };
 
     /// <summary>Only a draft is edited in place — a sent one is corrected by credit note.</summary>
-    public static (bool Allowed, string? Refusal) EditState(InvoiceSummary invoice) => invoice.Status == InvoiceStatus.Draft
+    public static (bool Enabled, string? Refusal) EditState(InvoiceSummary invoice) => invoice.Status == InvoiceStatus.Draft
         ? (true, null)
         : (false, "A sent invoice is corrected by credit note, not by editing.");
 }
