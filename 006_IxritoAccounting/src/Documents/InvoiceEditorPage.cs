@@ -56,7 +56,7 @@ public sealed class InvoiceEditorPage : Grid
         _today = today;
         Editing = invoice;
 
-        Form = RecordForm.Build(AccountingContracts.Form("invoices.form.json"), creating: invoice is null);
+        Form = RecordForm.Build(AccountingContracts.Form("invoices.form.json"), create: invoice is null);
         Form.Frame.RecordNoun = "invoice";
         Form.Frame.ShowHeader(
             invoice is null ? "New invoice" : $"{invoice.Number} · {invoice.CustomerLabel}",
@@ -188,7 +188,7 @@ public sealed class InvoiceEditorPage : Grid
         if (outcome.Refusal is { } refusal)
         {
             Refusal = refusal;
-            Form.Frame.ShowSaveRule(refusal, show: true);
+            Form.Frame.ShowSaveRule(refusal, canSave: true);
             return;
         }
         Refusal = null;

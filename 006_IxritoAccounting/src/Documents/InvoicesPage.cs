@@ -405,7 +405,7 @@ public sealed class InvoicesPage : Grid, ICollapseAware
         var loaded = _lines.TryGetValue(invoice.Number, out var doc);
         return
         [
-            new BladeSection("Lines", BladeSectionKind.TableSection, true)
+            new BladeSection("Lines", BladeSectionKind.Rows, true)
             {
                 Columns = ["Line and code", "Quantity", "Amount"],
                 Rows = loaded
@@ -415,12 +415,12 @@ public sealed class InvoicesPage : Grid, ICollapseAware
                     : [],
                 EmptyNote = loaded ? "No lines." : ReadingLines,
             },
-            new BladeSection("Totals", BladeSectionKind.KeyValueBlock, true)
+            new BladeSection("Totals", BladeSectionKind.Pairs, true)
             {
                 Pairs =
                 [
                     new BladePair("Amount", invoice.Amount.ToString("N2")),
-                    new BladePair("Paid", Math.Max(0m, invoice.Amount - invoice.Outstanding).ToString("N2"), Valued: true),
+                    new BladePair("Paid", Math.Max(0m, invoice.Amount - invoice.Outstanding).ToString("N2"), Derived: true),
                     new BladePair("Outstanding", invoice.Outstanding.ToString("N2")),
                 ],
             },

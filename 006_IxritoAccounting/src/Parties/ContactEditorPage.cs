@@ -38,7 +38,7 @@ public sealed class ContactEditorPage : Grid
         _host = host ?? throw new ArgumentNullException(nameof(host));
         Editing = contact;
 
-        Form = RecordForm.Build(AccountingContracts.Form("contacts.form.json"), isNew: contact is null);
+        Form = RecordForm.Build(AccountingContracts.Form("contacts.form.json"), create: contact is null);
         Form.Frame.RecordNoun = "contact";
         Form.Frame.ShowHeader(contact?.Name ?? "New contact", Form.Contract.Subline,
             contact is null ? "New" : "Active");
@@ -153,7 +153,7 @@ public sealed class ContactEditorPage : Grid
         if (outcome.Refusal is { } refusal)
         {
             Refusal = refusal;
-            Form.Frame.ShowSaveRule(refusal, severe: true);
+            Form.Frame.ShowSaveRule(refusal, canSave: true);
             return;
         }
         Refusal = null;

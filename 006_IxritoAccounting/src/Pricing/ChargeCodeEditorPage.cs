@@ -42,7 +42,7 @@ public sealed class ChargeCodeEditorPage : Grid
         _service = service ?? throw new ArgumentNullException(nameof(service));
         Editing = code;
 
-        Form = RecordForm.Build(AccountingContracts.Form("charge-codes.form.json"), creating: code is null);
+        Form = RecordForm.Build(AccountingContracts.Form("charge-codes.form.json"), create: code is null);
         Form.Frame.RecordNoun = "charge code";
         Form.Frame.ShowHeader(code is null ? "New charge code" : code.Code + " · " + code.Name, "", code is null ? "New" : code.IsRetired ? "Retired" : "Active");
         // Family follows every keystroke, so it always shows the family of the text in the box,

@@ -152,7 +152,7 @@ public sealed class ChargeCodesPage : Grid, ICollapseAware
         }
 
         EditNote = ChargeCodeService.EditNote(code);
-        _frame.ShowBlade(code.Code, code.IsRetired ? "Retired" : null, secondary: $"{code.Name} · {code.IncomeAccount} / {code.ExpenseAccount}");
+        _frame.ShowBlade(code.Code, code.IsRetired ? "Retired" : null, meta: $"{code.Name} · {code.IncomeAccount} / {code.ExpenseAccount}");
         _frame.ShowSections(
         [
             ("Name", code.Name),
@@ -165,8 +165,8 @@ public sealed class ChargeCodesPage : Grid, ICollapseAware
         _frame.ShowNotice(EditNote.Length == 0 ? null : "Editing this code", EditNote.Length == 0 ? null : EditNote, InfoBarSeverity.Informational);
         _frame.ShowActions(
         [
-            new BladeAction(EditCommand, "Edit", Enabled: true, Icon: IconGlyph.Pencil),
-            new BladeAction(RetireCommand, "Retire", Enabled: !code.IsRetired, Reason: code.IsRetired ? "Already retired." : null, Icon: IconGlyph.Archive),
+            new BladeAction(EditCommand, "Edit", Enabled: true, Glyph: IconGlyph.Pencil),
+            new BladeAction(RetireCommand, "Retire", Enabled: !code.IsRetired, Rule: code.IsRetired ? "Already retired." : null, Glyph: IconGlyph.Archive),
         ]);
     }
 

@@ -132,7 +132,7 @@ public sealed class RatesPage : Grid, ICollapseAware
         // Null when no version is in force today; that drives the "No rate" badge, "none" in force
         // and a disabled End-date.
         var current = tariff.On(_today);
-        _frame.ShowBlade(tariff.Code, current is null ? "No rate" : null, secondary: tariff.Name + " · " + (tariff.OrganizationName ?? "Standard tariff"));
+        _frame.ShowBlade(tariff.Code, current is null ? "No rate" : null, meta: tariff.Name + " · " + (tariff.OrganizationName ?? "Standard tariff"));
 
         var sections = new List<(string, string)> { ("Name", tariff.Name) };
         sections.Add(("Applies to", tariff.OrganizationName ?? "Standard tariff"));
@@ -145,8 +145,8 @@ public sealed class RatesPage : Grid, ICollapseAware
         _frame.ShowNotice("Why this rate", Provenance, InfoBarSeverity.Informational);
         _frame.ShowActions(
         [
-            new BladeAction(NewVersionCommand, "New version", Enabled: true, Icon: IconGlyph.Add),
-            new BladeAction(EndDateCommand, "End-date", Enabled: current is not null, Icon: IconGlyph.Edit),
+            new BladeAction(NewVersionCommand, "New version", Enabled: true, Glyph: IconGlyph.Add),
+            new BladeAction(EndDateCommand, "End-date", Enabled: current is not null, Glyph: IconGlyph.Edit),
         ]);
     }
 

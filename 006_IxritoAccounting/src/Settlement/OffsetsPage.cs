@@ -76,7 +76,7 @@ public sealed class OffsetsPage : Grid, ICollapseAware
             SelectionChanged?.Invoke();
         };
 
-        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, controls: null));
+        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, registry: null));
         _foot.Grid = _grid;
         _frame.HidePrimary();
         _frame.ActionInvoked += name =>
@@ -179,7 +179,7 @@ public sealed class OffsetsPage : Grid, ICollapseAware
         _frame.ShowBlade(
             pair.Name,
             badge: pair.CanOffset ? null : "Nothing to offset",
-            route: $"{pair.Receivable:N2} owed to you · {pair.Payable:N2} owed by you");
+            meta: $"{pair.Receivable:N2} owed to you · {pair.Payable:N2} owed by you");
         _frame.ShowSections(
         [
             ("Owed to you", pair.Receivable.ToString("N2")),

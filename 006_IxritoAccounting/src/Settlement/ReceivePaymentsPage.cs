@@ -82,7 +82,7 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
             SelectionChanged?.Invoke();
         };
 
-        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, controls: null));
+        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, registry: null));
         _foot.Grid = _grid;
 
         _frame.PrimaryInvoked += () => CreateRequested?.Invoke();
@@ -176,7 +176,7 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
         _frame.ShowBlade(
             receipt.Id,
             badge: receipt.IsReversed ? "Reversed" : null,
-            route: $"{receipt.OrganizationId} · {receipt.At:d MMM yyyy}");
+            meta: $"{receipt.OrganizationId} · {receipt.At:d MMM yyyy}");
         _frame.ShowSections(
         [
             ("Payer", receipt.OrganizationId),

@@ -78,7 +78,7 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
             SelectionChanged?.Invoke();
         };
 
-        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, controls: null));
+        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, registry: null));
         _foot.Grid = _grid;
 
         _frame.PrimaryInvoked += () => CreateRequested?.Invoke();
@@ -172,7 +172,7 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
         _frame.ShowBlade(
             payment.Id,
             badge: payment.IsReversed ? "Reversed" : null,
-            route: $"{payment.OrganizationId} · {payment.At:d MMM yyyy}");
+            meta: $"{payment.OrganizationId} · {payment.At:d MMM yyyy}");
         _frame.ShowSections(
         [
             ("Payee", payment.OrganizationId),

@@ -11,7 +11,7 @@ public static class BladeBar
     /// <summary>
     /// A page with its actions bar wrapping. Inert with no bar.
     /// </summary>
-    public static MainViewFrame Wrapped(MainViewFrame frame)
+    public static MainViewFrame Wrapped(this MainViewFrame frame)
     {
         ArgumentNullException.ThrowIfNull(frame);
         // Frames without a CommandBar pass through unchanged.
