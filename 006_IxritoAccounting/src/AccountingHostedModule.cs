@@ -334,6 +334,13 @@ public sealed class AccountingHostedModule : IHostedModule
             ShowInvoiceEditor(null);
         };
         contacts.EditRequested += contact => ShowContactEditor(contact);
+        // Linking a contact to an organization is done on the editor's Organizations tab.
+        contacts.LinkRequested += contact => ShowContactEditor(contact, ContactEditorPage.OrganizationsTab);
+        // Scheduling an approved bill puts it into a pay run of its own.
+        bills.ScheduleRequested += bill => work.Track(ScheduleAsync(new BillService(book), bills, bill, host));
+        // A report line drills to its account in the chart.
+        reports.DrillRequested += code => work.Track(navigator.RequestAsync(
+            new AccountingDestination(AccountingModuleId.ChartOfAccounts, code)));
 
         RateService rateService = new(book);
         rates.NewVersionRequested += tariff => ShowTariffDialog(
@@ -447,6 +454,8 @@ public sealed class AccountingHostedModule : IHostedModule
             receivePayments.FilterChanged += () => work.Track(receivePayments.RequeryAsync());
             sendPayments.FilterChanged += () => work.Track(sendPayments.RequeryAsync());
             offsets.FilterChanged += () => work.Track(offsets.RequeryAsync());
+            // The composer is handed the pair's open invoices and approved bills as it opens.
+            offsets.ComposeRequested += () => work.Track(ComposeOffsetAsync(ui, store, offsets, offsetComposer));
             // The composer hands over only the offset; the store supplies the
             // open documents.
             offsetComposer.PostRequested += offset => work.Track(
@@ -513,6 +522,32 @@ public sealed class AccountingHostedModule : IHostedModule
         {
             host.Notify("The offset could not be posted: " + fault.Message, AccountingNoticeSeverity.Error);
         }
+    }
+
+    private static async Task ComposeOffsetAsync(FrameDispatcher? ui, ISettlementStore store,
+        OffsetsPage roster, OffsetComposer composer)
+    {
+        // The pair is taken when the request is made, before the reads below.
+        if (roster.Selected is not { } pair)
+        {
+            return;
+        }
+        IReadOnlyList<SettleableDocument> invoices = await store.OpenInvoicesAsync(pair.OrganizationId).ConfigureAwait(false);
+        IReadOnlyList<SettleableDocument> bills = await store.OpenApprovedBillsAsync(pair.OrganizationId).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(ui);
+        composer.Organization.Items.Clear();
+        composer.Organization.Items.Add(pair.OrganizationId);
+        composer.Organization.SelectedIndex = 0;
+        composer.Show(invoices, bills);
+    }
+
+    private static async Task ScheduleAsync(BillService service, BillsPage page, BillSummary bill,
+        IAccountingHostServices host)
+    {
+        PayRunOutcome outcome = await service.CommitPayRunAsync([bill]).ConfigureAwait(false);
+        host.Notify(outcome.Refusal ?? $"{bill.Number} scheduled in pay run {outcome.Number}.",
+            outcome.Refusal is null ? AccountingNoticeSeverity.Success : AccountingNoticeSeverity.Warning);
+        await page.RequeryAsync().ConfigureAwait(false);
     }
 
     private static async Task ReverseAsync(SettlementService service,
