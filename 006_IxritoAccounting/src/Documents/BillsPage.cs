@@ -215,8 +215,8 @@ public sealed class BillsPage : Grid, ICollapseAware
         if (Selected is not { } bill)
         {
             BladeEmpty.Show(_frame, "Bills", "bill", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null, null);
             // ApproveRule is cleared with no selection so a reader never sees the reason left from
             // a previously selected bill.

@@ -153,8 +153,8 @@ public sealed class ChartOfAccountsPage : Grid, ICollapseAware
         if (Selected is not { } account)
         {
             BladeEmpty.Show(_frame, "Chart of accounts", "account", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null);
             DeleteRule = null;
             return;

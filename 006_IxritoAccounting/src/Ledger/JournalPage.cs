@@ -211,8 +211,8 @@ public sealed class JournalPage : Grid, ICollapseAware
         if (Selected is not { } e)
         {
             BladeEmpty.Show(_frame, "Journal", "entry", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null, null);
             return;
         }

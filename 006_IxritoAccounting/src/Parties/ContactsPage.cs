@@ -187,7 +187,7 @@ public sealed class ContactsPage : Grid, ICollapseAware
         if (detail is null)
         {
             BladeEmpty.Show(_frame, ViewContract.Value, _headerCount);
-            _frame.ShowSections([]);
+            _frame.ShowSections();
             _frame.ShowActions(Array.Empty<(string, string, bool)>());
             _frame.ShowNotice(null, null);
             _frame.ShowLinks([]);

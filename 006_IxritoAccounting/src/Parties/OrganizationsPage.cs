@@ -192,8 +192,8 @@ public sealed class OrganizationsPage : Grid, ICollapseAware
         if (Selected is not { } org)
         {
             BladeEmpty.Show(_frame, "Organizations", "organization", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null);
             _frame.ShowLinks([]);
             ArchiveRule = null;

@@ -144,8 +144,8 @@ public sealed class ChargeCodesPage : Grid, ICollapseAware
             // With no selection the blade shows the empty state and clears sections, actions,
             // notice and edit note, so nothing from the last row lingers.
             BladeEmpty.Show(_frame, ViewContract.Value, _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null);
             EditNote = "";
             return;

@@ -121,8 +121,8 @@ public sealed class RatesPage : Grid, ICollapseAware
         if (Selected is not { } tariff)
         {
             BladeEmpty.Show(_frame, "Rates", "tariff", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null);
             Provenance = "";
             return;

@@ -165,8 +165,8 @@ public sealed class OffsetsPage : Grid, ICollapseAware
         if (Selected is not { } pair)
         {
             BladeEmpty.Show(_frame, "Offsets", "organization", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null, null);
             Refusal = null;
             return;
@@ -189,7 +189,7 @@ public sealed class OffsetsPage : Grid, ICollapseAware
         _frame.ShowNotice(null, null, null);
         _frame.ShowActions(
         [
-            new(ComposeCommand, "Offset…", pair.CanOffset, Refusal, IconGlyph.Link),
+            new BladeAction(ComposeCommand, "Offset…", pair.CanOffset, Refusal, IconGlyph.Link),
         ]);
     }
 

@@ -167,8 +167,8 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
         if (Selected is not { } receipt)
         {
             BladeEmpty.Show(_frame, "Receipts", "receipt", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null, null);
             return;
         }
@@ -194,7 +194,7 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
             InfoBarSeverity.Warning);
         _frame.ShowActions(
         [
-            new(ReverseCommand, "Reverse",
+            new BladeAction(ReverseCommand, "Reverse",
                 receipt.IsReversed is false,
                 SettlementText.AlreadyReversed(receipt.IsReversed), IconGlyph.ArrowUndo),
         ]);

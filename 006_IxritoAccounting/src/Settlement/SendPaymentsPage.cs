@@ -163,8 +163,8 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
         if (Selected is not { } payment)
         {
             BladeEmpty.Show(_frame, "Payments", "payment", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null, null);
             return;
         }
@@ -190,7 +190,7 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
             InfoBarSeverity.Warning);
         _frame.ShowActions(
         [
-            new(ReverseCommand, "Reverse",
+            new BladeAction(ReverseCommand, "Reverse",
                 payment.IsReversed is false,
                 SettlementText.AlreadyReversed(payment.IsReversed), IconGlyph.ArrowUndo),
         ]);
