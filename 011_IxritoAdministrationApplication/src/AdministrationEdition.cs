@@ -6,5 +6,7 @@ namespace Ixrito.Administration.Application;
 public enum AdministrationEdition
 {
     Customer,
-    Factory
+    Factory,
+    /// <summary>The host names no edition of its own; the platform's edition check decides.</summary>
+    Headless
 }

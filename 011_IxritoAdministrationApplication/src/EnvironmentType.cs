@@ -5,9 +5,15 @@ public enum EnvironmentType
     Dev,
     Stg,
     Uat,
+    Sandbox,
     Prod,
     /// <summary>
-    /// Unknown covers types outside the four named ones.
+    /// Unknown covers types outside the named ones.
     /// </summary>
-    Unknown
+    Unknown,
+
+    // The platform's names for the same types.
+    Development = Dev,
+    Staging = Stg,
+    Production = Prod
 }

@@ -57,7 +57,7 @@ public sealed class EnvironmentsService
     }
 
     /// <summary>
-    /// Any value outside the four named types, including an undefined cast, shows as "no type"
+    /// Any value outside the named types, including an undefined cast, shows as "no type"
     /// rather than throwing.
     /// </summary>
     public static string Label(EnvironmentType type) => type switch
@@ -65,6 +65,7 @@ public sealed class EnvironmentsService
         EnvironmentType.Dev => "dev",
         EnvironmentType.Stg => "stg",
         EnvironmentType.Uat => "uat",
+        EnvironmentType.Sandbox => "sandbox",
         EnvironmentType.Prod => "prod",
         _ => "no type",
     };

@@ -1,5 +1,3 @@
-using Ixrito.Administration.Domain;
-
 namespace Ixrito.Administration.Application;
 
 public interface IEnvironmentAdmin

@@ -12,5 +12,14 @@ public enum PlatformReach
     Refused,
     SignedOut,
     Failed,
-    NotServed
+    NotServed,
+
+    // The names the pages use for the same reaches.
+    Forbidden = Refused,
+    Unauthenticated = SignedOut,
+    SignInRequired = SignedOut,
+    NoEdition = SignedOut,
+    EditionUnknown = Failed,
+    Unknown = Failed,
+    Unserved = NotServed
 }

@@ -7,5 +7,11 @@ public enum SessionMode
 {
     NoEdition,
     Locked,
-    Open
+    Open,
+
+    // The names the session and the pages use for the same states.
+    SignedIn = Open,
+    FeatureAdmin = Open,
+    WithoutAccount = Locked,
+    FeatureUser = Locked
 }
