@@ -137,7 +137,7 @@ public sealed class PlatformAdminStore :
             // ct is not passed on here or in the other SecurityAdminClient calls. Only the /health
             // and /me reads can be cancelled.
             var (result, error) = await _client
-                .PromoteAsync(appId, toEnvironmentId, dryRun, appVersion: null)
+                .PromoteAsync(appId, toEnvironmentId, dryRun, versionId: null)
                 .ConfigureAwait(false);
 
             // The plan decides success even for a dry run. A result with no plan fails with the
@@ -396,9 +396,9 @@ public sealed class PlatformAdminStore :
         }
         catch (HttpRequestException error)
         {
-            // A failed connection is reported as not served, not as failed. The caller can then
+            // A failed connection is reported as unreachable, not as failed. The caller can then
             // tell "no answer at all" apart from "the platform answered no".
-            return PlatformAnswer<T>.NotServed(NoAnswer(error));
+            return PlatformAnswer<T>.Unreachable(NoAnswer(error));
         }
     }
 }
