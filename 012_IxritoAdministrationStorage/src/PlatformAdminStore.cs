@@ -397,8 +397,14 @@ public sealed class PlatformAdminStore :
         catch (HttpRequestException error)
         {
             // A failed connection is reported as unreachable, not as failed. The caller can then
-            // tell "no answer at all" apart from "the platform answered no".
-            return PlatformAnswer<T>.Unreachable(NoAnswer(error));
+            // tell "no answer at all" apart from "the platform answered no": a 401 or 403 is the
+            // named refusal, as /me reports it.
+            return error.StatusCode switch
+            {
+                HttpStatusCode.Unauthorized => PlatformAnswer<T>.SignedOut(NotSignedIn),
+                HttpStatusCode.Forbidden => PlatformAnswer<T>.Refused(Refusal),
+                _ => PlatformAnswer<T>.Unreachable(NoAnswer(error)),
+            };
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using Ixrito.Administration.Application;
+using Ixrito.Markup;
 
 using SkiaSharp;
 

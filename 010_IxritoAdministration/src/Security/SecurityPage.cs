@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Ixrito.Administration.Application;
+using Ixrito.Markup;
 
 using SkiaSharp;
 
