@@ -135,7 +135,7 @@ public sealed class EnvironmentsPage : Grid, ICollapseAware
         if (answer is not null && !answer.IsAnswered)
         {
             _frame.ShowBlade("No environments read", string.Empty, answer.Detail ?? string.Empty);
-            _frame.ShowSections([]);
+            _frame.ShowSections();
             _frame.ShowNotice(
                 Title(answer.Reach),
                 answer.Detail,
@@ -151,7 +151,7 @@ public sealed class EnvironmentsPage : Grid, ICollapseAware
         if (environment is null)
         {
             _frame.ShowBlade("Nothing selected", string.Empty, "Select an environment to see its type and URL.");
-            _frame.ShowSections([]);
+            _frame.ShowSections();
             return;
         }
 
