@@ -1,4 +1,3 @@
-using Ixrito.Chat.Settings;
 using Ixrito.Chat.Storage;
 
 namespace Ixrito.Chat.Application;
@@ -24,7 +23,7 @@ public sealed class SettingsService
     /// last control touched is the one that ends up on disk.</item>
     /// </list>
     /// </summary>
-    public async Task SaveAsync(ChatSettingsData settings, CancellationToken ct)
+    public async Task SaveAsync(ChatSettingsData settings, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(settings);
         // The stamp is taken before waiting, so issue order decides which save wins, not the order
