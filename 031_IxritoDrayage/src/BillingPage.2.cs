@@ -67,8 +67,8 @@ public sealed partial class BillingPage : Grid, ICollapseAware
                 "amount" => BillingPage.Amount(c),
                 "state" => c.State.ToString(),
                 "description" => c.Description.Length > 0 ? c.Description : r.CodeName,
-                "scope" => c.Scope == ChargeScope.Container ? "container" : "booking",
-                "containerLineId" => c.Scope == ChargeScope.Container ? Dash(c.ContainerLineId) : "—",
+                "scope" => c.Scope == ChargeScope.PerContainer ? "container" : "booking",
+                "containerLineId" => c.Scope == ChargeScope.PerContainer ? Dash(c.ContainerLineId) : "—",
                 "invoiceId" => c.State == ChargeState.Invoiced ? Dash(c.InvoiceId ?? "") : "—",
                 _ => throw new ArgumentOutOfRangeException(nameof(key), key, "Not a key in billing.view.json."),
             };

@@ -245,7 +245,7 @@ public sealed class BookingEditorPage : Grid
         Lane.SelectedId = b?.LaneCode;
         // A new booking defaults to invoicing on each completed order, the same fallback Read
         // uses.
-        var when = b?.InvoiceWhen ?? InvoiceWhen.OnOrderCompleted;
+        var when = b?.InvoiceWhen ?? InvoiceWhen.OnEachOrderCompleted;
         // First requires every InvoiceWhen value to have a label in the table; when the combo box
         // does not hold that label, IndexOf returns -1 and nothing is selected.
         InvoiceWhenBox.SelectedIndex = InvoiceWhenBox.Items.IndexOf(InvoiceWhenLabels.First(p => p.When == when).Label);
@@ -259,7 +259,7 @@ public sealed class BookingEditorPage : Grid
     private static readonly (InvoiceWhen When, string Label)[] InvoiceWhenLabels =
     [
         (InvoiceWhen.UpFront, "Up front"),
-        (InvoiceWhen.OnOrderCompleted, "On each order completed"),
+        (InvoiceWhen.OnEachOrderCompleted, "On each order completed"),
         (InvoiceWhen.WhenAllOrdersDelivered, "When all orders delivered"),
     ];
 
@@ -267,7 +267,7 @@ public sealed class BookingEditorPage : Grid
     {
         var label = InvoiceWhenBox.SelectedItem;
         // No selection or an unknown label reads back as OnOrderCompleted.
-        var when = InvoiceWhenLabels.FirstOrDefault(p => p.Label == label).Label is not null ? InvoiceWhenLabels.First(p => p.Label == label).When : InvoiceWhen.OnOrderCompleted;
+        var when = InvoiceWhenLabels.FirstOrDefault(p => p.Label == label).Label is not null ? InvoiceWhenLabels.First(p => p.Label == label).When : InvoiceWhen.OnEachOrderCompleted;
         return new Booking(
             Editing?.Ref ?? Text("ref").Text,
             Text("custRef").Text,

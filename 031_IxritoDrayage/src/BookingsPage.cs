@@ -233,7 +233,7 @@ public sealed class BookingsPage : Grid, ICollapseAware
     private void ShowNotice()
     {
         if (Notice is not null) Frame.ShowNotice("Accounting not composed", Notice, InfoBarSeverity.Warning);
-        else Frame.ShowNotice();
+        else Frame.ShowNotice(null, null);
     }
 
     /// <summary>
@@ -296,7 +296,7 @@ public sealed class BookingsPage : Grid, ICollapseAware
         private static string InvoiceWhenLabel(Ixrito.Drayage.Application.InvoiceWhen when) => when switch
         {
             Ixrito.Drayage.Application.InvoiceWhen.UpFront => "Up front",
-            Ixrito.Drayage.Application.InvoiceWhen.CompletedOrder => "When all orders delivered",
+            Ixrito.Drayage.Application.InvoiceWhen.WhenAllOrdersDelivered => "When all orders delivered",
             _ => "On each order completed",
         };
 

@@ -297,19 +297,19 @@ internal sealed class ChargesTab
         ["direction"] = c.Direction == ChargeDirection.Expense ? "expense" : "income",
         // The link fields back into the columns.
         ["payeeId"] = c.PayeeId,
-        ["scope"] = c.Scope == ChargeScope.Container ? "container" : "booking",
+        ["scope"] = c.Scope == ChargeScope.PerContainer ? "container" : "booking",
         ["containerLineId"] = c.ContainerLineId,
         ["_provenance"] = c.Provenance,
     };
 
     private ChargeScope Scope(string value) => value switch
     {
-        "container" => ChargeScope.Container,
-        "booking" => ChargeScope.Booking,
+        "container" => ChargeScope.PerContainer,
+        "booking" => ChargeScope.Header,
         // Any other value: container when the tab offers a scope column,
         // booking otherwise.
         _ => _tab.Contract.Columns.Any(c => c.Key == "scope")
-            ? ChargeScope.Container : ChargeScope.Booking,
+            ? ChargeScope.PerContainer : ChargeScope.Header,
     };
 
     /// <summary>The derived amount: qty × rate, or null when either is

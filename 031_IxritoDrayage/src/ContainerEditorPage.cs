@@ -50,9 +50,9 @@ public sealed class ContainerEditorPage : Grid
         _service = service ?? throw new ArgumentNullException(nameof(service));
 
         Editing = container;
-        // A new container starts at NotArrived with no prior status; an existing one takes both
+        // A new container starts on the vessel with no prior status; an existing one takes both
         // from the record so the offered moves match it.
-        _status = container?.Status ?? ContainerStatus.NotArrived;
+        _status = container?.Status ?? ContainerStatus.OnVessel;
         _prior = container?.PriorStatus;
 
         Form = RecordForm.Build(DrayageContracts.Form("containers.form.json"), container is null);
@@ -180,7 +180,7 @@ public sealed class ContainerEditorPage : Grid
         {
             // A refused per diem stops before the service call, so nothing is written.
             Refusal = PerDiemInvalid;
-            Form.Frame.ShowSaveRule(PerDiemInvalid);
+            Form.Frame.ShowSaveRule(PerDiemInvalid, false);
             return;
         }
 
@@ -203,7 +203,7 @@ public sealed class ContainerEditorPage : Grid
             Editing?.ChangedAt,
             Editing?.PriorStatus,
             Editing?.OutGatedOn,
-            ReturnBy.SelectedDate), isNew: Editing is null, ct).ConfigureAwait(false);
+            ReturnBy.SelectedDate), create: Editing is null, ct).ConfigureAwait(false);
 
         await FrameSwitch.SwitchTo(Ui);
         // A refused save keeps the page open with the reason on the strip; only a stored save
@@ -212,7 +212,7 @@ public sealed class ContainerEditorPage : Grid
         {
             Refusal = saved.Refusal;
             // A refusal with no reason still clears the rule text to empty.
-            Form.Frame.ShowSaveRule(saved.Refusal ?? "");
+            Form.Frame.ShowSaveRule(saved.Refusal ?? "", true);
             return;
         }
 
@@ -241,7 +241,7 @@ public sealed class ContainerEditorPage : Grid
         if (moved.Refusal is { } why)
         {
             Refusal = why;
-            Form.Frame.ShowSaveRule(why);
+            Form.Frame.ShowSaveRule(why, false);
             return;
         }
 

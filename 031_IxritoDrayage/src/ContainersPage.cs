@@ -401,7 +401,7 @@ public sealed class ContainersPage : Grid, ICollapseAware
         }
 
         // With nothing to say, this clears whatever notice the last render left.
-        Frame.ShowNotice();
+        Frame.ShowNotice(null, null);
     }
 
     /// <summary>A sum of money, written the same way everywhere it is shown.</summary>

@@ -489,9 +489,9 @@ public sealed class DispatchPage : Panel
       FontSize = 11.5F,
       Color = row.Status switch
       {
-        ContainerStatus.Loaded =>
+        ContainerStatus.OutGated or ContainerStatus.AtCustomer =>
           color.StatusPassText,
-        ContainerStatus.AwaitingPickup or ContainerStatus.Empty =>
+        ContainerStatus.Available or ContainerStatus.EmptyReady =>
           color.StatusFail,
         _ => color.TextMuted,
       },
@@ -542,10 +542,10 @@ public sealed class DispatchPage : Panel
   [
     (BoardChip.All, "All"),
     (BoardChip.NoDriver, "No driver"),
-    (BoardChip.Delivery, Trips.Label(TripType.Delivery)),
-    (BoardChip.Pickup, Trips.Label(TripType.Pickup)),
-    (BoardChip.Drop, Trips.Label(TripType.Drop)),
-    (BoardChip.Pull, Trips.Label(TripType.Pull)),
+    (BoardChip.PullFromTerminal, Trips.Label(TripType.PullFromTerminal)),
+    (BoardChip.DeliverToConsignee, Trips.Label(TripType.DeliverToConsignee)),
+    (BoardChip.EmptyReturn, Trips.Label(TripType.EmptyReturn)),
+    (BoardChip.RailDrayage, Trips.Label(TripType.RailDrayage)),
   ];
 
   /// <summary>One on-duty driver: who they are, on what, and what they're carrying.</summary>

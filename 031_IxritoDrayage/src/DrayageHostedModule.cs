@@ -1,27 +1,6 @@
 using Ixrito.Application;
-using Ixrito.Drayage.Activity.Adapters;
-using Ixrito.Drayage.Address;
 using Ixrito.Drayage.Application;
-using Ixrito.Drayage.Appointment;
-using Ixrito.Drayage.Booking;
-using Ixrito.Drayage.Container;
-using Ixrito.Drayage.Dispatch;
-using Ixrito.Drayage.Driver;
-using Ixrito.Drayage.Equipment;
-using Ixrito.Drayage.Lane;
-using Ixrito.Drayage.Map;
-using Ixrito.Drayage.Order;
-using Ixrito.Drayage.Party.Adapters;
-using Ixrito.Drayage.Place;
-using Ixrito.Drayage.Quote;
-using Ixrito.Drayage.Rate;
-using Ixrito.Drayage.ServiceArea;
 using Ixrito.Drayage.Shared;
-using Ixrito.Drayage.ShippingLine;
-using Ixrito.Drayage.Shell;
-using Ixrito.Drayage.Terminal;
-using Ixrito.Drayage.Yard;
-using Ixrito.Drayage.Zone;
 
 namespace Ixrito.Drayage;
 

@@ -258,7 +258,7 @@ public sealed class DriverEditorPage : Grid {
             Refusal = saved.Refusal;
             // A refusal with no text still shows the rule, with an empty message, rather than
             // being silently dropped.
-            Form.Frame.ShowSaveRule(saved.Refusal ?? "", showing: true);
+            Form.Frame.ShowSaveRule(saved.Refusal ?? "", true);
             return;
         }
         Refusal = null;

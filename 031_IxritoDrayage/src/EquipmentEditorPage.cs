@@ -116,7 +116,7 @@ public sealed class EquipmentEditorPage : Grid
                 System.Globalization.CultureInfo.InvariantCulture, out decimal perDiem) || perDiem < 0)
         {
             Refusal = RateInvalid;
-            Form.Frame.ShowSaveRule(RateInvalid);
+            Form.Frame.ShowSaveRule(RateInvalid, false);
             return;
         }
 
@@ -144,7 +144,7 @@ public sealed class EquipmentEditorPage : Grid
         if (!saved.Stored)
         {
             Refusal = saved.Refusal;
-            Form.Frame.ShowSaveRule(saved.Refusal ?? "");
+            Form.Frame.ShowSaveRule(saved.Refusal ?? "", true);
             return;
         }
 
@@ -179,7 +179,7 @@ public sealed class EquipmentEditorPage : Grid
         if (moved.Refusal is { } refused)
         {
             Refusal = refused;
-            Form.Frame.ShowSaveRule(refused);
+            Form.Frame.ShowSaveRule(refused, false);
             return;
         }
 

@@ -237,7 +237,7 @@ public sealed class LaneEditorPage : Grid
         // record's own value wins over this one.
         ServiceType.Text = SelectedKind switch
         {
-            LaneDestinationKind.Terminal => "CY",
+            LaneDestinationKind.Facility => "CY",
             LaneDestinationKind.Zone => "SD",
             _ => "—",
         };
@@ -293,7 +293,7 @@ public sealed class LaneEditorPage : Grid
     /// </summary>
     LaneDestinationKind? SelectedKind => Kind.SelectedItem switch
     {
-        "Facility" => LaneDestinationKind.Terminal,
+        "Facility" => LaneDestinationKind.Facility,
         "Zone" => LaneDestinationKind.Zone,
         _ => null,
     };
@@ -313,7 +313,7 @@ public sealed class LaneEditorPage : Grid
         FollowOrigin();
         // On a New lane -1 leaves no kind picked, which leaves the destination box empty.
         Kind.SelectedIndex = l is null ? -1 : Kind.Items.IndexOf(
-            l.DestinationKind == LaneDestinationKind.Terminal ? "Facility" : "Zone");
+            l.DestinationKind == LaneDestinationKind.Facility ? "Facility" : "Zone");
         // This must run after Origin and Kind are set and before Destination.SelectedId, so the
         // pick is among the rows.
         ShowDestinations();

@@ -216,10 +216,10 @@ public sealed class LanesPage : Grid, ICollapseAware
                 "locode" => l.PortLocode, // port code
                 "originTerminalId" => r.OriginName, // Origin
                 "destRef" => r.DestinationName,
-                "destIsCell" => l.DestinationKind == LaneDestinationKind.Terminal
+                "destIsCell" => l.DestinationKind == LaneDestinationKind.Facility
                     ? "Coded facility"
                     : "Rate zone",
-                "destKind" => l.DestinationKind == LaneDestinationKind.Terminal
+                "destKind" => l.DestinationKind == LaneDestinationKind.Facility
                     ? "A coded facility"
                     : "A rate zone",
                 "svcCell" => l.ServiceType,
@@ -247,7 +247,7 @@ public sealed class LanesPage : Grid, ICollapseAware
             var all = rows.Cast<LaneRow>().ToList();
             return token switch
             {
-                "terminalToTerminal" => all.Count(r => r.Lane.DestinationKind == LaneDestinationKind.Terminal).ToString("N0"),
+                "terminalToTerminal" => all.Count(r => r.Lane.DestinationKind == LaneDestinationKind.Facility).ToString("N0"),
                 "unpriced" => all.Count(r => r.ActiveRates == 0).ToString("N0"),
                 _ => "—",
             };

@@ -13,8 +13,8 @@ public static class MapFeatureBuilder
     /// <summary>Tone for a road severity.</summary>
     public static MapTone ToneOf(RoadSeverity severity, MapTone ungraded) => severity switch
     {
-        RoadSeverity.Severe => MapTone.Caution,
-        RoadSeverity.Critical => MapTone.Danger,
+        RoadSeverity.Warn => MapTone.Caution,
+        RoadSeverity.Fail => MapTone.Danger,
         _ => ungraded,
     };
 

@@ -45,7 +45,7 @@ public sealed class OrderEditorPage : Grid
         BookingRef = order?.BookingRef ?? fromBooking ?? "";
         // A new order starts with an Empty container. An edited one has no status until LoadAsync
         // reads its container.
-        _status = order is null ? ContainerStatus.Empty : null;
+        _status = order is null ? ContainerStatus.EmptyReady : null;
 
         Form = RecordForm.Build(DrayageContracts.Form("orders.form.json"), order is null);
         Form.Frame.RecordNoun = "order";
@@ -60,7 +60,7 @@ public sealed class OrderEditorPage : Grid
             () => Rating,
             () => (Lane.SelectedId, _booking?.CustomerOrganizationId ?? Editing?.CustomerOrganizationId ?? "", ""),
             task => Working?.Invoke(task),
-            () => { Form.Frame.ShowDirty(); Form.RefreshSave(); },
+            () => { Form.Frame.ShowDirty(true); Form.RefreshSave(); },
             () => Ui);
 
         // A completed trip is never picked for: it is closed on the board, and the record refuses an
@@ -77,7 +77,7 @@ public sealed class OrderEditorPage : Grid
             var trip = TripRules.Current(_legs.Select(t => t.Trip));
             // Current yields null when no trip is pending, and then the refusal is shown instead
             // of a request.
-            if (trip is null) { Refusal = NoPendingTrip; Form.Frame.ShowSaveRule(NoPendingTrip); return; }
+            if (trip is null) { Refusal = NoPendingTrip; Form.Frame.ShowSaveRule(NoPendingTrip, false); return; }
             Refusal = null;
             PickDriverRequested?.Invoke(trip.Ref);
         };
@@ -239,7 +239,7 @@ public sealed class OrderEditorPage : Grid
         var lines = _charges.Lines();
         // A local refusal returns before any store call, so nothing is written when the lines are
         // refused here.
-        if (ChargeLines.Refusal(lines) is { } locally) { Refusal = locally; Form.Frame.ShowSaveRule(locally); return; }
+        if (ChargeLines.Refusal(lines) is { } locally) { Refusal = locally; Form.Frame.ShowSaveRule(locally, false); return; }
         var read = Read();
         var saved = Editing is null ? await _service.RaiseAsync(read, ct).ConfigureAwait(false) : await _service.SaveAsync(read, ct).ConfigureAwait(false);
         // Charges are written only for an order that already existed when the page opened. Raising
@@ -256,7 +256,7 @@ public sealed class OrderEditorPage : Grid
         if (tripRefused is not null) saved = new OrderSaved(null, tripRefused);
         await FrameSwitch.SwitchTo(Ui);
         // The refusal may be null, and an empty rule is shown in that case.
-        if (!saved.Stored) { Refusal = saved.Refusal; Form.Frame.ShowSaveRule(saved.Refusal ?? ""); return; }
+        if (!saved.Stored) { Refusal = saved.Refusal; Form.Frame.ShowSaveRule(saved.Refusal ?? "", true); return; }
         Refusal = null;
         Form.Frame.MarkSaved();
         Closed?.Invoke(true);
@@ -439,7 +439,7 @@ public sealed class OrderEditorPage : Grid
         if (Editing is null || !TryParse(to, out var status)) return;
         var moved = await _service.TransitionAsync(Editing.Ref, status, ct).ConfigureAwait(false);
         await FrameSwitch.SwitchTo(Ui);
-        if (moved.Refusal is { } no) { Refusal = no; Form.Frame.ShowSaveRule(no); return; }
+        if (moved.Refusal is { } no) { Refusal = no; Form.Frame.ShowSaveRule(no, false); return; }
         _status = moved.Container!.Status;
         _prior = moved.Container.PriorStatus;
         // Marking the page as moved lets Closed report the change even when the person then

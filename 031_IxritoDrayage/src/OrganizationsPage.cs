@@ -173,7 +173,7 @@ public sealed class OrganizationsPage : Grid, ICollapseAware
         if (Notice is not null)
             Frame.ShowNotice("Accounting not composed", Notice,
                 InfoBarSeverity.Warning);
-        else Frame.ShowNotice();
+        else Frame.ShowNotice(null, null);
     }
 
     /// <summary>

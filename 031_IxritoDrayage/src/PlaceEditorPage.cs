@@ -53,7 +53,7 @@ public sealed class PlaceEditorPage : Grid
 
         // The form is built without a registry; adding is decided by a null place, which also
         // picks the header text below.
-        Form = RecordForm.Build(DrayageContracts.Form("ports.form.json"), adding: place is null,
+        Form = RecordForm.Build(DrayageContracts.Form("ports.form.json"), create: place is null,
                                 registry: null);
         Form.Frame.RecordNoun = "port";
         Form.Frame.ShowHeader(place is null ? "New port" : place.ComposedLabel, Form.Contract.Subline,
@@ -155,7 +155,7 @@ public sealed class PlaceEditorPage : Grid
             Refusal = outcome.Refusal;
             // A null refusal still shows a hard rule, with empty text, while Refusal keeps the
             // null.
-            Form.Frame.ShowSaveRule(outcome.Refusal ?? "", hard: true);
+            Form.Frame.ShowSaveRule(outcome.Refusal ?? "", true);
             return;
         }
         Refusal = null;
@@ -184,14 +184,14 @@ public sealed class PlaceEditorPage : Grid
         Country.SelectedId = string.IsNullOrEmpty(place?.Country) ? null : place!.Country;
 
         Text("tz").Text = place?.TimeZone ?? "";
-        Functions.Text = PlaceFacts.KindLabel(place?.Kind ?? PlaceKind.Other);
+        Functions.Text = PlaceFacts.KindLabel(place?.Kind ?? PlaceKind.Unknown);
     }
 
     /// <summary>
     /// Kind is not on the form: an edit keeps the place's kind and an add is always Other. A
     /// missing country is saved as an empty string.
     /// </summary>
-    private Place Read() => new(Text("locode").Text, Text("name").Text, Editing?.Kind ?? PlaceKind.Other,
+    private Place Read() => new(Text("locode").Text, Text("name").Text, Editing?.Kind ?? PlaceKind.Unknown,
                                 Text("authority").Text, Country.SelectedId ?? "", Text("tz").Text);
 
     /// <summary>The text input with this key. A missing key is a broken contract, not an absent widget.</summary>

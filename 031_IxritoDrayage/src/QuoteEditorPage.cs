@@ -56,7 +56,7 @@ public sealed class QuoteEditorPage : Grid
         Editing = quote;
         _status = quote?.Status;
         // isNew builds the form in its insert shape when no quote is given.
-        Form = RecordForm.Build(DrayageContracts.Form("quotes.form.json"), isNew: quote is null);
+        Form = RecordForm.Build(DrayageContracts.Form("quotes.form.json"), create: quote is null);
         Form.Frame.RecordNoun = "quote";
         Form.Frame.ShowHeader(quote is null ? "New quote" : quote.Ref, Form.Contract.Subline);
         Form.ShowStatus(_status?.ToString(), Tone);
@@ -217,7 +217,7 @@ public sealed class QuoteEditorPage : Grid
             return;
         }
 
-        var saved = await _service.SaveAsync(q, insert: Editing is null, ct).ConfigureAwait(false);
+        var saved = await _service.SaveAsync(q, create: Editing is null, ct).ConfigureAwait(false);
         // A rejected header leaves the register untouched too, so both lists wait; otherwise an invalid edit
         // would still rewrite the children of the row as it is on disk.
         if (saved.Stored && Editing is not null)
@@ -301,7 +301,7 @@ public sealed class QuoteEditorPage : Grid
 
         string? done = null;
         string? refusal;
-        if (target == QuoteStatus.Booked)
+        if (target == QuoteStatus.Converted)
         {
             // With no booking service composed, the refusal is made here. It goes through the same
             // path as a refusal from the service.

@@ -72,7 +72,7 @@ public sealed class RateEditorPage : Grid
     /// (contract/rates.form.json#Price).</summary>
     public static PriceBasis BasisOf(string? text) => text switch
     {
-        "Container scale" => PriceBasis.ScaleTable,
+        "Container scale" => PriceBasis.ContainerScale,
         "Per mile" => PriceBasis.PerMile,
         _ => PriceBasis.Flat,
     };
@@ -189,7 +189,7 @@ public sealed class RateEditorPage : Grid
     public LookupBox? EndLookup(string end, RateEndpointType type) => type switch
     {
         RateEndpointType.Port => Form.Field<LookupBox>(end + ".port"),
-        RateEndpointType.Facility => Form.Field<LookupBox>(end + ".facility"),
+        RateEndpointType.Terminal => Form.Field<LookupBox>(end + ".facility"),
         RateEndpointType.Zone => Form.Field<LookupBox>(end + ".zone"),
         RateEndpointType.Site => Form.Field<LookupBox>(end + ".site"),
         _ => null,
@@ -321,8 +321,8 @@ public sealed class RateEditorPage : Grid
         // drops the other amounts on save.
         return BasisOf(Basis.SelectedItem) switch
         {
-            PriceBasis.ScaleTable => new RatePrice(
-                PriceBasis.ScaleTable,
+            PriceBasis.ContainerScale => new RatePrice(
+                PriceBasis.ContainerScale,
                 null,
                 [.. Scale.Value.Select(e => new ScalePrice(e.Row, Number(e.Amount) ?? 0)).Where(s => s.Amount > 0)],
                 null, null),
@@ -444,7 +444,7 @@ public sealed class RateEditorPage : Grid
     };
 
     /// <summary>The port of a facility endpoint's terminal (rates.form.json#Origin/Port); "—" otherwise.</summary>
-    private string PortOf(RateEndpoint? end) => end is { Type: RateEndpointType.Facility } t
+    private string PortOf(RateEndpoint? end) => end is { Type: RateEndpointType.Terminal } t
         && _choices.Terminals.FirstOrDefault(x => x.Id == t.Ref) is { } x ? x.PortLocode : "—";
 
     private void SetReadOnly(string section, string label, string text)

@@ -246,7 +246,7 @@ public sealed class RatesPage : Grid, ICollapseAware
         "origin_*" => r.OriginLabel,
         "dest_*" => r.DestinationLabel,
         "return_*" => r.ReturnLabel.Length > 0 ? r.ReturnLabel
-          : rate.Return is { Type: RateReturnType.OwnLeg } ? "Its own leg"
+          : rate.Return is { Type: RateReturnType.None } ? "Its own leg"
           : "—",
         "basis" => Basis(rate.Price.Basis),
         "price" => Price(rate.Price),

@@ -1,7 +1,4 @@
 using Ixrito.Drayage.Application;
-using Ixrito.Geometry;
-using Ixrito.Text;
-using Ixrito.Widgets;
 using SkiaSharp;
 
 namespace Ixrito.Drayage;
@@ -166,7 +163,7 @@ public sealed class ServiceAreaPanel : Panel
         Rules.Items.Clear();
         // An exclusion row always shows -1. Any other rule whose reason appears on no member shows
         // 0.
-        Rules.Items.AddRange(listing.Rules.Select(r => new RuleRow(r, r.Kind == ServiceAreaRuleKind.Exclusion ? -1 : counts.GetValueOrDefault(r.Reason))));
+        Rules.Items.AddRange(listing.Rules.Select(r => new RuleRow(r, r.Kind == ServiceAreaRuleKind.Exclude ? -1 : counts.GetValueOrDefault(r.Reason))));
         Rules.Refresh();
         _remove.IsEnabled = false;
         _foot.Text = listing.Footer;
@@ -249,8 +246,8 @@ public sealed class ServiceAreaPanel : Panel
         var kind = _kind.SelectedItem;
         IReadOnlyList<object> rows = kind switch
         {
-            "Market" => _markets = await cities.MarketsAsync(text, cancellationToken: ct).ConfigureAwait(false),
-            "City" => _cities = await cities.SearchAsync(text, cancellationToken: ct).ConfigureAwait(false),
+            "Market" => _markets = await cities.MarketsAsync(text, ct: ct).ConfigureAwait(false),
+            "City" => _cities = await cities.SearchAsync(text, ct: ct).ConfigureAwait(false),
             _ => [],
         };
         // The awaits use ConfigureAwait(false) and may resume off the Ui dispatcher. This returns
@@ -371,7 +368,7 @@ public sealed class ServiceAreaPanel : Panel
         // The exclusion is removed by the Id of an Exclusion rule built from the city's geoid and
         // label.
         var refusal = excluded
-            ? await service.RemoveAsync(new ServiceAreaRule(ServiceAreaRuleKind.Exclusion, city.PlaceGeoid, city.Label).Id, ct).ConfigureAwait(false)
+            ? await service.RemoveAsync(new ServiceAreaRule(ServiceAreaRuleKind.Exclude, city.PlaceGeoid, city.Label).Id, ct).ConfigureAwait(false)
             : member ? await service.ExcludeCityAsync(city, ct).ConfigureAwait(false)
             : await service.AddCityAsync(city, ct).ConfigureAwait(false);
         await FrameSwitch.SwitchTo(Ui);

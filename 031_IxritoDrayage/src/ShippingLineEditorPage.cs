@@ -287,7 +287,7 @@ public sealed class ShippingLineEditorPage : Grid
         NewOrganizationName = null;
       }
       Refusal = saved.Refusal;
-      Form.Frame.ShowSaveRule(saved.Refusal ?? "", blocks: true);
+      Form.Frame.ShowSaveRule(saved.Refusal ?? "", true);
       return;
     }
     // Terminal links are written only when editing an existing line, and only after the line

@@ -24,7 +24,7 @@ public sealed class TariffEditorPage : Grid
         _service = service;
         Editing = tariff;
         _status = tariff?.Status ?? TariffStatus.Draft;
-        Form = RecordForm.Build(DrayageContracts.Form("tariffs.form.json"), isNewRecord: tariff is null);
+        Form = RecordForm.Build(DrayageContracts.Form("tariffs.form.json"), create: tariff is null);
         Form.Frame.RecordNoun = "tariff";
         Form.Frame.CancelRequested += () => Closed?.Invoke(false);
         Form.Frame.BackRequested += () => Closed?.Invoke(false);
@@ -94,8 +94,8 @@ public sealed class TariffEditorPage : Grid
     {
         // Both party lists load up front so that changing Direction can re-narrow Party without
         // another trip to the service.
-        var customers = await _service.PartyChoicesAsync(TariffDirection.Customer, ct).ConfigureAwait(false);
-        var vendors = await _service.PartyChoicesAsync(TariffDirection.Vendor, ct).ConfigureAwait(false);
+        var customers = await _service.PartyChoicesAsync(TariffDirection.Income, ct).ConfigureAwait(false);
+        var vendors = await _service.PartyChoicesAsync(TariffDirection.Cost, ct).ConfigureAwait(false);
         var markets = await _service.MarketChoicesAsync(ct).ConfigureAwait(false);
         // A new tariff has no id yet, so it shows no rate lines; a saved tariff missing from the
         // list also shows none rather than failing.
@@ -150,8 +150,8 @@ public sealed class TariffEditorPage : Grid
         var held = Party.SelectedId;
         var choices = SelectedDirection switch
         {
-            TariffDirection.Customer => _customers,
-            TariffDirection.Vendor => _vendors,
+            TariffDirection.Income => _customers,
+            TariffDirection.Cost => _vendors,
             _ => Array.Empty<OrganizationSummary>(),
         };
         SetRows(Party, choices.Select(o => Row(("organizationId", o.Id), ("name", o.TradingName ?? o.Name))));
@@ -173,7 +173,7 @@ public sealed class TariffEditorPage : Grid
     {
         // Editing is null exactly for a record never saved, which is what decides insert over
         // update.
-        var saved = await _service.SaveAsync(Read(), isNew: Editing is null, ct).ConfigureAwait(false);
+        var saved = await _service.SaveAsync(Read(), create: Editing is null, ct).ConfigureAwait(false);
         await FrameSwitch.SwitchTo(Ui);
         // A null Tariff in the result means the service refused; its message is shown and the page
         // stays open.
@@ -238,8 +238,8 @@ public sealed class TariffEditorPage : Grid
     public static string Kind(TariffDirection? direction, string? party) =>
         party is not { Length: > 0 } ? "Standard" : direction switch
         {
-            TariffDirection.Customer => "Customer",
-            TariffDirection.Vendor => "Vendor",
+            TariffDirection.Income => "Customer",
+            TariffDirection.Cost => "Vendor",
             _ => "—",
         };
 

@@ -169,7 +169,7 @@ public sealed class TerminalEditorPage : Grid
         await FrameSwitch.SwitchTo(Ui);
 
         // A refusal with no words still shows a rule, with empty text, and the page stays open.
-        if (!saved.Stored) { Refusal = saved.Refusal; Form.Frame.ShowSaveRule(saved.Refusal ?? "", error: true); return; }
+        if (!saved.Stored) { Refusal = saved.Refusal; Form.Frame.ShowSaveRule(saved.Refusal ?? "", true); return; }
 
         // Refusal is reset only on an accepted save, just before the page closes.
         Refusal = null;
@@ -189,11 +189,11 @@ public sealed class TerminalEditorPage : Grid
         Text("firms").Text = t?.Firms ?? "";
         Text("gate").Text = t?.Gate ?? "";
         var kind = Form.Field<ComboBox>("kind");
-        var generated = TerminalFacts.KindLabel(TerminalKind.Generated);
+        var generated = TerminalFacts.KindLabel(TerminalKind.Cfs);
         // The Generated label may not be in the file's list. It is added so a stored Generated
         // kind can still be picked. The check keeps repeated loads from adding it twice.
         if (!kind.Items.Contains(generated)) kind.Items.Add(generated);
-        Pick("kind", TerminalFacts.KindLabel(t?.Kind ?? TerminalKind.Terminal));
+        Pick("kind", TerminalFacts.KindLabel(t?.Kind ?? TerminalKind.Marine));
         Pick("appt", t?.AppointmentSystem ?? "");
         Pick("pool", t?.ChassisPool ?? "");
         // Null stays blank, so "not known" survives a save unchanged through Read.
@@ -219,7 +219,7 @@ public sealed class TerminalEditorPage : Grid
     /// </summary>
     private Terminal Read() =>
         new(Editing?.Id ?? "", Text("name").Text, Operator.SelectedId ?? "", Text("firms").Text,
-            Choice("kind") switch { "Rail ramp" => TerminalKind.Rail, "Depot" => TerminalKind.Depot, "CFS" => TerminalKind.Generated, _ => TerminalKind.Terminal },
+            Choice("kind") switch { "Rail ramp" => TerminalKind.RailRamp, "Depot" => TerminalKind.Depot, "CFS" => TerminalKind.Cfs, _ => TerminalKind.Marine },
             Port.SelectedId ?? "", Text("gate").Text, Choice("appt"), Choice("pool"),
             Choice("dual") switch { "Yes" => true, "No" => false, _ => null },
             GateContact.IsEnabled ? GateContact.SelectedId ?? "" : "", Choice("timeZone"),

@@ -356,7 +356,7 @@ public sealed class TerminalsPage : Grid, ICollapseAware
 
             return token switch
             {
-                "railRamps" => terminals.Count(t => t.Kind == TerminalKind.Rail).ToString("N0"),
+                "railRamps" => terminals.Count(t => t.Kind == TerminalKind.RailRamp).ToString("N0"),
                 "operators" =>
                     terminals.Select(t => t.OperatorOrganizationId)
                         .Where(id => id.Length > 0)

@@ -122,7 +122,7 @@ public sealed class YardEditorPage : Grid
         // check above.
         var (saved, refusal) = seen == null
             ? await _service.SaveAsync(new Yard(Editing?.Yard.Id ?? "", Name.Text, PlacePicker.SelectedId ?? "", blocks),
-                creating: Editing == null, ct).ConfigureAwait(false)
+                create: Editing == null, ct).ConfigureAwait(false)
             : (null, seen);
         // Both paths return to the UI thread before touching Refusal or the frame.
         await FrameSwitch.SwitchTo(Ui);
@@ -130,7 +130,7 @@ public sealed class YardEditorPage : Grid
         {
             Refusal = refusal;
             // A null refusal with no saved yard still shows a rule, with empty text.
-            Form.Frame.ShowSaveRule(refusal ?? "", negative: true);
+            Form.Frame.ShowSaveRule(refusal ?? "", true);
             return;
         }
         Refusal = null;

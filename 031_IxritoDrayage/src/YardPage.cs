@@ -161,9 +161,9 @@ public sealed class YardPage : Panel
                     FontSize = 9f,
                     Color = tile.Dot switch
                     {
-                        YardDot.Green => tokens.StatusPassText,
-                        YardDot.Amber => tokens.StatusWarnText,
-                        YardDot.Red => tokens.StatusFail,
+                        YardDot.Pass => tokens.StatusPassText,
+                        YardDot.Warn => tokens.StatusWarnText,
+                        YardDot.Fail => tokens.StatusFail,
                         _ => tokens.TextMuted,
                     },
                 }, column: 1, row: 0);

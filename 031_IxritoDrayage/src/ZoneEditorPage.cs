@@ -108,7 +108,7 @@ public sealed class ZoneEditorPage : Grid
             // The token list is disabled separately because it may be found in the body rather
             // than among the form's fields.
             Codes.IsEnabled = false;
-            Form.Frame.ShowSaveRule("The fallback is the system’s floor. It is never edited or deleted.");
+            Form.Frame.ShowSaveRule("The fallback is the system’s floor. It is never edited or deleted.", false);
         }
     }
 
@@ -135,7 +135,7 @@ public sealed class ZoneEditorPage : Grid
         if (Form.CanSave && Form.Contract.Footer is { } line)
         {
             var footer = line.Replace("{effFrom}", Date(date), StringComparison.Ordinal);
-            Form.Frame.ShowFooter(OtherHolders is null ? footer : $"{OtherHolders} {footer}", save: true);
+            Form.Frame.ShowFooter(OtherHolders is null ? footer : $"{OtherHolders} {footer}", canSave: true);
         }
         else
         {
@@ -155,7 +155,7 @@ public sealed class ZoneEditorPage : Grid
 
         // A new zone is staged from a blank zone; only name and basis come from the form, with the
         // codes, date and reason passed alongside.
-        var staged = (Editing ?? new Zone("", "", ZoneKind.State, null, null, "")) with
+        var staged = (Editing ?? new Zone("", "", ZoneKind.Zone, null, null, "")) with
         {
             Name = Name.Text,
             Basis = Basis.Text,
@@ -163,7 +163,7 @@ public sealed class ZoneEditorPage : Grid
 
         var (saved, refusal) = await _service.SaveEditAsync(
             staged,
-            creating: Editing is null,
+            create: Editing is null,
             Codes.Tokens.ToArray(),
             EffectiveFrom.SelectedDate ?? _service.Today,
             Reason.Text,
