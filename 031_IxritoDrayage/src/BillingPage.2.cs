@@ -30,8 +30,8 @@ public interface IPartyEditor
 /// </summary>
 public interface IPartyEditors
 {
-    Task<IPartyEditor> OrganizationAsync(string id, CancellationToken ct = default);
-    Task<IPartyEditor> ContactAsync(string id, CancellationToken ct = default);
+    Task<IPartyEditor> OrganizationAsync(string? id = null, CancellationToken ct = default);
+    Task<IPartyEditor> ContactAsync(string? id = null, CancellationToken ct = default);
 }
 
 /// <summary>

@@ -158,7 +158,7 @@ public sealed class BookingEditorPage : Grid
             { ["_lineId"] = b.Id, ["size"] = b.Size, ["containerNumber"] = b.Number }));
         // Charges resolve the container line they belong to from the loaded boxes, keyed by the
         // line id the container rows carry as _lineId.
-        _charges.Show(codes, own, movedAway, lineResolver: boxes.Select(b => (b.Id, b.Seq, b.Size, b.Number)).ToList());
+        _charges.Show(codes, own, movedAway, containerLines: boxes.Select(b => (b.Id, b.Seq, b.Size, b.Number)).ToList());
         ShowOrders(raised);
         // The refusal is set after Show so that showing the charges does not clear it.
         if (codeRefusal is not null) Charges.AddRefusal = codeRefusal;

@@ -45,6 +45,10 @@ internal sealed class BuildingFeatures : IMapFeatures
         StrokeWidth = 0.5f,
     };
 
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
+
     /// <summary>
     /// Below zoom 15 this returns an empty list without a backend call.
     /// </summary>

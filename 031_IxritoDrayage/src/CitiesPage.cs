@@ -218,8 +218,7 @@ public sealed class CitiesPage : Grid, ICollapseAware
         };
         picker.Rows.AddRange(city.Codes.Select(c =>
         {
-            var row = new PostalCodeRow(city.City.State, city.City.Name, c.PostalCode, c.HeldBy);
-            row.County = city.City.County;
+            var row = new PostalCodeRow(city.City.State, city.City.Name, c.PostalCode, c.HeldBy) { County = city.City.County };
             return row;
         }));
         picker.SetCodes(city.Codes.Select(c => c.PostalCode));

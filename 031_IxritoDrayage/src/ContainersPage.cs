@@ -1,6 +1,5 @@
 namespace Ixrito.Drayage;
 
-using System.ComponentModel;
 using System.Globalization;
 using Application;
 using Ixrito.Markup;

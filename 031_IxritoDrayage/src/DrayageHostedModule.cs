@@ -506,7 +506,7 @@ public sealed class DrayageHostedModule : IHostedModule
             id => RequeryAndFocus(contacts.RequeryAsync, () => contacts.Focus(id))));
 
         // The workspace bar's Booking shortcut: the editor with nothing loaded.
-        shell.NewBookingInvoked += () => bookings.RequestEditor();
+        shell.NewBookingInvoked += () => bookings.RequestEditor(null);
         // The requery and lookup run as tracked background work. The owner's editor opens once its
         // list has loaded, not when the charge is clicked.
         billing.EditRequested += charge => work.Track(OpenChargeOwner(charge));

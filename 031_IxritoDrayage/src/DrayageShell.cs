@@ -113,7 +113,7 @@ public sealed class DrayageShell : ModuleShell
     public DrayageShell(ShellDescription? description)
         : base(description is null
             ? Rail()
-            : RailFromDocument(description, NavigationDisplayMode.Compact, pane: true))
+            : RailFromDocument(description, NavigationDisplayMode.Compact, showModeToggle: true))
     {
         Description = description;
         // Only the code rail has an action row at index 0. A document rail uses -1 and carries its

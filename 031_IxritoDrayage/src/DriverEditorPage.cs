@@ -130,7 +130,7 @@ public sealed class DriverEditorPage : Grid {
         _filling = true;
         try {
             SetRows(Organization, organizations.Select(o => Row(o.Id, ("registeredName", o.Name))));
-            SetRows(Contact, people.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Title))));
+            SetRows(Contact, people.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Role))));
             SetRows(Domicile, places.Select(p => Row(p.Locode, ("locode", p.Locode), ("name", p.Name))));
             Form.Frame.LoadRecord(() => Fill(contact));
         } finally { _filling = false; }
@@ -203,7 +203,7 @@ public sealed class DriverEditorPage : Grid {
         // Read before SetRows replaces the rows, so the held contact can still be compared against
         // the new organization's people.
         var held = Contact.SelectedId;
-        SetRows(Contact, people.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Title))));
+        SetRows(Contact, people.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Role))));
         // The contact is cleared only when the new list lacks it; a contact shared by both
         // organizations stays selected and its reach lines stay as shown.
         if (held is not null && !people.Any(c => c.ContactId == held)) {

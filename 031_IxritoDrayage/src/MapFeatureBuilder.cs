@@ -138,6 +138,10 @@ sealed class RoadLayerFeatures : IMapFeatures
         this.dash = dash;
     }
 
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
+
     public async Task<IReadOnlyList<MapFeature>> FeaturesInAsync(GeoBounds viewport, double zoom, CancellationToken cancellationToken)
     {
         // Below the layer's zoom floor nothing is fetched, keeping dense road layers off wide
@@ -166,6 +170,10 @@ sealed class StateFeatures : IMapFeatures
     private readonly MapService service;
 
     public StateFeatures(MapService service) => this.service = service;
+
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
 
     public async Task<IReadOnlyList<MapFeature>> FeaturesInAsync(GeoBounds viewport, double zoom, CancellationToken cancellationToken)
     {
@@ -201,6 +209,10 @@ sealed class CountyFeatures : IMapFeatures
 
     public CountyFeatures(MapService service) => this.service = service;
 
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
+
     public async Task<IReadOnlyList<MapFeature>> FeaturesInAsync(GeoBounds viewport, double zoom, CancellationToken cancellationToken)
     {
         var rows = await this.service.CountiesAsync(MapFeatureBuilder.Viewport(viewport), (int)Math.Round(zoom), cancellationToken).ConfigureAwait(false);
@@ -234,6 +246,10 @@ sealed class ZoneCellFeatures : IMapFeatures
 
     /// <summary>Every held ZCTA and the zones holding it.</summary>
     public IReadOnlyDictionary<string, IReadOnlyList<ZoneHolding>> Holdings { get; set; }
+
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
 
     public async Task<IReadOnlyList<MapFeature>> FeaturesInAsync(GeoBounds viewport, double zoom, CancellationToken cancellationToken)
     {
@@ -285,6 +301,10 @@ sealed class PostalCodeFeatures : IMapFeatures
     private readonly MapService service;
 
     public PostalCodeFeatures(MapService service) => this.service = service;
+
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
 
     public async Task<IReadOnlyList<MapFeature>> FeaturesInAsync(GeoBounds viewport, double zoom, CancellationToken cancellationToken)
     {

@@ -445,7 +445,7 @@ public sealed class MapPage : Grid
 
     async Task LoadStreetAsync(GeoPoint at)
     {
-        var scene = await StreetSceneSource.LoadAsync(_service!, at).ConfigureAwait(false);
+        var scene = await StreetSceneSource.LoadAsync(_service!, at, CancellationToken.None).ConfigureAwait(false);
         await Ui!.SwitchTo();
         // The street view closed with this query in flight: nothing to hand it to.
         if (!IsStreetViewOpen) return;

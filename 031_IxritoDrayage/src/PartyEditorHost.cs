@@ -24,10 +24,10 @@ public sealed class NoPartyEditors : IPartyEditors
     /// <summary>One shared hook — it holds no state to conflict on.</summary>
     public static NoPartyEditors Instance { get; } = new();
 
-    public Task<IPartyEditor> OrganizationAsync(string id, CancellationToken ct = default)
+    public Task<IPartyEditor> OrganizationAsync(string? id = null, CancellationToken ct = default)
         => Task.FromException<IPartyEditor>(new PartyEditorsUnavailableException(Refusal));
 
-    public Task<IPartyEditor> ContactAsync(string id, CancellationToken ct = default)
+    public Task<IPartyEditor> ContactAsync(string? id = null, CancellationToken ct = default)
         => Task.FromException<IPartyEditor>(new PartyEditorsUnavailableException(Refusal));
 }
 

@@ -67,7 +67,7 @@ public sealed class PlacesPage : Grid, ICollapseAware
         // Terminals is read on every call, so a later assignment takes effect; locodes are
         // normalised before comparing, and unbound gives an empty list.
         _records = new PlaceRecords(Terminal: locode => Terminals?.Invoke()
-                                                            .Where(t => Place.NormaliseLocode(t.Terminal.PortLocode) == locode)
+                                                            .Where(t => Application.Place.NormaliseLocode(t.Terminal.PortLocode) == locode)
                                                             .ToList() ?? new List<TerminalRow>());
         View = new MainView(DrayageContracts.View("ports.view.json"), _records);
         // The message depends only on whether a service was given at construction; it is not

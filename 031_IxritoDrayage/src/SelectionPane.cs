@@ -115,7 +115,7 @@ public sealed class SelectionPane : Panel
         // Old facts whose name reappears in the new list are dropped, then the new list is
         // appended, so a replaced fact moves to the end instead of keeping its place.
         var merged = Facts.Facts
-            .Where(f => facts.All(n => n.Name != f.Name))
+            .Where(f => facts.All(n => n.Name != f.Label))
             .Concat(facts)
             .ToList();
 

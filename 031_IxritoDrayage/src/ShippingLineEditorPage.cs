@@ -122,10 +122,10 @@ public sealed class ShippingLineEditorPage : Grid
   {
     var organizations = await _service.OrganizationChoicesAsync(Editing?.Line.OrganizationId, ct).ConfigureAwait(false);
     var desk = Editing is null
-      ? System.Array.Empty<(string ContactId, string Name, string Title)>()
+      ? System.Array.Empty<(string ContactId, string Name, string Role)>()
       : await _service.DeskChoicesAsync(Editing.Line.OrganizationId, ct).ConfigureAwait(false);
     var reach = Editing is null
-      ? ("", "")
+      ? (ContactPhone: "", ContactEmail: "")
       : await _service.DeskReachAsync(Editing.Line.DeskContactId, ct).ConfigureAwait(false);
     var linked = Editing is null
       ? System.Array.Empty<LinkedTerminal>()
@@ -141,7 +141,7 @@ public sealed class ShippingLineEditorPage : Grid
     try
     {
       SetRows(Organization, organizations.Select(o => Row(o.Id, ("registeredName", o.Name))));
-      SetRows(Desk, desk.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Title))));
+      SetRows(Desk, desk.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Role))));
       Form.Frame.LoadRecord(() =>
       {
         Organization.SelectedId = Editing?.Line.OrganizationId;
@@ -238,7 +238,7 @@ public sealed class ShippingLineEditorPage : Grid
     var people = await _service.DeskChoicesAsync(id, ct).ConfigureAwait(false);
     await FrameSwitch.SwitchTo(Ui);
     var held = Desk.SelectedId;
-    SetRows(Desk, people.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Title))));
+    SetRows(Desk, people.Select(c => Row(c.ContactId, ("name", c.Name), ("title", c.Role))));
     // The desk selection is kept when the same contact is still offered; only a contact missing
     // from the new list is cleared together with its phone and email.
     if (held is not null && !people.Any(c => c.ContactId == held))

@@ -113,7 +113,7 @@ public sealed class TerminalEditorPage : Grid
             // ToDictionary throws if two ports share a locode. Lookups stay ordinal, matching the
             // rows.
             _portZones = ports.ToDictionary(p => p.Locode, p => p.TimeZone, StringComparer.Ordinal);
-            SetRows(GateContact, contacts.Select(c => Row(c.Id, ("name", c.Name), ("title", c.Title))));
+            SetRows(GateContact, contacts.Select(c => Row(c.Id, ("name", c.Name), ("title", c.Role))));
 
             // Rows must be in place before Fill so that the stored ids can find their rows.
             Form.Frame.LoadRecord(() => Fill(Editing, phone));
@@ -142,7 +142,7 @@ public sealed class TerminalEditorPage : Grid
         // The selection is taken before the rows are swapped. After SetRows it may no longer match
         // any row.
         var held = GateContact.SelectedId;
-        SetRows(GateContact, contacts.Select(c => Row(c.Id, ("name", c.Name), ("title", c.Title))));
+        SetRows(GateContact, contacts.Select(c => Row(c.Id, ("name", c.Name), ("title", c.Role))));
         // The contact and its phone are cleared only when the new list lacks it. A contact the new
         // operator still lists is kept.
         if (held is not null && !contacts.Any(c => c.Id == held))

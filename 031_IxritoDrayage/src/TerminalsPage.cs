@@ -83,7 +83,7 @@ public sealed class TerminalsPage : Grid, ICollapseAware
 
     public MainViewFrame Frame => View.Frame;
 
-    public Ixrito.Markup.DataGrid Grid => View.List;
+    public Ixrito.DataGrid Grid => View.List;
 
     public FilterStrip Strip => View.Strip;
 

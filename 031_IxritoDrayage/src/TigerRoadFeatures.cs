@@ -60,6 +60,10 @@ internal sealed class TigerRoadFeatures : IMapFeatures
         _ => 15,
     };
 
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
+
     public async Task<IReadOnlyList<MapFeature>> FeaturesInAsync(GeoBounds viewport, double zoom, CancellationToken cancellationToken)
     {
         // The floor is checked before the backend call, so a zoom below it costs no request. At

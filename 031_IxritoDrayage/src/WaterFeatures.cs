@@ -29,6 +29,10 @@ internal sealed class WaterFeatures : IMapFeatures
         StrokeWidth = 0f,
     };
 
+    /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+    public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+        FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
+
     /// <summary>
     /// Returns an empty list, with no backend call, below zoom 9.
     /// </summary>

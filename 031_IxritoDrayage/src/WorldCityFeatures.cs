@@ -42,6 +42,10 @@ internal sealed class WorldCityFeatures : IMapFeatures
   /// <summary>The record a feature was drawn from, for showing it on a tap.</summary>
   public ServiceAreaCity? Drawn(string placeGeoid) => _drawn.GetValueOrDefault(placeGeoid);
 
+  /// <summary>The same features, for a caller that cannot wait: the backend read is awaited here.</summary>
+  public IReadOnlyList<MapFeature> FeaturesIn(GeoBounds viewport, double zoom) =>
+    FeaturesInAsync(viewport, zoom, CancellationToken.None).GetAwaiter().GetResult();
+
   public async Task<IReadOnlyList<MapFeature>> FeaturesInAsync(GeoBounds viewport, double zoom, CancellationToken cancellationToken)
   {
     // Below the minimum zoom no query runs at all, so zoomed-out maps cost nothing.
