@@ -208,7 +208,7 @@ public sealed class ContainerEditorPage : Grid
         await FrameSwitch.SwitchTo(Ui);
         // A refused save keeps the page open with the reason on the strip; only a stored save
         // closes it with true.
-        if (!saved.Stored)
+        if (saved.Container is null)
         {
             Refusal = saved.Refusal;
             // A refusal with no reason still clears the rule text to empty.
