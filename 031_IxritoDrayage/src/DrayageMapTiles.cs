@@ -17,7 +17,7 @@ public sealed record DrayageMapTiles(
 	/// <summary>
 	/// No aerial layer and no tile cache.
 	/// </summary>
-	public static DrayageMapTiles None { get; } = new(null);
+	public static DrayageMapTiles None { get; } = new(Aerials: null);
 
 	/// <summary>
 	/// Default tile-cache subdirectory name relative to the backplane's data
