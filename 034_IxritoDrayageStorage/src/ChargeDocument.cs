@@ -31,7 +31,7 @@ public sealed class ChargeDocument
     /// Provenance is stored and returned as plain text with no parsing, so any value round-trips
     /// unchanged.
     /// </summary>
-    [BsonElement("provenance")] public string Provenance { get; set; } = nameof(ChargeProvenance.Unrated);
+    [BsonElement("provenance")] public string Provenance { get; set; } = ChargeRating.UnratedPrefix;
     [BsonElement("movedFrom")] public string? MovedFrom { get; set; }
     [BsonElement("description")] public string Description { get; set; } = "";
     /// <summary>

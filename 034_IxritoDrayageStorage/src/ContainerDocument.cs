@@ -55,6 +55,16 @@ public sealed class ContainerDocument
             Day(OutGatedOn), Day(ReturnBy));
     }
 
+    /// <summary>
+    /// The whole document a save writes, stamped with the save time as its change time.
+    /// </summary>
+    public static ContainerDocument AsReplacement(Container c, DateTime savedAt)
+    {
+        var document = From(c);
+        document.ChangedAt = savedAt;
+        return document;
+    }
+
     public static ContainerDocument From(Container c) => new()
     {
         Id = c.Num,

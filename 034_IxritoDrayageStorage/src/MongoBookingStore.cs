@@ -57,7 +57,7 @@ public sealed class BookingDocument
         Eta: Eta is not null && DateOnly.TryParseExact(Eta, "yyyy-MM-dd", out var eta) ? eta : null,
         Status: Enum.TryParse<BookingStatus>(Status, out var status) ? status : BookingStatus.Booked,
         ChangedAt: ChangedAt is { } c ? new DateTimeOffset(DateTime.SpecifyKind(c, DateTimeKind.Utc)) : null,
-        PartyList: Parties.Select(p => new RecordParty(p.Role, p.OrganizationId, p.ContactId)).ToList());
+        Parties: Parties.Select(p => new RecordParty(p.Role, p.OrganizationId, p.ContactId)).ToList());
 
     public static BookingDocument From(Booking b) => new()
     {
@@ -132,13 +132,15 @@ public sealed class MongoBookingStore : IBookingStore
         if (create)
         {
             try { await Bookings.InsertOneAsync(document, cancellationToken: ct).ConfigureAwait(false); return; }
-            catch (MongoWriteException ex)
+            catch (MongoWriteException)
             {
-                // A concurrent/repeated convert of the same quote: the stored booking for this quote is the answer.
-                if (await ByQuoteAsync(booking.FromQuoteRef!, ct).ConfigureAwait(false) is { } existing) return;
+                // A concurrent/repeated convert of the same quote: the stored booking for this quote is the
+                // answer, which the caller reads back.
+                if (await ByQuoteAsync(booking.FromQuoteRef!, ct).ConfigureAwait(false) is not null)
+                    throw new QuoteAlreadyBookedException();
                 // Reached when the duplicate is not explained by an existing booking for the same
                 // quote, for example a taken reference.
-                throw new DrayageConflictException($"Booking {booking.Ref} conflicts with an existing one", ex);
+                throw new BookingRefTakenException();
             }
         }
         // Whole-document replace: fields absent from the domain object are dropped from the stored

@@ -47,7 +47,14 @@ public sealed class MongoContainerStore : IContainerStore
         {
             // The number is the _id, so inserting one that already exists fails on the unique key
             // rather than overwriting.
-            await c.InsertOneAsync(doc, cancellationToken: ct).ConfigureAwait(false);
+            try
+            {
+                await c.InsertOneAsync(doc, cancellationToken: ct).ConfigureAwait(false);
+            }
+            catch (MongoWriteException e) when (e.WriteError.Category == ServerErrorCategory.DuplicateKey)
+            {
+                throw new ContainerNumTakenException();
+            }
             return;
         }
         var result = await c.ReplaceOneAsync(x => x.Id == container.Num, doc, cancellationToken: ct).ConfigureAwait(false);
@@ -104,7 +111,14 @@ public sealed class MongoEquipmentStore : IEquipmentStore
         var u = Units;
         if (create)
         {
-            await u.InsertOneAsync(EquipmentDocument.From(unit), cancellationToken: ct).ConfigureAwait(false);
+            try
+            {
+                await u.InsertOneAsync(EquipmentDocument.From(unit), cancellationToken: ct).ConfigureAwait(false);
+            }
+            catch (MongoWriteException e) when (e.WriteError.Category == ServerErrorCategory.DuplicateKey)
+            {
+                throw new EquipmentNumTakenException();
+            }
             return;
         }
         // Same rules as containers: no upsert, and only a missing unit throws. Unlike containers,

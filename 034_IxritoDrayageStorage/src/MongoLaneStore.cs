@@ -85,28 +85,32 @@ public sealed class MongoLaneStore : ILaneStore
     public async Task SaveAsync(Lane lane, bool create, CancellationToken ct = default)
     {
         var document = LaneDocument.From(lane);
-        ReplaceOneResult result;
+        ReplaceOneResult? result = null;
         try
         {
-            result = await Lanes.ReplaceOneAsync(l => l.Id == document.Id,
-                document,
-                new ReplaceOptions { IsUpsert = create },
-                ct).ConfigureAwait(false);
+            // A create inserts, so a code already on file collides on _id rather than being
+            // overwritten.
+            if (create)
+                await Lanes.InsertOneAsync(document, cancellationToken: ct).ConfigureAwait(false);
+            else
+                result = await Lanes.ReplaceOneAsync(l => l.Id == document.Id,
+                    document,
+                    cancellationToken: ct).ConfigureAwait(false);
         }
         catch (MongoWriteException failure) when (failure.WriteError?.Category ==
                                                   ServerErrorCategory.DuplicateKey)
         {
             // The lookup by code runs only after the write failed, so it sees the lane that
-            // already held the code, if any.
-            throw new DuplicateTargetException(
-                $"Lane {document.Id} conflicts with an existing lane.",
-                Conflict(failure.WriteError?.Details, await GetAsync(document.Id, ct)
+            // already held the code, if any. An edit replaces by its own code, so only a create
+            // can collide on it.
+            throw new LaneConflictException(
+                Conflict(failure.WriteError?.Details, create && await GetAsync(document.Id, ct)
                     .ConfigureAwait(false) is not null));
         }
 
-        // An update of an unknown code matches nothing and becomes KeyNotFoundException; an upsert
+        // An update of an unknown code matches nothing and becomes KeyNotFoundException; an insert
         // never reaches this.
-        if (!create && result.MatchedCount == 0)
+        if (result is { MatchedCount: 0 })
             throw new KeyNotFoundException($"Lane {document.Id} does not exist.");
     }
 

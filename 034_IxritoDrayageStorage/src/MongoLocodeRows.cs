@@ -64,9 +64,9 @@ internal sealed class MongoLocodeRows : ILocodeRows
         // Any other kind adds no function filter and lists all rows.
         var function = row.Kind switch
         {
-            LocodeKind.Port => "port",
-            LocodeKind.Rail => "rail",
-            LocodeKind.Multimodal => "multimodal",
+            LocodeKind.Seaports => "port",
+            LocodeKind.RailTerminals => "rail",
+            LocodeKind.InlandDepots => "multimodal",
             _ => null,
         };
         if (function is not null)

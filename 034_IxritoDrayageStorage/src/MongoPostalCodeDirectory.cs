@@ -48,7 +48,7 @@ internal sealed class MongoPostalCodeDirectory : IPostalCodeDirectory
         // codes keep digit order.
         return [.. rows.OrderBy(g => g.City, StringComparer.OrdinalIgnoreCase).Select(g => new PostalCity(
             Country: g.Country,
-            StateCode: st,
+            State: st,
             City: g.City,
             PlaceGeoid: g.PlaceGeoid,
             Codes: [.. g.Codes.Order(StringComparer.Ordinal)],

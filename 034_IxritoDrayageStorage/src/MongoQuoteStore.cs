@@ -107,7 +107,14 @@ public sealed class MongoQuoteStore : IQuoteStore
         {
             // Insert, not upsert: colliding with an existing Q-000123 must fail rather than silently
             // overwrite the customer's record.
-            await Quotes.InsertOneAsync(doc, cancellationToken: ct).ConfigureAwait(false);
+            try
+            {
+                await Quotes.InsertOneAsync(doc, cancellationToken: ct).ConfigureAwait(false);
+            }
+            catch (MongoWriteException e) when (e.WriteError.Category == ServerErrorCategory.DuplicateKey)
+            {
+                throw new QuoteRefTakenException();
+            }
             return;
         }
         // An update that finds no record inserts it, so saving a quote deleted meanwhile brings it

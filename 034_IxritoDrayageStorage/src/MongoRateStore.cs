@@ -59,12 +59,11 @@ public sealed class MongoRateStore : IRateStore
                 await Rates.InsertOneAsync(document, cancellationToken: ct).ConfigureAwait(false);
                 return;
             }
-            // A different charge at the same stops got the same key as one already on file.
+            // The id is already on file: the route index is only ever dropped, so the key that
+            // collides is the rate's own reference.
             catch (MongoWriteException e) when (e.WriteError.Category == ServerErrorCategory.DuplicateKey)
             {
-                // The duplicate comes from the unique route index; this assumes origin and
-                // destination are set, as the route key needs both.
-                throw new ArgumentException($"{rate.Origin!.Key} to {rate.Destination!.Key} already has this charge.");
+                throw new RateIdTakenException(rate.Id);
             }
         }
 

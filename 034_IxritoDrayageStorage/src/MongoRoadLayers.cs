@@ -257,7 +257,7 @@ internal static class RoadLayerMapping
         // null for this source.
         return new WeighStation(
             row.Geometry.Id,
-            WeighStationKind.Wim,
+            WeighStationKind.WeighInMotion,
             id is null ? null : "WIM " + id,
             null,
             null,

@@ -60,11 +60,11 @@ public sealed class MongoShippingLineStore : IShippingLineStore
                 // The id probe runs only when the error details lack a key pattern; Conflict
                 // prefers the index named in the details.
                 var conflict = Conflict(ex.WriteError.Details,
-                    idTaken: await GetAsync(line.Id, ct).ConfigureAwait(false) is not null);
-                if (conflict is ShippingLineConflict.Identity) throw new DuplicateShippingLineIdentityException();
+                    idTaken: await GetAsync(line.OrganizationId, ct).ConfigureAwait(false) is not null);
+                if (conflict is ShippingLineConflict.Organization) throw new ShippingLineConflictException(ShippingLineConflict.Organization);
                 // Any other write failure on insert is also reported as a SCAC duplicate, because
                 // Conflict has only the two outcomes.
-                throw new DuplicateShippingLineScacException(line.Scac);
+                throw new ShippingLineConflictException(ShippingLineConflict.Scac);
             }
         }
 
@@ -73,12 +73,12 @@ public sealed class MongoShippingLineStore : IShippingLineStore
         {
             // Matching on id keeps one line per org. A duplicate key here can only come from the
             // SCAC index, since the id matches the filter.
-            await Lines.ReplaceOneAsync(l => l.Id == line.Id, doc, new ReplaceOptions { IsUpsert = true }, ct)
+            await Lines.ReplaceOneAsync(l => l.Id == line.OrganizationId, doc, new ReplaceOptions { IsUpsert = true }, ct)
                 .ConfigureAwait(false);
         }
         catch (MongoWriteException ex) when (ex.WriteError.Category == ServerErrorCategory.DuplicateKey)
         {
-            throw new DuplicateShippingLineScacException(line.Scac);
+            throw new ShippingLineConflictException(ShippingLineConflict.Scac);
         }
     }
 
@@ -98,10 +98,10 @@ public sealed class MongoShippingLineStore : IShippingLineStore
         if (details is not null && details.TryGetValue("keyPattern", out var pattern) && pattern is MongoDB.Bson.BsonDocument keys)
         {
             if (keys.Contains("scac")) return ShippingLineConflict.Scac;
-            if (keys.Contains("_id")) return ShippingLineConflict.Identity;
+            if (keys.Contains("_id")) return ShippingLineConflict.Organization;
         }
 
-        return idTaken ? ShippingLineConflict.Identity : ShippingLineConflict.Scac;
+        return idTaken ? ShippingLineConflict.Organization : ShippingLineConflict.Scac;
     }
 
     /// <summary>Ensures the unique SCAC index — network-wide SCAC uniqueness in the database, not just

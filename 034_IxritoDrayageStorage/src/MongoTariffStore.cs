@@ -78,9 +78,15 @@ public sealed class MongoTariffStore : ITariffStore
 
         if (create)
         {
-            // A duplicate id surfaces as the driver's write exception, unlike rates which map it
-            // to ArgumentException.
-            await Tariffs.InsertOneAsync(document, cancellationToken: ct).ConfigureAwait(false);
+            // A duplicate id is the taken reference, which the service retries with the next one.
+            try
+            {
+                await Tariffs.InsertOneAsync(document, cancellationToken: ct).ConfigureAwait(false);
+            }
+            catch (MongoWriteException e) when (e.WriteError.Category == ServerErrorCategory.DuplicateKey)
+            {
+                throw new TariffIdTakenException(tariff.Id);
+            }
             return;
         }
 

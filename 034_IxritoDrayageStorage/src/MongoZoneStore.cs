@@ -165,6 +165,23 @@ public sealed class MongoZoneStore : IZoneStore
         return ZoneService.Format(next["n"].ToInt64());
     }
 
+    /// <summary>
+    /// Writes the fallback zone when the registry lacks it; an existing one is never touched.
+    /// Returns how many zones it wrote, so a rerun reports zero.
+    /// </summary>
+    public async Task<int> AddFallbackAsync(CancellationToken ct = default)
+    {
+        var fallback = ZoneDocument.From(ZoneService.Fallback);
+        var result = await Zones.UpdateOneAsync(
+            z => z.Id == fallback.Id,
+            Builders<ZoneDocument>.Update
+                .SetOnInsert(z => z.Name, fallback.Name)
+                .SetOnInsert(z => z.Kind, fallback.Kind)
+                .SetOnInsert(z => z.Basis, fallback.Basis),
+            new UpdateOptions { IsUpsert = true }, ct).ConfigureAwait(false);
+        return result.UpsertedId is null ? 0 : 1;
+    }
+
     public async Task<IReadOnlyList<ZoneMembership>> MembershipsAsync(CancellationToken ct = default)
     {
         var documents = await Postal.Find(FilterDefinition<ZoneMembershipDocument>.Empty).ToListAsync(ct).ConfigureAwait(false);

@@ -107,7 +107,14 @@ public sealed class MongoOrderStore : IOrderStore
         var document = OrderDocument.From(order);
         // create inserts and fails on an existing reference; otherwise the whole document is
         // replaced, and a missing reference replaces nothing without error.
-        if (create) await Orders.InsertOneAsync(document, cancellationToken: ct).ConfigureAwait(false);
+        if (create)
+        {
+            try { await Orders.InsertOneAsync(document, cancellationToken: ct).ConfigureAwait(false); }
+            catch (MongoWriteException e) when (e.WriteError.Category == ServerErrorCategory.DuplicateKey)
+            {
+                throw new OrderRefTakenException();
+            }
+        }
         else
         {
             await Orders.ReplaceOneAsync(o => o.Id == order.Ref, document, cancellationToken: ct)

@@ -6,35 +6,6 @@ using Ixrito.Persistence;
 
 namespace Ixrito.Drayage.Storage;
 
-/// <summary>
-/// Unknown stored fields are skipped when reading, so documents carrying extra fields still load.
-/// </summary>
-[BsonIgnoreExtraElements]
-public sealed class DriverDocument
-{
-    // The organization id is unique, so it doubles as Mongo's `_id`.
-    [BsonId] public string Id { get; set; } = "";
-    [BsonElement("employed")] public bool Employed { get; set; }
-    [BsonElement("ownChassis")] public bool OwnChassis { get; set; }
-    [BsonElement("roll")] public bool RollAuthorized { get; set; }
-    [BsonElement("localOnly")] public bool LocalChassis { get; set; }
-    [BsonElement("port")] public bool PortAccess { get; set; }
-    [BsonElement("band")] public string? Band { get; set; }
-
-    public DrayageDriver ToDomain() => new(Id, Employed, OwnChassis, RollAuthorized, LocalChassis, PortAccess, Band);
-
-    public static DriverDocument From(DrayageDriver driver) => new()
-    {
-        Id = driver.Id,
-        Employed = driver.Employed,
-        OwnChassis = driver.OwnChassis,
-        RollAuthorized = driver.RollAuthorized,
-        LocalChassis = driver.LocalChassis,
-        PortAccess = driver.PortAccess,
-        Band = driver.Band,
-    };
-}
-
 /// <summary>MongoDB-backed driver state, keyed by organization id.</summary>
 public sealed class MongoDriverStore : IDriverStore
 {
@@ -80,7 +51,7 @@ public sealed class MongoDriverStore : IDriverStore
     /// </summary>
     public Task SaveAsync(DrayageDriver driver, bool create, CancellationToken ct = default)
         => Drivers.ReplaceOneAsync(
-            d => d.Id == driver.Id,
+            d => d.Id == driver.OrganizationId,
             DriverDocument.From(driver),
             new ReplaceOptions { IsUpsert = create },
             ct);
