@@ -1,6 +1,5 @@
 namespace Ixrito.Drayage;
 
-using System.ComponentModel;
 using System.Globalization;
 using Application;
 using Ixrito.Markup;
@@ -401,7 +400,7 @@ public sealed class ContainersPage : Grid, ICollapseAware
         }
 
         // With nothing to say, this clears whatever notice the last render left.
-        Frame.ShowNotice();
+        Frame.ShowNotice(null, null);
     }
 
     /// <summary>A sum of money, written the same way everywhere it is shown.</summary>

@@ -29,7 +29,7 @@ public sealed class InvoiceEditorPage : Grid
         "Adding an organization from here arrives with the loader's add dialog. Create it under Organizations meanwhile.";
 
     /// Frame's marshalled collaborators.
-    public Ixrito.Markup.FrameDispatcher? Ui { get; set; }
+    public FrameDispatcher? Ui { get; set; }
     public event Action<bool>? Closed;
     public event Action<Task>? Working;
 
@@ -56,7 +56,7 @@ public sealed class InvoiceEditorPage : Grid
         _today = today;
         Editing = invoice;
 
-        Form = RecordForm.Build(AccountingContracts.Form("invoices.form.json"), creating: invoice is null);
+        Form = RecordForm.Build(AccountingContracts.Form("invoices.form.json"), create: invoice is null);
         Form.Frame.RecordNoun = "invoice";
         Form.Frame.ShowHeader(
             invoice is null ? "New invoice" : $"{invoice.Number} · {invoice.CustomerLabel}",
@@ -149,7 +149,7 @@ public sealed class InvoiceEditorPage : Grid
     {
         var customers = await _invoices.CustomerChoicesAsync(ct).ConfigureAwait(false);
         // Retired charge codes are dropped, so the charge-code column only offers current ones.
-        var codes = (await _chargeCodes.RosterAsync(ct: ct).ConfigureAwait(false)).Where(c => !c.IsRetired).ToList();
+        var codes = (await _chargeCodes.RosterAsync("", ct).ConfigureAwait(false)).Where(c => !c.IsRetired).ToList();
         var detail = Editing is null ? null : await _invoices.OpenAsync(Editing.Number, ct).ConfigureAwait(false);
         // The three reads run off the UI context; everything from here touches controls, so it
         // must come after the switch back.
@@ -188,7 +188,7 @@ public sealed class InvoiceEditorPage : Grid
         if (outcome.Refusal is { } refusal)
         {
             Refusal = refusal;
-            Form.Frame.ShowSaveRule(refusal, show: true);
+            Form.Frame.ShowSaveRule(refusal, canSave: true);
             return;
         }
         Refusal = null;
