@@ -2,6 +2,8 @@ using Ixrito.Application;
 
 namespace Ixrito.Drayage.Storage;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// Bbox-filtered reads of the <c>pl_raw_roads</c> collections (one collection per country).
 /// </summary>

@@ -5,6 +5,8 @@ using MongoDB.Bson;
 
 namespace Ixrito.Drayage.Storage;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// One class where six layer contracts are implemented: bridge clearance, hazmat routing,
 /// truck network, rail crossings, truck parking, and weigh and enforcement stations, whose two

@@ -4,6 +4,8 @@ using MongoDB.Bson;
 
 namespace Ixrito.Drayage.Storage;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// A road feature on disk is a geometry and a properties document, and the tile store hands
 /// back both: the shared geometry record and the properties JSON. Parse the JSON once per
