@@ -4,6 +4,9 @@ public enum ChatAccountEditorMode
 {
     Edit,
     Create,
+
+    /// <summary>The same as <see cref="Create"/>.</summary>
+    Add = Create,
 }
 
 public enum ChatAgentAction
@@ -12,6 +15,9 @@ public enum ChatAgentAction
     Duplicate,
     Delete,
     ToggleEnabled,
+
+    /// <summary>Start a chat with the agent.</summary>
+    Run,
 }
 
 public enum ChatAgentEditorTab
@@ -29,6 +35,9 @@ public enum ChatRunOutcome
     Done,
     Stopped,
     Failed,
+
+    /// <summary>The same as <see cref="Done"/>.</summary>
+    Succeeded = Done,
 }
 
 public enum ChatSettingsCategory
@@ -40,6 +49,15 @@ public enum ChatSettingsCategory
     Skills,
     DataSync,
     Advanced,
+
+    /// <summary>The same as <see cref="AgentsTools"/>.</summary>
+    Agent = AgentsTools,
+
+    /// <summary>The same as <see cref="AgentsTools"/>.</summary>
+    Tools = AgentsTools,
+
+    /// <summary>The same as <see cref="AgentsTools"/>: runners are picked per agent there.</summary>
+    Runner = AgentsTools,
 }
 
 /// <summary>
@@ -54,6 +72,9 @@ public enum DictationState
     Idle,
     Listening,
     Transcribing,
+
+    /// <summary>The same as <see cref="Listening"/>.</summary>
+    Recording = Listening,
 }
 
 /// <summary>
@@ -132,6 +153,21 @@ public enum WorkflowTraceKind
     StepCompleted,
     StepFailed,
     Note,
+
+    /// <summary>The same as <see cref="StepStarted"/>.</summary>
+    InvokeStart = StepStarted,
+
+    /// <summary>The same as <see cref="StepCompleted"/>.</summary>
+    InvokeEnd = StepCompleted,
+
+    /// <summary>The same as <see cref="StepFailed"/>.</summary>
+    Failed = StepFailed,
+
+    /// <summary>The same as <see cref="Note"/>: a step waiting on the user.</summary>
+    Waiting = Note,
+
+    /// <summary>The same as <see cref="Note"/>: a line of the run's text.</summary>
+    Status = Note,
 }
 
 /// <summary>The tone of an event, named rather than hue-specific so Theme can map it to a status hue later
@@ -142,6 +178,18 @@ public enum WorkflowEventTone
     Routing,
     Approval,
     Completion,
+
+    /// <summary>The same as <see cref="Step"/>.</summary>
+    Normal = Step,
+
+    /// <summary>The same as <see cref="Routing"/>: a decision the run took.</summary>
+    Info = Routing,
+
+    /// <summary>The same as <see cref="Completion"/>.</summary>
+    Ok = Completion,
+
+    /// <summary>The same as <see cref="Approval"/>: a failure or a question waiting on the user.</summary>
+    Err = Approval,
 }
 
 /// <summary>The kind of one step in a workflow (docs/design/business-workflow.md §3).</summary>
@@ -171,6 +219,9 @@ public enum WorkflowRunState
     Done,
     Failed,
     Skipped,
+
+    /// <summary>The same as <see cref="Done"/>.</summary>
+    Completed = Done,
 }
 
 /// <summary>The kind of one thing a user did to the canvas (docs/design/business-workflow.md §8b.5).</summary>

@@ -242,7 +242,7 @@ public sealed class SkillFileRow : Panel
     private readonly Label _note = new() { FontSize = 10.5f };
     private readonly bool _isScript;
 
-    public SkillFileRow(string relativePath, bool isScript)
+    public SkillFileRow(string relativePath, bool isScript = false)
     {
         _isScript = isScript;
         _glyph = new Icon { Glyph = isScript ? IconGlyph.Code : IconGlyph.File };

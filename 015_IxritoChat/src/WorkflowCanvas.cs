@@ -156,7 +156,7 @@ public sealed partial class WorkflowCanvas : ZoomPanSurface
     {
         // Reverse order matches draw order, so the node drawn on top wins a hit where nodes
         // overlap.
-        foreach (WorkflowGraphNode node in Graph.Nodes.Reverse())
+        foreach (WorkflowGraphNode node in Enumerable.Reverse(Graph.Nodes))
         {
             SKRect rect = WorkflowGraph.RectOf(node);
             // Out ports are tested before In ports, so where the two overlap a press starts a
@@ -178,7 +178,7 @@ public sealed partial class WorkflowCanvas : ZoomPanSurface
     }
 
     /// <summary>The node under <paramref name="graph"/>'s point — topmost node first (later in the list draws on top).</summary>
-    public WorkflowGraphNode? NodeAt(SKPoint graph) => Graph.Nodes.Reverse().FirstOrDefault(n => WorkflowGraph.RectOf(n).Contains(graph.X, graph.Y));
+    public WorkflowGraphNode? NodeAt(SKPoint graph) => Enumerable.Reverse(Graph.Nodes).FirstOrDefault(n => WorkflowGraph.RectOf(n).Contains(graph.X, graph.Y));
 
     /// <summary>The edge whose polyline passes near <paramref name="graph"/>'s point.</summary>
     public WorkflowGraphEdge? EdgeAt(SKPoint graph) => Graph.Edges.FirstOrDefault(e => WorkflowNodeMetrics.EdgeHit(Polyline(e), graph, Zoom));

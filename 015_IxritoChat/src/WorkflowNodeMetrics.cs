@@ -181,6 +181,29 @@ public static class WorkflowNodeMetrics
         return closest;
     }
 
+    /// <summary>The point halfway along <paramref name="polyline"/>'s length — where an edge's condition
+    /// chip sits. An empty polyline yields the default point; a one-point polyline, that point.</summary>
+    public static SKPoint PolylineMidpoint(ReadOnlySpan<SKPoint> polyline)
+    {
+        if (polyline.Length == 0) return default;
+        if (polyline.Length == 1) return polyline[0];
+        var total = 0f;
+        for (var i = 0; i < polyline.Length - 1; i++) total += SKPoint.Distance(polyline[i], polyline[i + 1]);
+        var half = total / 2;
+        for (var i = 0; i < polyline.Length - 1; i++)
+        {
+            var length = SKPoint.Distance(polyline[i], polyline[i + 1]);
+            if (length >= half && length > 1e-6f)
+            {
+                var t = half / length;
+                return new SKPoint(polyline[i].X + (polyline[i + 1].X - polyline[i].X) * t,
+                    polyline[i].Y + (polyline[i + 1].Y - polyline[i].Y) * t);
+            }
+            half -= length;
+        }
+        return polyline[^1];
+    }
+
     /// <summary>Arrowhead placement: the true endpoint (last polyline point) plus the unit tangent
     /// <c>(dx, dy)</c> across the LAST segment. A degenerate last segment yields <c>(1, 0)</c>; a polyline of
     /// fewer than two points yields its only point (or the default point) with <c>(1, 0)</c>.</summary>
