@@ -9,4 +9,7 @@ public enum AlertSeverity
     Error,
     Warning,
     Info,
+
+    /// <summary>The Alerts screen's name for <see cref="Error"/>.</summary>
+    Critical = Error,
 }

@@ -1,5 +1,3 @@
-using Ixrito.DataFactory.Domain;
-
 namespace Ixrito.DataFactory.Application.Datasets;
 
 /// <summary>

@@ -13,6 +13,9 @@ public enum Freshness
 
     /// <summary>Past two days, or never written at all. The "feed is late" state.</summary>
     Stale,
+
+    /// <summary>The storage's name for <see cref="Stale"/>.</summary>
+    Critical = Stale,
 }
 
 /// <summary>Which datasets to show.</summary>

@@ -19,6 +19,6 @@ public interface ILinkedServiceStore
     /// <summary>
     /// Record the result of a connection test against the saved definition and log it.
     /// </summary>
-    Task RecordTestAsync(string id, ServiceHealth health, string reason, DateTimeOffset at,
+    Task RecordTestAsync(string id, ServiceHealth health, string? reason, DateTimeOffset at,
                          CancellationToken ct = default);
 }

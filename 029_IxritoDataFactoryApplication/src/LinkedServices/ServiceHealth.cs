@@ -9,4 +9,7 @@ public enum ServiceHealth
     Reachable,
     Unreachable,
     Untested,
+
+    /// <summary>The name the module's service counts use for <see cref="Reachable"/>.</summary>
+    Healthy = Reachable,
 }

@@ -1,8 +1,6 @@
 namespace Ixrito.DataFactory.Application.Monitoring;
 
 using Ixrito.DataFactory.Application.Alerts;
-using Ixrito.DataFactory.Application.Catalog;
-using Ixrito.DataFactory.Domain.Orchestration;
 
 /// <summary>
 /// Merges run starts, run outcomes and alerts into one list, newest first, capped at Take entries.

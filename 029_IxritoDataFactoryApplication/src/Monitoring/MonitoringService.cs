@@ -60,14 +60,14 @@ public sealed class MonitoringService(IMonitoringStore store, IAlertStore alerts
         var yesterday = (await store.RunsAsync(ct).ConfigureAwait(false))
             .Where(r => r.Started.Date == clock.Date).ToArray();
 
-        // ExecutionsYesterday holds the clock's own day here, not the day before; RunsWithErrors
+        // RunsToday holds the clock's own day here, not the day before; Failures
         // counts only Failed runs, so cancelled runs are excluded.
         return new MonitoringStrip(
-            ExecutionsYesterday: yesterday.Length,
-            ProcessedDataRows: yesterday.Sum(r => r.RowsMoved),
-            ServicesRunning: servicesReachable,
+            RunsToday: yesterday.Length,
+            RowsMoved: yesterday.Sum(r => r.RowsMoved),
+            ServicesReachable: servicesReachable,
             ServicesTotal: servicesTotal,
-            RunsWithErrors: yesterday.Count(r => r.State == RunState.Failed));
+            Failures: yesterday.Count(r => r.State == RunState.Failed));
     }
 
     /// <summary>The runs that happened after the workspace clock — the watch follow's cadence (contract §2/§9):

@@ -1,3 +1,5 @@
+using Ixrito.DataFactory.Application.Builder;
+
 namespace Ixrito.DataFactory.Application.Monitoring;
 
 /// <summary>The activity runtime is not in the system — so it runs nothing. The executor reports

@@ -1,7 +1,5 @@
 namespace Ixrito.DataFactory.Application.Notebooks;
 
-using Ixrito.DataFactory.Domain.Notebooks;
-
 /// <summary>
 /// Thin application layer over INotebookStore: opening and connection listing pass straight
 /// through, while snippet grouping and the folder tree are shaped here.

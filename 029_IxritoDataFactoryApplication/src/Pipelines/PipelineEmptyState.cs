@@ -11,4 +11,7 @@ public enum PipelineEmptyState
 
     /// <summary>There are pipelines but search or status filtered every one of them out.</summary>
     NoMatch,
+
+    /// <summary>The same state under the name <see cref="PipelineService"/> uses.</summary>
+    NoMatches = NoMatch,
 }

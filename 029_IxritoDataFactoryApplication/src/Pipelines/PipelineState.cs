@@ -12,4 +12,8 @@ public enum PipelineState
     Running,
     Failed,
     Paused,
+
+    /// <summary>The names the pipeline list's state column uses for the same states.</summary>
+    Failing = Failed,
+    Enabled = Succeeded,
 }

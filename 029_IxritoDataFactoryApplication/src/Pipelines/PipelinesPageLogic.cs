@@ -3,8 +3,6 @@ using Ixrito.DataFactory.Application.Pipelines;
 
 namespace Ixrito.DataFactory.Application.Pipelines;
 
-public enum PipelineEmptyState { None, NoPipelines, NoMatch }
-public enum PipelineStateFilter { All, Draft, Enabled, Paused, Error }
 
 public sealed record PipelineFilter(
     PipelineStateFilter State = PipelineStateFilter.All,

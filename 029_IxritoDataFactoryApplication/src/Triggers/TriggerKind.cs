@@ -13,4 +13,7 @@ public enum TriggerKind
     ChangeFeed,
 
     Manual,
+
+    /// <summary>The Triggers screen's name for <see cref="ChangeFeed"/>.</summary>
+    Event = ChangeFeed,
 }
