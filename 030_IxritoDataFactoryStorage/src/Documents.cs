@@ -122,7 +122,7 @@ public sealed class DatasetDocument
 
     /// <summary>
     /// Freshness judged against the dataset's declared cadence (in CadenceTicks):
-    /// within the cadence is fresh, within two cadences is stale, beyond is critical.
+    /// within the cadence is fresh, within two cadences is ageing, beyond is critical (stale).
     /// A dataset never written or without a cadence counts as critical.
     /// </summary>
     public Freshness FreshnessAt(DateTimeOffset now)
@@ -132,10 +132,10 @@ public sealed class DatasetDocument
         if (LastWrite is not { } written || CadenceTicks <= 0) return Freshness.Critical;
         var age = now - StoredTime.ToUtc(written);
         var cadence = TimeSpan.FromTicks(CadenceTicks);
-        // Boundaries are inclusive: with a 1-hour cadence, 60 minutes is Fresh, 2 hours is Stale,
+        // Boundaries are inclusive: with a 1-hour cadence, 60 minutes is Fresh, 2 hours is Ageing,
         // 2 hours and 1 tick is Critical.
         return age <= cadence ? Freshness.Fresh
-            : age <= cadence + cadence ? Freshness.Stale
+            : age <= cadence + cadence ? Freshness.Ageing
             : Freshness.Critical;
     }
 }

@@ -1,12 +1,10 @@
 using Ixrito.DataFactory.Application.Alerts;
 using Ixrito.DataFactory.Application.Builder;
 using Ixrito.DataFactory.Application.Datasets;
-using Ixrito.DataFactory.Application.Documents;
 using Ixrito.DataFactory.Application.LinkedServices;
 using Ixrito.DataFactory.Application.Monitoring;
 using Ixrito.DataFactory.Application.Notebooks;
 using Ixrito.DataFactory.Application.Pipelines;
-using Ixrito.DataFactory.Application.Project;
 using Ixrito.DataFactory.Application.Triggers;
 using Ixrito.Persistence;
 using MongoDB.Bson;

@@ -104,8 +104,8 @@ public sealed class MongoMonitoringStore : IMonitoringStore
         var services = await _database.Db.GetCollection<LinkedServiceDocument>(Collections.LinkedServices).Find(FilterDefinition<LinkedServiceDocument>.Empty).ToListAsync(ct)
             .ConfigureAwait(false);
         return new MonitoringStrip(
-            RunsToday: today.Count, RowsToday: today.Sum(r => r.RowsMoved),
-            HealthyServices: services.Count(s => s.Health == "Reachable"), TotalServices: services.Count,
+            RunsToday: today.Count, RowsMoved: today.Sum(r => r.RowsMoved),
+            ServicesReachable: services.Count(s => s.Health == "Reachable"), ServicesTotal: services.Count,
             Failures: today.Count(r => r.State == RunState.Failed.ToString()));
     }
 }
