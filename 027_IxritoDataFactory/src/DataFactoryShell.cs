@@ -69,7 +69,7 @@ public sealed class DataFactoryShell : ModuleShell
     public DataFactoryShell() : this(null) { }
 
     public DataFactoryShell(ShellDescription? description)
-        : base(description is null ? Rail() : RailFromDocument(description, NavigationDisplayMode.ExpandetteDocked, glyphReadings: true))
+        : base(description is null ? Rail() : RailFromDocument(description, NavigationDisplayMode.ExpandetteDocked, true))
     {
         Description = description;
         // Only the built-in rail puts the action row first (index 0); a rail read from a

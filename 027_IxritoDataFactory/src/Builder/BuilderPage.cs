@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixrito.Application;
-using Ixrito.Elements;
 using Ixrito.DataFactory.Application.Builder;
 using Ixrito.DataFactory.Application.Pipelines;
 using SkiaSharp;
@@ -446,12 +445,12 @@ public sealed class BuilderPage : Panel, ICollapseAware
         foreach (var line in _classes)
             Children.Remove(line);
         _classes.Clear();
-        foreach (var node in _editor.Graph.Nodes)
+        foreach (var activity in _editor.Graph.Nodes)
         {
             var line = new TextBlock
             {
                 FontSize = 12.5f,
-                Text = node.IsDraft ? node.Title + "   draft" : node.Title + "   " + node.ClassName,
+                Text = activity.IsDraft ? activity.Title + "   draft" : activity.Title + "   " + activity.ClassName,
             };
             _classes.Add(line);
             Children.Add(line);

@@ -1,5 +1,3 @@
-using Sky = Ixrito.Markup.SkiaExtensions;
-using static Ixrito.Markup.Skia;
 using SkiaSharp;
 using Ixrito.Markup;
 using Ixrito.DataFactory.Application.Datasets;

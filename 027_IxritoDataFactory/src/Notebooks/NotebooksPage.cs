@@ -1,8 +1,7 @@
 using Ixrito.DataFactory.Application.Notebooks;
 using Ixrito.DataFactory.Notebooks;
-using Ixrito.UI;
 using SkiaSharp;
-using Ixrito.DataFactory.Notebooks.Markup;
+using Ixrito.Markup;
 
 namespace Ixrito.DataFactory.Notebooks;
 
