@@ -7,7 +7,7 @@ namespace Ixrito.DataFactory.Application.LinkedServices;
 /// service's endpoint through the <see cref="IEndpointProbe"/>, its outcome recorded on the service
 /// with the time and, for a failure, the reason.
 /// </summary>
-public sealed partial class LinkedServiceService(ILinkedServiceStore store, IEndpointProbe probe, TimeProvider? clock = null)
+public sealed class LinkedServiceService(ILinkedServiceStore store, IEndpointProbe probe, TimeProvider? clock = null)
 {
     private readonly TimeProvider _clock = clock ?? TimeProvider.System;
 
@@ -46,10 +46,10 @@ public sealed partial class LinkedServiceService(ILinkedServiceStore store, IEnd
     public static bool LooksLikeASecret(string? value) =>
         !string.IsNullOrWhiteSpace(value) && (SecretSetting().IsMatch(value) || UrlPassword().IsMatch(value));
 
-    [GeneratedRegex(@"(?:^|[;?&\s])\s*(?:password|pwd|passwd|secret|client[_ ]?secret|account[_ ]?key|shared[_ ]?access[_ ]?key|sharedaccesssignature|access[_ ]?token|api[_ ]?key|token|sig)\s*=",
-        RegexOptions.IgnoreCase)]
-    private static partial Regex SecretSetting();
+    private static readonly Regex SecretSettingPattern = new(@"(?:^|[;?&\s])\s*(?:password|pwd|passwd|secret|client[_ ]?secret|account[_ ]?key|shared[_ ]?access[_ ]?key|sharedaccesssignature|access[_ ]?token|api[_ ]?key|token|sig)\s*=",
+        RegexOptions.IgnoreCase);
+    private static Regex SecretSetting() => SecretSettingPattern;
 
-    [GeneratedRegex(@"^[a-z][a-z0-9+.\-]*://[^/@\s:]+:[^/@\s]+@", RegexOptions.IgnoreCase)]
-    private static partial Regex UrlPassword();
+    private static readonly Regex UrlPasswordPattern = new(@"^[a-z][a-z0-9+.\-]*://[^/@\s:]+:[^/@\s]+@", RegexOptions.IgnoreCase);
+    private static Regex UrlPassword() => UrlPasswordPattern;
 }

@@ -10,7 +10,7 @@ namespace Ixrito.DataFactory.Application.LinkedServices;
 /// <c>Host=</c> or <c>Endpoint=</c> setting; where it carries no port, the scheme's or the kind's
 /// usual port is tried.
 /// </summary>
-public sealed partial class TcpEndpointProbe : IEndpointProbe
+public sealed class TcpEndpointProbe : IEndpointProbe
 {
     /// <summary>How long a handshake may take before the endpoint counts as not answering.</summary>
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
@@ -123,12 +123,12 @@ public sealed partial class TcpEndpointProbe : IEndpointProbe
         };
     }
 
-    [GeneratedRegex(@"(?:^|;)\s*(?:server|host|data source|address|addr|endpoint|hostname)\s*=\s*([^;]+)", RegexOptions.IgnoreCase)]
-    private static partial Regex ConnectionSetting();
+    private static readonly Regex ConnectionSettingPattern = new(@"(?:^|;)\s*(?:server|host|data source|address|addr|endpoint|hostname)\s*=\s*([^;]+)", RegexOptions.IgnoreCase);
+    private static Regex ConnectionSetting() => ConnectionSettingPattern;
 
-    [GeneratedRegex(@"^(?:\[([0-9a-fA-F:.]+)\]|([^\s:,\[\]]+))(?:[:,](\d{1,5}))?$")]
-    private static partial Regex HostPort();
+    private static readonly Regex HostPortPattern = new(@"^(?:\[([0-9a-fA-F:.]+)\]|([^\s:,\[\]]+))(?:[:,](\d{1,5}))?$");
+    private static Regex HostPort() => HostPortPattern;
 
-    [GeneratedRegex(@"^[a-z][a-z0-9+.\-]*://(?:[^/@]*@)?(?:\[[^\]]+\]|[^/:?#]+):\d+", RegexOptions.IgnoreCase)]
-    private static partial Regex ExplicitPort();
+    private static readonly Regex ExplicitPortPattern = new(@"^[a-z][a-z0-9+.\-]*://(?:[^/@]*@)?(?:\[[^\]]+\]|[^/:?#]+):\d+", RegexOptions.IgnoreCase);
+    private static Regex ExplicitPort() => ExplicitPortPattern;
 }

@@ -17,7 +17,7 @@ namespace Ixrito.DataFactory.Application.Triggers;
 /// A change-feed trigger's recurrence names the dataset it watches (<see cref="WatchedDataset"/>); a
 /// manual trigger has no schedule.
 /// </summary>
-public static partial class TriggerSchedule
+public static class TriggerSchedule
 {
     /// <summary>The first fire after <paramref name="now"/>; null for a kind that runs on no clock, or a
     /// recurrence that does not read.</summary>
@@ -101,17 +101,17 @@ public static partial class TriggerSchedule
 
     private static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c is '_' or '-';
 
-    [GeneratedRegex(@"^every\s+(?:(\d+)\s*)?(m|mins?|minutes?|h|hrs?|hours?|d|days?)$", RegexOptions.IgnoreCase)]
-    private static partial Regex EveryShape();
+    private static readonly Regex EveryShapePattern = new(@"^every\s+(?:(\d+)\s*)?(m|mins?|minutes?|h|hrs?|hours?|d|days?)$", RegexOptions.IgnoreCase);
+    private static Regex EveryShape() => EveryShapePattern;
 
-    [GeneratedRegex(@"^hourly(?:\s+(?:at\s+)?:?(\d{1,2}))?$", RegexOptions.IgnoreCase)]
-    private static partial Regex HourlyShape();
+    private static readonly Regex HourlyShapePattern = new(@"^hourly(?:\s+(?:at\s+)?:?(\d{1,2}))?$", RegexOptions.IgnoreCase);
+    private static Regex HourlyShape() => HourlyShapePattern;
 
-    [GeneratedRegex(@"^daily(?:\s+at)?\s+(\d{1,2}):(\d{2})(?:\s+(\S+))?$", RegexOptions.IgnoreCase)]
-    private static partial Regex DailyShape();
+    private static readonly Regex DailyShapePattern = new(@"^daily(?:\s+at)?\s+(\d{1,2}):(\d{2})(?:\s+(\S+))?$", RegexOptions.IgnoreCase);
+    private static Regex DailyShape() => DailyShapePattern;
 
-    [GeneratedRegex(@"^weekly(?:\s+on)?\s+([a-z]+(?:\s*,\s*[a-z]+|\s+(?!at\b)[a-z]+)*)(?:\s+at)?\s+(\d{1,2}):(\d{2})(?:\s+(\S+))?$", RegexOptions.IgnoreCase)]
-    private static partial Regex WeeklyShape();
+    private static readonly Regex WeeklyShapePattern = new(@"^weekly(?:\s+on)?\s+([a-z]+(?:\s*,\s*[a-z]+|\s+(?!at\b)[a-z]+)*)(?:\s+at)?\s+(\d{1,2}):(\d{2})(?:\s+(\S+))?$", RegexOptions.IgnoreCase);
+    private static Regex WeeklyShape() => WeeklyShapePattern;
 
     /// <summary>A read recurrence: either fixed steps (<see cref="Step"/> from <see cref="Offset"/> past the Unix
     /// epoch) or a time of day on chosen days of the week in a zone.</summary>
