@@ -1,5 +1,3 @@
-using Ixrito.Monitor.Domain;
-
 namespace Ixrito.Monitor.Application;
 
 // A fault as the Faults page shows it: the stored group plus the two triage

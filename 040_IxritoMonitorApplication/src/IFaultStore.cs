@@ -9,7 +9,12 @@ public enum FaultLevel
     /// </summary>
     Warning,
     Error,
-    Critical
+    Critical,
+
+    /// <summary>The status palette's names for the same levels; declared after the names above,
+    /// so a level still prints as Warning, Error or Critical.</summary>
+    Mismatch = Error,
+    Fail = Critical
 }
 
 /// <summary>
