@@ -4,6 +4,7 @@ using Ixrito.Monitor.Application;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
+using OpenTelemetry.Resources;
 
 /// <summary>
 /// Services registration for capturing a host's own faults in the monitor's store (ADR 0015), and
@@ -57,7 +58,7 @@ public static class MonitorFaultCaptureRegistration
             services.TryAddSingleton<ILoggerFactory>(s =>
                 MonitorTelemetry.Capture(
                     s.GetRequiredService<IFaultStore>(), app, version,
-                    onCaptureFailed: onCaptureFailed));
+                    captureFailed: onCaptureFailed));
 
             // The reporter resolves the container's ILoggerFactory, so it writes through whichever
             // factory won the registration above.
@@ -110,7 +111,7 @@ public static class MonitorFaultCaptureRegistration
                 options.AddProcessor(sp => new OpenTelemetry.BatchLogRecordExportProcessor(
                     new MonitorLogExporter(
                         sp.GetRequiredService<IFaultStore>(),
-                        onCaptureFailed: onCaptureFailed)));
+                        captureFailed: onCaptureFailed)));
             });
 
             // This reporter resolves the host's ILoggerFactory, which now carries the exporter, so

@@ -49,7 +49,7 @@ public sealed class MonitorLogExporter : BaseExporter<LogRecord>
     /// <param name="store">Where the records are written.</param>
     /// <param name="minimum">The least a record may be and still be a fault. Warning, by default.</param>
     /// <param name="clock">The time provider. System clock when <see langword="null"/>.</param>
-    /// <param name="onCaptureFailed">
+    /// <param name="captureFailed">
     /// Called with a record's failure, once, and only if it could not be written — the store being
     /// unreachable is expected and must not crash the export — and <strong>never</strong> for a
     /// record that simply was not a fault. <see langword="null"/> to report nothing.
@@ -58,11 +58,11 @@ public sealed class MonitorLogExporter : BaseExporter<LogRecord>
         IFaultStore store,
         LogLevel minimum = LogLevel.Warning,
         TimeProvider? clock = null,
-        Action<Exception>? onCaptureFailed = null)
+        Action<Exception>? captureFailed = null)
     {
         _store = store;
         _minimum = minimum;
-        _onCaptureFailed = onCaptureFailed;
+        _onCaptureFailed = captureFailed;
         _clock = clock ?? TimeProvider.System;
     }
 

@@ -27,9 +27,9 @@ public static class MonitorTelemetry
     /// <param name="store">Where the faults are written.</param>
     /// <param name="app">The host: <c>"ops"</c>, …</param>
     /// <param name="version">The host's version, when known.</param>
-    /// <param name="minimum">The least a record may be and still be a fault. Warning, by default.</param>
-    /// <param name="clock">The <see cref="TimeProvider"/> faults are stamped from. System clock when <see langword="null"/>.</param>
-    /// <param name="onCaptureFailed">
+    /// <param name="minimumLevel">The least a record may be and still be a fault. Warning, by default.</param>
+    /// <param name="time">The <see cref="TimeProvider"/> faults are stamped from. System clock when <see langword="null"/>.</param>
+    /// <param name="captureFailed">
     /// Called with a record's failure, once, and only if it could not be written — the store being
     /// unreachable is a "should not" event and must not crash the export — and never for a record
     /// that simply was not a fault. <see langword="null"/> to report nothing.
@@ -38,11 +38,11 @@ public static class MonitorTelemetry
         IFaultStore store,
         string app,
         string? version = null,
-        LogLevel minimum = LogLevel.Warning,
-        TimeProvider? clock = null,
-        Action<Exception>? onCaptureFailed = null) =>
+        LogLevel minimumLevel = LogLevel.Warning,
+        TimeProvider? time = null,
+        Action<Exception>? captureFailed = null) =>
         LoggerFactory.Create(builder => builder
-            .SetMinimumLevel(minimum)
+            .SetMinimumLevel(minimumLevel)
             .AddOpenTelemetry(options =>
             {
                 // The formatted message becomes a fault's statement when the record has no
@@ -56,7 +56,7 @@ public static class MonitorTelemetry
                 // drops the exporter. Records still reach the exporter only after the batch's
                 // delay, not at once.
                 options.AddProcessor(new BatchLogRecordExportProcessor(
-                    new MonitorLogExporter(store, minimum, clock, onCaptureFailed)));
+                    new MonitorLogExporter(store, minimumLevel, time, captureFailed)));
             }));
 
     /// <summary>The resource attributes that name a fault's app and version (ADR 0015).</summary>
