@@ -10,7 +10,7 @@ namespace Ixrito.Monitor.Application;
 /// that moves a line does not split one group into two; the message is left out too, because it
 /// carries the values of one occurrence.
 /// </summary>
-public static partial class FaultFingerprint
+public static class FaultFingerprint
 {
     /// <summary>The fingerprint of <paramref name="type"/> raised from <paramref name="stackTrace"/>:
     /// 16 lowercase hex characters. A fault with no stack trace is fingerprinted by its type alone.</summary>
@@ -19,12 +19,11 @@ public static partial class FaultFingerprint
         var text = new StringBuilder(type ?? "");
         foreach (var line in (stackTrace ?? "").Split('\n'))
         {
-            var frame = FileSuffix().Replace(line.Trim(), "");
+            var frame = FileSuffix.Replace(line.Trim(), "");
             if (frame.Length > 0) text.Append('\n').Append(frame);
         }
         return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToString())))[..16];
     }
 
-    [GeneratedRegex(@" in .*:line \d+$")]
-    private static partial Regex FileSuffix();
+    private static readonly Regex FileSuffix = new(@" in .*:line \d+$", RegexOptions.Compiled);
 }
