@@ -331,7 +331,7 @@ public sealed class FaultsPage : Grid, ICollapseAware
         if (Selected is not { } group)
         {
             _frame.ShowBlade("Nothing selected", "", "Pick a fault to see where it comes from.");
-            _frame.ShowSections([]);
+            _frame.ShowSections(Array.Empty<(string, string)>());
             _frame.ShowActions(Array.Empty<(string, string, bool)>());
             _frame.ShowBody(null, null);
             _frame.ShowNotice(null, null);

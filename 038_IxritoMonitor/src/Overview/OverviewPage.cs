@@ -25,7 +25,7 @@ public sealed class OverviewPage : Grid, ICollapseAware
         _footStrip.Children.Add(_allFaults);
         // The surface and foot strip must exist before the frame is built around them, and the
         // button must already be in the strip.
-        _frame = WorkbenchFrame.Build(_surface, footStrip: _footStrip);
+        _frame = WorkbenchFrame.Build(_surface, foot: _footStrip);
         RowSpacing = 0f;
         ColumnSpacing = 0f;
         // One star row and column make the frame fill the whole page.

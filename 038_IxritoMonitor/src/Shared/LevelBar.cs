@@ -18,7 +18,7 @@ public sealed class LevelBar : UiElement
     protected override void OnDraw(SkiaSharp.SKCanvas canvas)
     {
         if (Bounds.Width <= 0f || Bounds.Height <= 0f) return;
-        var theme = Ixrito.Markup.Theme.Current;
+        var theme = Ixrito.Theme.Current;
         // Share is clamped here rather than in its setter, so callers may store any value and read
         // it back unchanged.
         var share = Math.Clamp(Share, 0f, 1f);

@@ -31,7 +31,7 @@ public sealed class LevelDot : UiElement
         // An unmeasured dot would draw at the origin, so nothing is drawn until both sides are
         // positive.
         if (Bounds.Width <= 0f || Bounds.Height <= 0f) return;
-        var theme = Ixrito.Markup.Theme.Current;
+        var theme = Ixrito.Theme.Current;
         var midY = Bounds.MidY;
         using var dot = new SkiaSharp.SKPaint { Color = ColorFor(Level, theme), IsAntialias = true };
         // The dot's left edge sits on the bounds' left edge: its centre is one radius in, 4 from
