@@ -74,7 +74,7 @@ public sealed class MonitorToolset(FaultService faults, IFaultStore store, TimeP
                 // The figures are counted by the store over all open groups, not over the capped
                 // list. If now is 12:00 UTC, "new" means since 12:00 seven days earlier and
                 // "arriving" means since 11:00 today.
-                var counts = await store.CountsAsync(new FaultCountsQuery(now.AddDays(-7), now.AddHours(-1), DateOnly.FromDateTime(now.UtcDateTime), TopCount: 7), ct)
+                var counts = await store.CountsAsync(new FaultCountsQuery(now.AddDays(-7), now.AddHours(-1), DateOnly.FromDateTime(now.UtcDateTime), Days: 7), ct)
                     .ConfigureAwait(false);
                 // The output order is critical, error, then warning, with the worst level first.
                 return $"Open: {counts.Open.Critical} critical, {counts.Open.Error} error, {counts.Open.Warning} warning · "
