@@ -79,10 +79,10 @@ public sealed class ChannelService
     public CredentialView Credential(SecretRef reference, SecretHint? hint) =>
         new(
             IsSet: reference.IsSet,
-            Hint: !reference.IsSet ? "Not set"
+            Display: !reference.IsSet ? "Not set"
                 : (hint?.LastFour is { } last ? "•••• " + last : "••••")
                   + (hint is not null ? $" · set {hint.SetAt.ToLocalTime():yyyy-MM-dd}" : " · set outside the editor"),
-            CanBeHeld: CanHoldCredentials,
+            CanReplace: CanHoldCredentials,
             Refusal: CanHoldCredentials ? null : NoSecretStoreRefusal);
 
     /// <summary>

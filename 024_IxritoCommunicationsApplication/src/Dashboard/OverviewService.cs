@@ -24,7 +24,7 @@ public sealed class OverviewService
     {
         DateTimeOffset since = Since(period, clock.GetUtcNow());
         IReadOnlyList<Message> all = await messages.ListAsync(
-            new MessageQuery(State: null, ChannelId: null, Module: null, Limit: 1000), ct)
+            new MessageQuery(State: null, Module: null, Take: 1000), ct)
             .ConfigureAwait(false);
 
         // Only the newest 1000 messages are listed, so on a busy month the counts cover at most

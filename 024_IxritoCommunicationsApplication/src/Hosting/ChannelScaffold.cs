@@ -31,8 +31,8 @@ public static class ChannelScaffold
 
         var channel = new Channel(
             SeedChannelId,
-            Label: "SMTP",
-            Protocol: "SMTP",
+            Name: "SMTP",
+            Transport: "SMTP",
             Enabled: true);
 
         var connection = new ChannelConnection(
@@ -43,11 +43,11 @@ public static class ChannelScaffold
                 Encryption.StartTls,
                 options.Username,
                 new SecretRef(options.SecretName),
-                Mechanism: "PLAIN",
-                FromAddress: options.FromAddress,
-                DailyCap: 2,
-                HourlyCap: 60,
-                Enabled: true),
+                AuthMechanism: "PLAIN",
+                EnvelopeFrom: options.FromAddress,
+                MaxConnections: 2,
+                RatePerMinute: 60,
+                RequireTls: true),
             // Inbound is left as a blank placeholder.
             new Inbound(
                 InboundProtocol.Imap, "", 993, Encryption.SslOnConnect,

@@ -72,7 +72,7 @@ public sealed class DispatchService : IMessageDispatcher
         var channel = await channels.GetAsync(resent.ChannelId, ct).ConfigureAwait(false);
         // The resend is already saved when a paused channel is reported, so it goes out once the
         // channel sends again.
-        return new ResendOutcome(resent, ChannelPaused: channel is { IsSending: false } ? channel.Name : null);
+        return new ResendOutcome(resent, PausedChannel: channel is { IsSending: false } ? channel.Name : null);
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ public sealed class InboundService
             // from the injected clock.
             var reply = new Reply(
                 Id: Guid.NewGuid().ToString("n")[..12],
-                Inbound: ReturnPath.Route(inbound.DeliveredTo, routing),
+                Module: ReturnPath.Route(inbound.DeliveredTo, routing),
                 InReplyTo: ReturnPath.MessageIdOf(inbound.DeliveredTo),
                 From: inbound.From,
                 Subject: inbound.Subject,

@@ -4,7 +4,7 @@ namespace Ixrito.Communications.Application.Messages;
 /// The result of a manual resend — the message as it now stands and why it
 /// did not re-queue, when it did not.
 /// </summary>
-public sealed record ResendOutcome(Message Message, string? Refusal, string? PausedChannel)
+public sealed record ResendOutcome(Message Message, string? Refusal = null, string? PausedChannel = null)
 {
     /// <summary>Whether the message went back on the queue.</summary>
     public bool Queued => Refusal is null;

@@ -1,11 +1,11 @@
 namespace Ixrito.Communications.Application.Worker;
 
 // What one cycle managed and what arrived instead.
-public sealed record Pass(int Delivered, int Touched, int Replies, string? Fault)
+public sealed record Pass(int Delivered, int Touched, int Replies, string? Error)
 {
     public static Pass Nothing { get; } = new(0, 0, 0, null);
 
-    public bool Failed => Fault is not null;
+    public bool Failed => Error is not null;
 
     // Attempted but not delivered
     public int Refused => Touched - Delivered;

@@ -94,7 +94,8 @@ public sealed class WorkerPass(
     /// The one channel the worker polls, and its routing.
     /// </summary>
     /// <remarks>
-    /// The first listed channel that has a connection. The choice is made here and not in
+    /// The first listed channel whose connection polls its mailbox (a positive poll interval;
+    /// zero turns polling off). The choice is made here and not in
     /// <see cref="InboundService"/>, which polls whichever mailbox it is handed.
     /// </remarks>
     private async Task<(Inbound? Mailbox, IReadOnlyList<RoutingRule> Routing)> MailboxAsync(CancellationToken ct)
@@ -106,11 +107,11 @@ public sealed class WorkerPass(
             // Connections are fetched one by one in listed order and the loop stops at the first
             // hit, so later channels are never queried.
             var connection = await channels.ConnectionAsync(channel.Id, ct).ConfigureAwait(false);
-            if (connection is not null)
+            if (connection?.In is { Polls: true })
                 return (connection.In, connection.Routing);
         }
 
-        // No channel with a connection means no polling this pass, not an error.
+        // No channel with a polled connection means no polling this pass, not an error.
         return (null, []);
     }
 }
