@@ -178,9 +178,9 @@ public sealed class MailboxPoller(ISecretStore secrets) : IMailboxPoller
 
     private async Task SettlePop3Async(Inbound from, string uid, CancellationToken ct)
     {
-        // Any value other than DeleteAfter leaves the message on the server, so it is fetched
+        // Any value other than DeleteFromServer leaves the message on the server, so it is fetched
         // again on the next poll.
-        if (from.AfterFetch is not AfterFetch.DeleteAfter)
+        if (from.AfterFetch is not AfterFetch.DeleteFromServer)
         {
             return; // POP3 has exactly two outcomes: delete it, or leave it for next time.
         }

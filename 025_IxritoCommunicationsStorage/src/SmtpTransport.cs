@@ -103,7 +103,7 @@ public sealed class SmtpTransport : IMessageTransport
 	/// </remarks>
 	internal static SecureSocketOptions Options(Outbound via) => via.Encryption switch
 	{
-		Encryption.Implicit => SecureSocketOptions.SslOnConnect,
+		Encryption.SslOnConnect => SecureSocketOptions.SslOnConnect,
 		Encryption.StartTls => via.RequireTls ? SecureSocketOptions.StartTls : SecureSocketOptions.StartTlsWhenAvailable,
 		_ => via.RequireTls ? SecureSocketOptions.StartTls : SecureSocketOptions.None
 	};
