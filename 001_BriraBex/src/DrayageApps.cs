@@ -16,9 +16,9 @@ public static class DrayageApps
     /// </summary>
     public static DrayageAppManifest User { get; } = new(
         Title: "BriraBex",
-        InstallationFolder: "drayage",
+        ProfileDirectory: "drayage",
         Modules: [DrayageModules.Drayage, DrayageModules.Accounting, DrayageModules.Chat],
-        HeadlessModules: [HeadlessModules.Communications, HeadlessModules.MonitorStorage]);
+        Headless: [HeadlessModules.Communications, HeadlessModules.MonitorStorage]);
 
     /// <summary>
     /// The administration host (AB#3368): its module set, its home folder,
@@ -27,7 +27,7 @@ public static class DrayageApps
     /// </summary>
     public static DrayageAppManifest Admin { get; } = new(
         Title: AdminTitle,
-        InstallationFolder: "drayage-admin",
+        ProfileDirectory: "drayage-admin",
         Modules:
         [
             DrayageModules.Administration,

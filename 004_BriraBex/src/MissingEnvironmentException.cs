@@ -11,6 +11,14 @@ namespace BriraBex;
 /// </summary>
 public sealed class MissingEnvironmentException : InvalidOperationException
 {
+    public MissingEnvironmentException(DrayageAppOptions options)
+        : base($"The profile at {options.DataDir} reaches remote but names no environment: set "
+            + $"{HostSettingKeys.Environment} in its {ProfileHostSettings.FileName} (lower-case letters and digits), "
+            + "or IXRITO_ENVIRONMENT, or open an isolated profile with --data-dir.")
+    {
+        DataDir = options.DataDir;
+    }
+
     /// <summary>
     /// The profile folder whose settings lacked an environment name.
     /// </summary>

@@ -15,10 +15,10 @@ public static class ServiceApp
     /// </summary>
     public static DrayageAppManifest Manifest { get; } = new DrayageAppManifest(
         Title: Title,
-        ProgramName: "drayage-service",
+        ProfileDirectory: "drayage-service",
         Modules: Array.Empty<ModuleComposition>(),
         // Headless modules (OPERATING.md HOST-1) — no items in either client (DD3).
-        HeadlessModules: new ModuleComposition[]
+        Headless: new ModuleComposition[]
         {
             HeadlessModules.AccountingStorage, HeadlessModules.Communications,
             HeadlessModules.DataFactoryStorage, HeadlessModules.MonitorStorage,
