@@ -69,14 +69,9 @@ public static class DrayageModules
             // The drayage domain module: the drayage menus and routes, the
             // drayage route tools, the reference data's agent tools.
             DrayageModuleRegistration.AddDrayageModule(services);
-            // The aerial map tiles, cached under the data folder (AB#3307).
-            var variables = context.Variables ?? ProcessVariables.Environment;
-            // TryAdd keeps a tile cache someone registered earlier instead of adding a second one.
-            services.TryAddSingleton(sp => InstallTileCache.Aerials(
-                MapTilesHttp,
-                context.Options.DataDir,
-                variables,
-                sp.GetService<ILoggerFactory>()?.CreateLogger<CachedTileSource>()));
+            // The aerial map tiles, cached under the data folder (AB#3307). TryAdd keeps a tile
+            // source someone registered earlier instead of adding a second one.
+            DrayageMapTilesRegistration.AddDrayageAerials(services, MapTilesHttp, context.Options.DataDir);
             // The domain's accounting integration (AB#3341).
             DrayageAccountingRegistration.AddDrayageAccounting(services);
 

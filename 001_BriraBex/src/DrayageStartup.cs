@@ -59,7 +59,7 @@ public sealed class DrayageStartup
         // it is synchronous.
         build ??= (scene, session) => DrayageAppComposition.BuildAsync(manifest, options, scene, session).GetAwaiter().GetResult();
         // When the gate opens, the app is built directly, with no start screen in front of it.
-        if (InstallStart.Gate(options, connect, hasDatabase ?? InstallStart.MachineHasDatabase) is StartGate.Open)
+        if (InstallStart.Gate(options, connect, hasDatabase ?? InstallStart.MachineHasDatabase) is StartGate.Skip)
         {
             // On the open path no scene is passed, so the composition supplies its own and the
             // startup adopts it.
