@@ -37,13 +37,13 @@ public sealed record Lane(
 /// Thrown when a saved lane would collide with an existing one. Carries the
 /// <c>Conflict</c> so the screen can name it rather than showing a bare validation message.
 /// </summary>
-public sealed class LaneConflictException : InvalidOperationException
+public sealed class LaneConflictException(LaneConflict conflict) : InvalidOperationException
 {
     /// <summary>
     /// Get-only, so a catch handler reads the conflict as the exception carries it and cannot
     /// replace it before the screen names it.
     /// </summary>
-    public LaneConflict Conflict { get; }
+    public LaneConflict Conflict { get; } = conflict;
 }
 
 /// <summary>
