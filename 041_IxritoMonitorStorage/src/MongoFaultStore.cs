@@ -35,9 +35,14 @@ public sealed class MongoFaultStore : IFaultStore
         _clock = clock ?? TimeProvider.System;
     }
 
+    /// <summary>How long occurrences are kept on a fresh store: what the Settings page shows until
+    /// someone changes it.</summary>
+    public static readonly TimeSpan DefaultRetention = TimeSpan.FromDays(30);
+
     /// <summary>
-    /// The indexes the store's reads use, and the occurrences' TTL when <paramref name="retention"/>
-    /// is given. Without one, whatever retention is already set stays as it is.
+    /// The indexes the store's reads use, and the occurrences' TTL: <paramref name="retention"/> when
+    /// given; without one, the retention already set stays, and a fresh store gets
+    /// <see cref="DefaultRetention"/>.
     /// </summary>
     public async Task EnsureIndexesAsync(TimeSpan? retention = null, CancellationToken ct = default)
     {
@@ -55,7 +60,8 @@ public sealed class MongoFaultStore : IFaultStore
             new CreateIndexModel<FaultGroupDocument>(Builders<FaultGroupDocument>.IndexKeys
                 .Ascending(g => g.App).Ascending(g => g.Resolved)),
         ], ct: ct).ConfigureAwait(false);
-        if (retention is { } keep) await SetRetentionAsync(keep, ct).ConfigureAwait(false);
+        var keep = retention ?? await RetentionAsync(ct).ConfigureAwait(false) ?? DefaultRetention;
+        await SetRetentionAsync(keep, ct).ConfigureAwait(false);
     }
 
     /// <summary>How long an occurrence is kept, or <see langword="null"/> while no TTL index exists.</summary>

@@ -6,7 +6,8 @@ using Ixrito.Persistence;
 /// Process-level knobs for the Monitor service's Mongo-facing wiring.
 /// </summary>
 /// <param name="FaultRetention">
-/// Retention applied to stored Faults. <c>null</c> means no TTL is applied.
+/// Retention applied to stored Faults. <c>null</c> leaves the retention already stored (the
+/// Settings page's), 30 days on a fresh store.
 /// Driven from <c>IXRITO_MONITOR_FAULT_TTL_DAYS</c>.
 /// </param>
 public sealed record MonitorBootOptions(TimeSpan? FaultRetention)

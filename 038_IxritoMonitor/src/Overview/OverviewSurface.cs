@@ -15,11 +15,11 @@ public sealed class OverviewSurface : Panel, ICollapseAware
     /// <summary>The first entry of the application filter: every app.</summary>
     public const string AllApps = "All apps";
 
-    private const float BandHeight = 96f, TileHeight = 76f, TileMinimum = 140f, ChartHeight = 110f,
+    private const float BandHeight = 96f, TileHeight = 92f, TileMinimum = 120f, ChartHeight = 110f,
         CaptionHeight = 18f, DayLabelHeight = 16f, FilterHeight = 28f, AppRowHeight = 40f;
 
     private readonly Card _critical = new() { Elevated = false };
-    private readonly Band _criticalBand = new(MonitorMetrics.CriticalFigure);
+    private readonly Band _criticalBand = new(MonitorMetrics.CriticalFigure, beside: true);
     private readonly List<Card> _tiles = [];
     private readonly TextBlock _daysCaption = new() { FontSize = 12f, Bold = true, Text = "New faults by day" };
     private readonly List<LevelBar> _dayBars = [];
@@ -118,7 +118,7 @@ public sealed class OverviewSurface : Panel, ICollapseAware
             ("Warnings", $"{c.Open.Warning:N0}", "open"),
             ("New", $"{c.NewSince:N0}", "first seen this week"),
             ("Arriving", $"{c.ArrivingSince:N0}", "seen in the last hour"),
-            ("Unacknowledged", $"{c.AwaitingAcknowledgement:N0}", "awaiting acknowledgement"),
+            ("Awaiting", $"{c.AwaitingAcknowledgement:N0}", "acknowledgement"),
         ];
     }
 
@@ -137,7 +137,7 @@ public sealed class OverviewSurface : Panel, ICollapseAware
         while (_tiles.Count < figures.Count - 1)
         {
             var tile = new Card { Elevated = false, PaddingX = 12, PaddingY = 10 };
-            tile.Children.Add(new Band(MonitorMetrics.TileFigure));
+            tile.Children.Add(new Band(MonitorMetrics.TileFigure, beside: false));
             _tiles.Add(tile);
             Children.Add(tile);
         }
@@ -269,14 +269,17 @@ public sealed class OverviewSurface : Panel, ICollapseAware
         base.Layout();
     }
 
-    /// <summary>A figure with its word beside it and a phrase under both.</summary>
+    /// <summary>A figure with its word beside it (or above it, in a narrow tile) and a phrase under
+    /// both.</summary>
     private sealed class Band : Panel
     {
         private readonly float _figureSize;
+        private readonly bool _beside;
 
-        public Band(float figureSize)
+        public Band(float figureSize, bool beside)
         {
             _figureSize = figureSize;
+            _beside = beside;
             Figure.FontSize = figureSize;
             Children.Add(Figure);
             Children.Add(Word);
@@ -296,6 +299,14 @@ public sealed class OverviewSurface : Panel, ICollapseAware
 
         public override void Layout()
         {
+            if (!_beside)
+            {
+                Word.Arrange(SKRect.Create(Bounds.Left, Bounds.Top, Bounds.Width, 18f));
+                Figure.Arrange(SKRect.Create(Bounds.Left, Bounds.Top + 18f, Bounds.Width, _figureSize * 1.3f));
+                Phrase.Arrange(SKRect.Create(Bounds.Left, Bounds.Top + 18f + _figureSize * 1.3f + 2f, Bounds.Width, 18f));
+                base.Layout();
+                return;
+            }
             var figureWidth = Math.Max(24f, Figure.Text.Length * _figureSize * 0.62f);
             var figureHeight = _figureSize * 1.3f;
             Figure.Arrange(SKRect.Create(Bounds.Left, Bounds.Top, figureWidth, figureHeight));
