@@ -5,6 +5,8 @@ using MongoDB.Bson;
 
 namespace Ixrito.Drayage.Storage;
 
+using GeoBounds = Ixrito.Application.GeoBounds;
+
 /// <summary>
 /// One class where six layer contracts are implemented: bridge clearance, hazmat routing,
 /// truck network, rail crossings, truck parking, and weigh and enforcement stations, whose two
@@ -257,7 +259,7 @@ internal static class RoadLayerMapping
         // null for this source.
         return new WeighStation(
             row.Geometry.Id,
-            WeighStationKind.Wim,
+            WeighStationKind.WeighInMotion,
             id is null ? null : "WIM " + id,
             null,
             null,

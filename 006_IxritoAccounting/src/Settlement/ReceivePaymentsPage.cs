@@ -82,7 +82,7 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
             SelectionChanged?.Invoke();
         };
 
-        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, controls: null));
+        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, registry: null));
         _foot.Grid = _grid;
 
         _frame.PrimaryInvoked += () => CreateRequested?.Invoke();
@@ -167,8 +167,8 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
         if (Selected is not { } receipt)
         {
             BladeEmpty.Show(_frame, "Receipts", "receipt", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null, null);
             return;
         }
@@ -176,7 +176,7 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
         _frame.ShowBlade(
             receipt.Id,
             badge: receipt.IsReversed ? "Reversed" : null,
-            route: $"{receipt.OrganizationId} · {receipt.At:d MMM yyyy}");
+            meta: $"{receipt.OrganizationId} · {receipt.At:d MMM yyyy}");
         _frame.ShowSections(
         [
             ("Payer", receipt.OrganizationId),
@@ -194,7 +194,7 @@ public sealed class ReceivePaymentsPage : Grid, ICollapseAware
             InfoBarSeverity.Warning);
         _frame.ShowActions(
         [
-            new(ReverseCommand, "Reverse",
+            new BladeAction(ReverseCommand, "Reverse",
                 receipt.IsReversed is false,
                 SettlementText.AlreadyReversed(receipt.IsReversed), IconGlyph.ArrowUndo),
         ]);
