@@ -83,6 +83,22 @@ namespace Ixrito.Chat
       ShowPage(Bench);
     }
 
+    /// <summary>Shows <paramref name="content"/> in a dialog titled <paramref name="title"/>, closed by its own
+    /// close button; returns it so the caller can close it.</summary>
+    public Dialog ShowDialog(string title, UiElement content)
+    {
+      var dialog = new Dialog { Title = title, Content = content, Width = 520f };
+      Scene?.ShowDialog(dialog);
+      return dialog;
+    }
+
+    /// <summary>Asks <paramref name="question"/> with one button per answer; <paramref name="answered"/> gets the
+    /// chosen answer's index (closing the box answers nothing).</summary>
+    public void Ask(string question, string[] answers, Action<int> answered)
+    {
+      if (Scene is { } scene) MessageBox.Show(scene, question, "", answered, answers);
+    }
+
     protected override void MountPage(UiElement page)
     {
       // Pages go into the content column beside the rail; only one page is mounted at a time,

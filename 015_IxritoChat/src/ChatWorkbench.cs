@@ -235,6 +235,17 @@ public class ChatWorkbench : Panel
         RebuildRows();
     }
 
+    /// <summary>Names the session a pane's conversation was just stored under (its first message
+    /// creates it), without reloading the pane: the draft and the streaming reply stay.</summary>
+    public void AdoptSession(ChatPanel pane, string id)
+    {
+        if (SessionOf(pane) == id) return;
+        if (ReferenceEquals(pane, First)) _firstSessionId = id;
+        else _secondSessionId = id;
+        PaneSessionChanged?.Invoke(pane, id);
+        RefreshSessions();
+    }
+
     /// <summary>Shows or hides the second, concurrently driven conversation.</summary>
     public void ToggleSplit()
     {

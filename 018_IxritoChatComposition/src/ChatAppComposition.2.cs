@@ -47,7 +47,7 @@ internal static partial class ChatAppComposition
 					// The navigation list is rebuilt after the delete is queued, then its
 					// selection is restored from the current orientation so the rail does not lose
 					// its place.
-					nav.Items = NavigationEntries();
+					RefreshNavigation();
 					nav.SelectedIndex = OrientationIndex(Orientation);
 					RefreshPicker();
 				},
@@ -115,7 +115,7 @@ internal static partial class ChatAppComposition
 				?? ChatToolPolicy.DefaultEnabledWith(toolAssembly.ContributedGrants);
 			editor.Projects = cache.ListProjectsAsync().GetAwaiter().GetResult().Select(p => new ChatAgentProjectTick(
 				p.Id, p.Name, 0,
-				ticked: opened?.ProjectIds.Contains(p.Id) == true)).ToList();
+				Ticked: opened?.ProjectIds.Contains(p.Id) == true)).ToList();
 			editor.SetGrants(opened?.ToolGrants);
 			// Skills travel on the agent as plain ids; the catalog flags which are built in.
 			var enabledSkills = opened?.SkillIds ?? Array.Empty<string>();
@@ -124,10 +124,10 @@ internal static partial class ChatAppComposition
 			editor.Skills =
 			[
 				.. BuiltInSkills.All.Select(s => new ChatAgentSkillTick(
-					s.Frontmatter.Name, s.Frontmatter.Description, builtIn: true, ticked: false)),
+					s.Frontmatter.Name, s.Frontmatter.Description, BuiltIn: true, Ticked: false)),
 				.. SkillCatalog.Scan(new[] { skillsRoot }).Skills
 					.Select(s => new ChatAgentSkillTick(
-						s.Name, s.Description, builtIn: false, ticked: enabledSkills.Contains(s.Name))),
+						s.Name, s.Description, BuiltIn: false, Ticked: enabledSkills.Contains(s.Name))),
 			];
 			// The default-agent switch is on when any project names this agent as its default; a
 			// new agent always starts off.
@@ -230,7 +230,7 @@ internal static partial class ChatAppComposition
 		/// </summary>
 		internal IReadOnlyList<ChatAgentRunnerOption> RunnerCandidates(IReadOnlyList<string> ticked)
 		{
-			var options = runnerRegistry.OptionsAsync(ticked).GetAwaiter().GetResult();
+			var options = runnerRegistry.OptionsAsync(ticked, CancellationToken.None).GetAwaiter().GetResult();
 			return [.. options.Select(o =>
 				new ChatAgentRunnerOption(o.Id, o.Name, o.ReachNote, o.Refusal))];
 		}
@@ -261,16 +261,16 @@ internal static partial class ChatAppComposition
 					});
 				foreach (var folder in folders)
 				{
-					var grid = new Grid { Columns = 4, AutoSize = true, StretchCross = true, Gap = 8f };
+					var grid = new StackPanel { Orientation = Ixrito.Orientation.Horizontal, AutoSize = true, Spacing = 8f };
 					grid.Children.Add(new TextBlock
 					{
 						Text = LinkedFolder.DisplayName(folder.Path),
 						FontSize = 12.5f,
-						Stretch = true,
+						Bounds = SKRect.Create(0f, 0f, 260f, 20f),
 					});
-					grid.Children.Add(new TextBlock { Text = "Read", FontSize = 11.5f });
-					var write = new ToggleSwitch { IsOn = folder.Write };
-					write.Changed += () =>
+					grid.Children.Add(new TextBlock { Text = "Read", FontSize = 11.5f, Bounds = SKRect.Create(0f, 0f, 40f, 20f) });
+					var write = new ToggleSwitch { IsOn = folder.Write, Bounds = SKRect.Create(0f, 0f, 44f, 22f) };
+					write.Toggled += _ =>
 					{
 						// Lookup by path rather than by captured record, since earlier toggles
 						// replace the list entry with a new record.
@@ -282,7 +282,7 @@ internal static partial class ChatAppComposition
 					{
 						Text = "Remove",
 						Variant = ButtonVariant.Ghost,
-						DesiredSize = new SKSize(76f, 26f),
+						Bounds = SKRect.Create(0f, 0f, 76f, 26f),
 					};
 					remove.Clicked += () =>
 					{
@@ -292,15 +292,15 @@ internal static partial class ChatAppComposition
 					grid.Children.Add(remove);
 					folderStack.Children.Add(grid);
 				}
-				// The stack's content size changes on every refill, so it must be measured again.
-				folderStack.MeasureDirty();
+				// The stack's content size changes on every refill, so it must be laid out again.
+				folderStack.Layout();
 			}
 			Refill();
 			var link = new Button { Text = "Link folder…", Variant = ButtonVariant.Secondary };
 			link.Bounds = SKRect.Create(0, 0, 130, 32);
 			link.Clicked += () =>
 			{
-				var picked = scene.FileDialogs?.PickFolder(dialogTitle: "Link a folder");
+				var picked = scene.FileDialogs?.PickFolder(title: "Link a folder");
 				// An empty pick means the dialog was cancelled; a path already linked is not added
 				// twice.
 				if (!string.IsNullOrEmpty(picked) && folders.All(f => f.Path != picked))
@@ -328,8 +328,8 @@ internal static partial class ChatAppComposition
 				session.UpdatedUtc = DateTime.UtcNow;
 				work.Track(ChatSessionPersistence.SaveAsync(
 					remote, session, chatDir, () => cache.SaveSessionAsync(session)));
-				// Marks the messages for redraw so the chat reflects the changed folders.
-				bench.DirtyMessages = true;
+				// The pane reads the folders again so the chat reflects the change.
+				RefreshPane(pane);
 				dialog.Close();
 			};
 			dialog.Buttons.Add(cancel);
@@ -349,7 +349,7 @@ internal static partial class ChatAppComposition
 			settingsView.ClearHostHandlers();
 
 			// Accounts
-			var editor = new AccountsEditor(() => settings, sparkUrl);
+			var editor = accounts = new AccountsEditor(() => settings, sparkUrl);
 			var name = settingsView.DisplayName;
 			var url = settingsView.BaseUrl;
 			var apiKey = settingsView.ApiKey;
@@ -377,18 +377,18 @@ internal static partial class ChatAppComposition
 			settingsView.ProviderPicked += key =>
 			{
 				// An unknown preset key leaves the form untouched.
-				if (ApplyProviderPreset(key, settings.Providers, sparkUrl) is not { } form) return;
+				if (ApplyProviderPreset(key, settings.Accounts, sparkUrl) is not { } form) return;
 				// A preset starts a new account rather than editing the one open.
-				editor.EditingId = null;
+				editor.AddDraft(editor.Show(editor.EditingId).Account);
 				name.Text = form.DisplayName;
 				url.Text = form.BaseUrl;
 				apiKey.Text = form.ApiKey;
-				agentMode.IsOn = form.AgentMode;
-				tools.SegmentedControl.SelectedIndex = form.ToolsIndex;
-				inlineImages.IsOn = form.ImageInline;
-				imageAttach.SegmentedControl.SelectedIndex = form.ImageAttachIndex;
-				model.Text = form.DefaultModel ?? "";
-				settingsView.RefreshAccounts();
+				agentMode.IsChecked = form.AgentMode;
+				tools.IsChecked = form.ToolsIndex > 0;
+				inlineImages.IsChecked = form.ImageInline;
+				imageAttach.IsChecked = form.ImageAttachIndex > 0;
+				SelectModel(model, form.DefaultModel ?? "");
+				RefreshAccounts(editor);
 			};
 
 			settingsView.TestConnectionRequested += () =>
@@ -402,37 +402,36 @@ internal static partial class ChatAppComposition
 
 			onSelectAccount = id =>
 			{
-				var opened = editor.Open(id);
+				var opened = editor.Show(id).Account;
 				if (opened == null) return;
 				name.Text = opened.DisplayName;
-				url.Text = editor.DraftBaseUrl?.ToString() ?? "";
-				apiKey.Text = editor.DraftApiKey ?? "";
-				agentMode.IsOn = opened.Interaction == ChatProviderInteraction.Agent;
-				// Tool index: 0 when tools are off, 2 for spec calls, 1 otherwise.
-				tools.SegmentedControl.SelectedIndex = !opened.Tools.Enabled
-					? 0 : opened.Tools.SpecCalls ? 2 : 1;
-				inlineImages.IsOn = opened.Images is ChatProviderAttachments.Inline;
-				imageAttach.SegmentedControl.SelectedIndex = 0;
-				model.Text = opened.DefaultModel ?? "";
-				settingsView.RefreshAccounts();
+				url.Text = opened.BaseUrl;
+				// A stored key is never shown back in the box.
+				apiKey.Text = "";
+				agentMode.IsChecked = opened.Capabilities.AgentMode;
+				tools.IsChecked = opened.Capabilities.Tools;
+				inlineImages.IsChecked = opened.Capabilities.InlineImages;
+				imageAttach.IsChecked = opened.Capabilities.ImageAttach;
+				SelectModel(model, settings.DefaultModel);
+				RefreshAccounts(editor);
 			};
 			onAddAccount = () =>
 			{
-				editor.AddNew();
+				editor.AddDraft(editor.Show(editor.EditingId).Account);
 				name.Text = "Custom";
 				url.Text = "";
 				apiKey.Text = "";
-				agentMode.IsOn = false;
-				tools.SegmentedControl.SelectedIndex = 1;
-				inlineImages.IsOn = true;
-				imageAttach.SegmentedControl.SelectedIndex = 0;
-				model.Text = "";
-				settingsView.RefreshAccounts();
+				agentMode.IsChecked = false;
+				tools.IsChecked = true;
+				inlineImages.IsChecked = true;
+				imageAttach.IsChecked = false;
+				SelectModel(model, "");
+				RefreshAccounts(editor);
 			};
 			onRemoveAccount = id =>
 			{
 				editor.Remove(id);
-				settingsView.RefreshAccounts(true);
+				RefreshAccounts(editor);
 			};
 
 			var themePick = settingsView.ThemeChoice;
@@ -457,7 +456,7 @@ internal static partial class ChatAppComposition
 				};
 			// Values are loaded before the handler is set, so filling the page does not trigger a
 			// save.
-			settingsView.RefreshAppearance(resetPresetToCustom: true);
+			settingsView.RefreshAppearance(fromPreset: true);
 			onAppearanceChanged = SaveAppearanceSettings;
 			settingsView.SendKey = settings.ComposerSendKey;
 			settingsView.MaxLines.Text = $"{settings.ComposerMaxLines} lines";
@@ -537,7 +536,7 @@ internal static partial class ChatAppComposition
 					"Export all sessions", "ixrito-sessions.json");
 				// A null path means the save dialog was cancelled.
 				if (path == null) return;
-				work.Track(maintenance.ExportSessionsAsync(path));
+				work.Track(maintenance.ExportSessionsAsync(path, CancellationToken.None));
 			};
 
 			settingsView.TestStorageConnectionRequested += () =>
@@ -563,7 +562,7 @@ internal static partial class ChatAppComposition
 			async Task TestBackupAsync(string connectionToTest)
 			{
 				var probe = services.GetService<IStorageProbe>() ?? NoStorageProbe.Instance;
-				var result = await probe.ProbeAsync(connectionToTest);
+				var result = await probe.ProbeAsync(connectionToTest, CancellationToken.None);
 				// The probe finishes off the UI thread, so its status is posted back through the
 				// dispatcher.
 				dispatcher.Post(_ =>
@@ -571,7 +570,7 @@ internal static partial class ChatAppComposition
 			}
 
 			// Agents
-			settingsView.DefaultMode = InteractionModeFor(settings.DefaultInteractionMode);
+			settingsView.DefaultMode = InteractionModeOf(settings.DefaultInteractionMode);
 			settingsView.AutoApproveReadOnly.IsOn = settings.AutoApproveReadOnly;
 			settingsView.RememberApprovals.IsOn = settings.RememberApprovals;
 			settingsView.MaxToolCalls.Text = settings.MaxToolCalls.ToString();
@@ -579,7 +578,7 @@ internal static partial class ChatAppComposition
 			// Nothing saved yet means the modules' current grants apply.
 			settingsView.EnabledGrants = settings.EnabledToolGrants
 				?? ChatToolPolicy.DefaultEnabledWith(toolAssembly.ContributedGrants);
-			settingsView.AgentDefaultsChanged += SaveAgentSettings;
+			settingsView.AgentDefaultsChanged += SaveAgentDefaults;
 
 			// Advanced
 			settingsView.LogRawTraffic.IsOn = settings.LogRawTraffic;
@@ -592,14 +591,14 @@ internal static partial class ChatAppComposition
 			settingsView.ExperimentFor("splitView")?.IsOn = settings.ExperimentSplitView;
 			settingsView.ExperimentFor("inlineFormRendering")?.IsOn = settings.ExperimentInlineFormRendering;
 			settingsView.ExperimentFor("voiceInput")?.IsOn = settings.ExperimentVoiceInput;
-			settingsView.AdvancedChanged += SaveAdvancedSettings;
+			settingsView.AdvancedChanged += SaveAdvanced;
 			settingsView.JsonRequested += ShowSettingsJson;
 			settingsView.JsonValidator = ValidateSettingsJson;
 			settingsView.JsonFormatter = FormatSettingsJson;
 			settingsView.JsonAccepted += json =>
 			{
 				// JSON that does not parse into settings is dropped without changing anything.
-				if (AdvancedSettingsJson.Accept(json) is not { } value) return;
+				if (SettingsDocument.Parse(json, settings, out _).Settings is not { } value) return;
 				settings = value;
 				work.Track(settingsService.SaveAsync(settings));
 				// The page is rebuilt so every control shows the accepted values.

@@ -233,7 +233,7 @@ internal static partial class ChatAppComposition
                 row.project = project;
                 var line = new StackPanel
                 {
-                    Orientation = Orientation.Horizontal,
+                    Orientation = Ixrito.Orientation.Horizontal,
                     Spacing = 10f,
                     AutoSize = true,
                     Bounds = SKRect.Create(0f, 0f, 0f, 32f),
@@ -411,7 +411,7 @@ internal static partial class ChatAppComposition
 
         internal void NewAgent()
         {
-            EditAgent(null);
+            OpenPersonaEditor(null);
         }
 
         /// <summary>
@@ -433,13 +433,13 @@ internal static partial class ChatAppComposition
             switch (action)
             {
                 case ChatAgentAction.Edit:
-                    EditAgent(id);
+                    OpenPersonaEditor(id);
                     return;
                 case ChatAgentAction.Duplicate:
                     DuplicateAgent(agent);
                     return;
                 case ChatAgentAction.Delete:
-                    work.Track(DeleteAgentAsync(agent));
+                    DeleteAgent(agent);
                     return;
                 case ChatAgentAction.Run:
                     RunAgent(agent, null);

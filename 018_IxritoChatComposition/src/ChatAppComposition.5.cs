@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using Ixrito.Chat.Agents;
-using Ixrito.Chat.Agents.WorkflowRouting;
+using static Ixrito.Chat.Agents.WorkflowRouting;
 using Ixrito.Chat.Application;
 using Ixrito.Chat.Storage;
 using Ixrito.Workflows;
@@ -9,7 +9,7 @@ namespace Ixrito.Chat.Composition;
 
 internal static partial class ChatAppComposition
 {
-    private sealed partial class ChatApp
+    private sealed partial class AppWiring
     {
         /// <summary>
         /// Streams one sub-graph run on behalf of the outer run.
@@ -117,24 +117,24 @@ internal static partial class ChatAppComposition
             {
                 var row = new Ixrito.Button
                 {
-                    Content = new Ixrito.ButtonContent { Text = ChatIdentity.ResolveName(picked.Name) ?? string.Empty },
+                    Text = ChatIdentity.ResolveName(picked.Name) ?? string.Empty,
                 };
-                row.Click += () => Open(picked);
+                row.Clicked += () => Open(picked);
                 list.Children.Add(row);
             }
 
             var newButton = new Ixrito.Button
             {
-                Content = new Ixrito.ButtonContent { Text = "New agent" },
+                Text = "New agent",
             };
-            newButton.Click += NewAgent;
+            newButton.Clicked += NewAgent;
             list.Children.Add(newButton);
 
             var manageButton = new Ixrito.Button
             {
-                Content = new Ixrito.ButtonContent { Text = "Manage agents" },
+                Text = "Manage agents",
             };
-            manageButton.Click += ManageAgents;
+            manageButton.Clicked += ManageAgents;
             list.Children.Add(manageButton);
 
             dialog = shell.ShowDialog("Agents", list);
@@ -167,7 +167,7 @@ internal static partial class ChatAppComposition
         {
             // A new agent gets a fresh id in "N" format, which is 32 hex digits with no hyphens.
             var agentId = existing?.Id ?? Guid.NewGuid().ToString("N");
-            IReadOnlyList<string> enabledSkills = existing?.Skills ?? [];
+            IReadOnlyList<string> enabledSkills = existing?.SkillIds ?? [];
             // This stays null until the dialog is shown. EnableTool calls it null-safely.
             Action? closeEditor = null;
             // This is filled in by ShowDialog at the end. Delete, AddGuard and AddTrigger run only
@@ -178,14 +178,13 @@ internal static partial class ChatAppComposition
             {
                 Projects = chatProjects.Select(p => new ChatAgentProjectTick(
                     p.Id, p.Name, 0, existing?.ProjectIds.Contains(p.Id) ?? false)).ToArray(),
-                Skills = skillStore.List().Select(s => new ChatAgentSkillTick(
+                Skills = SkillCatalog.Scan(new[] { skillsRoot }).Skills.Select(s => new ChatAgentSkillTick(
                     s.Name, s.Description, false, enabledSkills.Contains(s.Name))).ToArray(),
-                Runners = RunnerChoicesFor(existing?.ProjectIds ?? []),
-                SelectedRunnerId = ChatRunners.FromRef(existing?.RunnerRef),
-                SelectedModel = existing?.ModelOverride ?? "",
-                ToolGrantOptions = ChatToolPolicy.AgentGrantOptions(toolAssembly),
-                SelectedToolGrant = existing?.Grant ?? "",
             };
+            editor.SetRunners(RunnerCandidates(existing?.ProjectIds ?? []), existing?.RunnerId);
+            editor.Model.Text = existing?.Model ?? "";
+            editor.SetToolCatalog(ChatToolPolicy.AgentGrantOptions(toolAssembly), toolAssembly.Modules, existing?.ModuleTools);
+            editor.SetGrants(existing?.ToolGrants);
             if (existing is not null)
             {
                 // The switch starts on when any project already names this agent as its default.
@@ -193,8 +192,8 @@ internal static partial class ChatAppComposition
             }
 
             // Runs when the ticked projects change.
-            editor.TickedProjects.Changed(() => editor.SetRunners(
-                RunnerChoicesFor(editor.TickedProjectIds), editor.SelectedRunnerId));
+            editor.ScopeChanged += () => editor.SetRunners(
+                RunnerCandidates(editor.TickedProjectIds), editor.SelectedRunnerId);
 
             // Turns a tool on for every agent and hands over to its settings page.
             void EnableTool(string tool)
@@ -225,16 +224,10 @@ internal static partial class ChatAppComposition
                 ConfirmDeleteAgent(existing!);
             }
 
-            void AddGuard()
-            {
-                dialog.Close();
-                OpenGuardEditor(existing!, null);
-            }
-
             void AddTrigger()
             {
                 dialog.Close();
-                OpenTriggerEditor(null, existing!.Id);
+                OpenSchedulePicker(null, existing!.Id);
             }
 
             void Saved(ChatAgentData agent)
@@ -250,18 +243,23 @@ internal static partial class ChatAppComposition
                 RefreshNavigation();
             }
 
-            editor.EnableToolRequested = EnableTool;
-            editor.Saved = Saved;
-            if (existing is not null)
-            {
-                editor.DeleteRequested = Delete;
-                editor.AddGuardRequested = AddGuard;
-                editor.AddTriggerRequested = AddTrigger;
-            }
+            editor.EnableAppWideRequested += EnableTool;
+            var save = new Ixrito.Button { Text = "Save" };
+            AgentEditorWiring.AttachSave(editor, save, existing, agentService, work, () => dialog.Close(), Saved);
 
             // This is decided from the loaded agent list, not from whether existing was passed.
             var isNew = !agents.Any(a => a.Id == agentId);
             dialog = shell.ShowDialog(isNew ? "New agent" : "Edit agent", editor);
+            dialog.Buttons.Add(save);
+            if (existing is not null)
+            {
+                var delete = new Ixrito.Button { Text = "Delete agent", Variant = ButtonVariant.Outline };
+                delete.Clicked += Delete;
+                dialog.LeftButtons.Add(delete);
+                var trigger = new Ixrito.Button { Text = "Schedule…", Variant = ButtonVariant.Outline };
+                trigger.Clicked += AddTrigger;
+                dialog.LeftButtons.Add(trigger);
+            }
             // This is set after the dialog exists, so EnableTool can close the editor before
             // switching to the settings page.
             closeEditor = dialog.Close;
@@ -284,15 +282,10 @@ internal static partial class ChatAppComposition
 
             void FillFolderRows() => ChatAppComposition.FillFolderRows(folderStack, folders);
 
-            Ixrito.Panel Message(string text) => new()
+            Ixrito.TextBlock Message(string text) => new()
             {
-                Content = new Ixrito.TextBlock
-                {
-                    Text = text,
-                    FontSize = 12,
-                    TextWrapping = Ixrito.TextWrapping.Wrap,
-                    Margin = new Ixrito.Thickness(0, 0, 0, 6),
-                },
+                Text = text,
+                FontSize = 12,
             };
 
             void Pick()
@@ -321,25 +314,26 @@ internal static partial class ChatAppComposition
 
             var header = new Ixrito.Grid
             {
-                Margin = new Ixrito.Thickness(0, 0, 0, 10),
+                PaddingBottom = 10,
             };
-            header.ColumnDefinitions.Add(new Ixrito.ColumnDefinition { Width = new Ixrito.GridLength(1, Ixrito.GridUnitType.Star) });
-            header.ColumnDefinitions.Add(new Ixrito.ColumnDefinition { Width = Ixrito.GridLength.Auto });
+            header.Columns.Add(Ixrito.GridLength.Star());
+            header.Columns.Add(Ixrito.GridLength.Pixels(130));
+            header.Rows.Add(Ixrito.GridLength.Star());
             header.Children.Add(new Ixrito.TextBlock
             {
                 Text = "Linked folders",
                 FontSize = 19,
-                FontWeight = Ixrito.FontWeight.Bold,
-                VerticalAlignment = Ixrito.VerticalAlignment.Center,
+                Bold = true,
+                VerticalAlignment = Ixrito.Alignment.Center,
             });
             var addButton = new Ixrito.Button
             {
-                Content = new Ixrito.ButtonContent { Icon = NiIcon.Folder, Text = "Add folder" },
+                Glyph = IconGlyph.Folder, Text = "Add folder",
             };
-            addButton.Click += Pick;
-            header.Children.Add(addButton);
+            addButton.Clicked += Pick;
+            header.Add(addButton, 0, 1);
 
-            var body = new Ixrito.StackPanel();
+            var body = new Ixrito.StackPanel { Spacing = 6, StretchCross = true };
             body.Children.Add(Message(
                 "Anything linked here is added to every prompt's instructions, in the order it is listed — " +
                 "and the same list on any pane showing this chat."));
@@ -347,9 +341,9 @@ internal static partial class ChatAppComposition
 
             var saveButton = new Ixrito.Button
             {
-                Content = new Ixrito.ButtonContent { Text = "Save to the chat and close" },
+                Text = "Save to the chat and close",
             };
-            saveButton.Click += Save;
+            saveButton.Clicked += Save;
             body.Children.Add(saveButton);
 
             dialog = shell.ShowDialog("Linked folders", new ChatFoldersPage
@@ -360,17 +354,17 @@ internal static partial class ChatAppComposition
             scene = dialog.Scene;
         }
 
-        private void ShowSettings()
+        private void ShowAccountForm(string? selectId)
         {
-            var name = new Ixrito.TextBox();
-            var url = new Ixrito.TextBox();
-            var apiKey = new Ixrito.PasswordBox();
-            var agentMode = new Ixrito.CheckBox();
-            var tools = new Ixrito.CheckBox();
-            var inlineImages = new Ixrito.CheckBox();
-            var imageAttach = new Ixrito.CheckBox();
-            var model = new Ixrito.ComboBox();
-            var accountsEditor = new AccountsEditor(accountList, settings);
+            var name = settingsView.DisplayName;
+            var url = settingsView.BaseUrl;
+            var apiKey = settingsView.ApiKey;
+            var agentMode = settingsView.AgentMode;
+            var tools = settingsView.Tools;
+            var inlineImages = settingsView.InlineImages;
+            var imageAttach = settingsView.ImageAttach;
+            var model = settingsView.DefaultModel;
+            var accountsEditor = accounts ??= new AccountsEditor(() => settings, sparkUrl);
 
             void ShowEditor(ProviderAccount account, bool creating = false)
             {
@@ -419,8 +413,8 @@ internal static partial class ChatAppComposition
                 ShowEditor(editing, creating);
             }
 
-            // The dialog opens on the currently active account.
-            FillListSelecting(settings.ActiveAccount);
+            // The form opens on the account asked for, else the active one.
+            FillListSelecting(selectId ?? settings.ActiveAccountId);
         }
     }
 }

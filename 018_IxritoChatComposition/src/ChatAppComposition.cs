@@ -13,7 +13,7 @@ namespace Ixrito.Chat.Composition
 {
     static partial class ChatAppComposition
     {
-        private sealed partial class Wiring
+        private sealed partial class AppWiring
         {
             // Open onto whatever folders were linked to the conversation, so a
             // restart does not silently drop working context.
@@ -66,7 +66,7 @@ namespace Ixrito.Chat.Composition
                 pane.Mode = InteractionModeOf(settings.DefaultInteractionMode);
                 pane.AutoApproveReadOnly = settings.AutoApproveReadOnly;
                 pane.RememberApprovals = settings.RememberApprovals;
-                pane.Commands.Add(new ChatCommand("folders", "link folders to this chat", () => LinkFolders(pane)));
+                pane.Commands.Add(new ChatCommand("folders", "link folders to this chat", () => OpenChatFolders(pane)));
                 pane.Commands.Add(new ChatCommand("agents", "select or manage agents", () => ManageAgents(pane)));
                 // Empty defaults leave whatever model and prompt the pane already had.
                 if (settings.DefaultModel.Length > 0) pane.Model = settings.DefaultModel;
@@ -122,7 +122,7 @@ namespace Ixrito.Chat.Composition
                 // project documents either.
                 IReadOnlyList<AgentTool> documentTools = agentUsesFolders && project?.Documents is
                         { Count: > 0 } documents
-                    ? new DocumentToolset(documents.Select(d => (d.Name, d.Content))).Tools
+                    ? new DocumentToolset(documents.Select(d => (d.Name, d.Bytes()))).Tools
                     : Array.Empty<AgentTool>();
                 IReadOnlyList<AgentTool> agentSolution = agentUsesSolution && toolset != null
                     ? toolset.Tools
@@ -223,7 +223,7 @@ namespace Ixrito.Chat.Composition
                         return text;
                     },
                     (form, ct) => toolset?.RenderFormAsync(form, ct) ?? Task.FromResult<byte[]>(null),
-                    ValidateDesignFrameAsync, 3);
+                    VerifyAsync, 3);
                 // Workflow routing sits outermost, the iterate loop next, and the plain agent
                 // stream last. A request not claimed by a workflow falls through to iteration or
                 // the agent.
@@ -232,8 +232,8 @@ namespace Ixrito.Chat.Composition
             }
 
             internal Func<ChatRequest, CancellationToken, IAsyncEnumerable<ChatDelta>> MakeStreamer(ChatPanel pane, Func<ChatRequest, CancellationToken, IAsyncEnumerable<ChatDelta>> inner) =>
-                WorkflowRouting.Wrap(OfferedWorkflows,
-                    (workflowId, input, ct) => RunSelectedWorkflow(pane, workflowId, input, ct),
+                WorkflowRouting.Wrap(WorkflowChoicesAsync,
+                    (workflowId, input, ct) => StreamSubWorkflowAsync(pane, workflowId, input, ct),
                     inner);
 
             // Each pane runs its own session: its own recorder, its own saved history.
