@@ -1,6 +1,7 @@
 using Ixrito.Chat.Agents;
 using Ixrito.Chat.Agents.Abstractions;
 using Ixrito.Chat.Application;
+using Ixrito.Chat.OpenAI;
 using Ixrito.Chat.Storage;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
@@ -54,6 +55,8 @@ public static class ChatModuleRegistration
         });
         // The catalog is the same singleton as the assembly, not a second build over the sources.
         services.TryAddSingleton<IAgentToolCatalog>(sp => sp.GetRequiredService<AgentToolAssembly>());
+        // The chat's model clients talk to OpenAI-compatible servers.
+        services.TryAddSingleton<IModelClientFactory, OpenAiModelClientFactory>();
         services.TryAddSingleton<IModelProbe>(
             sp => new ClientModelProbe(sp.GetService<IModelClientFactory>()));
         return services.AddChatServices(); // Application services pull shared services from the container
