@@ -145,8 +145,8 @@ public sealed class ChannelsPage : Grid, ICollapseAware
         if (channel is null)
         {
             _frame.ShowBlade("Nothing selected", "", "Pick a channel to see how it is doing.");
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowBody(null, null);
             return;
         }

@@ -227,8 +227,8 @@ public sealed class MessageLogPage : Grid, ICollapseAware
 			// Every blade part is reset, not just the title, so nothing from the previous message
 			// lingers.
 			_frame.ShowBlade(NoSelectionTitle, "", NoSelectionBody);
-			_frame.ShowSections([]);
-			_frame.ShowActions([]);
+			_frame.ShowSections();
+			_frame.ShowActions();
 			_frame.ShowBody(null, null);
 			_frame.ShowNotice(null, null);
 			return;

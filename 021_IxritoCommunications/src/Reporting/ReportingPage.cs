@@ -44,6 +44,62 @@ public sealed class ReportingPage : Grid, ICollapseAware
     private readonly Grid _filterStrip;
     private readonly Grid _content;
 
+    public ReportingPage()
+    {
+        // Segment order follows ReportPeriod's: Week, Month, Quarter.
+        _period = new SegmentedControl();
+        _period.Items.AddRange(["Week", "Month", "Quarter"]);
+        _period.SelectedIndex = 0;
+        _period.SelectionChanged += OnPeriodSelected;
+
+        _volume = new Ixrito.Charts.BarChart();
+        _grid = new DataGrid { WidthUnit = SizeUnit.Star, HeightUnit = SizeUnit.Star, Bounds = SKRect.Create(0, 0, 100, 100) };
+        _grid.Columns.Add(Column("module", "Module", GridLength.Star(), m => m.Module, SKTextAlign.Left));
+        _grid.Columns.Add(Column("accepted", "Accepted", GridLength.Pixels(90), m => $"{m.Accepted:N0}"));
+        _grid.Columns.Add(Column("delivered", "Delivered", GridLength.Pixels(90), m => $"{m.Delivered:N0}"));
+        _grid.Columns.Add(Column("bounced", "Bounced", GridLength.Pixels(90), m => $"{m.Bounced:N0}"));
+        _grid.Columns.Add(Column("failed", "Failed", GridLength.Pixels(90), m => $"{m.Failed:N0}"));
+        // No known outcome shows an em-dash rather than a zero.
+        _grid.Columns.Add(Column("bounceRate", "Bounce rate", GridLength.Pixels(100), m => m.BounceRate is { } rate ? $"{100.0 * rate:0.00}%" : "—"));
+        _grid.Columns.Add(Column("median", "Median latency", GridLength.Pixels(120), m => m.MedianLatency is { } l ? $"{l.TotalMilliseconds:N0} ms" : "—"));
+        _empty = new TextBlock { FontSize = BodySize, IsVisible = false };
+        _foot = new FootStrip { Bounds = SKRect.Create(0, 0, 0, FootStrip.Height) };
+
+        _filterStrip = new Grid { ColumnSpacing = 8, PaddingHorizontal = 16, RowSpacing = 0 };
+        _filterStrip.Rows.Add(GridLength.Star());
+        _filterStrip.Columns.AddRange([GridLength.Star(), GridLength.Pixels(260)]);
+        _filterStrip.Add(_period, 0, 1);
+
+        // The chart beside the failures card, then the per-module grid with its note below.
+        Grid list = new() { RowSpacing = 0, ColumnSpacing = 0 };
+        list.Rows.AddRange([GridLength.Star(), GridLength.Auto]);
+        list.Columns.Add(GridLength.Star());
+        list.Add(_grid, 0, 0);
+        list.Add(_empty, 0, 0);
+        list.Add(new TextBlock { FontSize = LabelSize, Text = GridNote }, 1, 0);
+
+        _content = new Grid { RowSpacing = 12, ColumnSpacing = 12, PaddingHorizontal = 16 };
+        _content.Rows.AddRange([GridLength.Pixels(ChartRowHeight), GridLength.Star()]);
+        _content.Columns.AddRange([GridLength.Star(), GridLength.Pixels(SideCardWidth)]);
+        _content.Add(ChartCard("Accepted and bounced, by module", _volume), 0, 0);
+        _content.Add(ChartCard("Failures", new TextBlock { FontSize = BodySize, Text = FailuresNotClassified }), 0, 1);
+        _content.Add(list, 1, 0, 1, 2);
+
+        _frame = MainViewFrame.Build(_content, _foot, _filterStrip);
+        _foot.Grid = _grid;
+        _frame.HidePrimary();
+        // A report has no record to open: the list takes the full width.
+        _frame.NoBlade();
+
+        RowSpacing = 0;
+        ColumnSpacing = 0;
+        Rows.Add(GridLength.Star());
+        Columns.Add(GridLength.Star());
+        Add(_frame.Root, 0, 0);
+        // Opens labelled rather than blank until the first report arrives.
+        Show(new Report(Period, []));
+    }
+
     /// <summary>
     /// A selection of -1, meaning none, reads as period 0.
     /// </summary>

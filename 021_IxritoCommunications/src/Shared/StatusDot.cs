@@ -28,18 +28,18 @@ public sealed class StatusDot : UiElement
         ColorFor(ToneFor(state), theme);
 
     /// <summary>A message state's tone: <c>Delivered</c> passes,
-    /// <c>Queued</c> waits, <c>RefusedByThem</c> keeps its own tone and
+    /// <c>Queued</c> waits, <c>Bounced</c> (refused by them) keeps its own tone and
     /// anything else is a failure on our side.</summary>
     public static StatusDotTone ToneFor(MessageState state) => state switch
     {
         MessageState.Delivered => StatusDotTone.Pass,
         MessageState.Queued => StatusDotTone.Waiting,
-        MessageState.RefusedByThem => StatusDotTone.RefusedByThem,
+        MessageState.Bounced => StatusDotTone.RefusedByThem,
         _ => StatusDotTone.FailedByUs,
     };
 
     /// <summary>
-    /// The label is the enum member's name as written, so RefusedByThem shows as "RefusedByThem".
+    /// The label is the enum member's name as written, so Bounced shows as "Bounced".
     /// </summary>
     public static string LabelFor(MessageState state) => state.ToString();
 
