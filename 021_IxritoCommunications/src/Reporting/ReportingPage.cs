@@ -55,13 +55,13 @@ public sealed class ReportingPage : Grid, ICollapseAware
         _volume = new Ixrito.Charts.BarChart();
         _grid = new DataGrid { WidthUnit = SizeUnit.Star, HeightUnit = SizeUnit.Star, Bounds = SKRect.Create(0, 0, 100, 100) };
         _grid.Columns.Add(Column("module", "Module", GridLength.Star(), m => m.Module, SKTextAlign.Left));
-        _grid.Columns.Add(Column("accepted", "Accepted", GridLength.Pixels(90), m => $"{m.Accepted:N0}"));
-        _grid.Columns.Add(Column("delivered", "Delivered", GridLength.Pixels(90), m => $"{m.Delivered:N0}"));
-        _grid.Columns.Add(Column("bounced", "Bounced", GridLength.Pixels(90), m => $"{m.Bounced:N0}"));
+        _grid.Columns.Add(Column("accepted", "Accepted", GridLength.Pixels(100), m => $"{m.Accepted:N0}"));
+        _grid.Columns.Add(Column("delivered", "Delivered", GridLength.Pixels(100), m => $"{m.Delivered:N0}"));
+        _grid.Columns.Add(Column("bounced", "Bounced", GridLength.Pixels(100), m => $"{m.Bounced:N0}"));
         _grid.Columns.Add(Column("failed", "Failed", GridLength.Pixels(90), m => $"{m.Failed:N0}"));
         // No known outcome shows an em-dash rather than a zero.
-        _grid.Columns.Add(Column("bounceRate", "Bounce rate", GridLength.Pixels(100), m => m.BounceRate is { } rate ? $"{100.0 * rate:0.00}%" : "—"));
-        _grid.Columns.Add(Column("median", "Median latency", GridLength.Pixels(120), m => m.MedianLatency is { } l ? $"{l.TotalMilliseconds:N0} ms" : "—"));
+        _grid.Columns.Add(Column("bounceRate", "Bounce rate", GridLength.Pixels(110), m => m.BounceRate is { } rate ? $"{100.0 * rate:0.00}%" : "—"));
+        _grid.Columns.Add(Column("median", "Median latency", GridLength.Pixels(140), m => m.MedianLatency is { } l ? $"{l.TotalMilliseconds:N0} ms" : "—"));
         _empty = new TextBlock { FontSize = BodySize, IsVisible = false };
         _foot = new FootStrip { Bounds = SKRect.Create(0, 0, 0, FootStrip.Height) };
 
