@@ -78,7 +78,7 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
             SelectionChanged?.Invoke();
         };
 
-        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, controls: null));
+        _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip, registry: null));
         _foot.Grid = _grid;
 
         _frame.PrimaryInvoked += () => CreateRequested?.Invoke();
@@ -163,8 +163,8 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
         if (Selected is not { } payment)
         {
             BladeEmpty.Show(_frame, "Payments", "payment", _headerCount);
-            _frame.ShowSections([]);
-            _frame.ShowActions([]);
+            _frame.ShowSections();
+            _frame.ShowActions();
             _frame.ShowNotice(null, null, null);
             return;
         }
@@ -172,7 +172,7 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
         _frame.ShowBlade(
             payment.Id,
             badge: payment.IsReversed ? "Reversed" : null,
-            route: $"{payment.OrganizationId} · {payment.At:d MMM yyyy}");
+            meta: $"{payment.OrganizationId} · {payment.At:d MMM yyyy}");
         _frame.ShowSections(
         [
             ("Payee", payment.OrganizationId),
@@ -190,7 +190,7 @@ public sealed class SendPaymentsPage : Grid, ICollapseAware
             InfoBarSeverity.Warning);
         _frame.ShowActions(
         [
-            new(ReverseCommand, "Reverse",
+            new BladeAction(ReverseCommand, "Reverse",
                 payment.IsReversed is false,
                 SettlementText.AlreadyReversed(payment.IsReversed), IconGlyph.ArrowUndo),
         ]);
