@@ -67,10 +67,10 @@ public sealed class AlertDeliveryOverCommunications : IAlertDelivery
             await _dispatcher.DispatchAsync(
                 new OutgoingMessage(
                     Module: ModuleName,
-                    Recipient: new Recipient(_toAddress),
+                    To: new Recipient(_toAddress),
                     Subject: Subject(alert),
                     Body: Body(alert),
-                    ReturnTag: ReturnTag),
+                    ReturnPathTag: ReturnTag),
                 ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ct.IsCancellationRequested)

@@ -50,10 +50,10 @@ public sealed class AlertSinkOverCommunications : IAlertSink
         => _dispatcher.DispatchAsync(
             new OutgoingMessage(
                 Module: ModuleName,
-                Recipient: new Recipient(_toAddress),
+                To: new Recipient(_toAddress),
                 Subject: Subject(group),
                 Body: Body(group),
-                ReturnTag: ReturnTag),
+                ReturnPathTag: ReturnTag),
             ct);
 
     /// <summary>

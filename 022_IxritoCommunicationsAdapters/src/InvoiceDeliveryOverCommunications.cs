@@ -60,15 +60,15 @@ public sealed class InvoiceDeliveryOverCommunications : IInvoiceDelivery
         Message filed = await _dispatcher.DispatchAsync(
             new OutgoingMessage(
                 Module: ModuleName,
-                Recipient: new Recipient(toAddress, invoice.Summary.Customer),
+                To: new Recipient(toAddress, invoice.Summary.Customer),
                 Subject: Subject(invoice),
                 Body: Body(invoice),
-                ReturnTag: ReturnTag),
+                ReturnPathTag: ReturnTag),
             ct).ConfigureAwait(false);
 
-        // Only these two states count as refusals. Every other state, including one not yet
-        // transmitted, is reported as Sent.
-        return filed.State is MessageState.Unrouted or MessageState.InvalidRouting
+        // Only the two states that end without delivery count as refusals (a suppressed address is
+        // filed as Bounced). Every other state, including one not yet transmitted, is reported as Sent.
+        return filed.State is MessageState.Bounced or MessageState.Failed
             ? DeliveryOutcome.Refused(filed.LastResponse ?? filed.State.ToString())
             : DeliveryOutcome.Sent(filed.Id);
     }
