@@ -311,7 +311,37 @@ public static class DrayageAppComposition
             failed("boot", e);
         }
 
+        // The hosted services the modules registered (the Data Factory scheduler, the
+        // Communications worker) run over the booted stores until the app's services are disposed.
+        await StartHostedServicesAsync(services, failed, ct).ConfigureAwait(false);
+
         await LoadModulesAsync(modules, failed, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Starts every <see cref="Microsoft.Extensions.Hosting.IHostedService"/> the composition
+    /// registered, a failure isolated per service; disposing the provider stops them.
+    /// </summary>
+    public static async Task StartHostedServicesAsync(IServiceProvider services, Action<string, Exception> failed,
+        CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(failed);
+        foreach (var hosted in services.GetServices<Microsoft.Extensions.Hosting.IHostedService>())
+        {
+            try
+            {
+                await hosted.StartAsync(ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception e)
+            {
+                failed(hosted.GetType().Name, e);
+            }
+        }
     }
 
     /// <summary>

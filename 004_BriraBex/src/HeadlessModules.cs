@@ -4,7 +4,11 @@ using Ixrito.Communications.Application;
 using Ixrito.Communications.Storage;
 using Ixrito.DataFactory.Storage;
 using Ixrito.Monitor.Storage;
+using Ixrito.Communications.Application.Worker;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace BriraBex;
 
@@ -28,6 +32,10 @@ public static class HeadlessModules
         {
             CommunicationsServiceRegistration.AddCommunicationsServices(services);
             CommunicationsStorageFor(services, context);
+            // The host runs the worker's passes on the options' cadence, once per composition.
+            services.TryAddEnumerable(ServiceDescriptor.Singleton<IHostedService, CommunicationsWorker>(sp =>
+                new CommunicationsWorker(sp.GetRequiredService<WorkerPass>(), sp.GetRequiredService<CommunicationsWorkerOptions>(),
+                    sp.GetService<TimeProvider>(), sp.GetService<ILogger<CommunicationsWorker>>())));
         });
 
     /// <summary>Data Factory's stores.</summary>
