@@ -193,6 +193,9 @@ internal static partial class ChatAppComposition
                     openWorkflowId = saved.Id;
                     openWorkflowDocument = document;
                     shell.Workflows.StatusText = "Saved";
+                    // A first save stores the draft as it stands; its problems show until fixed,
+                    // and the next save is refused while any is an error.
+                    ValidateWorkflow();
                     RefreshWorkflowLibrary();
                     return;
                 }
