@@ -34,7 +34,8 @@ public static class InstallConnectionStore
 {
     public const string FileName = "install-connection.json";
 
-    internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    /// <summary>How a connection reads and writes: the web's camelCase, as the install publishes it.</summary>
+    public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     /// <summary>The file of <paramref name="options"/>' profile.</summary>
     public static string PathFor(DrayageAppOptions options) => Path.Combine(options.DataDir, FileName);
