@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace BriraBex.Application;
 
@@ -24,6 +25,7 @@ public sealed record InstallConnection(
     IReadOnlyList<string> Scopes)
 {
     /// <summary>Whether every field a connected start needs is there.</summary>
+    [JsonIgnore]
     public bool IsComplete =>
         !string.IsNullOrWhiteSpace(Name) && !string.IsNullOrWhiteSpace(Host) && !string.IsNullOrWhiteSpace(DataUrl)
         && !string.IsNullOrWhiteSpace(ClientId) && !string.IsNullOrWhiteSpace(Authority) && Scopes is not null;
