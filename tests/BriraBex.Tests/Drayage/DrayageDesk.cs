@@ -20,9 +20,8 @@ internal sealed class DrayageDesk(ServiceProvider services)
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    public static IServiceCollection Compose(string connection, string database, string accounting)
+    public static IServiceCollection Compose(IServiceCollection services, string connection, string database, string accounting)
     {
-        var services = new ServiceCollection();
         // DrayageModules.Drayage, without a data API: the module, its accounting bridge, its stores, the reference tier.
         services.AddDrayageModule();
         services.AddDrayageAccounting();
@@ -34,10 +33,13 @@ internal sealed class DrayageDesk(ServiceProvider services)
         return services;
     }
 
-    public static async Task<DrayageDesk> OpenAsync(MongoFixture mongo)
+    /// <param name="adjust">Registrations made ahead of the program's (connection, drayage database), which TryAdd keeps.</param>
+    public static async Task<DrayageDesk> OpenAsync(MongoFixture mongo, Action<IServiceCollection, string, string>? adjust = null)
     {
-        var desk = new DrayageDesk(Compose(mongo.ConnectionString, MongoFixture.NewDatabase("dray"),
-            MongoFixture.NewDatabase("acct")).BuildServiceProvider());
+        var (connection, database) = (mongo.ConnectionString, MongoFixture.NewDatabase("dray"));
+        var services = new ServiceCollection();
+        adjust?.Invoke(services, connection, database);
+        var desk = new DrayageDesk(Compose(services, connection, database, MongoFixture.NewDatabase("acct")).BuildServiceProvider());
         await ModuleBoot.RunAsync(desk.Services.GetServices<IModuleBoot>(), null);
         return desk;
     }
