@@ -424,7 +424,11 @@ internal static partial class ChatAppComposition
             settingsView.Mode = editor.IsCreating ? ChatAccountEditorMode.Create : ChatAccountEditorMode.Edit;
         }
 
-        internal void LoadSettingsView() => RefreshSettings();
+        internal void LoadSettingsView()
+        {
+            RefreshSettings();
+            RefreshSkills();
+        }
 
         /// <summary>Opens a folder in the system's file browser.</summary>
         internal void RevealData(string folder) => OpenUrl(folder);
