@@ -1,4 +1,3 @@
-using Ixrito.Accounting.Application;
 using Ixrito.Accounting.Application.Parties;
 using Ixrito.Application;
 using Ixrito.Drayage.Application;
@@ -67,8 +66,8 @@ public sealed class DrayageJobTests(MongoFixture mongo) : IClassFixture<MongoFix
         var booking = (await bookings.ConvertAsync(quote.Ref)).Booking!;
         var lines = await bookings.ContainersAsync(booking.Ref);
         Assert.Equal(["20GP", "40HC"], lines.Select(l => l.Size));
-        Assert.Equal((QuoteStatus.Converted, booking.Ref), ((await desk.Get<IQuoteStore>().GetAsync(quote.Ref))!.Status,
-            (await desk.Get<IQuoteStore>().GetAsync(quote.Ref))!.BookingRef));
+        var converted = (await desk.Get<IQuoteStore>().GetAsync(quote.Ref))!;
+        Assert.Equal((QuoteStatus.Converted, booking.Ref), (converted.Status, converted.BookingRef));
 
         var orders = desk.Get<OrderService>();
         Assert.Equal(OrderService.NumbersMissing(2), (await orders.RaiseAsync(new Order("", booking.Ref, "", ContainerLineId: lines[0].Id))).Refusal);
