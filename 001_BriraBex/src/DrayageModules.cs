@@ -210,6 +210,9 @@ public static class DrayageModules
         {
             DataFactoryModuleRegistration.AddDataFactoryModule(services);
             DataFactoryServiceRegistration.AddDataFactoryServices(services);
+            // The trigger scheduler is the host's to opt in to: it fires due triggers while this
+            // composition runs, its fires claimed in the trigger store.
+            Ixrito.DataFactory.Application.Triggers.TriggerSchedulerRegistration.AddDataFactoryScheduler(services);
 
             // The data-factory options over the host's data folder.
             services.AddSingleton(new DataFactoryAppOptions(context.Options.DataDir));
