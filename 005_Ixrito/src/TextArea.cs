@@ -11,6 +11,8 @@ public class TextArea : UiElement
     /// <summary>The height <see cref="AutoSize"/> grows to: three rows of text.</summary>
     public const int AutoSizeRows = 3;
 
+    public TextArea() { IsFocusable = true; Cursor = CursorType.IBeam; }
+
     /// <summary>When <c>true</c>, this element is sized to its content: <see cref="Layout"/> makes <see cref="UiElement.Bounds"/> the
     /// three-row default (plus padding) and then resolves the remaining bounds normally,
     /// leaving the <em>width</em> to whatever the container hands over (so it fills a full-width column). Off by default: an unparked,

@@ -94,4 +94,19 @@ public sealed class ToolkitTests
         Assert.True(copied);
         Assert.Empty(scene.OpenPopups);
     }
+
+    [Fact]
+    public void A_text_area_takes_focus_from_a_click_and_the_keys_typed()
+    {
+        var area = new TextArea { Bounds = SKRect.Create(10, 10, 300, 80) };
+        var root = new Panel { Bounds = SKRect.Create(0, 0, 400, 200) };
+        root.Children.Add(area);
+        var scene = new UiScene { Root = root };
+        SceneDriver.Render(scene, 400, 200);
+        SceneDriver.Click(scene, area);
+        foreach (var c in "hi") scene.TextInput(c);
+        scene.KeyDown(new KeyEvent(Key.Enter, KeyModifiers.None));
+        scene.TextInput('!');
+        Assert.Equal("hi\n!", area.Text);
+    }
 }
