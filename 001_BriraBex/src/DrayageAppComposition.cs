@@ -52,6 +52,9 @@ public static class DrayageAppComposition
 
         // What the host's own surfaces declare as configurable.
         services.AddSingleton<Ixrito.Settings.ISettingsContributor, HostSettingsContributor>();
+        // The one settings store the Settings page edits and the modules' settings bindings read.
+        services.AddSingleton(sp => new Ixrito.Settings.SettingsStore(
+            Ixrito.Settings.SettingsCatalog.From(sp.GetServices<Ixrito.Settings.ISettingsContributor>()).Schema));
 
         // The operations each module's toolbar can reach.
         services.AddSingleton<DrayageHostServices>();
@@ -128,7 +131,7 @@ public static class DrayageAppComposition
         // The catalog covers every registered contributor, including the host's own
         // HostSettingsContributor.
         var catalog = Ixrito.Settings.SettingsCatalog.From(services.GetServices<Ixrito.Settings.ISettingsContributor>());
-        var store = new Ixrito.Settings.SettingsStore(catalog.Schema);
+        var store = services.GetService<Ixrito.Settings.SettingsStore>() ?? new Ixrito.Settings.SettingsStore(catalog.Schema);
         var hostSettings = services.GetService<IHostSettingsStore>();
         if (hostSettings is not null)
         {
