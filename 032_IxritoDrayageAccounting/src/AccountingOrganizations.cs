@@ -52,7 +52,7 @@ public sealed class AccountingOrganizations(OrganizationService organizations)
         [.. o.Roles.Where(r => r.IsEnabled)
             .Select(r => r.Kind == PartyRoleKind.Vendor ? OrganizationRole.Vendor : OrganizationRole.Customer)
             .Distinct()],
-        o.TradingName,
+        string.IsNullOrEmpty(o.TradingName) ? null : o.TradingName,
         o.TaxId,
         o.Phone);
 }
