@@ -52,6 +52,9 @@ public static class DrayageAppComposition
 
         // What the host's own surfaces declare as configurable.
         services.AddSingleton<Ixrito.Settings.ISettingsContributor, HostSettingsContributor>();
+        // The one settings store the Settings page edits and the modules' settings bindings read.
+        services.AddSingleton(sp => new Ixrito.Settings.SettingsStore(
+            Ixrito.Settings.SettingsCatalog.From(sp.GetServices<Ixrito.Settings.ISettingsContributor>()).Schema));
 
         // The operations each module's toolbar can reach.
         services.AddSingleton<DrayageHostServices>();
@@ -128,7 +131,7 @@ public static class DrayageAppComposition
         // The catalog covers every registered contributor, including the host's own
         // HostSettingsContributor.
         var catalog = Ixrito.Settings.SettingsCatalog.From(services.GetServices<Ixrito.Settings.ISettingsContributor>());
-        var store = new Ixrito.Settings.SettingsStore(catalog.Schema);
+        var store = services.GetService<Ixrito.Settings.SettingsStore>() ?? new Ixrito.Settings.SettingsStore(catalog.Schema);
         var hostSettings = services.GetService<IHostSettingsStore>();
         if (hostSettings is not null)
         {
@@ -311,7 +314,37 @@ public static class DrayageAppComposition
             failed("boot", e);
         }
 
+        // The hosted services the modules registered (the Data Factory scheduler, the
+        // Communications worker) run over the booted stores until the app's services are disposed.
+        await StartHostedServicesAsync(services, failed, ct).ConfigureAwait(false);
+
         await LoadModulesAsync(modules, failed, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Starts every <see cref="Microsoft.Extensions.Hosting.IHostedService"/> the composition
+    /// registered, a failure isolated per service; disposing the provider stops them.
+    /// </summary>
+    public static async Task StartHostedServicesAsync(IServiceProvider services, Action<string, Exception> failed,
+        CancellationToken ct)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        ArgumentNullException.ThrowIfNull(failed);
+        foreach (var hosted in services.GetServices<Microsoft.Extensions.Hosting.IHostedService>())
+        {
+            try
+            {
+                await hosted.StartAsync(ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception e)
+            {
+                failed(hosted.GetType().Name, e);
+            }
+        }
     }
 
     /// <summary>
