@@ -1,4 +1,4 @@
-using System.Net;
+using System.Diagnostics;
 using BriraBex.Tests.Start;
 using Ixrito;
 using Ixrito.Chat;
@@ -12,13 +12,13 @@ namespace BriraBex.Tests.ChatUi;
 
 /// <summary>
 /// Chat composed as 001's DrayageModules.Chat registers it (AddChatModule over a data folder of its own, no remote
-/// store), the model server stand-in (stubs/ModelServer) answering in this process on a free loopback port that
+/// store), the model server stand-in (stubs/ModelServer, its built program) on a free loopback port that
 /// IXRITO_CHAT_ENDPOINT names, and the hosted module's shell drawn off screen in a scene.
 /// </summary>
 internal sealed class ChatHost : IDisposable
 {
     private const int Width = 1280, Height = 800;
-    private readonly HttpListener _listener = new();
+    private readonly Process _server;
     private readonly EnvironmentScope _environment = new();
     private readonly ServiceProvider _services;
     private readonly string _dataDir = Directory.CreateTempSubdirectory("chat").FullName;
@@ -27,32 +27,27 @@ internal sealed class ChatHost : IDisposable
     public ChatHost()
     {
         var port = Communications.CommsHost.ClosedPort();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        var served = new ModelServer.Options(port, ["stand-in"], "nomic-embed-text", 5);
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); }
-                catch (Exception) { return; }
-                if (context.Request.Url!.AbsolutePath.EndsWith("/chat/completions")) Interlocked.Increment(ref _completions);
-                _ = ModelServer.Http.HandleAsync(context, served);
-            }
-        });
+        _server = StartServer(port);
         _environment.Set(Spark.EndpointVariable, $"http://127.0.0.1:{port}/v1");
 
         var services = new ServiceCollection();
         ChatModuleRegistration.AddChatModule(services, new ChatAppOptions([], _dataDir, false));
         _services = services.BuildServiceProvider();
-        Module = Assert.IsType<ChatHostedModule>(Assert.Single(_services.GetServices<IHostedModule>()));
-        Module.Shell.Bounds = SKRect.Create(0, 0, Width, Height);
-        Scene = new UiScene { Root = Module.Shell, Dispatcher = Module.App.Dispatcher };
-        var load = Module.LoadAsync();
-        Until(() => load.IsCompleted);
-        // A new pane lists the account's models and takes the first.
-        Until(() => Bench.ActivePane.Model == "stand-in");
+        try
+        {
+            Module = Assert.IsType<ChatHostedModule>(Assert.Single(_services.GetServices<IHostedModule>()));
+            Module.Shell.Bounds = SKRect.Create(0, 0, Width, Height);
+            Scene = new UiScene { Root = Module.Shell, Dispatcher = Module.App.Dispatcher };
+            var load = Module.LoadAsync();
+            Until(() => load.IsCompleted);
+            // A new pane lists the account's models and takes the first.
+            Until(() => Bench.ActivePane.Model == "stand-in");
+        }
+        catch
+        {
+            Stop();
+            throw;
+        }
     }
 
     public ChatHostedModule Module { get; }
@@ -66,6 +61,28 @@ internal sealed class ChatHost : IDisposable
 
     /// <summary>Chat completion requests the model server has had.</summary>
     public int Completions => Volatile.Read(ref _completions);
+
+    /// <summary>The stand-in from its build next to this one (the solution builds it), counting the chats it answers.</summary>
+    private Process StartServer(int port)
+    {
+        var bin = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        var (framework, configuration) = (Path.GetFileName(bin), Path.GetFileName(Path.GetDirectoryName(bin)));
+        var root = bin;
+        while (!File.Exists(Path.Combine(root, "BriraBex.slnx"))) root = Path.GetDirectoryName(root)!;
+        var dll = Path.Combine(root, "stubs", "ModelServer", "bin", configuration!, framework, "model-server-standin.dll");
+        Assert.True(File.Exists(dll), $"{dll} is not built: build the solution (dotnet build BriraBex.slnx).");
+        var server = new Process { StartInfo = new ProcessStartInfo("dotnet", [dll, "--port", port.ToString(), "--delay-ms", "5"]) { RedirectStandardOutput = true } };
+        var listening = new ManualResetEventSlim();
+        server.OutputDataReceived += (_, e) =>
+        {
+            if (e.Data?.Contains("listening on") == true) listening.Set();
+            if (e.Data?.StartsWith("[model-server] chat ") == true) Interlocked.Increment(ref _completions);
+        };
+        server.Start();
+        server.BeginOutputReadLine();
+        Assert.True(listening.Wait(TimeSpan.FromSeconds(30)), "The model server stand-in did not start.");
+        return server;
+    }
 
     /// <summary>Draws frames (which drains the dispatcher and the panes' streams) until <paramref name="done"/>.</summary>
     public void Until(Func<bool> done)
@@ -106,7 +123,14 @@ internal sealed class ChatHost : IDisposable
     {
         // As the program does on exit: the app's toolset stops its scheduler loop.
         Module.App.Toolset.DisposeAsync().AsTask().GetAwaiter().GetResult();
-        _listener.Stop();
+        Stop();
+    }
+
+    private void Stop()
+    {
+        _server.Kill(entireProcessTree: true);
+        _server.WaitForExit();
+        _server.Dispose();
         _services.Dispose();
         _environment.Dispose();
         try { Directory.Delete(_dataDir, true); } catch (IOException) { }

@@ -7,6 +7,42 @@ namespace BriraBex.Tests.ChatUi;
 public sealed class ChatUiTests
 {
     [Fact]
+    public void A_message_typed_in_the_chat_pane_streams_its_answer_into_the_transcript_and_is_stored()
+    {
+        using var chat = new ChatHost();
+        var pane = chat.Bench.ActivePane;
+
+        chat.Type(pane.ComposerForTest, "Where is container MSCU 1234567?", enter: true);
+        chat.Until(() => pane.Transcript.Count == 2 && !pane.IsStreaming);
+        Assert.Equal("You asked: \"Where is container MSCU 1234567?\".", pane.Transcript[1].Text.Trim());
+        Assert.Equal("", pane.ComposerForTest.Text);
+
+        chat.Until(() => chat.Sessions.Count == 1 && chat.Bench.SessionsForTest.Count == 1);
+        var stored = chat.Store.LoadSessionAsync(chat.Sessions[0].Id).GetAwaiter().GetResult()!.ToTranscript();
+        Assert.Equal(pane.Transcript.Select(m => (m.Role, m.Text)), stored.Select(m => (m.Role, m.Text)));
+    }
+
+    [Fact]
+    public void Clear_resets_the_transcript_without_a_model_call_and_an_unknown_command_goes_to_the_model()
+    {
+        using var chat = new ChatHost();
+        var pane = chat.Bench.ActivePane;
+        chat.Type(pane.ComposerForTest, "First question", enter: true);
+        chat.Until(() => pane.Transcript.Count == 2 && !pane.IsStreaming);
+        var calls = chat.Completions;
+
+        chat.Type(pane.ComposerForTest, "/clear", enter: true);
+        Assert.Empty(pane.Transcript);
+        Assert.Equal("", pane.ComposerForTest.Text);
+        Assert.Equal(calls, chat.Completions);
+
+        chat.Type(pane.ComposerForTest, "/containers", enter: true);
+        chat.Until(() => pane.Transcript.Count == 2 && !pane.IsStreaming);
+        Assert.Equal("/containers", pane.Transcript[0].Text);
+        Assert.Equal(calls + 1, chat.Completions);
+    }
+
+    [Fact]
     public void An_agent_is_created_with_a_name_and_refused_without_one()
     {
         using var chat = new ChatHost();

@@ -16,8 +16,8 @@ using MimeKit;
 namespace BriraBex.Tests.Communications;
 
 /// <summary>
-/// The communications module composed as 001's DrayageModules.Communications registers it (plus the invoice
-/// delivery Accounting adds), over the MongoDB stand-in, booted as the program boots its modules; and the local
+/// The communications module composed as 001's DrayageModules.Communications registers it (its storage as
+/// HeadlessModules.CommunicationsStorageFor adds it; plus the invoice delivery Accounting adds), over the MongoDB stand-in, booted as the program boots its modules; and the local
 /// mail servers of .ci/mail-setup.sh (postfix on 25, dovecot IMAP on 143, mailbox comms / comms-secret).
 /// </summary>
 internal static class CommsHost
