@@ -1,0 +1,34 @@
+using Ixrito;
+using Ixrito.Application;
+using Ixrito.Drayage;
+using Ixrito.Drayage.Application;
+using Ixrito.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using SkiaSharp;
+
+namespace BriraBex.Tests.Drayage;
+
+/// <summary>The drayage hosted module as the program composes it, loaded and driven off screen.</summary>
+public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixture>
+{
+    [Fact]
+    public void The_hosted_module_loads_and_its_containers_page_lists_the_stored_container() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        var desk = await DrayageDesk.OpenAsync(mongo, (services, _, _) => frame = services.AddFrameDispatcher());
+        await desk.Get<ContainerService>().SaveAsync(DrayageJobTests.Box("MSCU1234567"), create: true);
+        var module = Assert.IsType<DrayageHostedModule>(Assert.Single(desk.Services.GetServices<IHostedModule>()));
+        await frame!.DrainUntilAsync(module.LoadAsync());
+
+        var shell = module.Shell;
+        shell.Bounds = SKRect.Create(0, 0, 1280, 800);
+        var scene = new UiScene { Root = shell, Dispatcher = frame };
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+        SceneDriver.Click(scene, shell.Nav.Children[1 + shell.Nav.Items.FindIndex(i => i.Text == "Containers")]);
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+
+        Assert.Same(module.App.Containers, shell.CurrentPage);
+        Assert.Equal("MSCU1234567", Assert.IsType<ContainerRow>(Assert.Single(module.App.Containers.Grid.Items)).Container.Num);
+        return 0;
+    });
+}
