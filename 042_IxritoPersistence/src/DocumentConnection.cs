@@ -12,7 +12,7 @@ public static class DocumentConnection
 
     /// <summary>The module's own variable: "chat" reads <c>IXRITO_CHAT_MONGO</c>.</summary>
     public static string EnvVarFor(string module) =>
-        "IXRITO_" + new string(module.Select(c => char.IsLetterOrDigit(c) ? char.ToUpperInvariant(c) : '_').ToArray()) + "_MONGO";
+        $"IXRITO_{DocumentDatabaseName.VariableKey(module)}_MONGO";
 
     /// <summary>The connection string for <paramref name="module"/>, or null when none is configured.</summary>
     public static string? Resolve(string module)

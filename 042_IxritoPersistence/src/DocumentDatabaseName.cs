@@ -18,9 +18,12 @@ public static class DocumentDatabaseName
     public static string EnvVarFor(string module)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(module);
-        var key = new string(module.Select(c => char.IsLetterOrDigit(c) ? char.ToUpperInvariant(c) : '_').ToArray());
-        return $"IXRITO_{key}_DB";
+        return $"IXRITO_{VariableKey(module)}_DB";
     }
+
+    /// <summary>A module's name as it stands in its variables: "drayage" is DRAYAGE, "data-factory" DATA_FACTORY.</summary>
+    internal static string VariableKey(string module) =>
+        new(module.Select(c => char.IsLetterOrDigit(c) ? char.ToUpperInvariant(c) : '_').ToArray());
 
     /// <summary>The product this process runs as, or null when none is set.</summary>
     public static string? Product() => Read(ProductVariable);
