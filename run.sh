@@ -44,6 +44,9 @@ wait_port "$mongo_port"
 dotnet stubs/InstallHost/bin/Debug/net10.0/install-host-standin.dll --port "$install_port" --platform "http://127.0.0.1:$platform_port/" \
   --mongo "$mongo" --data "$data/installhost" & pids+=($!)
 wait_port "$platform_port"; wait_port "$model_port"; wait_port "$install_port"
+# Once a data folder: the reference data the outside loader would load (the stubs/ReferenceLoader stand-in).
+[ -f "$data/reference-loaded" ] || { dotnet stubs/ReferenceLoader/bin/Debug/net10.0/reference-loader-standin.dll --mongo "$mongo" &&
+  touch "$data/reference-loaded"; }
 
 # The profile. The shared connection file (DocumentConnection.SharedFile, under HOME) points every module at the
 # MongoDB stand-in; host-settings.json names the environment and points Administration at the platform stand-in.

@@ -179,6 +179,22 @@ public sealed class DrayageJobTests(MongoFixture mongo) : IClassFixture<MongoFix
     }
 
     [Fact]
+    public async Task A_radius_rule_of_60_miles_around_USLAX_reaches_the_loaded_cities_inside_it_and_not_those_outside()
+    {
+        await ReferenceLoader.Loader.LoadAsync(mongo.ConnectionString);
+        var area = (await DrayageDesk.OpenAsync(mongo)).Get<ServiceAreaService>();
+        var port = (await area.AnchorsAsync()).Single(a => a.Id == "USLAX");
+
+        Assert.Null(await area.AddAsync(ServiceAreaService.RadiusRule(port, 60)));
+
+        var inside = (await area.ListAsync()).Cities.Select(m => m.City.Name).ToList();
+        Assert.Equal(10, inside.Count);
+        Assert.Contains("Riverside", inside);
+        Assert.DoesNotContain("San Diego", inside);
+        Assert.DoesNotContain("Bakersfield", inside);
+    }
+
+    [Fact]
     public async Task Zones_list_the_fallback_last_and_a_zone_keeps_its_postal_codes()
     {
         var desk = await DrayageDesk.OpenAsync(mongo);
