@@ -197,7 +197,7 @@ public sealed class ContainerService(
         var chassisNum = Container.Normalise(container.Chassis);
         // Both a unit missing from Equipment and a unit of another kind refuse. The chassis is
         // checked before the genset, so only the first refusal is reported.
-        if (chassisNum.Length > 0 && await equipment.GetAsync(chassisNum, ct).ConfigureAwait(false) is not { Kind: "Chassis" })
+        if (chassisNum.Length > 0 && await equipment.GetAsync(chassisNum, ct).ConfigureAwait(false) is not { Kind: not "Genset" })
         {
             return NotAChassis(chassisNum);
         }

@@ -32,6 +32,20 @@ public sealed class DrayageJobTests(MongoFixture mongo) : IClassFixture<MongoFix
     }
 
     [Fact]
+    public async Task A_container_takes_a_chassis_of_any_chassis_kind_from_equipment_but_not_a_genset()
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var equipment = desk.Get<EquipmentService>();
+        await equipment.SaveAsync(new EquipmentUnit("DCLI400123", "40ft chassis", "DCLI"), create: true);
+        await equipment.SaveAsync(new EquipmentUnit("GENU100001", "Genset", "Owned"), create: true);
+        var containers = desk.Get<ContainerService>();
+
+        Assert.Null((await containers.SaveAsync(Box("MSCU1234567") with { Chassis = "DCLI400123" }, create: true)).Refusal);
+        Assert.Equal(ContainerService.NotAChassis("GENU100001"),
+            (await containers.SaveAsync(Box("MSCU7654321") with { Chassis = "GENU100001" }, create: true)).Refusal);
+    }
+
+    [Fact]
     public async Task A_quote_on_a_known_lane_is_saved_and_its_charge_is_rated_from_the_rate_book()
     {
         var desk = await DrayageDesk.OpenAsync(mongo);
