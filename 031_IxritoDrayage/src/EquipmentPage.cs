@@ -217,6 +217,7 @@ public sealed class EquipmentPage : Grid, ICollapseAware
             {
                 "num" => unit.Num,
                 "kind" => unit.Kind,
+                "kindGroup" => unit.Kind == "Genset" ? "Genset" : "Chassis",
                 "pool" => unit.Pool,
                 "status" => EquipmentUnit.Label(unit.Status),
                 "statusCell" => EquipmentUnit.Label(unit.Status),

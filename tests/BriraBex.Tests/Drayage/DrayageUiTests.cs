@@ -31,4 +31,20 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
         Assert.Equal("MSCU1234567", Assert.IsType<ContainerRow>(Assert.Single(module.App.Containers.Grid.Items)).Container.Num);
         return 0;
     });
+
+    [Fact]
+    public void Equipments_chassis_filter_lists_the_units_of_every_chassis_kind() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var equipment = desk.Get<EquipmentService>();
+        await equipment.SaveAsync(new EquipmentUnit("DCLI400123", "40ft chassis", "DCLI"), create: true);
+        await equipment.SaveAsync(new EquipmentUnit("GENU100001", "Genset", "Owned"), create: true);
+        var page = new EquipmentPage(equipment);
+        await page.RequeryAsync();
+
+        page.View.Strip.Segments.SelectedIndex = page.View.Strip.Segments.Items.IndexOf("Chassis");
+
+        Assert.Equal("DCLI400123", Assert.IsType<EquipmentRow>(Assert.Single(page.Grid.Items)).Unit.Num);
+        return 0;
+    });
 }
