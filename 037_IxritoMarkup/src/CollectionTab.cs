@@ -630,8 +630,9 @@ public sealed class CollectionTab : StackPanel
     public void Show(IEnumerable<IReadOnlyDictionary<string, string>> rows)
     {
         ArgumentNullException.ThrowIfNull(rows);
+        var given = rows.ToList(); // read before the clear: the rows may be a sequence over Values
         _rows.Clear();
-        foreach (var row in rows)
+        foreach (var row in given)
             _rows.Add(new Dictionary<string, string>(row, StringComparer.Ordinal));
         Refresh();
     }

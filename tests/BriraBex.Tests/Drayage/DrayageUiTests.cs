@@ -47,4 +47,21 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
         Assert.Equal("DCLI400123", Assert.IsType<EquipmentRow>(Assert.Single(page.Grid.Items)).Unit.Num);
         return 0;
     });
+
+    [Fact]
+    public void Duplicate_last_line_adds_a_copy_beside_the_quotes_last_container_line() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        var desk = await DrayageDesk.OpenAsync(mongo, (services, _, _) => frame = services.AddFrameDispatcher());
+        var quotes = desk.Get<QuoteService>();
+        var quote = (await quotes.SaveAsync(DrayageJobTests.Draft(await desk.OrganizationAsync("Acme"), null), create: true)).Quote!;
+        await quotes.SaveContainersAsync(quote.Ref, [("40HC", 3, "")]);
+        var editor = new QuoteEditorPage(quotes, quote) { Ui = frame! };
+        await frame!.DrainUntilAsync(editor.LoadAsync());
+
+        editor.DuplicateLastLine();
+
+        Assert.Equal([("40HC", "3"), ("40HC", "1")], editor.Containers.Values.Select(r => (r["size"], r["qty"])));
+        return 0;
+    });
 }
