@@ -151,6 +151,7 @@ public sealed class DriverEditorPage : Grid {
     public Dialog AskNewOrganization(RecordFormAdd add) {
         ArgumentNullException.ThrowIfNull(add);
         var name = new TextBox {
+            AutoSize = true,
             Placeholder = add.TakesLabel ?? "Full name",
             Text = DriverService.PrefillName(Text("first").Text, Text("last").Text),
         };

@@ -191,7 +191,7 @@ public sealed class ShippingLineEditorPage : Grid
   public Dialog AskNewOrganization(RecordFormAdd add)
   {
     ArgumentNullException.ThrowIfNull(add);
-    var name = new TextBox { Placeholder = add.TakesLabel ?? "Name" };
+    var name = new TextBox { AutoSize = true, Placeholder = add.TakesLabel ?? "Name" };
     var dialog = new Dialog
     {
       Title = add.Label,

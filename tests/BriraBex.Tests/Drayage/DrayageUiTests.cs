@@ -64,4 +64,21 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
         Assert.Equal([("40HC", "3"), ("40HC", "1")], editor.Containers.Values.Select(r => (r["size"], r["qty"])));
         return 0;
     });
+
+    [Fact]
+    public void A_drivers_new_person_dialog_gives_its_name_box_a_line_to_type_in() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var page = new DriverEditorPage(desk.Get<DriverService>(), null) { Bounds = SKRect.Create(0, 0, 1280, 800) };
+        var scene = new UiScene { Root = page };
+        SceneDriver.Render(scene, 1280, 800);
+        SceneDriver.Click(scene, page.Organization);
+        SceneDriver.Render(scene, 1280, 800);
+        static IEnumerable<UiElement> All(UiElement e) => e.Children.SelectMany(All).Prepend(e);
+        SceneDriver.Click(scene, All(Assert.Single(scene.OpenPopups)).OfType<Button>().Single(b => b.Text == "New person…"));
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+
+        Assert.True(Assert.IsType<TextBox>(page.NewOrganizationDialog!.Content).Bounds.Height > 0);
+        return 0;
+    });
 }
