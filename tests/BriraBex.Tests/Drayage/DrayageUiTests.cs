@@ -31,4 +31,54 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
         Assert.Equal("MSCU1234567", Assert.IsType<ContainerRow>(Assert.Single(module.App.Containers.Grid.Items)).Container.Num);
         return 0;
     });
+
+    [Fact]
+    public void Equipments_chassis_filter_lists_the_units_of_every_chassis_kind() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var equipment = desk.Get<EquipmentService>();
+        await equipment.SaveAsync(new EquipmentUnit("DCLI400123", "40ft chassis", "DCLI"), create: true);
+        await equipment.SaveAsync(new EquipmentUnit("GENU100001", "Genset", "Owned"), create: true);
+        var page = new EquipmentPage(equipment);
+        await page.RequeryAsync();
+
+        page.View.Strip.Segments.SelectedIndex = page.View.Strip.Segments.Items.IndexOf("Chassis");
+
+        Assert.Equal("DCLI400123", Assert.IsType<EquipmentRow>(Assert.Single(page.Grid.Items)).Unit.Num);
+        return 0;
+    });
+
+    [Fact]
+    public void Duplicate_last_line_adds_a_copy_beside_the_quotes_last_container_line() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        var desk = await DrayageDesk.OpenAsync(mongo, (services, _, _) => frame = services.AddFrameDispatcher());
+        var quotes = desk.Get<QuoteService>();
+        var quote = (await quotes.SaveAsync(DrayageJobTests.Draft(await desk.OrganizationAsync("Acme"), null), create: true)).Quote!;
+        await quotes.SaveContainersAsync(quote.Ref, [("40HC", 3, "")]);
+        var editor = new QuoteEditorPage(quotes, quote) { Ui = frame! };
+        await frame!.DrainUntilAsync(editor.LoadAsync());
+
+        editor.DuplicateLastLine();
+
+        Assert.Equal([("40HC", "3"), ("40HC", "1")], editor.Containers.Values.Select(r => (r["size"], r["qty"])));
+        return 0;
+    });
+
+    [Fact]
+    public void A_drivers_new_person_dialog_gives_its_name_box_a_line_to_type_in() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var page = new DriverEditorPage(desk.Get<DriverService>(), null) { Bounds = SKRect.Create(0, 0, 1280, 800) };
+        var scene = new UiScene { Root = page };
+        SceneDriver.Render(scene, 1280, 800);
+        SceneDriver.Click(scene, page.Organization);
+        SceneDriver.Render(scene, 1280, 800);
+        static IEnumerable<UiElement> All(UiElement e) => e.Children.SelectMany(All).Prepend(e);
+        SceneDriver.Click(scene, All(Assert.Single(scene.OpenPopups)).OfType<Button>().Single(b => b.Text == "New person…"));
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+
+        Assert.True(Assert.IsType<TextBox>(page.NewOrganizationDialog!.Content).Bounds.Height > 0);
+        return 0;
+    });
 }
