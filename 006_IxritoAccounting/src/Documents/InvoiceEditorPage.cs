@@ -395,6 +395,5 @@ public sealed class InvoiceEditorPage : Grid
         "sendsTo: drawn, not stored; send finds the customer's primary contact (stored-vs-derived is one of Morgan's five conflicts)",
         "customerId options.add (New organization): the loader's add dialog, not drawn here",
         "Record payment: the receipt form is AB#3173",
-        "New invoice lines: the loader adds a collection row only once the record is saved, and a draft needs a priced line to save; the embedded-rows vocabulary is AB#3391",
     };
 }
