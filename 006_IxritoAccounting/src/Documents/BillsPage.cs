@@ -64,6 +64,13 @@ public sealed class BillsPage : Grid, ICollapseAware
             BindDetail();
             SelectionChanged?.Invoke();
         };
+        _grid.CanTick = true;
+        // The grid's tick column delivers each change here, by the bill's number.
+        _grid.TicksChanged += () =>
+        {
+            var ticked = _grid.TickedItems;
+            foreach (var bill in _rows) Tick(bill.Number, ticked.Contains(bill));
+        };
 
         _frame = BladeBar.Wrapped(MainViewFrame.Build(_grid, _foot, _filterStrip));
         _foot.Grid = _grid;
