@@ -71,6 +71,26 @@ public sealed class AccountingHostedModule : IHostedModule
         // A retry goes through the same load as the first read, so a second failure shows the
         // unreadable state again.
         _app.Dashboard.RetryRequested += () => _app.Work.Track(LoadAsync());
+        // A page chosen on the rail (already shown by the rail's own handler) reads its data
+        // again, so what was stored since, here or by another module, shows: the dashboard
+        // rereads the book, a list its rows under its own filter.
+        _app.Shell.Nav.SelectionChanged += _ => _app.Work.Track(_app.Shell.CurrentPage switch
+        {
+            DashboardPage => LoadAsync(),
+            InvoicesPage page => page.RequeryAsync(),
+            BillsPage page => page.RequeryAsync(),
+            ContactsPage page => page.RequeryAsync(),
+            ChartOfAccountsPage page => page.RequeryAsync(),
+            OrganizationsPage page => page.RequeryAsync(),
+            ChargeCodesPage page => page.RequeryAsync(),
+            RatesPage page => page.RequeryAsync(),
+            JournalPage page => page.RequeryAsync(),
+            ReportsPage page => page.RequeryAsync(),
+            ReceivePaymentsPage page => page.RequeryAsync(),
+            SendPaymentsPage page => page.RequeryAsync(),
+            OffsetsPage page => page.RequeryAsync(),
+            _ => Task.CompletedTask,
+        });
     }
 
     private async Task ReloadToDashboardAsync()
