@@ -278,4 +278,47 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
         Assert.DoesNotContain(books.Host.Seen, n => n.Severity == AccountingNoticeSeverity.Error);
         return 0;
     });
+
+    [Fact]
+    public void Bills_ticked_on_the_bills_page_are_scheduled_in_one_pay_run() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        var vendor = await books.PartyAsync("Dray Carriers", PartyRoleKind.Vendor);
+        await books.ApprovedBillAsync(vendor.Id, Line("DRY-310-CH", 1, 210m));
+        await books.ApprovedBillAsync(vendor.Id, Line("DRY-310-CH", 1, 330.75m));
+        var module = books.Get<AccountingHostedModule>();
+        await frame!.DrainUntilAsync(module.LoadAsync());
+        module.Shell.SelectDestination("Bills");
+        await frame.DrainUntilAsync(module.App.Work.WhenIdleAsync());
+
+        var page = module.App.Bills;
+        module.Shell.Bounds = SKRect.Create(0, 0, 1280, 800);
+        var scene = new UiScene { Root = module.Shell, Dispatcher = frame };
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+        SceneDriver.Click(scene, page.Grid.Bounds.Left + DataGrid.SidePad + DataGrid.TickColumnWidth / 2, page.Grid.Bounds.Top + page.Grid.HeaderHeight / 2);
+        SceneDriver.Click(scene, page.Frame.PrimaryButton!);
+        await frame.DrainUntilAsync(module.App.Work.WhenIdleAsync());
+
+        Assert.Null(page.LastPayRun!.Refusal);
+        Assert.All(await new BillService(books.Book).RosterAsync(null, ""), bill => Assert.Equal(BillStatus.Scheduled, bill.Status));
+        return 0;
+    });
+
+    [Fact]
+    public void A_page_chosen_on_the_rail_shows_what_was_stored_after_the_module_loaded() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        var customer = await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
+        var module = books.Get<AccountingHostedModule>();
+        await frame!.DrainUntilAsync(module.LoadAsync());
+        await books.Get<InvoiceService>().CreateDraftAsync(customer.Id, Today, [Line("DRY-100-LH", 1, 1416.50m)]);
+
+        module.Shell.SelectDestination("Invoices");
+        await frame.DrainUntilAsync(module.App.Work.WhenIdleAsync());
+        var invoice = Assert.IsType<InvoiceSummary>(Assert.Single(module.App.Invoices.Grid.Items));
+        Assert.Equal(("INV-0001", 1416.50m), (invoice.Number, invoice.Amount));
+        return 0;
+    });
 }

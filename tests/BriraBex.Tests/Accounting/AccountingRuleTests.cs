@@ -1,5 +1,6 @@
 using System.Globalization;
 using BriraBex.Tests.Start;
+using Ixrito.Accounting;
 using Ixrito.Accounting.Application.Books;
 using Ixrito.Accounting.Application.Dashboard;
 using Ixrito.Accounting.Application.Documents;
@@ -8,6 +9,8 @@ using Ixrito.Accounting.Application.Ledger;
 using Ixrito.Accounting.Application.Parties;
 using Ixrito.Accounting.Application.Pricing;
 using Ixrito.Accounting.Application.Settlement;
+using Ixrito.Drayage;
+using Ixrito.Markup;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using static BriraBex.Tests.Accounting.Books;
@@ -75,6 +78,14 @@ public sealed class AccountingRuleTests(MongoFixture mongo) : IClassFixture<Mong
         Assert.Equal(BillStatus.ToApprove, (await books.Book.BillAsync(bill.Number)).Summary.Status);
         Assert.Empty(await books.Book.JournalBySourceAsync(DocumentPosting.BillsSource, bill.Number));
         Assert.Equal("Nothing is ticked.", (await bills.CommitPayRunAsync([])).Refusal);
+    }
+
+    [Fact]
+    public void A_new_record_takes_the_rows_it_is_saved_with_before_its_first_save()
+    {
+        Assert.True(RecordForm.Build(AccountingContracts.Form("invoices.form.json"), create: true).Collection("Lines")!.CanAdd);
+        Assert.True(RecordForm.Build(DrayageContracts.Form("yard.form.json"), create: true).Collection("Blocks")!.CanAdd);
+        Assert.True(RecordForm.Build(DrayageContracts.Form("shipping-lines.form.json"), create: true).Collection("Per diem")!.CanAdd);
     }
 
     [Fact]
