@@ -17,9 +17,9 @@ model_port=${MODEL_PORT:-8011}
 install_port=${INSTALL_PORT:-5443}
 
 case "$program" in
-  brirabex) out=003_part/bin/Debug/net10.0; dll=brirabex.dll ;;
-  brirabex-admin) out=002_part/bin/Debug/net10.0; dll=brirabex-admin.dll ;;
-  drayage-service) out=service/bin/Debug/net10.0; dll=drayage-service.dll ;;
+  brirabex) out=003_part/bin/Debug/net10.0; dll=brirabex.dll; profile=drayage ;;
+  brirabex-admin) out=002_part/bin/Debug/net10.0; dll=brirabex-admin.dll; profile=drayage-admin ;;
+  drayage-service) out=service/bin/Debug/net10.0; dll=drayage-service.dll; profile=drayage-service ;;
   *) echo "unknown program '$program'" >&2; exit 2 ;;
 esac
 
@@ -36,7 +36,7 @@ trap "exit 143" INT TERM
 wait_port() { for _ in $(seq 150); do (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null && return 0; sleep 0.1; done; echo "nothing listens on $1" >&2; return 1; }
 
 mongo="mongodb://127.0.0.1:$mongo_port/?directConnection=true"
-mkdir -p "$data/mongo" "$data/platform" "$data/installhost" "$data/home/.ixrito" "$data/$program"
+mkdir -p "$data/mongo" "$data/platform" "$data/installhost" "$data/home/.ixrito/$profile"
 dotnet stubs/MongoStandIn/bin/Debug/net10.0/MongoStandIn.dll --port "$mongo_port" --dbpath "$data/mongo" & pids+=($!)
 dotnet stubs/PlatformApi/bin/Debug/net10.0/platform-api-standin.dll --port "$platform_port" --data "$data/platform" & pids+=($!)
 dotnet stubs/ModelServer/bin/Debug/net10.0/model-server-standin.dll --port "$model_port" & pids+=($!)
@@ -46,10 +46,11 @@ dotnet stubs/InstallHost/bin/Debug/net10.0/install-host-standin.dll --port "$ins
 wait_port "$platform_port"; wait_port "$model_port"; wait_port "$install_port"
 
 # The profile. The shared connection file (DocumentConnection.SharedFile, under HOME) points every module at the
-# MongoDB stand-in; host-settings.json names the environment and points Administration at the platform stand-in.
+# MongoDB stand-in; host-settings.json (in ~/.ixrito/<profile>, the program's own profile) names the environment and
+# points Administration at the platform stand-in.
 export HOME="$data/home"
 echo "$mongo" > "$HOME/.ixrito/connection"
-settings="$data/$program/host-settings.json"
+settings="$HOME/.ixrito/$profile/host-settings.json"
 [ -f "$settings" ] || printf '{\n  "host.environment": "dev",\n  "administration.platformUrl": "http://127.0.0.1:%s/"\n}\n' \
   "$platform_port" > "$settings"
 # The chat's model server and embeddings; the sign-in's "system browser" (a script that follows the stand-in's redirect).
@@ -58,8 +59,8 @@ export PATH="$root/stubs/InstallHost/browser:$PATH"
 
 set +e
 if [ "$program" = drayage-service ] || [ -n "${DISPLAY:-}" ]; then
-  dotnet "$out/$dll" --data-dir "$data/$program" "$@"
+  dotnet "$out/$dll" "$@"
 else
-  xvfb-run -a -s "-screen 0 1280x800x24" dotnet "$out/$dll" --data-dir "$data/$program" "$@"
+  xvfb-run -a -s "-screen 0 1280x800x24" dotnet "$out/$dll" "$@"
 fi
 exit $?

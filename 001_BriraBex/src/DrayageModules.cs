@@ -130,7 +130,7 @@ public static class DrayageModules
         new("chat", (services, context) =>
         {
             ChatModuleRegistration.AddChatModule(services,
-                new ChatAppOptions(Array.Empty<string>(), context.Options.DataDir, context.Options.AllowRemote));
+                new ChatAppOptions(Array.Empty<string>(), context.Options.DataDir, context.Options.ReachesRemote));
 
             // Chat storage opens only where remote use is reachable (AB#3360).
             if (context.Options.ReachesRemote)
