@@ -222,6 +222,18 @@ public static class DrayageAppComposition
         }
         // LandingKey indexes modules[0]; the empty check above is what keeps that from throwing.
         var host = new DrayageHostShell(modules, LandingKey(modules), BuildSettingsSurface(provider), manifest.Title);
+        // A module's own Settings row opens the host's settings too, a surface of its own over the same store.
+        foreach (var module in modules)
+        {
+            Action<Ixrito.UiElement>? mount = module switch
+            {
+                Ixrito.Drayage.DrayageHostedModule drayage => drayage.App.MountSettings,
+                Ixrito.Administration.AdministrationHostedModule administration => administration.App.MountSettings,
+                Ixrito.Monitor.MonitorHostedModule monitor => monitor.MountSettings,
+                _ => null,
+            };
+            mount?.Invoke(BuildSettingsSurface(provider));
+        }
 
         var dispatcher = provider.GetRequiredService<Ixrito.FrameDispatcher>();
         // A caller-supplied scene is reused and its root, background, dispatcher and handlers
