@@ -1,6 +1,10 @@
 using BriraBex.Application;
 using Ixrito;
+using Ixrito.Administration;
+using Ixrito.Hosting;
+using Ixrito.Monitor;
 using Ixrito.Settings;
+using Ixrito.Settings.Ui;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 
@@ -47,6 +51,27 @@ public sealed class HostSettingsTests
         Assert.Equal("dev1", ProfileHostSettings.For(options).Get(HostSettingKeys.Environment));
         Assert.Contains("\"host.environment\": \"dev1\"", File.ReadAllText(file));
     }
+
+    [Fact]
+    public void Settings_row_of_each_module_opens_the_host_settings_and_keeps_a_change_in_the_profile() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        var options = NewProfile() with { AllowRemote = false };
+        using var user = await DrayageAppComposition.BuildAsync(DrayageApps.User, options);
+        using var admin = await DrayageAppComposition.BuildAsync(DrayageApps.Admin, NewProfile() with { AllowRemote = false });
+        Assert.All([admin.Modules.OfType<AdministrationHostedModule>().Single().App.PageFor("Settings"),
+            admin.Modules.OfType<MonitorHostedModule>().Single().Pages["Settings"]], page => Assert.IsType<SettingsSurface>(page));
+
+        Assert.True(user.Host.Show("drayage") && user.Host.Current!.Shell.SelectDestination("Settings"));
+        var surface = Assert.IsType<SettingsSurface>(user.Host.Current.Shell.CurrentPage);
+        user.Resize(1000, 700);
+        SceneDriver.Render(user.Scene, 1000, 700);
+        var box = Assert.IsType<TextBox>(Find<SettingsRows>(surface).ControlFor(HostSettingKeys.DataApiUrl));
+        SceneDriver.Click(user.Scene, box);
+        foreach (var c in "http://127.0.0.1:9") user.Scene.TextInput(c);
+        user.Scene.KeyDown(new KeyEvent(Key.Enter, KeyModifiers.None));
+        Assert.Equal("http://127.0.0.1:9", ProfileHostSettings.For(options).Get(HostSettingKeys.DataApiUrl));
+        return 0;
+    });
 
     [Fact]
     public void Profile_refuses_a_platform_off_this_machine_without_https_and_an_environment_changed_once_set()

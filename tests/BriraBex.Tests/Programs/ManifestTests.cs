@@ -1,6 +1,9 @@
 using BriraBex.Application;
 using BriraBex.Tests.Start;
 using Ixrito;
+using Ixrito.Chat;
+using Ixrito.Chat.Application;
+using Ixrito.Chat.Storage;
 using Ixrito.Hosting;
 using Ixrito.Persistence;
 using Microsoft.Extensions.DependencyInjection;
@@ -54,6 +57,12 @@ public sealed class ManifestTests(MongoFixture mongo) : IClassFixture<MongoFixtu
         Assert.All(seeds, seed => Assert.True(seed.Recorded && seed.Unmarked is null, seed.ToString()));
         var again = await HostComposition.RunBootsAsync(provider, ConnectionFor, CancellationToken.None);
         Assert.All(again, seed => Assert.True(seed.Skipped, seed.ToString()));
+        if (program != "drayage-service")
+        {
+            // The program's own profile reaches remote, so a chat kept here is pushed to its MongoDB store at the next sync.
+            await new ChatSessionRecorder(provider.GetRequiredService<IChatStore>()).RecordAsync(null, [new(ChatRole.User, "hello")], default);
+            Assert.Equal(1, (await provider.GetRequiredService<ChatRemoteSync>().SyncAsync(default))?.Pushed);
+        }
         return 0;
     });
 }
