@@ -14,14 +14,16 @@ public static class WorkflowDocumentMapper
     public static WorkflowDocument ToDocument(WorkflowGraph graph, string name = "", WorkflowDocument? original = null)
     {
         // Description, version and inputs are not held by the canvas, so they come from the
-        // original document, or from defaults when there is none. Without a start node, Start is
-        // empty.
+        // original document, or from defaults when there is none. Without a start node, the
+        // start is the first step nothing connects into (a start draws no inputs); an empty
+        // canvas has none.
         var document = new WorkflowDocument
         {
             Name = name,
             Description = original?.Description ?? "",
             Version = original?.Version ?? 1,
-            Start = graph.Nodes.FirstOrDefault(n => n.IsStart)?.Id ?? "",
+            Start = (graph.Nodes.FirstOrDefault(n => n.IsStart)
+                ?? graph.Nodes.FirstOrDefault(n => !graph.Edges.Any(e => e.To.NodeId == n.Id)))?.Id ?? "",
             Inputs = original is null ? [] : [.. original.Inputs],
         };
 
@@ -205,6 +207,7 @@ public static class WorkflowDocumentMapper
         WorkflowStepKind.Approval => "question",
         WorkflowStepKind.SetVariable => "name",
         WorkflowStepKind.SubWorkflow => "workflowId",
+        WorkflowStepKind.Output => "returns",
         _ => null,
     };
 }
