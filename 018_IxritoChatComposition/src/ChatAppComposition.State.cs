@@ -162,6 +162,12 @@ internal static partial class ChatAppComposition
             workflows.RunStopRequested += () => workflowRun?.Cancel();
             workflows.EventsPane.CopyRequested += CopyText;
             workflows.RunPane.JsonValidator = ValidateRunJson;
+            // The inspector's pickers offer what a run can reach: the enabled agents, the tools a
+            // workflow step mounts, and the other stored workflows.
+            workflows.Inspector.AgentOptions = () => [.. agents.Where(a => a.Enabled).Select(a => new WorkflowReferenceOption(a.Id, a.Name))];
+            workflows.Inspector.ToolOptions = () => [.. KnowledgeTools(null).Select(t => new WorkflowReferenceOption(t.Name, t.Name))];
+            workflows.Inspector.WorkflowOptions = () => [.. workflowService.ListAsync(CancellationToken.None).GetAwaiter().GetResult()
+                .Where(w => w.Id != openWorkflowId).Select(w => new WorkflowReferenceOption(w.Id, w.Name))];
             workflows.NothingOpen = true;
             RefreshWorkflowLibrary();
 
