@@ -374,12 +374,21 @@ internal static partial class ChatAppComposition
 				new ChatProviderPreset("openai", "OpenAI-compatible", "", IconGlyph.Globe_2_Outline),
 				new ChatProviderPreset("custom", "Custom", "manual", IconGlyph.Settings_Gear_2_Outline),
 			};
+			// The form shows which account it edits; only the built-in Spark account is read-only,
+			// as ShowAccountForm opens it.
+			void ShowEditable(string title, bool editable)
+			{
+				settingsView.EditorTitle = title;
+				name.IsEnabled = url.IsEnabled = apiKey.IsEnabled = agentMode.IsEnabled = tools.IsEnabled =
+					inlineImages.IsEnabled = imageAttach.IsEnabled = editable;
+			}
 			settingsView.ProviderPicked += key =>
 			{
 				// An unknown preset key leaves the form untouched.
 				if (ApplyProviderPreset(key, settings.Accounts, sparkUrl) is not { } form) return;
 				// A preset starts a new account rather than editing the one open.
 				editor.AddDraft(editor.Show(editor.EditingId).Account);
+				ShowEditable("New account", true);
 				name.Text = form.DisplayName;
 				url.Text = form.BaseUrl;
 				apiKey.Text = form.ApiKey;
@@ -404,6 +413,7 @@ internal static partial class ChatAppComposition
 			{
 				var opened = editor.Show(id).Account;
 				if (opened == null) return;
+				ShowEditable(editor.IsCreating ? "New account" : opened.DisplayName, opened.Id != "spark");
 				name.Text = opened.DisplayName;
 				url.Text = opened.BaseUrl;
 				// A stored key is never shown back in the box.
@@ -418,6 +428,7 @@ internal static partial class ChatAppComposition
 			onAddAccount = () =>
 			{
 				editor.AddDraft(editor.Show(editor.EditingId).Account);
+				ShowEditable("New account", true);
 				name.Text = "Custom";
 				url.Text = "";
 				apiKey.Text = "";
