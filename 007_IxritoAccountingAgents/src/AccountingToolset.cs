@@ -52,7 +52,7 @@ public sealed class AccountingToolset : IAgentToolSource
             "list_invoices",
             "Lists invoices. Optional filter: all, draft, sent, overdue, paid. Optional search over number and customer.",
             "read-only",
-            async (string? filter, string? query, CancellationToken ct) =>
+            async (string? filter = null, string? query = null, CancellationToken ct = default) =>
             {
                 // A blank filter means All. Unknown text comes back as a message listing the
                 // choices instead of throwing.
