@@ -2,16 +2,21 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
+using BriraBex.Tests.Accounting;
 using Ixrito.Chat;
 using Ixrito.Chat.Agents;
+using Ixrito.Chat.Agents.Abstractions;
 using Ixrito.Chat.OpenAI;
 using Microsoft.Extensions.AI;
+using Microsoft.Extensions.DependencyInjection;
 using ChatMessage = Ixrito.Chat.ChatMessage;
 using ChatRole = Ixrito.Chat.ChatRole;
 
 namespace BriraBex.Tests.Chat;
 
-public sealed class ModelClientTests
+/// <remarks>In the process-environment collection: the accounting boot reads IXRITO_PRODUCT/IXRITO_ENVIRONMENT.</remarks>
+[Collection("process environment")]
+public sealed class ModelClientTests(MongoFixture mongo) : IClassFixture<MongoFixture>
 {
     /// <summary>Answers as an OpenAI-compatible server does: a model list, SSE chunks, 404 for a model it does not serve.</summary>
     private sealed class OpenAiServer : HttpMessageHandler
@@ -130,6 +135,16 @@ public sealed class ModelClientTests
         Assert.Equal([(ChatToolPhase.Running, "list_invoices"), (ChatToolPhase.Completed, "list_invoices")], Steps(deltas));
         Assert.Equal("Tool said: ACME: INV-7 open, 1,200.00", string.Concat(deltas.Select(d => d.TextDelta)));
         Assert.Equal("stop", deltas[^1].FinishReason);
+    }
+
+    [Fact]
+    public async Task An_agent_lists_invoices_without_naming_a_filter()
+    {
+        using var books = await Books.OpenAsync(mongo);
+        var assembly = new AgentToolAssembly([.. books.Services.GetServices<IAgentToolSource>()]);
+        var tools = assembly.Assemble(null, ChatToolPolicy.DefaultEnabledWith(assembly.ContributedGrants), []);
+        var deltas = await AskAsync(tools.Single(t => t.Name == "list_invoices"), "Run list_invoices", approve: false);
+        Assert.Equal("Tool said: No invoices match.", string.Concat(deltas.Select(d => d.TextDelta)));
     }
 
     [Fact]

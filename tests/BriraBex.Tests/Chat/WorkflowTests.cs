@@ -2,6 +2,8 @@ using System.Text.Json;
 using Ixrito.Chat;
 using Ixrito.Chat.Agents;
 using Ixrito.Workflows;
+using Ixrito.Workflows.Ui;
+using SkiaSharp;
 
 namespace BriraBex.Tests.Chat;
 
@@ -59,6 +61,29 @@ public sealed class WorkflowTests
 
         Assert.Equal(["Read amount", "Small order"], Finished(await RunAsync(Routing(), "40")));
         Assert.Equal(["Read amount", "Small order"], Finished(await RunAsync(Routing(), "250", new() { ["region"] = "TEST" })));
+    }
+
+    [Fact]
+    public async Task A_workflow_drawn_on_the_canvas_starts_at_its_first_step_and_runs()
+    {
+        var canvas = new WorkflowCanvas();
+        var set = canvas.AddNode(WorkflowStepKind.SetVariable, new SKPoint(0, 0));
+        set.Detail = "amount";
+        var output = canvas.AddNode(WorkflowStepKind.Output, new SKPoint(0, 200));
+        canvas.Graph.Edges.Add(new WorkflowGraphEdge { Id = "e1", From = new(set.Id, WorkflowPortSide.Out, 0), To = new(output.Id, WorkflowPortSide.In, 0) });
+
+        var document = WorkflowDocumentMapper.ToDocument(canvas.Graph, "Echo");
+        Assert.Equal(set.Id, document.Start);
+        Assert.Equal(["Set variable", "Output"], Finished(await RunAsync(document, "250")));
+    }
+
+    [Fact]
+    public void An_output_steps_returns_is_kept_when_saved_and_reopened()
+    {
+        var graph = new WorkflowGraph();
+        graph.Nodes.Add(new WorkflowGraphNode { Id = "done", Kind = WorkflowStepKind.Output, Title = "Output", Detail = "the amount" });
+        var stored = WorkflowJson.Deserialize(WorkflowJson.Serialize(WorkflowDocumentMapper.ToDocument(graph, "Echo")));
+        Assert.Equal("the amount", Assert.Single(WorkflowDocumentMapper.ToGraph(stored).Nodes).Detail);
     }
 
     [Fact]

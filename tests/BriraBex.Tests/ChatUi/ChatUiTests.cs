@@ -1,5 +1,7 @@
 using Ixrito;
 using Ixrito.Chat;
+using Ixrito.Chat.Storage;
+using SkiaSharp;
 
 namespace BriraBex.Tests.ChatUi;
 
@@ -62,5 +64,34 @@ public sealed class ChatUiTests
         chat.Until(() => chat.Scene.OpenDialogs.Count == 0 && chat.Agents.Count == 1);
         Assert.Equal("Yard planner", chat.Agents[0].Name);
         chat.Until(() => chat.Shell.Agents.CardsForTest.Any(c => c.AgentNameForTest == "Yard planner"));
+    }
+
+    [Fact]
+    public void A_workflow_agent_step_picks_its_agent_from_the_stored_agents()
+    {
+        using var chat = new ChatHost();
+        chat.Store.SaveAgentAsync(ChatAgentData.Create("yard", "Yard planner", DateTime.UtcNow)).GetAwaiter().GetResult();
+        var reload = chat.Module.LoadAsync();   // the rail enters the module again
+        chat.Until(() => reload.IsCompleted);
+        chat.Navigate("Workflows");
+        var workflows = chat.Shell.Workflows;
+        chat.Click(workflows.Library.NewButtonForTest);
+
+        workflows.Canvas.AddNode(WorkflowStepKind.Agent, new SKPoint(100, 100));
+        chat.Until(() => workflows.Inspector.DetailIsPickerForTest);
+        Assert.Equal(["Yard planner"], workflows.Inspector.DetailPickerForTest.Items);
+    }
+
+    [Fact]
+    public void An_account_added_after_the_spark_form_has_editable_name_and_url()
+    {
+        using var chat = new ChatHost();
+        chat.Navigate("Settings");
+        var settings = chat.Shell.Settings;
+        Assert.False(settings.BaseUrl.IsEnabled);   // the built-in Spark account opens read-only
+
+        SceneDriver.Click(chat.Scene, settings.AddAccountBoundsForTest.MidX, settings.AddAccountBoundsForTest.MidY);
+        Assert.Equal("New account", settings.EditorTitle);
+        Assert.True(settings.DisplayName.IsEnabled && settings.BaseUrl.IsEnabled);
     }
 }
