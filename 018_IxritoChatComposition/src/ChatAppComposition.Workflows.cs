@@ -49,7 +49,7 @@ internal static partial class ChatAppComposition
                 return;
             }
             openWorkflowId = id;
-            openWorkflowDocument = id is null ? null : document;
+            openWorkflowDocument = document;
             workflows.NothingOpen = false;
             workflows.WorkflowDescription = document.Description;
             workflows.SetGraph(WorkflowDocumentMapper.ToGraph(document), document.Name);

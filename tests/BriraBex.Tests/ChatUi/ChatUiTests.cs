@@ -83,6 +83,20 @@ public sealed class ChatUiTests
     }
 
     [Fact]
+    public void A_new_workflow_is_saved_with_the_description_typed_before_its_first_save()
+    {
+        using var chat = new ChatHost();
+        chat.Navigate("Workflows");
+        var workflows = chat.Shell.Workflows;
+        chat.Click(workflows.Library.NewButtonForTest);
+        chat.Type(workflows.Inspector.WorkflowDescriptionFieldForTest, "Echoes the amount");
+
+        chat.Click(workflows.SaveButtonForTest);
+        chat.Until(() => workflows.StatusText == "Saved");
+        Assert.Equal("Echoes the amount", Assert.Single(chat.Store.ListWorkflowsAsync().GetAwaiter().GetResult()).Description);
+    }
+
+    [Fact]
     public void An_account_added_after_the_spark_form_has_editable_name_and_url()
     {
         using var chat = new ChatHost();
