@@ -117,6 +117,10 @@ public static class DrayageModules
 
             // Agent tools exposed to the chat assistant (AB#3216).
             AccountingAgentToolRegistration.AddAccountingAgentTools(services);
+
+            // Drayage's organizations and contacts open in Accounting's own editors, in place of
+            // the drayage module's fallback that refuses every open.
+            services.Replace(ServiceDescriptor.Singleton<IPartyEditors, AccountingPartyEditors>());
         });
 
     // The drayage domain's chat assistant, working over the accounting

@@ -61,6 +61,11 @@ public sealed class ItemTemplate
     /// <summary>Single-child host for factory-built items: arranges its one child to fill the slot.</summary>
     private sealed class FactorySlot : Panel
     {
+        /// <summary>
+        /// Clicks pass through the host to the list slot underneath; the built child decides its own.
+        /// </summary>
+        public FactorySlot() => IsHitTestVisible = false;
+
         public override void Layout()
         {
             // Every child, normally just the one, is stretched to the full slot.

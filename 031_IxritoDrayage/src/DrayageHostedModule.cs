@@ -568,6 +568,8 @@ public sealed class DrayageHostedModule : IHostedModule
                 if (saved)
                 {
                     work.Track(quotes.RequeryAsync());
+                    // A quote booked from its editor is a new booking, as the list's own Book is.
+                    if (editor.Status == QuoteStatus.Converted) work.Track(bookings.RequeryAsync());
                 }
             };
             shell.ShowPage(editor);

@@ -1,4 +1,6 @@
+using BriraBex.Application;
 using Ixrito;
+using Ixrito.Accounting.Parties;
 using Ixrito.Application;
 using Ixrito.Drayage;
 using Ixrito.Drayage.Application;
@@ -29,6 +31,64 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
 
         Assert.Same(module.App.Containers, shell.CurrentPage);
         Assert.Equal("MSCU1234567", Assert.IsType<ContainerRow>(Assert.Single(module.App.Containers.Grid.Items)).Container.Num);
+        return 0;
+    });
+
+    [Fact]
+    public void New_organization_in_the_programs_drayage_opens_the_accounting_organization_editor() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        var options = new DrayageAppOptions([], Directory.CreateTempSubdirectory("dray").FullName, AllowRemote: false);
+        await using var provider = DrayageAppComposition.BuildServices(DrayageApps.User, options,
+            new HomeShell(HomeForms.EnsureFolder(options.DataDir))).BuildServiceProvider();
+        var module = provider.GetServices<IHostedModule>().OfType<DrayageHostedModule>().Single();
+
+        module.App.Organizations.RequestCreate();
+        await provider.GetRequiredService<FrameDispatcher>().DrainUntilAsync(module.App.Work.WhenIdleAsync());
+
+        Assert.IsType<OrganizationEditor>(module.Shell.CurrentPage);
+        return 0;
+    });
+
+    [Fact]
+    public void A_click_on_an_order_card_picks_it_on_the_dispatch_board() => HostThread.RunOnDedicatedThread(() =>
+    {
+        var trip = new Trip("T-1", "O-1", 1, TripType.PullFromTerminal, new(TripEndKind.Terminal, "GCT"), new(TripEndKind.Site, "Acme"));
+        var page = new DispatchPage();
+        page.Show([new BoardRow(new Order("O-1", "B-1", ""), new TripRow(trip, "GCT", "Acme"), 1, null, ["MSCU1234567"], "Acme", null, false)], []);
+        page.Bounds = SKRect.Create(0, 0, 1280, 800);
+        var scene = new UiScene { Root = page };
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+
+        SceneDriver.Click(scene, page.Board.Bounds.MidX, page.Board.Bounds.Top + 20);
+
+        Assert.Equal("T-1", page.Pick?.Trip.Ref);
+        return Task.FromResult(0);
+    });
+
+    [Fact]
+    public void A_quote_booked_from_its_editor_is_listed_on_bookings_once_the_editor_closes() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        var desk = await DrayageDesk.OpenAsync(mongo, (services, _, _) => frame = services.AddFrameDispatcher());
+        var quotes = desk.Get<QuoteService>();
+        var quote = (await quotes.SaveAsync(DrayageJobTests.Draft(await desk.OrganizationAsync("Acme Imports"), null), create: true)).Quote!;
+        await quotes.TransitionAsync(quote.Ref, QuoteStatus.Sent);
+        await quotes.TransitionAsync(quote.Ref, QuoteStatus.Accepted);
+        var module = Assert.IsType<DrayageHostedModule>(Assert.Single(desk.Services.GetServices<IHostedModule>()));
+        await frame!.DrainUntilAsync(module.LoadAsync());
+
+        module.App.Quotes.RequestEditor((await quotes.ListAsync()).Single().Quote);
+        var editor = Assert.IsType<QuoteEditorPage>(module.Shell.CurrentPage);
+        await frame!.DrainUntilAsync(module.App.Work.WhenIdleAsync());
+        await frame!.DrainUntilAsync(editor.MoveAsync(nameof(QuoteStatus.Converted)));
+        var shell = module.Shell;
+        shell.Bounds = SKRect.Create(0, 0, 1280, 800);
+        var scene = new UiScene { Root = shell, Dispatcher = frame };
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+        SceneDriver.Click(scene, editor.Form.Frame.Frame.Component("header")!.Component!.Find<Button>("backButton"));
+        await frame!.DrainUntilAsync(module.App.Work.WhenIdleAsync());
+
+        Assert.Single(module.App.Bookings.View.List.Items);
         return 0;
     });
 }
