@@ -20,6 +20,7 @@ public sealed class BladeEmptyState : UiElement
         Children.Add(Title);
         Children.Add(Count);
         Children.Add(Body);
+        Children.Add(Rule);
     }
 
     public TextBlock Title { get; } = new() { FontSize = MainViewFrame.Measures.EmptyTitleSize, Bold = true };
@@ -27,6 +28,9 @@ public sealed class BladeEmptyState : UiElement
     public TextBlock Count { get; } = new() { FontSize = MainViewFrame.Measures.EmptyCountSize };
 
     public TextBlock Body { get; } = new() { FontSize = MainViewFrame.Measures.EmptyBodySize };
+
+    /// <summary>The blade's rule line while no record is open: the state covers the line itself.</summary>
+    public TextBlock Rule { get; } = new() { FontSize = MainViewFrame.Measures.EmptyBodySize };
 
     public override void Layout()
     {
@@ -51,6 +55,7 @@ public sealed class BladeEmptyState : UiElement
         Title.Color = theme.Color.Text;
         Count.Color = theme.Color.TextMuted;
         Body.Color = theme.Color.TextMuted;
+        Rule.Color = theme.Color.TextDisabled;
         using var ground = new SKPaint { Color = theme.Color.Surface };
         canvas.DrawRect(Bounds, ground);
     }

@@ -575,6 +575,8 @@ public sealed class MainViewFrame
             _ruleNote = null;
         }
         if (_ruleNote is { } note) note.Text = rule;
+        // With no record open the note is hidden under the empty state, which carries the rule.
+        if (EmptyState is { } empty) empty.Rule.Text = rule ?? "";
     }
 
     /// <summary>The blade's rule note, null while none is showing.</summary>

@@ -50,6 +50,27 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
     });
 
     [Fact]
+    public void A_refused_new_organization_is_drawn_while_no_row_is_selected() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        var module = new DrayageHostedModule(DrayageUseCases.None);
+        var page = module.App.Organizations;
+        page.Bounds = SKRect.Create(0, 0, 1280, 800);
+        var scene = new UiScene { Root = page };
+
+        page.RequestCreate();
+        await module.App.Work.WhenIdleAsync();
+        SceneDriver.Render(scene, 1280, 800, passes: 2);
+
+        Assert.Null(page.Selected);
+        Assert.Contains(NoPartyEditors.Refusal, Drawn(page));
+        return 0;
+    });
+
+    private static IEnumerable<string> Drawn(UiElement element) => element.IsVisible
+        ? element.Children.SelectMany(Drawn).Prepend((element as TextBlock)?.Text ?? "")
+        : [];
+
+    [Fact]
     public void A_click_on_an_order_card_picks_it_on_the_dispatch_board() => HostThread.RunOnDedicatedThread(() =>
     {
         var trip = new Trip("T-1", "O-1", 1, TripType.PullFromTerminal, new(TripEndKind.Terminal, "GCT"), new(TripEndKind.Site, "Acme"));
