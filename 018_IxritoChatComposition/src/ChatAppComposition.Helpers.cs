@@ -118,6 +118,8 @@ internal static partial class ChatAppComposition
                 if (bench.SessionOf(pane) != id) bench.AdoptSession(pane, id);
                 else bench.RequestRefresh();
             }, null);
+            // The stored message reaches the remote mirror too, as every other chat write does.
+            await SyncRemoteAsync().ConfigureAwait(false);
         }
 
         internal static ChatInteractionMode InteractionModeOf(string? mode) => mode?.Trim().ToLowerInvariant() switch

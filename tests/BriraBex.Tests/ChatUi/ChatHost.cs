@@ -2,17 +2,19 @@ using System.Diagnostics;
 using BriraBex.Tests.Start;
 using Ixrito;
 using Ixrito.Chat;
+using Ixrito.Chat.Application;
 using Ixrito.Chat.Composition;
 using Ixrito.Chat.OpenAI;
 using Ixrito.Chat.Storage;
+using Ixrito.Persistence;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 
 namespace BriraBex.Tests.ChatUi;
 
 /// <summary>
-/// Chat composed as 001's DrayageModules.Chat registers it (AddChatModule over a data folder of its own, no remote
-/// store), the model server stand-in (stubs/ModelServer, its built program) on a free loopback port that
+/// Chat composed as 001's DrayageModules.Chat registers it (AddChatModule over a data folder of its own, with no remote
+/// store, or with its MongoDB storage in a database of its own when a connection is given), the model server stand-in (stubs/ModelServer, its built program) on a free loopback port that
 /// IXRITO_CHAT_ENDPOINT names, and the hosted module's shell drawn off screen in a scene.
 /// </summary>
 internal sealed class ChatHost : IDisposable
@@ -24,14 +26,19 @@ internal sealed class ChatHost : IDisposable
     private readonly string _dataDir = Directory.CreateTempSubdirectory("chat").FullName;
     private int _completions;
 
-    public ChatHost()
+    public ChatHost(string? mongo = null)
     {
         var port = Communications.CommsHost.ClosedPort();
         _server = StartServer(port);
         _environment.Set(Spark.EndpointVariable, $"http://127.0.0.1:{port}/v1");
 
         var services = new ServiceCollection();
-        ChatModuleRegistration.AddChatModule(services, new ChatAppOptions([], _dataDir, false));
+        ChatModuleRegistration.AddChatModule(services, new ChatAppOptions([], _dataDir, mongo is not null));
+        if (mongo is not null)
+        {
+            _environment.Set(DocumentConnection.EnvVarFor("chat"), mongo).Set(DocumentDatabaseName.EnvVarFor("chat"), MongoFixture.NewDatabase("chat"));
+            ChatStorageRegistration.AddChatStorage(services);
+        }
         _services = services.BuildServiceProvider();
         try
         {
@@ -55,6 +62,7 @@ internal sealed class ChatHost : IDisposable
     public ChatAppShell Shell => Module.App.Shell;
     public ChatWorkbench Bench => Shell.Bench;
     public IChatStore Store => _services.GetRequiredService<IChatStore>();
+    public IChatStore RemoteStore => _services.GetRequiredService<IChatRemote>().OpenStore()!;
 
     public IReadOnlyList<ChatSessionHeader> Sessions => Store.ListSessionsAsync().GetAwaiter().GetResult();
     public IReadOnlyList<ChatAgentData> Agents => Store.ListAgentsAsync().GetAwaiter().GetResult();

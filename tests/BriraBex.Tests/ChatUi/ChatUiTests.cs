@@ -6,7 +6,7 @@ using SkiaSharp;
 namespace BriraBex.Tests.ChatUi;
 
 [Collection("process environment")]
-public sealed class ChatUiTests
+public sealed class ChatUiTests(MongoFixture mongo) : IClassFixture<MongoFixture>
 {
     [Fact]
     public void A_message_typed_in_the_chat_pane_streams_its_answer_into_the_transcript_and_is_stored()
@@ -22,6 +22,18 @@ public sealed class ChatUiTests
         chat.Until(() => chat.Sessions.Count == 1 && chat.Bench.SessionsForTest.Count == 1);
         var stored = chat.Store.LoadSessionAsync(chat.Sessions[0].Id).GetAwaiter().GetResult()!.ToTranscript();
         Assert.Equal(pane.Transcript.Select(m => (m.Role, m.Text)), stored.Select(m => (m.Role, m.Text)));
+    }
+
+    [Fact]
+    public void A_message_sent_in_the_pane_of_a_chat_with_its_remote_is_in_the_remote_store_without_a_further_sync()
+    {
+        using var chat = new ChatHost(mongo.ConnectionString);
+        var pane = chat.Bench.ActivePane;
+
+        chat.Type(pane.ComposerForTest, "Which trips leave the Long Beach yard today?", enter: true);
+        chat.Until(() => pane.Transcript.Count == 2 && !pane.IsStreaming);
+        chat.Until(() => chat.RemoteStore.ListSessionsAsync().GetAwaiter().GetResult() is [var session]
+            && chat.RemoteStore.LoadSessionAsync(session.Id).GetAwaiter().GetResult()!.Messages.Count == 2);
     }
 
     [Fact]
