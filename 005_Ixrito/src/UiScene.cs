@@ -89,7 +89,8 @@ public sealed class UiScene
             entry.Dialog.Update(deltaSeconds);
             entry.Age += deltaSeconds;
         }
-        foreach (var entry in _popups)
+        // Over a copy: a popup may close itself in its Update, as a toast does when its time is up.
+        foreach (var entry in _popups.ToArray())
         {
             Attach(entry.Popup, true);
             entry.Popup.Update(deltaSeconds);
