@@ -318,6 +318,8 @@ public static class DrayageAppComposition
         // Communications worker) run over the booted stores until the app's services are disposed.
         await StartHostedServicesAsync(services, failed, ct).ConfigureAwait(false);
 
+        // The loads start on the frame, so a module whose awaits keep their context fills its pages there.
+        await Ixrito.FrameSwitch.SwitchTo(services.GetService<Ixrito.FrameDispatcher>());
         await LoadModulesAsync(modules, failed, ct).ConfigureAwait(false);
     }
 

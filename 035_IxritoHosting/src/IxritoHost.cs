@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Threading;
 using System.Threading.Tasks;
 using Silk.NET.Input;
 using Silk.NET.Windowing;
@@ -220,12 +221,30 @@ public static class IxritoHost
             // the GR context.
             surface?.Dispose(); renderTarget?.Dispose(); grContext?.Dispose();
         };
+        // The frame thread runs input handlers outside any drain, where an await would otherwise resume on the pool and touch the tree
+        // mid-frame: its context hands each continuation to the scene's dispatcher, which the next frame drains.
+        SynchronizationContext.SetSynchronizationContext(new FrameContext(scene));
         window.Run();
     }
 
     private sealed class HostWindow(IWindow window) : IIxritoHostWindow
     {
         public void Close() => window.Close();
+    }
+
+    /// <summary>
+    /// The frame thread's context while the window runs. It posts to the dispatcher the scene has at the time (the app swaps it on
+    /// open and close), and, with none, to the pool as before.
+    /// </summary>
+    private sealed class FrameContext(UiScene scene) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            if (scene.Dispatcher is { } dispatcher) dispatcher.Post(d, state);
+            else base.Post(d, state);
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
     }
 
     /// <summary>
