@@ -39,13 +39,13 @@ public sealed class DataFactoryHostedModule : IHostedModule
         IPipelineStore pipelines,
         ILinkedServiceStore linkedServices,
         DataFactoryServices services,
-        ShellDescription? shellDescription = null)
+        ShellDescription? shellDescription = null, FrameDispatcher? dispatcher = null)
     {
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(pipelines);
         ArgumentNullException.ThrowIfNull(linkedServices);
         ArgumentNullException.ThrowIfNull(services);
-        _app = Compose(options, pipelines, linkedServices, services, shellDescription);
+        _app = Compose(options, pipelines, linkedServices, services, shellDescription, dispatcher);
     }
 
     public string Key => "datafactory";
@@ -71,7 +71,8 @@ public sealed class DataFactoryHostedModule : IHostedModule
         IPipelineStore pipelineStore,
         ILinkedServiceStore linkedServiceStore,
         DataFactoryServices s,
-        ShellDescription? shellDescription)
+        ShellDescription? shellDescription,
+        FrameDispatcher? ui)
     {
         // The data directory must exist before any store or page touches it. CreateDirectory does
         // nothing if it is already there.
@@ -101,6 +102,16 @@ public sealed class DataFactoryHostedModule : IHostedModule
         var builder = new BuilderPage();
         var notebooks = new NotebooksPage(s.Notebooks);
         var shell = new DataFactoryShell(shellDescription);
+
+        // Their reads finish off the frame; each page fills itself back on it.
+        homePage.Ui = ui;
+        pipelines.Ui = ui;
+        datasets.Ui = ui;
+        services.Ui = ui;
+        triggers.Ui = ui;
+        monitoringPage.Ui = ui;
+        alerts.Ui = ui;
+        notebooks.Ui = ui;
 
         // Assigned at the end of Compose, before any of the wiring below can run.
         DataFactoryApp app = null!;
@@ -192,6 +203,7 @@ public sealed class DataFactoryHostedModule : IHostedModule
             // is already bound. It returns false if the new pipeline is not in the filtered list,
             // and then no detail is bound.
             await RefreshPipelineListAsync().ConfigureAwait(false);
+            await FrameSwitch.SwitchTo(ui);
             if (pipelines.SelectById(id))
             {
                 await pipelines.BindDetailAsync().ConfigureAwait(false);
@@ -203,11 +215,13 @@ public sealed class DataFactoryHostedModule : IHostedModule
         async Task OpenBuilderAsync(string pipelineId)
         {
             var graph = await graphService.GraphAsync(pipelineId).ConfigureAwait(false);
+            var detail = graph is null ? null : await pipelineStore.DetailAsync(pipelineId).ConfigureAwait(false);
+            await FrameSwitch.SwitchTo(ui);
             // With no persisted graph, the builder keeps whatever it showed before, but the
             // sidebar still flips to Builder.
             if (graph is not null)
             {
-                builder.Show(graph, await pipelineStore.DetailAsync(pipelineId).ConfigureAwait(false));
+                builder.Show(graph, detail);
             }
 
             shell.SelectDestination("Builder");
@@ -294,6 +308,7 @@ public sealed class DataFactoryHostedModule : IHostedModule
         async Task OpenDatasetDetailAsync(string id)
         {
             var detail = await datasetService.DetailAsync(id).ConfigureAwait(false);
+            await FrameSwitch.SwitchTo(ui);
             if (detail is not null)
             {
                 datasetDetail.Show(detail);
@@ -391,8 +406,12 @@ public sealed class DataFactoryHostedModule : IHostedModule
             return true;
         }
 
-        async Task RefreshStatusAsync(CancellationToken ct) =>
-            shell.Status.Text = await StatusStrip.TextAsync(pipelineStore, linkedServiceStore, ct).ConfigureAwait(false);
+        async Task RefreshStatusAsync(CancellationToken ct)
+        {
+            var text = await StatusStrip.TextAsync(pipelineStore, linkedServiceStore, ct).ConfigureAwait(false);
+            await FrameSwitch.SwitchTo(ui);
+            shell.Status.Text = text;
+        }
 
         // A destination with no page gets a stub page the first time it is selected.
         async Task OnNavigatedAsync()
@@ -440,7 +459,9 @@ public sealed class DataFactoryHostedModule : IHostedModule
                         var first = (await pipelineService.ListAsync().ConfigureAwait(false)).Rows.FirstOrDefault();
                         if (first is not null && await graphService.GraphAsync(first.Id).ConfigureAwait(false) is { } graph)
                         {
-                            builder.Show(graph, await pipelineStore.DetailAsync(first.Id).ConfigureAwait(false));
+                            var detail = await pipelineStore.DetailAsync(first.Id).ConfigureAwait(false);
+                            await FrameSwitch.SwitchTo(ui);
+                            builder.Show(graph, detail);
                         }
                     }
                     break;

@@ -34,6 +34,7 @@ public sealed class AlertsPage : Grid, ICollapseAware
     private IReadOnlyList<Alert> _rows = Array.Empty<Alert>();
 
     /// <summary>The width the host assigns; when unset, the page's own width is used.</summary>
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth { get; set; }
 
     public event Action<Alert>? AcknowledgeRequested;
@@ -101,6 +102,7 @@ public sealed class AlertsPage : Grid, ICollapseAware
     public async Task RefreshAsync(CancellationToken ct = default)
     {
         var alerts = await _service.ListAsync(CurrentFilter, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         _rows = alerts;
 
         // Keep the row the operator is acting on. A refresh can come mid-look, and an

@@ -62,6 +62,7 @@ public sealed class DatasetsPage : Grid, ICollapseAware
     }
 
     public MainViewFrame Frame => _frame;
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth { get; set; }
     public DataGrid Grid => _grid;
     public FilterStrip Strip => _filterStrip;
@@ -98,6 +99,7 @@ public sealed class DatasetsPage : Grid, ICollapseAware
         // "none match".
         _rows = await _service.ListAsync(CurrentFilter, _search.Text, ct).ConfigureAwait(false);
         var all = await _service.ListAsync(DatasetFilter.All, null, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         _anyExist = all.Count > 0;
 
         // Captured before the items are cleared, because clearing drops the grid's selection and
@@ -126,6 +128,7 @@ public sealed class DatasetsPage : Grid, ICollapseAware
 
         var detail = await _service.DetailAsync(s.Id, ct).ConfigureAwait(false);
         var usedIn = await _service.UsedInAsync(s.Id, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         ShowSelection(s, detail, usedIn);
     }
 

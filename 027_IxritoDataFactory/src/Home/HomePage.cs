@@ -36,6 +36,7 @@ public sealed class HomePage : Panel, ICollapseAware
     private float _collapseWidth;
 
     /// <summary>The width the layout runs at; falls back to the page's own width while unset.</summary>
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth { get => _collapseWidth > 0 ? _collapseWidth : Bounds.Width; set => _collapseWidth = value; }
 
     private bool _loaded;
@@ -60,6 +61,7 @@ public sealed class HomePage : Panel, ICollapseAware
     public async Task RefreshAsync(int servicesReachable, int servicesTotal, CancellationToken ct = default)
     {
         var snapshot = await _service.LoadAsync(servicesReachable, servicesTotal, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         Snapshot = snapshot;
         _loaded = true;
 

@@ -21,6 +21,7 @@ public sealed class LinkedServicesPage : Grid, ICollapseAware
 
     private readonly LinkedServiceService _service;
 
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth { get; set; }
 
     private readonly DataGrid _grid = new() { WidthUnit = SizeUnit.Fraction, HeightUnit = SizeUnit.Fraction, Bounds = SKRect.Create(0, 0, 100, 100) };
@@ -75,6 +76,7 @@ public sealed class LinkedServicesPage : Grid, ICollapseAware
     public async Task RefreshAsync(CancellationToken ct = default)
     {
         var all = await _service.ListAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         // Shown reads the grid's selection, so the id has to be captured before the items are
         // cleared.
         var keep = Shown?.Id;
@@ -103,6 +105,7 @@ public sealed class LinkedServicesPage : Grid, ICollapseAware
             return;
         }
         var detail = await _service.DetailAsync(summary.Id, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         ShowSelection(summary, detail);
     }
 

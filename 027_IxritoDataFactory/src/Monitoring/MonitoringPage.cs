@@ -40,6 +40,7 @@ public sealed class MonitoringPage : Panel, ICollapseAware
     public DataGrid Runs => _runs;
     public DataGrid Data => _data;
 
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth
     {
         // A zero or negative collapse width falls back to the page's own width, so an unset value
@@ -132,6 +133,7 @@ public sealed class MonitoringPage : Panel, ICollapseAware
         var runs = await _service.RunsAsync(ct).ConfigureAwait(false);
         var freshness = await _service.FreshnessAsync(ct).ConfigureAwait(false);
         var live = await _service.LiveAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
 
         Set(0, "RUNS TODAY", strip.RunsToday.ToString());
         Set(1, "ROWS MOVED", strip.RowsMoved.ToString("N0"));

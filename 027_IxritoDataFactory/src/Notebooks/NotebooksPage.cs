@@ -301,6 +301,7 @@ public sealed class NotebooksPage : Panel, ICollapseAware
         // The empty states table is keyed on whether a folder/account exists, not on the search
         // term, so this call must stay unfiltered.
         bool accountOpen = (await _service.TreeAsync(null, ct).ConfigureAwait(false)).Count > 0;
+        await FrameSwitch.SwitchTo(Ui);
 
         foreach (TextBlock old in _treeRows)
         {
@@ -335,8 +336,9 @@ public sealed class NotebooksPage : Panel, ICollapseAware
         }
         _snippetRows.Clear();
 
-        foreach ((string folder, IReadOnlyList<NotebookSnippet> snippets) in
-                 await _service.SnippetGroupsAsync(ct).ConfigureAwait(false))
+        IReadOnlyList<(string Group, IReadOnlyList<NotebookSnippet> Items)> groups = await _service.SnippetGroupsAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
+        foreach ((string folder, IReadOnlyList<NotebookSnippet> snippets) in groups)
         {
             TextBlock group = new() { FontSize = 11, Bold = true, Text = folder.ToUpperInvariant() };
             // Group headers sit in the same list as snippets, paired with a placeholder snippet
@@ -353,6 +355,7 @@ public sealed class NotebooksPage : Panel, ICollapseAware
         }
 
         IReadOnlyList<string> connections = await _service.ConnectionsAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         // Connections are loaded once; later refreshes leave the list and the current selection
         // alone.
         if (_connection.Items.Count == 0)
@@ -366,6 +369,7 @@ public sealed class NotebooksPage : Panel, ICollapseAware
     public async Task OpenAsync(string id, CancellationToken ct = default)
     {
         NotebookDocument? document = await _service.OpenAsync(id, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         if (document is null)
         {
             // An unknown id leaves the open notebook, its cells and history untouched.
@@ -561,6 +565,7 @@ public sealed class NotebooksPage : Panel, ICollapseAware
         scene.OpenContextMenu(OverflowMenu().ToList(), new SKPoint(_overflow.Bounds.Left, _overflow.Bounds.Bottom));
     }
 
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth
     {
         // A collapse width of zero or less means none was set, and the current width is reported

@@ -61,6 +61,7 @@ public sealed class DeletePipelineDialog : Dialog
     {
         // If DeleteAsync throws, Deleted is not raised and the dialog stays open.
         await _service.DeleteAsync(_pipeline, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         // Deleted fires before Close so listeners see the pipeline while the dialog still exists.
         Deleted?.Invoke(_pipeline);
         Close();

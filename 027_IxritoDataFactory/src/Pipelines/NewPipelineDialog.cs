@@ -57,6 +57,7 @@ public sealed class NewPipelineDialog : Dialog
         // A failed create comes back as result.Error rather than an exception; only a thrown
         // exception skips both branches below.
         var result = await _service.CreateAsync(Name, Description, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         if (result.Error is { } error)
         {
             _body.Error.Message = error;

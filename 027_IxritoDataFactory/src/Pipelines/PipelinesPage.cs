@@ -38,6 +38,7 @@ public sealed class PipelinesPage : Grid, ICollapseAware
     private ComboBox _trigger => _filterStrip.List;
     private SearchBox _search => _filterStrip.Search;
 
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth { get; set; }
 
     /// <summary>"Open in Builder" was pressed for this pipeline.</summary>
@@ -247,6 +248,7 @@ public sealed class PipelinesPage : Grid, ICollapseAware
     public async Task RefreshAsync(CancellationToken ct = default)
     {
         var result = await _service.ListAsync(CurrentFilter, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         _rows = result.Rows;
         // The selected id is read before Items.Clear, which may drop the selection.
         var keep = Shown?.Id;
@@ -283,6 +285,7 @@ public sealed class PipelinesPage : Grid, ICollapseAware
         // Until the detail arrives the blade keeps the previous content; the summary fills any
         // fields the detail lacks.
         var detail = await _service.DetailAsync(summary.Id, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         ShowSelection(summary, detail);
     }
 

@@ -48,6 +48,7 @@ public sealed class DeleteTriggerDialog : Dialog
         // Deleted is raised and the dialog closed only after the store call completes. If
         // DeleteAsync throws, neither happens.
         await _service.DeleteAsync(_trigger.Id, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         Deleted?.Invoke(_trigger);
         Close();
     }

@@ -89,6 +89,7 @@ public sealed class TriggerEditorDialog : Dialog
         // after the store call completes. If SaveAsync throws, the dialog stays open and Saved is
         // not raised.
         var saved = await _service.SaveAsync(summary, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         Saved?.Invoke(saved);
         Close();
     }

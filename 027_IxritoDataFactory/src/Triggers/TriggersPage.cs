@@ -30,6 +30,7 @@ public sealed class TriggersPage : Grid, ICollapseAware
     private readonly TriggerService _service;
     private readonly MainViewFrame _frame;
 
+    public FrameDispatcher? Ui { get; set; }
     public float CollapseWidth { get; set; }
     public event Action<TriggerSummary>? EditRequested;
     public event Action<TriggerSummary>? ToggleRequested;
@@ -94,6 +95,7 @@ public sealed class TriggersPage : Grid, ICollapseAware
     public async Task RefreshAsync(CancellationToken ct = default)
     {
         var triggers = await _service.ListAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         _rows = triggers;
 
         // The selected id is taken before the items are cleared, then matched again by Id, because
@@ -129,6 +131,7 @@ public sealed class TriggersPage : Grid, ICollapseAware
         // The two service calls run in order, not at the same time; the blade is only repainted
         // once both have returned.
         var watches = await _service.WatchesAsync(selected, ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         ShowSelection(selected, detail, watches);
     }
 

@@ -13,6 +13,7 @@ using Ixrito.DataFactory.Application.Monitoring;
 using Ixrito.DataFactory.Application.Pipelines;
 using Ixrito.DataFactory.Application.Triggers;
 using Ixrito.DataFactory.Storage;
+using Ixrito.Hosting;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Driver;
@@ -32,10 +33,11 @@ public sealed class DataFactoryTests(MongoFixture mongo) : IClassFixture<MongoFi
 
     /// <summary>The module as DrayageModules.DataFactory composes it, with the trigger scheduler joined, booted
     /// against the MongoDB stand-in.</summary>
-    private async Task<ServiceProvider> ComposeAsync(TimeProvider? clock = null)
+    private async Task<ServiceProvider> ComposeAsync(TimeProvider? clock = null, Action<IServiceCollection>? host = null)
     {
         var services = new ServiceCollection();
         if (clock is not null) services.AddSingleton(clock);
+        host?.Invoke(services);
         DataFactoryModuleRegistration.AddDataFactoryModule(services);
         DataFactoryServiceRegistration.AddDataFactoryServices(services);
         services.AddSingleton(new DataFactoryAppOptions(Directory.CreateTempSubdirectory("datafactory").FullName));
@@ -243,4 +245,24 @@ public sealed class DataFactoryTests(MongoFixture mongo) : IClassFixture<MongoFi
         Assert.Equal(id, Assert.IsType<PipelineSummary>(Assert.Single(module.App.Pipelines.Grid.Items)).Id);
         Assert.Null(module.App.PendingWork.LastFault);
     }
+
+    [Fact]
+    public void A_run_refreshes_the_monitoring_page_only_on_the_frame() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var sp = await ComposeAsync(host: services => frame = services.AddFrameDispatcher());
+        var id = await CreatePipelineAsync(sp);
+        var module = sp.GetRequiredService<DataFactoryHostedModule>();
+
+        await (await sp.GetRequiredService<RunLauncher>().StartAsync(id, "Manual")).Completion;
+        // The run's refreshes come back from the pool; with no frame drained they wait, and the page stays as it was.
+        var idle = module.App.PendingWork.WhenIdleAsync();
+        Assert.NotSame(idle, await Task.WhenAny(idle, Task.Delay(TimeSpan.FromSeconds(2))));
+        Assert.Empty(module.App.Monitoring.Runs.Items);
+
+        await frame!.DrainUntilAsync(idle);
+        Assert.Equal(id, Assert.IsType<RunSummary>(Assert.Single(module.App.Monitoring.Runs.Items)).PipelineId);
+        Assert.NotEmpty(module.App.Monitoring.LiveLines);
+        return 0;
+    });
 }
