@@ -33,8 +33,8 @@ public sealed class AlertsPage : Grid, ICollapseAware
 
     private IReadOnlyList<Alert> _rows = Array.Empty<Alert>();
 
-    /// <summary>The width the host assigns; when unset, the page's own width is used.</summary>
     public FrameDispatcher? Ui { get; set; }
+    /// <summary>The width the host assigns; when unset, the page's own width is used.</summary>
     public float CollapseWidth { get; set; }
 
     public event Action<Alert>? AcknowledgeRequested;

@@ -35,8 +35,8 @@ public sealed class HomePage : Panel, ICollapseAware
 
     private float _collapseWidth;
 
-    /// <summary>The width the layout runs at; falls back to the page's own width while unset.</summary>
     public FrameDispatcher? Ui { get; set; }
+    /// <summary>The width the layout runs at; falls back to the page's own width while unset.</summary>
     public float CollapseWidth { get => _collapseWidth > 0 ? _collapseWidth : Bounds.Width; set => _collapseWidth = value; }
 
     private bool _loaded;
