@@ -83,7 +83,7 @@ internal static partial class ChatAppComposition
             var scene = shell.Scene;
             var existing = workflowService.ListAsync(CancellationToken.None).GetAwaiter().GetResult().FirstOrDefault(w => w.Id == id);
             if (scene is null || existing is null) return;
-            var name = new TextBox { Text = existing.Name };
+            var name = new TextBox { AutoSize = true, Text = existing.Name };
             var dialog = new Dialog { Title = "Rename workflow", Content = name, Width = 420f };
             var rename = new Button { Text = "Rename" };
             rename.Clicked += () =>

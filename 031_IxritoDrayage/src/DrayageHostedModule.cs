@@ -222,6 +222,7 @@ public sealed class DrayageHostedModule : IHostedModule
             Ui = dispatcher,
         };
         serviceArea.Working += work.Track;
+        serviceArea.Panel.Changed += () => work.Track(cities.RequeryAsync());
         var zones = new ZonesPage(useCases.Zones)
         {
             Ui = dispatcher,

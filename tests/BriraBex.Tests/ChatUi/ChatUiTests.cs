@@ -109,6 +109,30 @@ public sealed class ChatUiTests(MongoFixture mongo) : IClassFixture<MongoFixture
     }
 
     [Fact]
+    public void A_workflow_renamed_twice_from_its_library_row_keeps_the_name_typed_last()
+    {
+        using var chat = new ChatHost();
+        chat.Navigate("Workflows");
+        var workflows = chat.Shell.Workflows;
+        chat.Click(workflows.Library.NewButtonForTest);
+        workflows.Canvas.AddNode(WorkflowStepKind.Output, new SKPoint(100, 100));
+        chat.Click(workflows.SaveButtonForTest);
+        chat.Until(() => workflows.StatusText == "Saved");
+        var id = Assert.Single(chat.Store.ListWorkflowsAsync().GetAwaiter().GetResult()).Id;
+
+        foreach (var name in new[] { "Gate check", "Gate check two" })
+        {
+            workflows.Library.RowForTest(id).ContextMenu!.Single(i => i.Text == "Rename").RaiseClickedForTest();
+            var dialog = Assert.IsType<Dialog>(Assert.Single(chat.Scene.OpenDialogs));
+            chat.Click(dialog.Content!);
+            chat.Scene.KeyDown(new KeyEvent(Key.A, KeyModifiers.Control));
+            foreach (var c in name) chat.Scene.TextInput(c);
+            chat.Click(dialog.Buttons.Single(b => b.Text == "Rename"));
+            chat.Until(() => chat.Store.ListWorkflowsAsync().GetAwaiter().GetResult().Single().Name == name);
+        }
+    }
+
+    [Fact]
     public void An_account_added_after_the_spark_form_has_editable_name_and_url()
     {
         using var chat = new ChatHost();

@@ -35,6 +35,27 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
     });
 
     [Fact]
+    public void A_city_added_under_service_area_is_listed_on_cities_without_a_restart() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        await ReferenceLoader.Loader.LoadAsync(mongo.ConnectionString);
+        FrameDispatcher? frame = null;
+        var desk = await DrayageDesk.OpenAsync(mongo, (services, _, _) => frame = services.AddFrameDispatcher());
+        var area = desk.Get<ServiceAreaService>();
+        var riverside = (await area.ResolveAsync(ServiceAreaService.RadiusRule((await area.AnchorsAsync()).Single(a => a.Id == "USLAX"), 60)))
+            .Single(c => c.Name == "Riverside");
+        var module = Assert.IsType<DrayageHostedModule>(Assert.Single(desk.Services.GetServices<IHostedModule>()));
+        await frame!.DrainUntilAsync(module.LoadAsync());
+
+        var panel = module.App.ServiceArea.Panel;
+        panel.ShowSelected(riverside);
+        await frame!.DrainUntilAsync(panel.ActOnSelectedAsync());
+        await frame!.DrainUntilAsync(module.App.Work.WhenIdleAsync());
+
+        Assert.Equal("Riverside", Assert.IsType<CityView>(Assert.Single(module.App.Cities.View.List.Items)).City.Name);
+        return 0;
+    });
+
+    [Fact]
     public void New_organization_in_the_programs_drayage_opens_the_accounting_organization_editor() => HostThread.RunOnDedicatedThread(async () =>
     {
         var options = new DrayageAppOptions([], Directory.CreateTempSubdirectory("dray").FullName, AllowRemote: false);
