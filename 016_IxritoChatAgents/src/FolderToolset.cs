@@ -34,7 +34,7 @@ public sealed class FolderToolset
         [
             new AgentTool("list_files",
                 $"Lists files and folders. Linked folders: {names}. Pass a path inside one of them, or nothing for the roots themselves.",
-                (string path) => ListFiles(path)),
+                (string? path = null) => ListFiles(path)),
             new AgentTool("read_file",
                 "Reads a text file from a linked folder. Absolute path, or relative to a linked root.",
                 (string path) => ReadFile(path)),

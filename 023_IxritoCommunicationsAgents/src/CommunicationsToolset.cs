@@ -41,7 +41,7 @@ public sealed class CommunicationsToolset(IMessageStore messages, OverviewServic
                 "list_messages",
                 "The message log. Optional state: queued, delivered, bounced, failed. Optional module and search filters.",
                 "read-only",
-                async (string? state, string? module, string? search, CancellationToken ct) =>
+                async (string? state = null, string? module = null, string? search = null, CancellationToken ct = default) =>
                     await ListMessages(state, module, search, ct).ConfigureAwait(false),
                 null,
                 true),

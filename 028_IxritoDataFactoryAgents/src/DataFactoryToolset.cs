@@ -110,7 +110,7 @@ public sealed class DataFactoryToolset : IAgentToolSource
         + $" · {r.RowsMoved} rows"
         + (string.IsNullOrEmpty(r.Error) ? "" : " · " + r.Error);
 
-    private async Task<string> AlertsAsync(string? filter, CancellationToken ct)
+    private async Task<string> AlertsAsync(string? filter = null, CancellationToken ct = default)
     {
         // An empty or blank filter means Firing. IsDefined is needed because TryParse also accepts
         // numeric strings such as "7" that match no member.

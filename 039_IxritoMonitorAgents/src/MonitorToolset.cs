@@ -30,9 +30,9 @@ public sealed class MonitorToolset(FaultService faults, IFaultStore store, TimeP
         new AgentToolDescriptor("list_faults",
             "Lists open fault groups, worst first as the store orders them. Optional app filter; optional min_level: warning, error, critical.",
             "read-only",
-            async ([Description("Optional application name to restrict the list to")] string? app,
-                   [Description("Optional lowest level: 'warning', 'error' or 'critical'")] string? minLevel,
-                   CancellationToken ct) =>
+            async ([Description("Optional application name to restrict the list to")] string? app = null,
+                   [Description("Optional lowest level: 'warning', 'error' or 'critical'")] string? minLevel = null,
+                   CancellationToken ct = default) =>
             {
                 FaultLevel? level = null;
                 if (!string.IsNullOrWhiteSpace(minLevel))

@@ -3,10 +3,15 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using BriraBex.Tests.Accounting;
+using BriraBex.Tests.Communications;
+using BriraBex.Tests.Monitor;
 using Ixrito.Chat;
 using Ixrito.Chat.Agents;
 using Ixrito.Chat.Agents.Abstractions;
 using Ixrito.Chat.OpenAI;
+using Ixrito.DataFactory.Agents;
+using Ixrito.DataFactory.Application;
+using Ixrito.DataFactory.Storage;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
 using ChatMessage = Ixrito.Chat.ChatMessage;
@@ -96,7 +101,7 @@ public sealed class ModelClientTests(MongoFixture mongo) : IClassFixture<MongoFi
             }
             var tool = options!.Tools!.First(t => last.Text.Contains(t.Name));
             yield return new ChatResponseUpdate(Microsoft.Extensions.AI.ChatRole.Assistant,
-                [new FunctionCallContent("call-1", tool.Name, new Dictionary<string, object?> { ["customer"] = "ACME" })]);
+                [new FunctionCallContent("call-1", tool.Name, last.Text.Contains("ACME") ? new Dictionary<string, object?> { ["customer"] = "ACME" } : [])]);
         }
 
         public Task<ChatResponse> GetResponseAsync(IEnumerable<Microsoft.Extensions.AI.ChatMessage> messages, ChatOptions? options = null, CancellationToken ct = default) =>
@@ -145,6 +150,26 @@ public sealed class ModelClientTests(MongoFixture mongo) : IClassFixture<MongoFi
         var tools = assembly.Assemble(null, ChatToolPolicy.DefaultEnabledWith(assembly.ContributedGrants), []);
         var deltas = await AskAsync(tools.Single(t => t.Name == "list_invoices"), "Run list_invoices", approve: false);
         Assert.Equal("Tool said: No invoices match.", string.Concat(deltas.Select(d => d.TextDelta)));
+    }
+
+    [Fact]
+    public async Task The_module_and_folder_list_tools_answer_a_call_without_their_optional_arguments()
+    {
+        await using var comms = await CommsHost.ComposeAsync(mongo.ConnectionString, bootOnly: true);
+        await using var monitor = await MonitorHost.ComposeAsync(mongo.ConnectionString);
+        var services = new ServiceCollection();
+        DataFactoryServiceRegistration.AddDataFactoryServices(services);
+        services.AddSingleton(new DataFactoryAppOptions(Directory.CreateTempSubdirectory("datafactory").FullName));
+        DataFactoryStorageRegistration.AddDataFactoryStorage(services, mongo.ConnectionString, MongoFixture.NewDatabase("datafactory"));
+        DataFactoryAgentToolRegistration.AddDataFactoryAgentTools(services);
+        await using var factory = services.BuildServiceProvider();
+        var assembly = new AgentToolAssembly([.. new[] { comms, monitor, factory }.SelectMany(sp => sp.GetServices<IAgentToolSource>())]);
+        var folder = Directory.CreateTempSubdirectory("linked").FullName;
+        var tools = assembly.Assemble(null, ChatToolPolicy.DefaultEnabledWith(assembly.ContributedGrants), new FolderToolset([(folder, false)]).Tools);
+
+        foreach (var (name, answer) in new[] { ("list_messages", "No messages match."), ("list_alerts", "No alerts match."),
+                     ("list_faults", "No open fault groups match."), ("list_files", folder + "/  (read-only)") })
+            Assert.Equal("Tool said: " + answer, string.Concat((await AskAsync(tools.Single(t => t.Name == name), "Run " + name, approve: false)).Select(d => d.TextDelta)));
     }
 
     [Fact]

@@ -55,7 +55,7 @@ public sealed class MonitorModuleTests(MongoFixture mongo) : IClassFixture<Mongo
         await store.CaptureAsync(MonitorHost.Fault("LaneMissing", FaultLevel.Error, now));
         await store.CaptureAsync(MonitorHost.Fault("SlowQuery", FaultLevel.Warning, now));
         var tools = Assert.Single(host.GetServices<IAgentToolSource>(), s => s.ModuleId == "monitor").Tools.ToDictionary(t => t.Name);
-        var list = (Func<string?, string?, CancellationToken, Task<string>>)tools["list_faults"].Implementation;
+        Func<string?, string?, CancellationToken, Task<string>> list = (app, level, ct) => (Task<string>)tools["list_faults"].Implementation.DynamicInvoke(app, level, ct)!;
         var counts = (Func<CancellationToken, Task<string>>)tools["fault_counts"].Implementation;
         var resolve = tools["resolve_fault"];
 
