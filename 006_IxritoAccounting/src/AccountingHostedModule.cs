@@ -74,7 +74,8 @@ public sealed class AccountingHostedModule : IHostedModule
         // A page chosen on the rail (already shown by the rail's own handler) reads its data
         // again, so what was stored since, here or by another module, shows: the dashboard
         // rereads the book, a list its rows under its own filter.
-        _app.Shell.Nav.SelectionChanged += _ => _app.Work.Track(_app.Shell.CurrentPage switch
+        Task read = Task.CompletedTask;
+        void Reread() => _app.Work.Track(read = _app.Shell.CurrentPage switch
         {
             DashboardPage => LoadAsync(),
             InvoicesPage page => page.RequeryAsync(),
@@ -91,6 +92,11 @@ public sealed class AccountingHostedModule : IHostedModule
             OffsetsPage page => page.RequeryAsync(),
             _ => Task.CompletedTask,
         });
+        _app.Shell.Nav.SelectionChanged += _ => Reread();
+        // A press of the row already selected moves nothing, so only ItemInvoked (raised on every
+        // press, after any SelectionChanged) hears it: it reads again unless the read its own
+        // selection change started is still under way.
+        _app.Shell.Nav.ItemInvoked += _ => { if (read.IsCompleted) Reread(); };
     }
 
     private async Task ReloadToDashboardAsync()
@@ -336,7 +342,11 @@ public sealed class AccountingHostedModule : IHostedModule
         sampleLedgers.Working += work.Track;
         settings.Working += work.Track;
         organizationEditor.Cancelled += () => shell.ShowPage(organizations);
-        organizationEditor.Saved += _ => shell.ShowPage(organizations);
+        organizationEditor.Saved += _ =>
+        {
+            shell.ShowPage(organizations);
+            work.Track(organizations.RequeryAsync());
+        };
 
         // Editors share this service instance. Each new editor page is built over it rather than
         // over a fresh one.

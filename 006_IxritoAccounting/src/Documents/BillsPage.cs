@@ -278,6 +278,7 @@ public sealed class BillsPage : Grid, ICollapseAware
         // success message.
         _host.Notify(refusal ?? bill.Number + " approved.",
             refusal is null ? AccountingNoticeSeverity.Success : AccountingNoticeSeverity.Warning);
+        await RequeryAsync().ConfigureAwait(false);
     }
 
     // Clear every ticked bill in this filtered roster as one run; the outcome
@@ -293,6 +294,7 @@ public sealed class BillsPage : Grid, ICollapseAware
         LastPayRun = outcome;
         _host.Notify(LastPayRun.Refusal ?? "Pay run " + LastPayRun.Number + " committed — one bank line.",
             LastPayRun.Refusal is null ? AccountingNoticeSeverity.Success : AccountingNoticeSeverity.Warning);
+        await RequeryAsync().ConfigureAwait(false);
     }
 
     private static string Plural(int rows) => rows == 1 ? "1 bill" : $"{rows:N0} bills";

@@ -460,6 +460,7 @@ public sealed class InvoicesPage : Grid, ICollapseAware
         var detail = await _service.RecordPaymentAsync(invoice.Number, invoice.Outstanding)
             .ConfigureAwait(false);
         _host.Notify($"{detail.Summary.Number} marked {detail.Summary.Status}.");
+        await RequeryAsync().ConfigureAwait(false);
     }
 
     /// <summary>The invoices ticked on the books list; nothing ticked, nothing runs.</summary>
@@ -494,6 +495,7 @@ public sealed class InvoicesPage : Grid, ICollapseAware
                 ? $"{invoice.Number} sent to {result.Invoice.Delivery?.To}."
                 : $"{invoice.Number} was not sent: {result.Outcome.Detail}",
             result.Outcome.Accepted ? AccountingNoticeSeverity.Info : AccountingNoticeSeverity.Warning);
+        await RequeryAsync().ConfigureAwait(false);
     }
 
     private async Task DeleteTickedAsync(IReadOnlyList<InvoiceSummary> drafts)
@@ -563,6 +565,7 @@ public sealed class InvoicesPage : Grid, ICollapseAware
         {
             _host.Notify(result.Refusal, AccountingNoticeSeverity.Warning);
         }
+        await RequeryAsync().ConfigureAwait(false);
     }
 
     private static string Plural(int rows) => rows == 1 ? "1 invoice" : $"{rows:N0} invoices";

@@ -241,6 +241,7 @@ public sealed class OrganizationsPage : Grid, ICollapseAware
         // A null refusal means the archive went through; any text is shown as an error in place of
         // the success notice.
         _host.Notify(refusal ?? $"{org.Name} archived.", refusal is null ? AccountingNoticeSeverity.Success : AccountingNoticeSeverity.Error);
+        await RequeryAsync().ConfigureAwait(false);
     }
 
     /// <summary>

@@ -7,12 +7,15 @@ using Ixrito.Accounting.Application.Hosting;
 using Ixrito.Accounting.Application.Ledger;
 using Ixrito.Accounting.Application.Parties;
 using Ixrito.Accounting.Application.Settlement;
+using Ixrito.Accounting.Documents;
+using Ixrito.Accounting.Parties;
 using Ixrito.Accounting.Storage;
 using Ixrito.Application;
 using Ixrito.Chat.Agents.Abstractions;
 using Ixrito.Drayage.Accounting;
 using Ixrito.Drayage.Application;
 using Ixrito.Hosting;
+using Ixrito.Markup;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
@@ -321,4 +324,132 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
         Assert.Equal(("INV-0001", 1416.50m), (invoice.Number, invoice.Amount));
         return 0;
     });
+
+    [Fact]
+    public void Bills_approved_on_the_bills_page_go_straight_into_one_pay_run_and_show_as_scheduled() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        var vendor = await books.PartyAsync("Dray Carriers", PartyRoleKind.Vendor);
+        foreach (var amount in new[] { 210m, 330.75m })
+            await new BillService(books.Book).CreateAsync(vendor.Id, Today.AddDays(14), [Line("DRY-310-CH", 1, amount)], hasDocument: true);
+        var screen = await Screen.OpenAsync(books, frame!, "Bills");
+        var page = screen.Module.App.Bills;
+        for (var row = 0; row < 2; row++)
+        {
+            screen.Row(page.Grid, row);
+            screen.Action(page.Frame, BillsPage.ApproveCommand);
+        }
+        screen.Click(page.Grid.Bounds.Left + DataGrid.SidePad + DataGrid.TickColumnWidth / 2, page.Grid.Bounds.Top + page.Grid.HeaderHeight / 2);
+        screen.Click(page.Frame.PrimaryButton!);
+
+        Assert.Null(page.LastPayRun!.Refusal);
+        Assert.All(page.Grid.Items, bill => Assert.Equal(BillStatus.Scheduled, ((BillSummary)bill).Status));
+        return 0;
+    });
+
+    [Fact]
+    public void An_organization_saved_or_archived_shows_at_once_and_edits_again_from_what_was_stored() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
+        var screen = await Screen.OpenAsync(books, frame!, "Organizations");
+        var (page, editor) = (screen.Module.App.Organizations, screen.Module.App.OrganizationEditor);
+        screen.Row(page.Grid, 0);
+        screen.Action(page.Frame, OrganizationsPage.EditCommand);
+        editor.Name.Text = "Harbor Foods Ltd";
+        screen.Click(editor.EnableVendor);
+        screen.Click(editor.Save);
+
+        var listed = Assert.IsType<Organization>(Assert.Single(page.Grid.Items));
+        Assert.Equal(("Harbor Foods Ltd", true), (listed.Name, listed.Roles.Any(r => r.Kind == PartyRoleKind.Vendor)));
+        screen.Row(page.Grid, 0);
+        screen.Action(page.Frame, OrganizationsPage.EditCommand);
+        Assert.Equal(("Harbor Foods Ltd", false), (editor.Name.Text, editor.EnableVendor.IsEnabled));
+        screen.Click(editor.Cancel);
+        screen.Action(page.Frame, OrganizationsPage.ArchiveCommand);
+        Assert.Equal(PartyStatus.Inactive, Assert.IsType<Organization>(Assert.Single(page.Grid.Items)).Status);
+        return 0;
+    });
+
+    [Fact]
+    public void An_invoice_sent_paid_or_voided_from_its_detail_shows_its_new_status_in_the_list() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        var customer = await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
+        var link = new ContactLink(customer.Id, customer.Name, "Accounts payable", IsPrimary: true);
+        await books.Get<ContactService>().SaveAsync(new Contact("", "Ana Ruiz", "ana@harbor.test", ""), [link]);
+        await books.Get<InvoiceService>().CreateDraftAsync(customer.Id, Today, [Line("DRY-100-LH", 1, 300m)]);
+        await books.Get<InvoiceService>().CreateDraftAsync(customer.Id, Today, [Line("DRY-100-LH", 1, 120m)]);
+        var screen = await Screen.OpenAsync(books, frame!, "Invoices");
+        var page = screen.Module.App.Invoices;
+        InvoiceStatus Status(string number) => page.Grid.Items.Cast<InvoiceSummary>().Single(i => i.Number == number).Status;
+        foreach (var (number, then, becomes) in new[] { ("INV-0001", InvoicesPage.RecordPaymentCommand, InvoiceStatus.Paid), ("INV-0002", InvoicesPage.VoidCommand, InvoiceStatus.Void) })
+        {
+            screen.Row(page.Grid, page.Grid.Items.Cast<InvoiceSummary>().ToList().FindIndex(i => i.Number == number));
+            screen.Action(page.Frame, InvoicesPage.SendCommand);
+            Assert.Equal(InvoiceStatus.Sent, Status(number));
+            screen.Action(page.Frame, then);
+            Assert.Equal(becomes, Status(number));
+        }
+        return 0;
+    });
+
+    [Fact]
+    public void Pressing_the_rail_row_already_shown_reads_its_list_again() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        var customer = await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
+        var screen = await Screen.OpenAsync(books, frame!, "Invoices");
+        await books.Get<InvoiceService>().CreateDraftAsync(customer.Id, Today, [Line("DRY-100-LH", 1, 1416.50m)]);
+
+        screen.Click(screen.Module.Shell.Nav.Children[1 + screen.Module.Shell.Nav.Items.FindIndex(i => i.Text == "Invoices")]);
+        Assert.Equal("INV-0001", Assert.IsType<InvoiceSummary>(Assert.Single(screen.Module.App.Invoices.Grid.Items)).Number);
+        return 0;
+    });
+
+    /// <summary>The loaded module on a 1280×800 scene, shown on one rail page by a press of its row; each press settles.</summary>
+    private sealed class Screen(AccountingHostedModule module, FrameDispatcher frame)
+    {
+        public AccountingHostedModule Module { get; } = module;
+        private readonly UiScene _scene = new() { Root = module.Shell, Dispatcher = frame };
+
+        public static async Task<Screen> OpenAsync(Books books, FrameDispatcher frame, string page)
+        {
+            var module = books.Get<AccountingHostedModule>();
+            await frame.DrainUntilAsync(module.LoadAsync());
+            module.Shell.Bounds = SKRect.Create(0, 0, 1280, 800);
+            var screen = new Screen(module, frame);
+            screen.Settle();
+            screen.Click(module.Shell.Nav.Children[1 + module.Shell.Nav.Items.FindIndex(i => i.Text == page)]);
+            return screen;
+        }
+
+        public void Click(UiElement element) => Click(element.Bounds.MidX, element.Bounds.MidY);
+
+        public void Click(float x, float y)
+        {
+            SceneDriver.Click(_scene, x, y);
+            Settle();
+        }
+
+        public void Row(DataGrid grid, int row) =>
+            Click(grid.Bounds.Left + 200, grid.Bounds.Top + grid.HeaderHeight + grid.RowHeight * (row + 0.5f));
+
+        public void Action(MainViewFrame frame, string name) =>
+            Click(frame.BladeActions!.Children[frame.BladeActions.PrimaryItems.FindIndex(i => i.Name == name)]);
+
+        private void Settle()
+        {
+            for (var wait = Stopwatch.StartNew(); wait.Elapsed < TimeSpan.FromSeconds(10); Thread.Sleep(5))
+            {
+                SceneDriver.Render(_scene, 1280, 800);
+                if (Module.App.Work.IsIdle && frame.PendingCount == 0) break;
+            }
+            SceneDriver.Render(_scene, 1280, 800, passes: 4);
+        }
+    }
 }
