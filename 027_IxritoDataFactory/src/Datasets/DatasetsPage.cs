@@ -119,6 +119,7 @@ public sealed class DatasetsPage : Grid, ICollapseAware
         // Runs after the selection is restored so the side panel matches the row now selected, or
         // shows the empty state.
         await BindDetailAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         Layout();
     }
 

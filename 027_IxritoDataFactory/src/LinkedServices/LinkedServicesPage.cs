@@ -94,6 +94,7 @@ public sealed class LinkedServicesPage : Grid, ICollapseAware
         // The detail is rebound after the selection is restored, so the blade describes the
         // restored row.
         await BindDetailAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         Layout();
     }
 

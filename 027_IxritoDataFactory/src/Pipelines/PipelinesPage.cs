@@ -271,6 +271,7 @@ public sealed class PipelinesPage : Grid, ICollapseAware
         // The blade is rebound after the selection is restored so it matches the kept row or shows
         // the empty state.
         await BindDetailAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         Layout();
     }
 

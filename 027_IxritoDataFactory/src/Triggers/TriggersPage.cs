@@ -114,6 +114,7 @@ public sealed class TriggersPage : Grid, ICollapseAware
         // The blade is rebound after the grid, so it reflects the reselected row or the empty
         // state.
         await BindDetailAsync(ct).ConfigureAwait(false);
+        await FrameSwitch.SwitchTo(Ui);
         Layout();
     }
 

@@ -265,4 +265,44 @@ public sealed class DataFactoryTests(MongoFixture mongo) : IClassFixture<MongoFi
         Assert.NotEmpty(module.App.Monitoring.LiveLines);
         return 0;
     });
+
+    private sealed class LayoutProbe(FrameDispatcher frame) : UiElement
+    {
+        public int LaidOut, OffFrame;
+        public override void Layout() { LaidOut++; if (!frame.OnOwnerThread) OffFrame++; }
+        protected override void OnDraw(SKCanvas canvas) { }
+    }
+
+    [Fact]
+    public void A_page_refreshed_with_a_row_selected_lays_out_only_on_the_frame() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var sp = await ComposeAsync(host: services => frame = services.AddFrameDispatcher());
+        await CreatePipelineAsync(sp);
+        var db = new MongoClient(mongo.ConnectionString).GetDatabase(_database);
+        await db.GetCollection<TriggerDocument>(Collections.Triggers).InsertOneAsync(new() { Id = "nightly", Recurrence = "Daily 02:15 UTC" });
+        await db.GetCollection<DatasetDocument>(Collections.Datasets).InsertOneAsync(new() { Id = "orders" });
+        await db.GetCollection<LinkedServiceDocument>(Collections.LinkedServices).InsertOneAsync(new() { Id = "warehouse", Kind = "postgres" });
+        var app = sp.GetRequiredService<DataFactoryHostedModule>().App;
+
+        foreach (var (destination, page, grid) in new (string, UiElement, DataGrid)[]
+        {
+            ("Pipelines", app.Pipelines, app.Pipelines.Grid), ("Triggers", app.Triggers, app.Triggers.Grid),
+            ("Datasets", app.Datasets, app.Datasets.Grid), ("Linked services", app.LinkedServices, app.LinkedServices.Grid)
+        })
+        {
+            app.Shell.SelectDestination(destination);
+            await frame!.DrainUntilAsync(app.PendingWork.WhenIdleAsync());
+            grid.SelectedItem = Assert.Single(grid.Items);
+            var probe = new LayoutProbe(frame);
+            page.Children.Add(probe);
+            // Back to the page: its refresh reads the selected row's detail on the pool and lays out after it.
+            app.Shell.SelectDestination("Home");
+            app.Shell.SelectDestination(destination);
+            await frame.DrainUntilAsync(app.PendingWork.WhenIdleAsync());
+            Assert.True(probe.LaidOut > 0, destination);
+            Assert.Equal((destination, 0), (destination, probe.OffFrame));
+        }
+        return 0;
+    });
 }
