@@ -283,32 +283,6 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
     });
 
     [Fact]
-    public void Bills_ticked_on_the_bills_page_are_scheduled_in_one_pay_run() => HostThread.RunOnDedicatedThread(async () =>
-    {
-        FrameDispatcher? frame = null;
-        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
-        var vendor = await books.PartyAsync("Dray Carriers", PartyRoleKind.Vendor);
-        await books.ApprovedBillAsync(vendor.Id, Line("DRY-310-CH", 1, 210m));
-        await books.ApprovedBillAsync(vendor.Id, Line("DRY-310-CH", 1, 330.75m));
-        var module = books.Get<AccountingHostedModule>();
-        await frame!.DrainUntilAsync(module.LoadAsync());
-        module.Shell.SelectDestination("Bills");
-        await frame.DrainUntilAsync(module.App.Work.WhenIdleAsync());
-
-        var page = module.App.Bills;
-        module.Shell.Bounds = SKRect.Create(0, 0, 1280, 800);
-        var scene = new UiScene { Root = module.Shell, Dispatcher = frame };
-        SceneDriver.Render(scene, 1280, 800, passes: 4);
-        SceneDriver.Click(scene, page.Grid.Bounds.Left + DataGrid.SidePad + DataGrid.TickColumnWidth / 2, page.Grid.Bounds.Top + page.Grid.HeaderHeight / 2);
-        SceneDriver.Click(scene, page.Frame.PrimaryButton!);
-        await frame.DrainUntilAsync(module.App.Work.WhenIdleAsync());
-
-        Assert.Null(page.LastPayRun!.Refusal);
-        Assert.All(await new BillService(books.Book).RosterAsync(null, ""), bill => Assert.Equal(BillStatus.Scheduled, bill.Status));
-        return 0;
-    });
-
-    [Fact]
     public void A_page_chosen_on_the_rail_shows_what_was_stored_after_the_module_loaded() => HostThread.RunOnDedicatedThread(async () =>
     {
         FrameDispatcher? frame = null;
@@ -345,6 +319,7 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
 
         Assert.Null(page.LastPayRun!.Refusal);
         Assert.All(page.Grid.Items, bill => Assert.Equal(BillStatus.Scheduled, ((BillSummary)bill).Status));
+        Assert.All(await new BillService(books.Book).RosterAsync(null, ""), bill => Assert.Equal(BillStatus.Scheduled, bill.Status));
         return 0;
     });
 

@@ -33,7 +33,11 @@ public sealed class DataFactoryTests(MongoFixture mongo) : IClassFixture<MongoFi
 
     /// <summary>The module as DrayageModules.DataFactory composes it, with the trigger scheduler joined, booted
     /// against the MongoDB stand-in.</summary>
-    private async Task<ServiceProvider> ComposeAsync(TimeProvider? clock = null, Action<IServiceCollection>? host = null)
+    private Task<ServiceProvider> ComposeAsync(TimeProvider? clock = null, Action<IServiceCollection>? host = null) =>
+        ComposeAsync(mongo.ConnectionString, _database, clock, host);
+
+    internal static async Task<ServiceProvider> ComposeAsync(string connectionString, string database, TimeProvider? clock = null,
+        Action<IServiceCollection>? host = null)
     {
         var services = new ServiceCollection();
         if (clock is not null) services.AddSingleton(clock);
@@ -41,7 +45,7 @@ public sealed class DataFactoryTests(MongoFixture mongo) : IClassFixture<MongoFi
         DataFactoryModuleRegistration.AddDataFactoryModule(services);
         DataFactoryServiceRegistration.AddDataFactoryServices(services);
         services.AddSingleton(new DataFactoryAppOptions(Directory.CreateTempSubdirectory("datafactory").FullName));
-        DataFactoryStorageRegistration.AddDataFactoryStorage(services, mongo.ConnectionString, _database);
+        DataFactoryStorageRegistration.AddDataFactoryStorage(services, connectionString, database);
         DataFactoryAgentToolRegistration.AddDataFactoryAgentTools(services);
         services.AddDataFactoryScheduler();
         var sp = services.BuildServiceProvider();
