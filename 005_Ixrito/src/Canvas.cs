@@ -78,7 +78,7 @@ public sealed class Canvas : ZoomPanSurface
         if (!next.Remove(element)) next.Add(element);
         // If the removed element was the primary, the most recently added element that remains
         // takes over.
-        ApplySelection(next, next.Contains(_primary!) ? _primary : next.Count > 0 ? next[^1] : null);
+        ApplySelection(next, next.Contains(element) ? element : next.Contains(_primary!) ? _primary : next.Count > 0 ? next[^1] : null);
     }
 
     /// <summary>Replaces the WHOLE selection; <paramref name="elements"/>' last entry becomes the primary.</summary>
