@@ -173,7 +173,7 @@ public class CommandBar : Panel
         using var font = Theme.Current.Typography.Font(13f);
         // Buttons are inset 6 above and below; for a 40 high bar that is 28, the same as
         // WrapLineHeight.
-        var height = Bounds.Height - 12f;
+        var height = (Bounds.Height > 0 ? Bounds.Height : IntrinsicHeight) - 12f;
         widths = new float[PrimaryItems.Count];
         // A glyph-only button is square plus 4; a labelled one is the text start (12, or 32 with a
         // glyph) plus the text width plus 12 of right padding.
@@ -197,9 +197,9 @@ public class CommandBar : Panel
         var hasOverflow = SecondaryItems.Count > 0 || _overflowed.Count > 0;
 
         var required = PrimaryItems.Count + (hasOverflow ? 1 : 0);
-        // Children are rebuilt only when the count changes; buttons refer to primaries by index,
-        // so the same count reuses them.
-        if (Children.Count != required)
+        // Children are rebuilt only when the count or the presence of the ⋯ changes; buttons refer
+        // to primaries by index, so otherwise they are reused.
+        if (Children.Count != required || (Children.Count > 0 && Children[^1] is OverflowButton) != hasOverflow)
         {
             Children.Clear();
             for (var i = 0; i < PrimaryItems.Count; i++) Children.Add(new CommandButton(this, i));
@@ -218,7 +218,7 @@ public class CommandBar : Panel
                 continue;
             }
             Children[i].IsVisible = true;
-            Children[i].ArrangeExact(SKRect.Create(x, Bounds.MidY - height / 2f, widths[i], height));
+            Children[i].ArrangeExact(SKRect.Create(x, Bounds.Top + 6f, widths[i], height));
             Children[i].Tooltip = PrimaryItems[i].Tooltip.Length == 0 ? null : PrimaryItems[i].Tooltip;
             Children[i].IsEnabled = PrimaryItems[i].IsEnabled;
             x += widths[i] + 4f;
