@@ -40,6 +40,7 @@ public sealed class FactsGrid : Panel
             Children.Remove(value);
         }
         _rows.Clear();
+        _measuredHeight = -1;
         // The source is read once; Facts and the cells come from that same snapshot, so a lazy
         // sequence is not enumerated twice.
         var snapshot = facts.ToArray();
@@ -58,7 +59,7 @@ public sealed class FactsGrid : Panel
     private float _measuredHeight = -1;
 
     /// <summary>The measured height from the last layout pass, or
-    /// <c>RowHeight × row count</c> before the first pass.</summary>
+    /// <c>RowHeight × row count</c> before the first measuring pass since the last Show.</summary>
     public float PreferredHeight => _measuredHeight >= 0 ? _measuredHeight : _rows.Count * RowHeight;
 
     private static float SingleLineHeight(TextBlock value) =>
