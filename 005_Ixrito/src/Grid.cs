@@ -88,6 +88,7 @@ public class Grid : Panel
             // The shift happens before the range check, so a child in the removed track stays at
             // that index and takes the next track, or falls back to the last track when the
             // removed one was last.
+            if (c.GridColumn < removed && c.GridColumn + c.GridColumnSpan > removed) c.GridColumnSpan--;
             if (c.GridColumn > removed) c.GridColumn--;
             if (c.GridColumn >= count) c.GridColumn = Math.Max(0, count - 1);
             // The span is clamped after the start is settled, so it never reaches past the
@@ -102,6 +103,7 @@ public class Grid : Panel
         int count = Rows.Count;
         foreach (var c in Children)
         {
+            if (c.GridRow < removed && c.GridRow + c.GridRowSpan > removed) c.GridRowSpan--;
             if (c.GridRow > removed) c.GridRow--;
             if (c.GridRow >= count) c.GridRow = Math.Max(0, count - 1);
             c.GridRowSpan = Math.Clamp(c.GridRowSpan, 1, count - c.GridRow);
