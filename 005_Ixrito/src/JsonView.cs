@@ -136,6 +136,8 @@ public class JsonView : Panel
                 // Step over the closing quote. An unterminated string runs to the end of the text
                 // instead of indexing past it.
                 i = Math.Min(i + 1, text.Length);
+                // Line breaks inside the token still start new lines.
+                for (var k = start + 1; k < i; k++) { if (text[k] == '\n') { lineStarts.Add(k + 1); } }
                 var j = i;
                 // Only spaces and tabs may sit between a string and its colon. A line break in
                 // between leaves the token classed as a String, not a Key.
