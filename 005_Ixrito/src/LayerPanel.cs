@@ -590,7 +590,7 @@ public class LayerPanel : UiElement
                 // The guard turns a selection event that repeats the showing basemap into nothing.
                 // If Update writing SelectedIndex back raises this event, it does not reach the
                 // setter again.
-                if (index != (int)_panel.Basemap) _panel.Basemap = (MapBasemap)index;
+                if (index != (int)_panel.Basemap && _panel.Map != null) _panel.Basemap = (MapBasemap)index;
             };
             Selector.Bounds = SKRect.Create(0, 0, Selector.PreferredWidth, 28f);
             Children.Add(Selector);
