@@ -15,6 +15,7 @@ public class ListView : Panel
     private int _bindVersion;
     private const int Overscan = 2;
     private ItemTemplate _activeTemplate; // the built-in Text() when ItemTemplate is null
+    private ItemTemplate? _defaultTemplate; // the built-in Text(), created once
 
     public ListView()
     {
@@ -214,7 +215,7 @@ public class ListView : Panel
             // With no ItemTemplate, one built-in Text() template is created once and reused.
             // Creating it on every layout would count as a template change and rebuild the pool
             // each frame.
-            ItemTemplate template = ul.ItemTemplate ?? (ul._activeTemplate ??= ItemTemplate.Text());
+            ItemTemplate template = ul.ItemTemplate ?? (ul._defaultTemplate ??= ItemTemplate.Text());
             // Rows built by an old template cannot be rebound by a new one, so the whole pool is
             // discarded.
             if (!ReferenceEquals(template, ul._activeTemplate)) { ul._activeTemplate = template; _pool.Clear(); Children.Clear(); }
