@@ -22,8 +22,8 @@ public class LookupBox : ComboBox
     #region Resolution
 
     /// <summary>
-    /// An ID set before its row exists is kept here and retried on each Sync. It is cleared only
-    /// when the selection is cleared.
+    /// An ID set before its row exists is kept here and retried on each Sync. It is cleared
+    /// whenever an index is set through SelectedIndex.
     /// </summary>
     private string? _pendingId;
 
@@ -56,9 +56,9 @@ public class LookupBox : ComboBox
     public override int SelectedIndex
     {
         get { Sync(); return base.SelectedIndex; }
-        // A negative index drops any pending ID. Without that, the next Sync would reselect the
+        // Any index set here drops the pending ID. Without that, the next Sync would reselect the
         // pending row.
-        set { if (value < 0) _pendingId = null; Sync(); base.SelectedIndex = value; }
+        set { _pendingId = null; Sync(); base.SelectedIndex = value; }
     }
 
     /// <summary>The selected row's IdField value; settable — selects the matching row, kept pending until a matching row arrives.</summary>
