@@ -163,9 +163,9 @@ public partial class MarkdownView : Panel
         // Tail removal from the first orphan through the last old block.
         for (int i = _blockViews.Count - 1; i >= common; i--)
         {
-            // _headingViews and _codeViews are not pruned here, so they can still hold removed
-            // views; GapBefore only queries them for views present in the stack, so stale entries
-            // do not change spacing.
+            // Removed views, nested ones included, are also dropped from _headingViews and
+            // _codeViews so those sets only hold views that are still rendered.
+            ForgetViews(_blockViews[i]);
             _stack.Children.Remove(_blockViews[i]);
             _blockViews.RemoveAt(i);
             _blockSources.RemoveAt(i);
@@ -184,6 +184,14 @@ public partial class MarkdownView : Panel
             // does not set it.
             _rebuiltSinceLayout = true;
         }
+    }
+
+    private void ForgetViews(UiElement view)
+    {
+        _headingViews.Remove(view);
+        _codeViews.Remove(view);
+        foreach (UiElement child in view.Children)
+            ForgetViews(child);
     }
 
     /// <summary>Update a block view in place when its content types remain compatible.</summary>
