@@ -141,8 +141,8 @@ public class MenuBar : UiElement
 		// fields before the new popup's values are stored.
 		if (previousPopup is not null) scene.ClosePopupGroup(previousPopup);
 		var item = Items[index];
-		// Reaching here for a childless item leaves the previous popup closed and nothing open.
-		if (item.Items.Count == 0) return;
+		// Reaching here for a childless or disabled item leaves the previous popup closed and nothing open.
+		if (item.Items.Count == 0 || !item.IsEnabled) return;
 		var popup = new MenuPopup(item.Items, MenuPopup.MenuPlacement.Below, Children[index], default, FontSize);
 		_openIndex = index;
 		_openPopup = popup;
