@@ -39,8 +39,8 @@ public abstract class ModuleShell : Grid
 	public UiElement? CurrentPage => _currentPage;
 
 	/// <summary>
-	/// Starts at 1, which assumes row 1 is a destination; lead and action picks return here until a
-	/// destination is chosen.
+	/// Starts at 1, which assumes row 1 is a destination; lead and action picks return here, or lead
+	/// picks to the first row below the lead rows when row 1 is one, until a destination is chosen.
 	/// </summary>
 	private int _lastDestination = 1;
 
@@ -139,7 +139,7 @@ public abstract class ModuleShell : Grid
 			var name = index < LeadActionNames.Count ? LeadActionNames[index] : null;
 			// The revert comes before the event, so the handler sees the destination selected
 			// again; this set re-enters this method with a destination index.
-			Nav.SelectedIndex = _lastDestination;
+			Nav.SelectedIndex = _lastDestination < LeadRowCount ? LeadRowCount : _lastDestination;
 			if (!string.IsNullOrEmpty(name)) RailAction?.Invoke(name);
 			return;
 		}
