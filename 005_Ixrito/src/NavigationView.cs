@@ -264,7 +264,7 @@ public class NavigationView : Panel
             ? SKRect.Create(Bounds.Left, top, Bounds.Width, rowHeight)
             : SKRect.Create(Bounds.Left + 8, top, Bounds.Width - 16, rowHeight);
         // The 34-pixel band for the header is reserved only in Expanded mode with a non-empty
-        // header, matching OnDraw, which draws the header whenever one is set.
+        // header, matching OnDraw, which draws the header only in that case.
         float y = Bounds.Top + verticalPadding + (!compact && Header.Length > 0 ? 34 : 0);
         for (int i = 0; i < firstRow; i++)
         {
@@ -350,7 +350,7 @@ public class NavigationView : Panel
     {
         base.OnDraw(canvas);
         DrawGroupHeadings(canvas);
-        if (Header.Length == 0) return;
+        if (Header.Length == 0 || DisplayMode == NavigationDisplayMode.Compact) return;
         var theme = Theme.Current;
         using var font = theme.Typography.Font(CompactGroupRuleHeight);
         using var paint = new SKPaint
