@@ -118,6 +118,7 @@ public sealed class Notebook : Panel
     {
         // Gutter rects lie inside cell rects, so they must be tested first. A gutter click on a
         // non-code cell is swallowed and selects nothing.
+        if (_queueStrip.Contains(_lastPoint)) { Select(null); return; }
         foreach (var (rect, cell) in _gutterRects)
         {
             if (!rect.Contains(_lastPoint)) continue;
@@ -169,6 +170,7 @@ public sealed class Notebook : Panel
 
         // The scroll offset is applied only after the strip is placed, so the strip stays fixed
         // while the cells move.
+        _scrollY = Math.Clamp(_scrollY, 0, Math.Max(0, ContentHeight - Bounds.Height));
         y -= _scrollY;
         foreach (var cell in Cells)
         {
@@ -216,7 +218,7 @@ public sealed class Notebook : Panel
             canvas.DrawText(status, _queueStrip.Left + 10, _queueStrip.MidY + 4, SKTextAlign.Left, font, mutedText);
         }
         canvas.Save();
-        canvas.ClipRect(Bounds, SKClipOperation.Intersect);
+        canvas.ClipRect(ShowsQueueStrip ? new SKRect(Bounds.Left, _queueStrip.Bottom, Bounds.Right, Bounds.Bottom) : Bounds, SKClipOperation.Intersect);
         foreach (var (rect, cell) in _cellRects)
         {
             if (ReferenceEquals(cell, Selected)) canvas.DrawRect(rect, selection);
