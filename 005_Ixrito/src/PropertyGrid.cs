@@ -289,7 +289,8 @@ public class PropertyGrid : Panel
                     var s = text.Trim();
                     if (s.Length == 0)
                         SetValue(property, null);
-                    else if (float.TryParse(s, out var v))
+                    else if (float.TryParse(s, out var v)
+                             && (underlying != typeof(int) || (v >= int.MinValue && v < int.MaxValue)))
                         SetValue(property, System.Convert.ChangeType(v, underlying!));
                 };
                 return tb;
