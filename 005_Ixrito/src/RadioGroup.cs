@@ -15,14 +15,14 @@ public class RadioGroup
     /// <summary>Checks <paramref name="button"/> and unchecks the other members.</summary>
     public void Select(RadioButton button)
     {
-        // Re-selecting the current button returns early, so SelectionChanged fires only on an
-        // actual change.
-        if (Selected == button) return;
+        // Re-selecting the current button still reapplies the checked states, but SelectionChanged
+        // fires only on an actual change.
+        bool changed = Selected != button;
         Selected = button;
         // Only the new button gets true, so at most one member ends up checked. SetChecked ignores
         // members whose state doesn't change.
         foreach (RadioButton member in Members) member.SetChecked(member == button);
-        SelectionChanged?.Invoke(button);
+        if (changed) SelectionChanged?.Invoke(button);
     }
 
     /// <summary>
