@@ -28,7 +28,7 @@ public class RangeSlider : UiElement
         {
             // The bounds come from the other thumb, so the lower value can never pass the upper
             // one. Changing Minimum or Maximum later does not re-clamp values already stored.
-            float clamped = Math.Clamp(value, Minimum, _upper);
+            float clamped = Math.Min(Math.Max(value, Minimum), _upper);
             if (clamped == _lower) return;
             _lower = clamped;
             RangeChanged?.Invoke(_lower, _upper);
@@ -41,8 +41,8 @@ public class RangeSlider : UiElement
         get => _upper;
         set
         {
-            // Uses _lower as the floor. If Maximum is below _lower, Math.Clamp throws.
-            float clamped = Math.Clamp(value, _lower, Maximum);
+            // Uses _lower as the floor, which wins when Maximum is below _lower.
+            float clamped = Math.Max(Math.Min(value, Maximum), _lower);
             if (clamped == _upper) return;
             _upper = clamped;
             RangeChanged?.Invoke(_lower, _upper);
@@ -78,9 +78,9 @@ public class RangeSlider : UiElement
     {
         float lowerDistance = Math.Abs(e.Position.X - ValueToX(_lower));
         float upperDistance = Math.Abs(e.Position.X - ValueToX(_upper));
-        // A tie goes to the upper thumb. When both thumbs overlap at Minimum, this lets the user
-        // drag them apart; picking the lower thumb there could not move it.
-        _draggingUpper = upperDistance <= lowerDistance;
+        // A tie goes to the upper thumb unless it sits at Maximum, so overlapping thumbs can
+        // always be dragged apart; the chosen thumb always has room to move.
+        _draggingUpper = upperDistance < lowerDistance || (upperDistance == lowerDistance && _upper < Maximum);
         Apply(e.Position.X);
     }
 
