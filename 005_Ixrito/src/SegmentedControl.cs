@@ -301,8 +301,9 @@ public class SegmentedControl : UiElement
         paint.Style = SKPaintStyle.Fill;
 
         float innerRadius = theme.CornerRadius.Small;
-        // Relies on the setter's clamp to keep _selectedIndex valid for lefts and segmentWidths.
-        SKRect selectedRect = SKRect.Create(SegmentLeft(_selectedIndex), track.Top, segmentWidths[_selectedIndex], track.Height);
+        // Clamped here as well, since Items can shrink without the setter running.
+        int selected = Math.Min(_selectedIndex, Items.Count - 1);
+        SKRect selectedRect = SKRect.Create(SegmentLeft(selected), track.Top, segmentWidths[selected], track.Height);
         paint.Color = enabled ? theme.Color.Accent : theme.Color.AccentDisabled;
         canvas.DrawRoundRect(selectedRect, innerRadius, innerRadius, paint);
 
@@ -336,11 +337,11 @@ public class SegmentedControl : UiElement
             {
                 Color = !enabled
                     ? theme.Color.TextDisabled
-                    : (i == _selectedIndex ? theme.Color.TextOnAccent
+                    : (i == selected ? theme.Color.TextOnAccent
                         : (DisabledSegments.Contains(Items[i]) ? theme.Color.TextDisabled : theme.Color.TextMuted)),
                 IsAntialias = true,
             };
-            SKFont caption = i == _selectedIndex ? selectedFont : font;
+            SKFont caption = i == selected ? selectedFont : font;
             // Centring ascent plus descent puts the text's visual middle on the control's middle;
             // Ascent is negative.
             float baseline = Bounds.MidY - (caption.Metrics.Ascent + caption.Metrics.Descent) / 2;
