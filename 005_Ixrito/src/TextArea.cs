@@ -209,10 +209,11 @@ public class TextArea : UiElement
     public SKPoint CaretBottom()
     {
         using var font = EditorFont();
-        int line = LineOf(_caret);
-        int col = _caret - LineStart(line);
         float gutter = GutterWidth(font);
-        float x = Bounds.Left + Pad + gutter + font.MeasureText(LineText(line).AsSpan(0, col));
+        EnsureRows(font, Bounds.Right - Pad - (Bounds.Left + Pad + gutter));
+        int line = RowOf(_caret);
+        int col = _caret - _rows[line].Start;
+        float x = Bounds.Left + Pad + gutter + font.MeasureText(RowText(_rows[line]).AsSpan(0, col));
         float y = Bounds.Top + Pad + line * font.Spacing - _scrollY + font.Spacing;
         return new SKPoint(x, y);
     }
@@ -724,9 +725,10 @@ public class TextArea : UiElement
     {
         using var font = EditorFont();
         index = Math.Clamp(index, 0, Text.Length);
-        int line = LineOf(index);
-        int col = index - LineStart(line);
-        float x = Bounds.Left + Pad + GutterWidth(font) + font.MeasureText(LineText(line).AsSpan(0, col));
+        EnsureRows(font, Bounds.Right - Pad - (Bounds.Left + Pad + GutterWidth(font)));
+        int line = RowOf(index);
+        int col = index - _rows[line].Start;
+        float x = Bounds.Left + Pad + GutterWidth(font) + font.MeasureText(RowText(_rows[line]).AsSpan(0, col));
         float y = Bounds.Top + Pad + line * font.Spacing - _scrollY;
         return new SKPoint(x, y);
     }
