@@ -63,7 +63,7 @@ public static class ThemeJson
       using var doc = JsonDocument.Parse(json);
       var root = doc.RootElement;
       // A missing, non-string or empty Name rejects the whole file; a non-string Name makes
-      // GetString throw InvalidOperationException, which the JsonException catch does not cover.
+      // GetString throw InvalidOperationException, which the catch below also handles.
       if (!root.TryGetProperty("Name", out var n) || n.GetString() is not { Length: > 0 } name) return false;
       // A preset with no Dark or Light section still loads, using the built-in base variant for
       // that side.
@@ -74,7 +74,7 @@ public static class ThemeJson
       preset = new ThemePreset(name, () => dark, () => light, isBuiltIn: false);
       return true;
     }
-    catch (JsonException) { return false; }
+    catch (Exception ex) when (ex is JsonException or InvalidOperationException) { return false; }
   }
 
   /// <summary>The single token walk: groups in a fixed order, one nested map per property type.</summary>
