@@ -294,17 +294,12 @@ public class TreeView : Panel
     /// <summary>Expands the node's ancestors and scrolls it into view.</summary>
     public void EnsureVisible(TreeNode node)
     {
-        // Flatten first so _parents reflects the current Nodes and expansion before walking up.
+        // Flatten first so _parents reflects the current Nodes and expansion.
         Flatten();
-        TreeNode? parent;
-        var current = node;
         // Each collapsed ancestor raises NodeExpandedChanged as it opens; ones already expanded
         // return early in SetExpanded.
-        while (_parents.TryGetValue(current, out parent) && parent is not null)
-        {
-            SetExpanded(parent, true);
-            current = parent;
-        }
+        foreach (var ancestor in AncestorsOf(node))
+            SetExpanded(ancestor, true);
         ScrollToNode(node);
     }
 
