@@ -438,7 +438,7 @@ public abstract class UiElement
     {
         // A disabled element removes its whole subtree from the focus search, which matches
         // IsEnabled disabling the subtree.
-        if (!IsEffectivelyEnabled)
+        if (!IsEffectivelyEnabled || !IsVisible)
         {
             return null;
         }
