@@ -16,6 +16,7 @@ public sealed class SampleLedgersPage : Panel, ICollapseAware
     readonly SampleLedgerService _service;
     readonly IAccountingHostServices _host;
     float _collapseWidth;
+    bool _creating;
 
     /// <inheritdoc/>
     public FrameDispatcher? Ui { get; set; }
@@ -88,14 +89,22 @@ public sealed class SampleLedgersPage : Panel, ICollapseAware
     {
         // The chosen id is captured before the await so a click during the copy cannot change what
         // is marked spent.
-        var id = ChosenId; if (id is null) return;
-        await _service.CreateAsync(id).ConfigureAwait(false);
-        await FrameSwitch.SwitchTo(Ui!);
-        // IsSpent is set only after the copy finishes; if it throws, the offer stays available.
-        IsSpent = true;
-        _host.Notify("The chart was copied into your book.", AccountingNoticeSeverity.Success);
-        Created?.Invoke();
-        Layout();
+        var id = ChosenId; if (id is null || _creating) return;
+        _creating = true;
+        try
+        {
+            await _service.CreateAsync(id).ConfigureAwait(false);
+            await FrameSwitch.SwitchTo(Ui!);
+            // IsSpent is set only after the copy finishes; if it throws, the offer stays available.
+            IsSpent = true;
+            _host.Notify("The chart was copied into your book.", AccountingNoticeSeverity.Success);
+            Created?.Invoke();
+            Layout();
+        }
+        finally
+        {
+            _creating = false;
+        }
     }
 
     /// <inheritdoc/>
