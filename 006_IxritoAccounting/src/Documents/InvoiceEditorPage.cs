@@ -343,10 +343,10 @@ public sealed class InvoiceEditorPage : Grid
         // A checked override keeps the user's due date, so nothing is derived.
         if (DueOverride.IsChecked)
             return;
-        // Due changes only when terms are selected and DueOn yields a date; otherwise the shown
-        // due date is left as it is. Issue date falls back to today.
-        if (Terms.SelectedItem is { } term && InvoiceService.DueOn(term, Issued.SelectedDate ?? _today) is { } due)
-            Due.SelectedDate = due;
+        // Due changes only when terms are selected, and is cleared when DueOn yields no date;
+        // otherwise the shown due date is left as it is. Issue date falls back to today.
+        if (Terms.SelectedItem is { } term)
+            Due.SelectedDate = InvoiceService.DueOn(term, Issued.SelectedDate ?? _today);
     }
 
     /// <summary>
