@@ -155,9 +155,15 @@ public sealed class OffsetComposer : Panel, ICollapseAware
     {
         // Cleared first so the waterfall sees the whole pool, not what earlier applies used.
         foreach (var line in Payable) line.Taken = 0;
+        // Each waterfall entry goes to one line, so lines sharing an id each get their own share.
+        var pending = Payable.ToList();
         foreach (var (id, amount) in OffsetPool.Waterfall(Payable.Select(l => (l.Line.Id, l.Owed)), Available))
-            foreach (var line in Payable.Where(l => l.Line.Id == id))
-                line.Taken = amount;
+        {
+            var line = pending.FirstOrDefault(l => l.Line.Id == id);
+            if (line is null) continue;
+            line.Taken = amount;
+            pending.Remove(line);
+        }
         Rebuild();
     }
 
