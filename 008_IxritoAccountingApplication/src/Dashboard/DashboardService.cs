@@ -54,12 +54,12 @@ public sealed class DashboardService
     }
 
     /// <summary>
-    /// Filter the attention rows to one kind; <see cref="AttentionKind.None"/> returns all rows.
+    /// Filter the attention rows to one kind; <see cref="AttentionKind.All"/> returns all rows.
     /// </summary>
     public static IReadOnlyList<AttentionItem> Filter(IReadOnlyList<AttentionItem> rows, AttentionKind kind)
     {
-      // None hands back the caller's own list rather than a copy; any other kind builds a new
+      // All hands back the caller's own list rather than a copy; any other kind builds a new
       // read-only list, empty when nothing matches.
-      return kind == AttentionKind.None ? rows : new List<AttentionItem>((IEnumerable<AttentionItem>)rows.Where<AttentionItem>((Func<AttentionItem, bool>)(r => r.Kind == kind))).AsReadOnly();
+      return kind == AttentionKind.All ? rows : new List<AttentionItem>((IEnumerable<AttentionItem>)rows.Where<AttentionItem>((Func<AttentionItem, bool>)(r => r.Kind == kind))).AsReadOnly();
     }
 }
