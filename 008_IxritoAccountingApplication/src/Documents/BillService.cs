@@ -87,13 +87,13 @@ public sealed class BillService(IBook book, TimeProvider? clock = null)
         {
             return refused;
         }
-        // Approval is written before posting; if posting then throws, the bill stays approved
-        // without its ledger entries.
-        await book.ApproveBillAsync(bill.Number, ct).ConfigureAwait(false);
+        // Posting is done before the approval is written; if posting throws, the bill stays ToApprove
+        // and can be approved again.
         // The bill is not an obligation until it is approved: this is where the amounts it carries enter the
         // book.
         var today = DateOnly.FromDateTime((_clock ?? TimeProvider.System).GetUtcNow().UtcDateTime);
         await new Ixrito.Accounting.Application.Ledger.DocumentPosting(book).PostBillAsync(detail, today, ct).ConfigureAwait(false);
+        await book.ApproveBillAsync(bill.Number, CancellationToken.None).ConfigureAwait(false);
         return null;
     }
 
