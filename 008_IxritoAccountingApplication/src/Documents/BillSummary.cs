@@ -40,8 +40,8 @@ public sealed record BillSummary(
         };
     }
 
-    /// <summary>Approve is offered only on a draft bill with a source document.</summary>
-    public bool CanApprove => Status == BillStatus.Draft && HasDocument;
+    /// <summary>Approve is offered only on a bill awaiting approval with a source document.</summary>
+    public bool CanApprove => Status == BillStatus.ToApprove && HasDocument;
 
     /// <summary>Scheduling is offered only on an approved bill.</summary>
     public bool CanSchedule => Status == BillStatus.Approved;
