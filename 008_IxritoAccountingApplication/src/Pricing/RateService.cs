@@ -80,11 +80,16 @@ public sealed class RateService(IBook book)
     }
 
     /// <summary>
-    /// Reads what the user typed as a rate, with <see cref="System.Globalization.NumberStyles.Number"/>:
-    /// first in the current culture, then in the invariant culture.
+    /// Reads what the user typed as a rate, first without group separators in the current
+    /// culture, then in the invariant culture, and only then with
+    /// <see cref="System.Globalization.NumberStyles.Number"/> in each of them in the same order.
     /// </summary>
     public static bool TryParseRate(string? text, out decimal rate) =>
-        decimal.TryParse((text ?? "").Trim(), System.Globalization.NumberStyles.Number,
+        decimal.TryParse((text ?? "").Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.CurrentCulture, out rate)
+        || decimal.TryParse((text ?? "").Trim(), System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.InvariantCulture, out rate)
+        || decimal.TryParse((text ?? "").Trim(), System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.CurrentCulture, out rate)
         || decimal.TryParse((text ?? "").Trim(), System.Globalization.NumberStyles.Number,
                 System.Globalization.CultureInfo.InvariantCulture, out rate);
