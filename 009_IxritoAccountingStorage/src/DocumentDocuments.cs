@@ -109,7 +109,7 @@ public sealed class InvoiceDocument
     public static InvoiceDocument From(InvoiceSummary s, IEnumerable<DocumentLine>? lines = null) => new()
     {
         Number = s.Number, Customer = s.Customer, CustomerName = s.CustomerName,
-        Issued = s.Issued.ToDateTime(TimeOnly.MinValue), Due = s.Due.ToDateTime(TimeOnly.MinValue),
+        Issued = s.Issued.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc), Due = s.Due.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
         Amount = Money.Write(s.Amount), Status = s.Status.ToString(),
         Lines = [.. (lines ?? []).Select(DocumentLineDocument.From)]
     };
@@ -200,7 +200,7 @@ public sealed class BillDocument
     public static BillDocument From(BillSummary b) => new()
     {
         Number = b.Number, Vendor = b.Vendor, VendorName = b.VendorName,
-        Due = b.Due.ToDateTime(TimeOnly.MinValue), Amount = Money.Write(b.Amount),
+        Due = b.Due.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc), Amount = Money.Write(b.Amount),
         Status = b.Status.ToString(), Kind = b.Kind.ToString(), HasDocument = b.HasDocument
     };
 }

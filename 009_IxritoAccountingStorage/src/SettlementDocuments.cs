@@ -31,7 +31,7 @@ public sealed class AllocationDocument
     public static AllocationDocument From(Allocation a) => new()
     {
         Id = a.Id, SettlementId = a.SettlementId, Kind = a.Kind.ToString(), DocumentId = a.DocumentId,
-        LineId = a.LineId, Amount = Money.Write(a.Amount), At = a.At.ToDateTime(TimeOnly.MinValue),
+        LineId = a.LineId, Amount = Money.Write(a.Amount), At = a.At.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
     };
 }
 
@@ -57,7 +57,7 @@ public sealed class ReceiptDocument
     public static ReceiptDocument From(Receipt r) => new()
     {
         Id = r.Id, OrganizationId = r.OrganizationId, Amount = Money.Write(r.Amount),
-        BankAccountCode = r.BankAccountCode, At = r.At.ToDateTime(TimeOnly.MinValue), IsReversed = r.IsReversed,
+        BankAccountCode = r.BankAccountCode, At = r.At.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc), IsReversed = r.IsReversed,
     };
 }
 
@@ -80,7 +80,7 @@ public sealed class PaymentDocument
     public static PaymentDocument From(Payment p) => new()
     {
         Id = p.Id, OrganizationId = p.OrganizationId, Amount = Money.Write(p.Amount),
-        BankAccountCode = p.BankAccountCode, At = p.At.ToDateTime(TimeOnly.MinValue), IsReversed = p.IsReversed,
+        BankAccountCode = p.BankAccountCode, At = p.At.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc), IsReversed = p.IsReversed,
     };
 }
 
@@ -111,7 +111,7 @@ public sealed class OffsetDocument
 
     public static OffsetDocument From(Offset o) => new()
     {
-        Id = o.Id, OrganizationId = o.OrganizationId, At = o.At.ToDateTime(TimeOnly.MinValue),
+        Id = o.Id, OrganizationId = o.OrganizationId, At = o.At.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
         FundingDocumentIds = o.Funding.Select(a => a.DocumentId).Distinct().ToList(), IsReversed = o.IsReversed,
     };
 }
