@@ -35,7 +35,7 @@ public sealed class JournalEntryDocument
     public static JournalEntryDocument From(JournalEntry e) => new()
     {
         Id = e.Id,
-        Date = e.Date.ToDateTime(TimeOnly.MinValue),
+        Date = e.Date.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
         Description = e.Description,
         Postings = [.. e.Postings.Select(PostingDocument.From)],
         SourceModule = e.SourceModule,
@@ -63,7 +63,7 @@ public sealed class BankLineDocument
     public static BankLineDocument From(BankLine l) => new()
     {
         Id = l.Id,
-        Date = l.Date.ToDateTime(TimeOnly.MinValue),
+        Date = l.Date.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
         Description = l.Description,
         Amount = Money.Write(l.Amount),
         MatchedEntryId = l.MatchedEntryId
@@ -160,8 +160,8 @@ public sealed class TariffVersionDocument
 
     public static TariffVersionDocument From(TariffVersion v) => new()
     {
-        EffectiveFrom = v.EffectiveFrom.ToDateTime(TimeOnly.MinValue),
-        EffectiveTo = v.EffectiveTo?.ToDateTime(TimeOnly.MinValue),
+        EffectiveFrom = v.EffectiveFrom.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
+        EffectiveTo = v.EffectiveTo?.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
         Rate = Money.Write(v.Rate),
         Unit = v.Unit
     };
