@@ -13,7 +13,7 @@ public sealed partial class MongoBook
     {
         // TimeOnly.MaxValue takes in every entry on the asAt day itself, up to its last tick, not
         // only those at midnight.
-        var upTo = asAt.ToDateTime(TimeOnly.MaxValue);
+        var upTo = asAt.ToDateTime(TimeOnly.MaxValue, DateTimeKind.Utc);
         var entries = await _journal
             .Find(j => j.Date <= upTo)
             .ToListAsync(ct)
@@ -188,7 +188,7 @@ public sealed partial class MongoBook
     private (DateTime From, DateTime To) PeriodRange(string label)
     {
         var today = Today;
-        var month = ParseMonth(label);
+        var month = DateTime.SpecifyKind(ParseMonth(label), DateTimeKind.Utc);
         if (month == DateTime.MinValue)
         {
             // The month is built with DateTimeKind.Utc so it compares the same as the UTC dates in
