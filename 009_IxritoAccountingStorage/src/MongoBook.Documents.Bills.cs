@@ -75,12 +75,18 @@ public sealed partial class MongoBook
             Builders<BillDocument>.Update.Set(b => b.PayRunNumber, number)
                 .Set(b => b.Status, "Scheduled"),
             cancellationToken: ct).ConfigureAwait(false);
-        // A short count throws, but bills already claimed keep this run number; nothing here
-        // undoes them. Duplicate numbers in the list make the counts differ too.
-        if (claimed.ModifiedCount != billNumbers.Count)
+        // A short count throws, and bills already claimed under this run number are returned to
+        // Approved and unclaimed first. Duplicate numbers in the list count once.
+        var wanted = billNumbers.Distinct().Count();
+        if (claimed.ModifiedCount != wanted)
         {
+            await _bills.UpdateManyAsync(
+                b => b.PayRunNumber == number,
+                Builders<BillDocument>.Update.Set(b => b.PayRunNumber, null)
+                    .Set(b => b.Status, "Approved"),
+                cancellationToken: CancellationToken.None).ConfigureAwait(false);
             throw new InvalidOperationException(
-                $"Only {claimed.ModifiedCount} of {billNumbers.Count} bills could be claimed for " +
+                $"Only {claimed.ModifiedCount} of {wanted} bills could be claimed for " +
                 "the run — reload and try again.");
         }
 
