@@ -79,6 +79,10 @@ public sealed partial class MongoBook
         var doc = await _invoices.Find(i => i.Number == number).FirstOrDefaultAsync(ct).ConfigureAwait(false)
                   ?? throw new KeyNotFoundException($"No invoice {number}.");
         var existing = await AllocationsForAsync(number, ct).ConfigureAwait(false);
+        if (doc.Status == "Void")
+        {
+            return doc.ToDetail(existing);
+        }
         var lines = doc.Lines.Select(l => l.ToDomain()).ToArray();
         // Lines with balance left, in invoice order; the settlement decides how the amount
         // falls across them and writes one row per line it touched.
@@ -111,7 +115,7 @@ public sealed partial class MongoBook
         {
             // This write only ever sets "Paid"; nothing here moves an invoice back from Paid.
             await _invoices.UpdateOneAsync(
-                i => i.Number == number,
+                i => i.Number == number && i.Status != "Void",
                 Builders<InvoiceDocument>.Update.Set(i => i.Status, "Paid"),
                 cancellationToken: ct).ConfigureAwait(false);
         }
