@@ -267,8 +267,9 @@ public sealed class MongoSettlementStore : ISettlementStore
     {
         // Allocations are flagged reversed first, because the reopen step further down reads them
         // back by settlement id, and the open figures elsewhere read only allocations that are not
-        // reversed. Every allocation carrying this id is flagged, whatever kind wrote it.
-        await _allocations.UpdateManyAsync(a => a.SettlementId == id, Builders<AllocationDocument>.Update.Set(a => a.IsReversed, true), cancellationToken: ct).ConfigureAwait(false);
+        // reversed. Only allocations carrying this id and written by this kind are flagged.
+        string name = kind.ToString();
+        await _allocations.UpdateManyAsync(a => a.SettlementId == id && a.Kind == name, Builders<AllocationDocument>.Update.Set(a => a.IsReversed, true), cancellationToken: ct).ConfigureAwait(false);
         UpdateDefinition<ReceiptDocument> receiptReversal = Builders<ReceiptDocument>.Update.Set(r => r.IsReversed, true);
         // Any kind other than Receipt or Payment is handled as an offset, including its contra
         // entry.
@@ -287,7 +288,7 @@ public sealed class MongoSettlementStore : ISettlementStore
         }
 
         // Every document the settlement's allocations covered is reopened; a reversed offset reopens both sides.
-        List<string> reopened = await _allocations.Find(a => a.SettlementId == id)
+        List<string> reopened = await _allocations.Find(a => a.SettlementId == id && a.Kind == name)
             .Project(a => a.DocumentId).ToListAsync(ct).ConfigureAwait(false);
         if (reopened.Count > 0)
         {
