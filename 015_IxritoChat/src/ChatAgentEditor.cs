@@ -150,6 +150,7 @@ public class ChatAgentEditor : Panel
             _toolsetsLabel, SolutionTools, FolderTools, _toolsetsNote,
             _modulesLabel, _modulesCard, _modulesNote,
             _grantsLabel, _grantsCard, _grantsNote,
+            _skillsLabel, _skillsCard, _skillsNote,
         })
             Children.Add(child);
 
@@ -646,7 +647,9 @@ public class ChatAgentEditor : Panel
             return System.Math.Max(left, right) + RowGap
                 + 92                               // toolsets label + two ticks + family caption
                 + ModulesSectionHeight
-                + 22 + GrantsCardHeight + 8 + 46; // grants label + card + caption
+                + 22 + GrantsCardHeight + 8 + 46  // grants label + card + caption
+                + 8 + 22 + System.Math.Max(SkillRowHeight, _skills.Count * SkillRowHeight)
+                + FieldLabelHeight + 8 + 46;      // skills label + card + caption
         }
     }
 
@@ -817,8 +820,7 @@ public class ChatAgentEditor : Panel
         _skillsLabel.ArrangeExact(SKRect.Create(left, y, right - left, FieldLabelHeight));
         y += FieldLabelHeight + 6;
         // At least one row is reserved, so an empty skills list still shows a card.
-        // AccessBodyHeight leaves this section out, so the skills area can reach past
-        // PreferredHeight.
+        // AccessBodyHeight counts this section with the same sizes.
         var skillHeight = System.Math.Max(SkillRowHeight, _skills.Count * SkillRowHeight) + FieldLabelHeight;
         _skillsCard.ArrangeExact(SKRect.Create(left, y, right - left, skillHeight));
         _skillsTicks.ArrangeExact(SKRect.Create(left + RowGap, y + 8, right - left - RowGap * 2, skillHeight - FieldLabelHeight));
