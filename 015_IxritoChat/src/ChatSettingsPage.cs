@@ -1355,6 +1355,7 @@ namespace Ixrito.Chat
                 if (_jsonMode == value) return;
                 _jsonMode = value;
                 MountCategory();
+                Layout();
             }
         }
 
