@@ -118,8 +118,16 @@ public sealed class WorkflowInspector : Panel
         // The key is built when each keystroke fires and includes the node id. Edits to the same
         // field of the same step share one key, so they can coalesce, while another step's edits
         // get a different key.
-        _title.TextChanged += text => Commit(n => n.Title = text, coalesceKey: "title:" + _nodeId);
-        _detail.TextChanged += text => Commit(n => n.Detail = text, coalesceKey: "detail:" + _nodeId);
+        _title.TextChanged += text =>
+        {
+            if (_edgeId is not null) CommitEdge(text);
+            else Commit(n => n.Title = text, coalesceKey: "title:" + _nodeId);
+        };
+        _detail.TextChanged += text =>
+        {
+            if (_edgeId is not null) CommitEdge(text);
+            else Commit(n => n.Detail = text, coalesceKey: "detail:" + _nodeId);
+        };
         _detailPicker.SelectionChanged += index =>
         {
             // The error state is set before the range check. Selecting nothing (-1) or the
@@ -256,8 +264,7 @@ public sealed class WorkflowInspector : Panel
         if (edge is not null)
         {
             _heading.Text = "Connection";
-            // Commit looks up _nodeId, which is null while an edge is selected, so it finds no
-            // node to change from this field.
+            // While an edge is selected, edits to this field go to the edge's condition.
             _title.Text = edge.Condition;             // doubles as the line's label in the workbench
             _detailLabel.Text = "Condition";
             _detail.Text = "";
@@ -337,6 +344,14 @@ public sealed class WorkflowInspector : Panel
         if (_graph.Node(_nodeId) is not { } node) return;
         change(node);
         Edited?.Invoke(new WorkflowEdit(WorkflowEditKind.SetProperty, coalesceKey, "Edit step"));
+    }
+
+    void CommitEdge(string condition)
+    {
+        if (_applying) return;
+        if (_graph.Edge(_edgeId) is not { } edge) return;
+        edge.Condition = condition;
+        Edited?.Invoke(new WorkflowEdit(WorkflowEditKind.SetProperty, "condition:" + _edgeId, "Edit connection"));
     }
 
     /// <summary>The kind's options provider, or null for kinds whose Detail is free text.</summary>
