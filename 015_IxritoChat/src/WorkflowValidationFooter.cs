@@ -147,20 +147,17 @@ public sealed class WorkflowValidationFooter : Panel
             _advisory.Text = "";
             _summary.Text = "";
             // Guidance mode overrides the line above with the first issue of any severity, so a
-            // lone warning is still named; the row list and toggle state are left as they were.
+            // lone warning is still named; the row list and toggle state are still rebuilt below.
             _reasonFull = _issues.Count > 0 ? _issues[0].Message : "";
-            // Returning here skips rebuilding the issue rows and the toggle's enabled state, so
-            // both keep their values from the last non-guidance pass.
-            return;
         }
 
         // Warnings are the advisory's subject matter, and counting them as an alarm made guidance unusable
         // (docs/design/task-workflow-feedback.md §2). While busy the run is the subject, so the advisory
         // steps aside rather than competing with the activity line.
-        _advisory.Text = _busy || errors > 0 || warnings == 0
+        _advisory.Text = _guidance || _busy || errors > 0 || warnings == 0
             ? ""
             : warnings == 1 ? "· 1 warning" : $"· {warnings} warnings";
-        _summary.Text = _busy
+        _summary.Text = _guidance ? "" : _busy
             ? "Running…"
             : (errors, warnings) switch
             {
