@@ -429,6 +429,7 @@ public sealed class AgentChat
         // is still in progress. A fresh channel for each call replaces any earlier one in _events.
         var events = Channel.CreateUnbounded<ChatDelta>();
         _events = events;
+        using var runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         // Images in a message travel as DataContent next to its text. Any role other than System
         // or Assistant is sent as User.
@@ -443,14 +444,14 @@ public sealed class AgentChat
             try
             {
                 await foreach (var update in _agent
-                    .RunStreamingAsync(messages, cancellationToken: ct)
+                    .RunStreamingAsync(messages, cancellationToken: runCts.Token)
                     .ConfigureAwait(false))
                 {
                     var text = update.Text;
                     if (!string.IsNullOrEmpty(text))
                     {
                         await events.Writer
-                            .WriteAsync(new ChatDelta(text), ct)
+                            .WriteAsync(new ChatDelta(text), runCts.Token)
                             .ConfigureAwait(false);
                     }
                 }
@@ -482,6 +483,8 @@ public sealed class AgentChat
             // Cleared before the producer is awaited, so a tool that is still running narrates
             // nothing more into a stream no consumer is reading.
             _events = null;
+            // A consumer that stops early ends the run too, so nothing waits on it.
+            runCts.Cancel();
             // The producer is awaited only after the read loop ends, and it never throws because
             // every failure goes into TryComplete. By then the channel has already surfaced any
             // error, so this await only makes sure the background run has finished before the
