@@ -105,9 +105,9 @@ public sealed class FolderToolset
         foreach (var root in roots)
         {
             var candidate = Path.GetFullPath(Path.Combine(root, path));
-            // For reads, a root is chosen only if the candidate already exists there; writes take
-            // the first writable root that keeps the path inside.
-            if (Inside(candidate, [root]) && (forWrite || File.Exists(candidate) || Directory.Exists(candidate))) return candidate;
+            // A root is chosen only if the candidate already exists there; writes with no existing
+            // match fall back to the first writable root below.
+            if (Inside(candidate, [root]) && (File.Exists(candidate) || Directory.Exists(candidate))) return candidate;
         }
         // Reads with no existing match fall back to the first root so the caller gets a "does not
         // exist" message instead of a throw.
