@@ -40,8 +40,17 @@ public sealed class SolutionToolset : IAsyncDisposable
 
         // Probe before listing tools: a server that failed to open the solution still starts and
         // advertises tools, so the failure only shows when a tool is called.
-        var probe = await client.CallToolAsync("describe_solution", new Dictionary<string, object?>(),
-            cancellationToken: ct).ConfigureAwait(false);
+        CallToolResult probe;
+        try
+        {
+            probe = await client.CallToolAsync("describe_solution", new Dictionary<string, object?>(),
+                cancellationToken: ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         if (probe.IsError == true)
         {
             // The error text is whatever text blocks the tool returned; with no content the
@@ -55,7 +64,16 @@ public sealed class SolutionToolset : IAsyncDisposable
                 $"(pass the .solution.json file, not the folder)");
         }
 
-        var advertised = await client.ListToolsAsync(cancellationToken: ct).ConfigureAwait(false);
+        IList<McpClientTool> advertised;
+        try
+        {
+            advertised = await client.ListToolsAsync(cancellationToken: ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
         var tools = new List<AgentTool>();
         foreach (var tool in advertised)
         {
