@@ -191,15 +191,22 @@ public static class WorkflowInterpreter
 						break;
 					}
 					case "condition":
-						// The switch is built from the condition's own outgoing edges, so the
-						// first source to reach a condition owns it; later sources add nothing.
-						if (!switched.Add(target.Id))
+						// The switch is built from the condition's own outgoing edges, and each
+						// source gets its own switch into the condition.
+						if (!switched.Add(out_ + "\n" + target.Id + "\n" + edge.When?.Trim()))
 						{
 							// Several edges may name one condition and its cases
 							// are the same either way — but only once.
 							break;
 						}
-						AddSwitch(document, bindings, builder, source, target);
+						if (string.IsNullOrWhiteSpace(edge.When))
+						{
+							AddSwitch(document, bindings, builder, source, target);
+						}
+						else
+						{
+							AddGatedSwitch(document, bindings, builder, source, target, edge.When!);
+						}
 						break;
 					case "fanIn":
 						// Fan-in edges were already added as a barrier in WireFanIns; adding them
@@ -242,6 +249,24 @@ public static class WorkflowInterpreter
 			// at least one unconditioned edge to serve as default.
 			WorkflowEdge fallback = cases.First(c => string.IsNullOrWhiteSpace(c.When));
 			branch.WithDefault([Resolve(document, bindings, fallback.To)]);
+		});
+	}
+
+	private static void AddGatedSwitch(WorkflowDocument document, Dictionary<string, ExecutorBinding> bindings, WorkflowBuilder builder, ExecutorBinding source, WorkflowNode condition, string when)
+	{
+		// The predicate on the edge into the condition guards every case, the default included.
+		Func<WorkflowMessage, bool> gate = Predicate(when, document);
+		List<WorkflowEdge> cases = document.EdgesFrom(condition.Id).ToList();
+		builder.AddSwitch(source, branch =>
+		{
+			foreach (WorkflowEdge edge in cases.Where(c => !string.IsNullOrWhiteSpace(c.When)))
+			{
+				Func<WorkflowMessage, bool> test = Predicate(edge.When!, document);
+				branch.AddCase<WorkflowMessage>(m => gate(m) && test(m), [Resolve(document, bindings, edge.To)]);
+			}
+
+			WorkflowEdge fallback = cases.First(c => string.IsNullOrWhiteSpace(c.When));
+			branch.AddCase<WorkflowMessage>(gate, [Resolve(document, bindings, fallback.To)]);
 		});
 	}
 
