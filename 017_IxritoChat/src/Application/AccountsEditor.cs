@@ -47,7 +47,7 @@ public sealed class AccountsEditor
     {
         var active = ActiveId;
         var rows = Catalog().Select(a => new AccountRow(
-            a.Id, a.DisplayName, Detail(a), a.Id == active, CanRemove: a.Id != "spark")
+            a.Id, a.DisplayName, Detail(a), a.Id == active, CanRemove: a.Id != "spark", IsDraft: false)
         { Account = a }).ToList();
 
         if (Draft is { } draft)
