@@ -114,9 +114,8 @@ public static class SchedulePolicy
         // Rounds down to the latest whole interval: anchor 09:00, interval 60 and now 12:30 give
         // 12:00, so three missed intervals owe one run.
         DateTime at = anchor + TimeSpan.FromTicks(interval.Ticks * (elapsed.Ticks / interval.Ticks));
-        // The start is the first window after the anchor, while the recorded window is the latest
-        // one.
-        return (anchor + interval, at);
+        // The start and the recorded window are both the latest one.
+        return (at, at);
     }
 
     private static (DateTime Start, DateTime WindowUtc) WeeklyWindows(ChatScheduleData schedule, DateTime nowUtc)
