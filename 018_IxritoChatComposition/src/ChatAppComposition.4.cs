@@ -174,7 +174,8 @@ internal static partial class ChatAppComposition
 			// as selected.
 			refreshWorkflowLibrary();
 		};
-		refreshWorkflowLibrary();
+		if (workflowService is not null)
+			refreshWorkflowLibrary();
 		shell.Workflows.RefreshRequested += refreshWorkflowLibrary;
 		shell.Workflows.NewRequested += () =>
 		{
@@ -420,7 +421,7 @@ internal static partial class ChatAppComposition
 		{
 			var document = WorkflowDocumentMapper.ToDocument(shell.Workflows.Canvas.Graph, shell.Workflows.DocumentName, openWorkflowDocument);
 			var result = await workflowService!.CommitAsync(openWorkflowId, document, CancellationToken.None);
-			dispatcher!.Post(_ =>
+			Action<object?> applySave = _ =>
 			{
 				// Validation problems are shown whether or not the save went through.
 				shell.Workflows.SetValidation(WorkflowDocumentMapper.ToIssues(result.Problems));
@@ -436,7 +437,11 @@ internal static partial class ChatAppComposition
 				// When nothing was saved and no refusal text came back, a generic message is
 				// shown.
 				shell.Workflows.StatusText = result.Refusal ?? "Not saved.";
-			}, null);
+			};
+			if (dispatcher is null)
+				applySave(null);
+			else
+				dispatcher.Post(_ => applySave(null), null);
 		}
 		shell.Workflows.SaveRequested += () =>
 		{
