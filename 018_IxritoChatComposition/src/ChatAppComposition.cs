@@ -47,16 +47,20 @@ namespace Ixrito.Chat.Composition
                 pane.Working += work.Track;
                 DictationWiring.Attach(pane, dictation, () => settings.SendDictationImmediately, work, dispatcher);
                 pane.LinkedFolders = () => paneFolders.GetValueOrDefault(pane) ?? Array.Empty<(string, bool)>();
-                // Unlinking on a pane with no saved session is ignored. The unlink is only
-                // tracked, not awaited, so the reseed that follows may still read the folder
-                // before the removal is stored.
+                // Unlinking on a pane with no saved session is ignored. The reseed and agent mount
+                // run once the unlink is stored, back on the calling context.
                 pane.UnlinkFolderRequested += path =>
                 {
                     string sessionId = bench.SessionOf(pane);
                     if (sessionId == null) return;
-                    work.Track(sessionService.UnlinkFolderAsync(sessionId, path, CancellationToken.None));
-                    SeedFolders(pane);
-                    MaintainAgentMount();
+                    work.Track(UnlinkAsync());
+
+                    async Task UnlinkAsync()
+                    {
+                        await sessionService.UnlinkFolderAsync(sessionId, path, CancellationToken.None);
+                        SeedFolders(pane);
+                        MaintainAgentMount();
+                    }
                 };
                 // Every pane shares one staged prompt file in the chat directory.
                 pane.StagedPrompts = new FileStagedPromptStore(Path.Combine(chatDir, "staged-prompts.json"));
