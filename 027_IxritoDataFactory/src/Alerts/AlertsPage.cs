@@ -101,7 +101,7 @@ public sealed class AlertsPage : Grid, ICollapseAware
 
     public async Task RefreshAsync(CancellationToken ct = default)
     {
-        var alerts = await _service.ListAsync(CurrentFilter, ct).ConfigureAwait(false);
+        var alerts = await _service.ListAsync(CurrentFilter, ct).ConfigureAwait(true);
         await FrameSwitch.SwitchTo(Ui);
         _rows = alerts;
 
@@ -134,7 +134,7 @@ public sealed class AlertsPage : Grid, ICollapseAware
         _foot.SelectedNoun = "selected";
         // Detail binds after the selection is restored, so the blade describes the row still
         // shown.
-        await BindDetailAsync(ct).ConfigureAwait(false);
+        await BindDetailAsync(ct).ConfigureAwait(true);
         Layout();
     }
 
