@@ -97,8 +97,8 @@ public sealed class DatasetsPage : Grid, ICollapseAware
         // Lists twice: the filtered query fills the grid, while the unfiltered one only decides
         // whether any dataset exists at all, so the empty message can tell "none yet" apart from
         // "none match".
-        _rows = await _service.ListAsync(CurrentFilter, _search.Text, ct).ConfigureAwait(false);
-        var all = await _service.ListAsync(DatasetFilter.All, null, ct).ConfigureAwait(false);
+        _rows = await _service.ListAsync(CurrentFilter, _search.Text, ct).ConfigureAwait(true);
+        var all = await _service.ListAsync(DatasetFilter.All, null, ct).ConfigureAwait(true);
         await FrameSwitch.SwitchTo(Ui);
         _anyExist = all.Count > 0;
 
@@ -118,7 +118,7 @@ public sealed class DatasetsPage : Grid, ICollapseAware
         _foot.SelectedNoun = "selected";
         // Runs after the selection is restored so the side panel matches the row now selected, or
         // shows the empty state.
-        await BindDetailAsync(ct).ConfigureAwait(false);
+        await BindDetailAsync(ct).ConfigureAwait(true);
         await FrameSwitch.SwitchTo(Ui);
         Layout();
     }
@@ -127,8 +127,8 @@ public sealed class DatasetsPage : Grid, ICollapseAware
     {
         if (Selected is not { } s) { ShowSelection(); return; }
 
-        var detail = await _service.DetailAsync(s.Id, ct).ConfigureAwait(false);
-        var usedIn = await _service.UsedInAsync(s.Id, ct).ConfigureAwait(false);
+        var detail = await _service.DetailAsync(s.Id, ct).ConfigureAwait(true);
+        var usedIn = await _service.UsedInAsync(s.Id, ct).ConfigureAwait(true);
         await FrameSwitch.SwitchTo(Ui);
         ShowSelection(s, detail, usedIn);
     }
