@@ -60,7 +60,7 @@ public sealed class HomePage : Panel, ICollapseAware
 
     public async Task RefreshAsync(int servicesReachable, int servicesTotal, CancellationToken ct = default)
     {
-        var snapshot = await _service.LoadAsync(servicesReachable, servicesTotal, ct).ConfigureAwait(false);
+        var snapshot = await _service.LoadAsync(servicesReachable, servicesTotal, ct);
         await FrameSwitch.SwitchTo(Ui);
         Snapshot = snapshot;
         _loaded = true;
