@@ -60,7 +60,7 @@ public sealed class DeletePipelineDialog : Dialog
     public async Task ConfirmAsync(CancellationToken ct = default)
     {
         // If DeleteAsync throws, Deleted is not raised and the dialog stays open.
-        await _service.DeleteAsync(_pipeline, ct).ConfigureAwait(false);
+        await _service.DeleteAsync(_pipeline, ct).ConfigureAwait(true);
         await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         // Deleted fires before Close so listeners see the pipeline while the dialog still exists.
         Deleted?.Invoke(_pipeline);
