@@ -56,7 +56,7 @@ public sealed class NewPipelineDialog : Dialog
     {
         // A failed create comes back as result.Error rather than an exception; only a thrown
         // exception skips both branches below.
-        var result = await _service.CreateAsync(Name, Description, ct).ConfigureAwait(false);
+        var result = await _service.CreateAsync(Name, Description, ct).ConfigureAwait(true);
         await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         if (result.Error is { } error)
         {
