@@ -247,7 +247,7 @@ public sealed class PipelinesPage : Grid, ICollapseAware
     /// <summary>Query and fill — keeping the selected row selected when it is still there.</summary>
     public async Task RefreshAsync(CancellationToken ct = default)
     {
-        var result = await _service.ListAsync(CurrentFilter, ct).ConfigureAwait(false);
+        var result = await _service.ListAsync(CurrentFilter, ct);
         await FrameSwitch.SwitchTo(Ui);
         _rows = result.Rows;
         // The selected id is read before Items.Clear, which may drop the selection.
@@ -270,7 +270,7 @@ public sealed class PipelinesPage : Grid, ICollapseAware
         _foot.SelectedNoun = "selected";
         // The blade is rebound after the selection is restored so it matches the kept row or shows
         // the empty state.
-        await BindDetailAsync(ct).ConfigureAwait(false);
+        await BindDetailAsync(ct);
         await FrameSwitch.SwitchTo(Ui);
         Layout();
     }
@@ -285,7 +285,7 @@ public sealed class PipelinesPage : Grid, ICollapseAware
         }
         // Until the detail arrives the blade keeps the previous content; the summary fills any
         // fields the detail lacks.
-        var detail = await _service.DetailAsync(summary.Id, ct).ConfigureAwait(false);
+        var detail = await _service.DetailAsync(summary.Id, ct);
         await FrameSwitch.SwitchTo(Ui);
         ShowSelection(summary, detail);
     }
