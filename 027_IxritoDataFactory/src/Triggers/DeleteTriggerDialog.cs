@@ -47,7 +47,7 @@ public sealed class DeleteTriggerDialog : Dialog
     {
         // Deleted is raised and the dialog closed only after the store call completes. If
         // DeleteAsync throws, neither happens.
-        await _service.DeleteAsync(_trigger.Id, ct).ConfigureAwait(false);
+        await _service.DeleteAsync(_trigger.Id, ct);
         await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         Deleted?.Invoke(_trigger);
         Close();
