@@ -88,7 +88,7 @@ public sealed class TriggerEditorDialog : Dialog
         // Saved is raised with what the service returns, not with the summary built here, and only
         // after the store call completes. If SaveAsync throws, the dialog stays open and Saved is
         // not raised.
-        var saved = await _service.SaveAsync(summary, ct).ConfigureAwait(false);
+        var saved = await _service.SaveAsync(summary, ct);
         await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         Saved?.Invoke(saved);
         Close();
