@@ -94,7 +94,7 @@ public sealed class TriggersPage : Grid, ICollapseAware
     /// <summary>Reads the store and repaints the list and blade.</summary>
     public async Task RefreshAsync(CancellationToken ct = default)
     {
-        var triggers = await _service.ListAsync(ct).ConfigureAwait(false);
+        var triggers = await _service.ListAsync(ct);
         await FrameSwitch.SwitchTo(Ui);
         _rows = triggers;
 
@@ -113,7 +113,7 @@ public sealed class TriggersPage : Grid, ICollapseAware
 
         // The blade is rebound after the grid, so it reflects the reselected row or the empty
         // state.
-        await BindDetailAsync(ct).ConfigureAwait(false);
+        await BindDetailAsync(ct);
         await FrameSwitch.SwitchTo(Ui);
         Layout();
     }
@@ -128,10 +128,10 @@ public sealed class TriggersPage : Grid, ICollapseAware
             return;
         }
 
-        var detail = await _service.DetailAsync(selected.Id, ct).ConfigureAwait(false);
+        var detail = await _service.DetailAsync(selected.Id, ct);
         // The two service calls run in order, not at the same time; the blade is only repainted
         // once both have returned.
-        var watches = await _service.WatchesAsync(selected, ct).ConfigureAwait(false);
+        var watches = await _service.WatchesAsync(selected, ct);
         await FrameSwitch.SwitchTo(Ui);
         ShowSelection(selected, detail, watches);
     }
