@@ -91,11 +91,11 @@ public sealed class PipelineService
     /// matches "Schedule".
     /// </summary>
     private static bool MatchesTrigger(PipelineSummary p, string? trigger)
-        => string.IsNullOrWhiteSpace(trigger) || p.Trigger.Contains(trigger, StringComparison.OrdinalIgnoreCase);
+        => string.IsNullOrWhiteSpace(trigger) || (p.Trigger?.Contains(trigger, StringComparison.OrdinalIgnoreCase) ?? false);
 
     private static bool MatchesSearch(PipelineSummary p, string? q)
     {
-        static bool Has(string field, string q) => field.Contains(q, StringComparison.OrdinalIgnoreCase);
+        static bool Has(string? field, string q) => field is not null && field.Contains(q, StringComparison.OrdinalIgnoreCase);
 
         if (string.IsNullOrWhiteSpace(q))
         {
