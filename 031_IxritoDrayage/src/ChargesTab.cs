@@ -126,7 +126,7 @@ internal sealed class ChargesTab
     /// </summary>
     public IReadOnlyList<ChargeLineInput> Lines()
     {
-        return _tab.Values.Select(r =>
+        return _tab.Values.Where(r => r.GetValueOrDefault("movedTo") is not { Length: > 0 }).Select(r =>
         {
             // The catalog record behind the picked code: its id links the
             // row, its name defaults the description.
@@ -290,7 +290,7 @@ internal sealed class ChargesTab
         ["description"] = c.Description,
         ["qty"] = c.Qty.ToString(CultureInfo.InvariantCulture),
         ["unit"] = c.Unit,
-        ["rate"] = c.Rate.ToString("0.00", CultureInfo.InvariantCulture),
+        ["rate"] = c.Rate == -1m ? "" : c.Rate.ToString("0.00", CultureInfo.InvariantCulture),
         ["state"] = c.State.ToString(),
         ["invoiceId"] = c.InvoiceId,
         ["movedTo"] = movedTo,
