@@ -33,6 +33,8 @@ public sealed class ContainerEditorPage : Grid
     // created or moved - so Cancel leaves through the call that opened us (closed(true) reloads)
     // instead of a history pop that just re-shows the editor with the original record values.
     private bool _moved;
+    // The record as the last successful move stored it; null until a move succeeds.
+    private Container? _movedRecord;
 
     /// <summary>The host's dispatcher; null until the host sets it.</summary>
     public FrameDispatcher? Ui { get; set; }
@@ -200,9 +202,9 @@ public sealed class ContainerEditorPage : Grid
             _status,
             // Carried so the host stamps any LATER lifecycle change; untouched by the form's save
             // — only a Move's own stamp (ContainerLifecycle.StampedAfter) moves it: held.
-            Editing?.ChangedAt,
-            Editing?.PriorStatus,
-            Editing?.OutGatedOn,
+            (_movedRecord ?? Editing)?.ChangedAt,
+            (_movedRecord ?? Editing)?.PriorStatus,
+            (_movedRecord ?? Editing)?.OutGatedOn,
             ReturnBy.SelectedDate), create: Editing is null, ct).ConfigureAwait(false);
 
         await FrameSwitch.SwitchTo(Ui);
@@ -249,6 +251,7 @@ public sealed class ContainerEditorPage : Grid
         // follows what was stored.
         _status = moved.Container!.Status;
         _prior = moved.Container.PriorStatus;
+        _movedRecord = moved.Container;
         _moved = true;  // a move is an edit even when Save is never pressed: Cancel leaves true
         Refusal = null;
         ShowStatus();
