@@ -222,6 +222,7 @@ public sealed class DispatchPage : Panel
       Message.Severity = InfoBarSeverity.Warning;
       Message.Title = NotOnTheBoard;
       Message.IsOpen = true;
+      _root.Rows[2] = GridLength.Pixels(MessageOpen);
     }
   }
 
