@@ -176,7 +176,7 @@ public sealed class ContainerEditorPage : Grid
         // otherwise draw as a save that silently stored zero (the seam defaults the parse).
         if (!decimal.TryParse(
                 Text("perdiem").Text.Trim().Length == 0 ? "0" : Text("perdiem").Text.Trim(),
-                NumberStyles.Number,
+                NumberStyles.Number & ~NumberStyles.AllowThousands,
                 CultureInfo.InvariantCulture,
                 out var perDiem) || perDiem < 0)
         {

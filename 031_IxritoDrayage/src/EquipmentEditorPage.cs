@@ -112,7 +112,7 @@ public sealed class EquipmentEditorPage : Grid
         string rate = Text("rate").Text.Trim();
         // An empty per diem is read as zero; the invariant culture means "12.50" parses the same
         // on every machine and "12,50" is refused.
-        if (!decimal.TryParse(rate.Length == 0 ? "0" : rate, System.Globalization.NumberStyles.Number,
+        if (!decimal.TryParse(rate.Length == 0 ? "0" : rate, System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                 System.Globalization.CultureInfo.InvariantCulture, out decimal perDiem) || perDiem < 0)
         {
             Refusal = RateInvalid;

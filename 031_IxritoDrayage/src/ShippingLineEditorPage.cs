@@ -94,7 +94,7 @@ public sealed class ShippingLineEditorPage : Grid
         r.GetValueOrDefault("toDay") is { Length: > 0 } td
           ? int.TryParse(td, NumberStyles.None, CultureInfo.InvariantCulture, out var t) ? t : 0
           : null,
-        decimal.TryParse(r.GetValueOrDefault("dailyRate"), NumberStyles.Number,
+        decimal.TryParse(r.GetValueOrDefault("dailyRate"), NumberStyles.Number & ~NumberStyles.AllowThousands,
                          CultureInfo.InvariantCulture, out var d) ? d : -1)).ToArray());
   }
 
