@@ -201,12 +201,13 @@ public sealed class OrderEditorPage : Grid
         _endLabels = EndLabels(choices, legs);
         _loadedTrips = legs.ToDictionary(t => t.Trip.Ref, t => (IReadOnlyDictionary<string, string>)TripValues(t.Trip), StringComparer.Ordinal);
         Trips.Show(_loadedTrips.Values);
-        Trips.AddRefusal = _trips is null ? NoTripStore
+        var tripRefusal = _trips is null ? NoTripStore
             : Editing is { } o2 ? await _trips.RaiseRefusalAsync(o2.Ref, ct).ConfigureAwait(false)
             : null;
         // The trip store's refusal was awaited off the dispatcher, so control switches back again
-        // before the charges are drawn.
+        // before the refusal and the charges are drawn.
         await FrameSwitch.SwitchTo(Ui);
+        Trips.AddRefusal = tripRefusal;
         _charges.Show(codes, own, [], payees);
         if (codeRefusal is not null) Charges.AddRefusal = codeRefusal;
         _parties.Ui = Ui;
