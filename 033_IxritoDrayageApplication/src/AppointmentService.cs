@@ -286,6 +286,10 @@ public sealed class AppointmentService(
         if (appointment.Status != AppointmentStatus.Confirmed)
             return (null, null, OnlyConfirmedMoves);
 
+        var box = await containers.GetAsync(appointment.ContainerNum, ct).ConfigureAwait(false);
+        if (box?.Status == ContainerStatus.Held)
+            return (null, null, HeldRefusal);
+
         var windows = await WindowsAtAsync(appointment.TerminalId, ct).ConfigureAwait(false);
         if (!windows.Contains(window))
             return (null, null, NotAWindow(windows));
