@@ -409,7 +409,7 @@ public sealed class BookingService
     /// <summary>
     /// Replaces the booking's container lines as a whole: the form is one table
     /// and the save sees all of it. New ids are drawn past every one this
-    /// booking has held.
+    /// booking holds or an order or charge still names.
     /// </summary>
     public async Task<string> SaveContainersAsync(string reference, IReadOnlyList<(string Id, string Size, string Number)> lines, CancellationToken ct = default)
     {
@@ -445,9 +445,18 @@ public sealed class BookingService
             }
         }
 
-        // Taken from the lines held before the delete below. With held ids B7:1, B7:2 and B7:5,
-        // new lines become B7:6, B7:7, so a removed id is never handed out again.
-        var next = existing.Select(l => SuffixOf(l.Id)).DefaultIfEmpty(0).Max();
+        // Taken from the lines held before the delete below and the ids any order or charge still
+        // names. With ids B7:1, B7:2 and B7:5, new lines become B7:6, B7:7, so a removed id that
+        // an order or charge names is never handed out again.
+        var named = (_orders is null
+                ? Enumerable.Empty<string>()
+                : (await _orders.ListAsync(ct).ConfigureAwait(false)).SelectMany(o => o.LineIds))
+            .Concat((await _charges.ForOwnerAsync(ChargeOwnerKind.Booking, reference, ct).ConfigureAwait(false))
+                .Select(c => c.ContainerLineId))
+            .Concat((await _charges.MovedFromAsync(reference, ct).ConfigureAwait(false))
+                .Select(c => c.ContainerLineId))
+            .Where(id => id is { Length: > 0 } && id.StartsWith(reference + ":", StringComparison.Ordinal));
+        var next = existing.Select(l => l.Id).Concat(named).Select(id => SuffixOf(id)).DefaultIfEmpty(0).Max();
         // The lines are replaced wholesale. Seq is renumbered 1..n in posted order, and posted ids
         // keep their identity so orders and charges that name them still resolve.
         await _containerLines.DeleteForBookingAsync(reference, ct).ConfigureAwait(false);
