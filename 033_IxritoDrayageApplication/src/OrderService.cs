@@ -131,6 +131,8 @@ public sealed class OrderService
             // The order being saved is skipped, so its own lines do not count as held by another
             // order.
             if (o.Ref == except) { continue; }
+            // An order whose container is returned no longer holds its lines.
+            if (!IsOpen(reads.StatusOf(o))) { continue; }
             var theirs = o.LineIds;
             foreach (var line in lineIds)
             {
