@@ -40,7 +40,7 @@ public sealed class ContainerDocument
     /// Missing or unparseable values read back as null instead of failing the load.
     /// </summary>
     internal static DateOnly? Day(string? s) =>
-        s is not null && DateOnly.TryParseExact(s, "yyyy-MM-dd", out var d) ? d : null;
+        s is not null && DateOnly.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : null;
 
     public Container ToDomain()
     {

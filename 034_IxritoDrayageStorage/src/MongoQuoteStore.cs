@@ -39,7 +39,8 @@ public sealed class QuoteDocument
             Enum.TryParse<QuoteKind>(Kind, out var k) ? k : QuoteKind.Quote,
             CustomerOrganizationId,
             ValidUntil is not null &&
-            DateOnly.TryParseExact(ValidUntil, "yyyy-MM-dd", out var until)
+            DateOnly.TryParseExact(ValidUntil, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
+                System.Globalization.DateTimeStyles.None, out var until)
                 ? until
                 : null,
             LaneCode, Equipment, ContainersExpected,
