@@ -67,9 +67,9 @@ public sealed class MongoRateStore : IRateStore
             }
         }
 
-        // Upsert with a MatchedCount check: a missing id still gets inserted before the exception
+        // Replace with a MatchedCount check: a missing id is not inserted, and the exception
         // is thrown.
-        var done = await Rates.ReplaceOneAsync(r => r.Id == rate.Id, document, new ReplaceOptions { IsUpsert = true }, ct)
+        var done = await Rates.ReplaceOneAsync(r => r.Id == rate.Id, document, new ReplaceOptions { IsUpsert = false }, ct)
             .ConfigureAwait(false);
         if (done.MatchedCount == 0)
             throw new ValidationException($"No rate '{rate.Id}' to edit.");
