@@ -90,10 +90,10 @@ public sealed class MongoTariffStore : ITariffStore
             return;
         }
 
-        // Upsert with a MatchedCount check: a missing id still gets inserted before the exception
-        // is thrown.
+        // Replace without upsert, with a MatchedCount check: a missing id writes nothing and the
+        // exception is thrown.
         var done = await Tariffs.ReplaceOneAsync(t => t.Id == tariff.Id, document,
-            new ReplaceOptions { IsUpsert = true }, ct).ConfigureAwait(false);
+            new ReplaceOptions { IsUpsert = false }, ct).ConfigureAwait(false);
         if (done.MatchedCount == 0)
             throw new ValidationException($"No tariff '{tariff.Id}' to edit.");
     }
