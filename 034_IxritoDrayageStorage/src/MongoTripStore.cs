@@ -148,9 +148,9 @@ public sealed class TripDocument
         Enum.TryParse<TripType>(Type, out var type) ? type : TripType.PullFromTerminal,
         new TripEnd(Kind(FromKind), FromId),
         new TripEnd(Kind(ToKind),   ToId),
-        Date  is { } d && DateOnly.TryParseExact(d, "yyyy-MM-dd", out var date) ? date : null,
-        Start is { } s && TimeOnly.TryParseExact(s, "HH:mm", out var startAt) ? startAt : null,
-        End   is { } e && TimeOnly.TryParseExact(e, "HH:mm", out var endAt)   ? endAt   : null,
+        Date  is { } d && DateOnly.TryParseExact(d, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date) ? date : null,
+        Start is { } s && TimeOnly.TryParseExact(s, "HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var startAt) ? startAt : null,
+        End   is { } e && TimeOnly.TryParseExact(e, "HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var endAt)   ? endAt   : null,
         DriverId,
         Enum.TryParse<TripStatus>(Status, out var status) ? status : TripStatus.Pending);
 
