@@ -100,6 +100,7 @@ public static class CodeEmitter
                     {
                         // A project component — typed as its generated class.
                         typeName = ns + "." + node.Type;
+                        clr = typeof(ComponentInstance);
                     }
                     if (typeName is null)
                     {
@@ -393,7 +394,7 @@ public static class CodeEmitter
                 methods.Add("        if (__cancel) return;");
                 methods.Add("        try");
                 methods.Add("        {");
-                methods.Add("            await " + runName + "Async().ConfigureAwait(false);");
+                methods.Add("            await " + runName + "Async();");
                 methods.Add("            OnAfter" + action.Name + "();");
                 methods.Add("        }");
                 methods.Add("        catch (global::System.Exception __error)");
@@ -588,7 +589,7 @@ public static class CodeEmitter
         methods.Add("    private async global::System.Threading.Tasks.Task " + runName + "Async()");
         methods.Add("    {");
         string call = args.Count == 0 ? "" : string.Join(", ", args);
-        methods.Add($"        var __r = await {clientExpr}.{binding.MethodName}({call}).ConfigureAwait(false);");
+        methods.Add($"        var __r = await {clientExpr}.{binding.MethodName}({call});");
 
         // Apply the output mapping ($error paths skipped), converted to the
         // target property's CLR type.
@@ -819,7 +820,7 @@ public static class CodeEmitter
             string propName = Identifiers.Pascal(input.Name);
             if (!string.IsNullOrEmpty(input.Description))
             {
-                sb.AppendLine($"    /// <summary>{input.Description}</summary>");
+                sb.AppendLine($"    /// <summary>{input.Description.ReplaceLineEndings(" ")}</summary>");
             }
             sb.AppendLine($"    public {csType} {propName}");
             sb.AppendLine("    {");
@@ -840,7 +841,7 @@ public static class CodeEmitter
 
             if (!string.IsNullOrEmpty(output.Description))
             {
-                sb.AppendLine($"    /// <summary>{output.Description}</summary>");
+                sb.AppendLine($"    /// <summary>{output.Description.ReplaceLineEndings(" ")}</summary>");
             }
             sb.AppendLine($"    public {TypeRefText(prop.PropertyType)} {Identifiers.Pascal(output.Name)} => {mem}.{prop.Name};");
             sb.AppendLine();
@@ -860,7 +861,7 @@ public static class CodeEmitter
             string name = Identifiers.Pascal(evt.Name);
             if (!string.IsNullOrEmpty(evt.Description))
             {
-                sb.AppendLine($"    /// <summary>{evt.Description}</summary>");
+                sb.AppendLine($"    /// <summary>{evt.Description.ReplaceLineEndings(" ")}</summary>");
             }
             sb.AppendLine($"    public event {TypeRefText(eventType)}? {name};");
             sb.AppendLine();
