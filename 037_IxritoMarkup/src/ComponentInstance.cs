@@ -165,6 +165,7 @@ public class ComponentInstance : UiElement, ICustomMarkupType, IDynamicMarkupPro
         if (ResolveInput(input) is not { } target)
             throw new MarkupException($"{ComponentName}.{name} binds to '{input.BindsTo}', which does not resolve.");
         PropertyValues.Apply(target.Target, target.Property, value);
+        AbsentWhenEmpty(target);
         // Stores the declared spelling rather than the caller's, so GetProperties reports the name
         // exactly as declared.
         _setInputs.Add(input.Name);
@@ -240,6 +241,7 @@ public class ComponentInstance : UiElement, ICustomMarkupType, IDynamicMarkupPro
                 if (!filled) { error = $"input '{name}' is a list; {value?.GetType().Name ?? "null"} is not"; return false; }
             }
             else { error = $"input '{name}' takes {type.Name}, not {value?.GetType().Name ?? "null"}"; return false; }
+            AbsentWhenEmpty(target);
             _setInputs.Add(input.Name);
             Writes++;
             return true;
