@@ -112,16 +112,18 @@ public static class EntityFormSections
         ArgumentNullException.ThrowIfNull(entity);
 
         var sections = SectionsFor(entity);
+        // Nested-type cards come last in the section list.
+        var nestedFrom = sections.Count - NestedSections(entity).Count();
 
         // One form as a grid of CARDS — how Dynamics lays the entity form out.
         var root = new MarkupNode { Type = "Grid", Name = "root" };
-        // Every card sits in row 0, and the column cycles 0, 1, 2, 0… With five sections, cards 3
-        // and 4 share columns 0 and 1 with cards 0 and 1 in that same row.
+        // Cards fill three columns per row: the column cycles 0, 1, 2, 0… and every third card
+        // starts a new row.
         for (var i = 0; i < sections.Count; i++)
         {
             var section = sections[i];
             var card = new MarkupNode { Type = "Card", Name = section.Name };
-            card.Properties["gridRow"] = Json(0);
+            card.Properties["gridRow"] = Json(i / 3);
             card.Properties["gridColumn"] = Json(i % 3);
 
             var stack = new MarkupNode { Type = "StackPanel", Name = section.Name + "Fields" };
@@ -146,10 +148,13 @@ public static class EntityFormSections
                     control.Properties["placeholder"] = Json(field.Placeholder);
                 if (field.Items is not null)
                     control.Properties["items"] = Json(field.Items);
-                // The control's value property is bound to the attribute by its name. Each field
+                // The control's value property is bound to the attribute by its name, under the
+                // parent attribute for a nested-type card. Each field
                 // gets two children in order, its label and then its control, after the card's
                 // title.
-                control.Bindings[field.ValueProperty] = field.Attribute.Name;
+                control.Bindings[field.ValueProperty] = i >= nestedFrom
+                    ? section.Name + "." + field.Attribute.Name
+                    : field.Attribute.Name;
                 stack.Children.Add(control);
             }
 
