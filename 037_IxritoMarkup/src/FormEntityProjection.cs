@@ -100,11 +100,10 @@ public static class FormEntityProjection
                 continue;
             }
 
-            // The author's explicit binding wins: a control that carries a binding
+            // The author's explicit binding wins: a control that carries a non-empty binding
             // names its own attribute.
-            var attributeName = node.Bindings.Count > 0
-                ? node.Bindings.Values.First(v => v.Length > 0)
-                : AttributeName(node.Name, node.Type);
+            var attributeName = node.Bindings.Values.FirstOrDefault(v => v.Length > 0)
+                ?? AttributeName(node.Name, node.Type);
             // A duplicate attribute name is reported, not overwritten. The earlier control keeps
             // its field.
             if (!taken.Add(attributeName))
