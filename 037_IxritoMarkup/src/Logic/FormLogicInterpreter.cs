@@ -366,7 +366,7 @@ public sealed class FormLogicInterpreter
         return node.ValueKind switch
         {
             JsonValueKind.String => node.GetString(),
-            JsonValueKind.Number => node.TryGetInt64(out var l) ? l : node.GetDouble(),
+            JsonValueKind.Number => node.TryGetInt64(out var l) ? (object)l : node.GetDouble(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             JsonValueKind.Null or JsonValueKind.Undefined => null,
