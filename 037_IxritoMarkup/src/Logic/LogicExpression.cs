@@ -133,9 +133,9 @@ public static class LogicExpression
     private static object? Coerce(object? value, Type targetType)
     {
         var t = Nullable.GetUnderlyingType(targetType) ?? targetType;
-        // Null becomes the default for value types, for example 0 for an int property, rather than
-        // failing.
-        if (value is null) return t.IsValueType ? Activator.CreateInstance(t) : null;
+        // Null becomes the default for non-nullable value types, for example 0 for an int property,
+        // rather than failing.
+        if (value is null) return t.IsValueType && t == targetType ? Activator.CreateInstance(t) : null;
         if (t.IsInstanceOfType(value)) return value;
         if (t == typeof(string)) return Convert.ToString(value, CultureInfo.InvariantCulture);
         // For example, long 5 assigned to an int property becomes 5, while "abc" cannot convert
