@@ -315,7 +315,7 @@ public sealed class PatternFrameV2
         // event unforwarded.
         var handler = handlerType.GetMethod("Invoke")!.GetParameters().Length switch
         {
-            0 => (Delegate)raise,
+            0 => Delegate.CreateDelegate(handlerType, raise, "Invoke"),
             1 => Arity1(handlerType, raise),
             _ => null
         };
@@ -359,6 +359,10 @@ public sealed class PatternFrameV2
         // Collapsed regions are recomputed from scratch each time, so a region filled since the
         // last call opens back up.
         _collapsed.Clear();
+        for (var i = 0; i < _columns.Count && i < Root.Columns.Count; i++) Root.Columns[i] = _columns[i];
+        var rows = PatternRules.Rows(Pattern).ToList();
+        for (var r = 0; r < rows.Count && r < _rowMap.Count; r++)
+            if (_rowMap[r] < Root.Rows.Count) Root.Rows[_rowMap[r]] = rows[r];
         foreach (var region in Pattern.Regions)
         {
             if (region.Min != 0) continue;
@@ -456,6 +460,8 @@ public sealed class PatternFrameV2
         var columns = PatternRules.ColumnsAt(Pattern, breakpoint);
         Root.Columns.Clear();
         foreach (var c in columns) Root.Columns.Add(c);
+        _columns.Clear();
+        _columns.AddRange(columns);
         // rows are not re-sized: the grid is the layer that keeps each
         // region in the row and column the pattern put it in
 
@@ -482,7 +488,12 @@ public sealed class PatternFrameV2
             var fold = IsFolded(region, fixedKept);
             elsewhere.IsVisible = !fold;
             if (fold) folded.Add(region.Name);
-            else elsewhere.GridColumnSpan = Math.Min(Math.Max(1, region.ColumnSpan), Math.Max(1, columns.Count - elsewhere.GridColumn));
+            else
+            {
+                var at = _keptColumns.FindIndex(c => c >= region.Column);
+                if (at >= 0) elsewhere.GridColumn = at;
+                elsewhere.GridColumnSpan = Math.Min(Math.Max(1, region.ColumnSpan), Math.Max(1, columns.Count - elsewhere.GridColumn));
+            }
         }
         Overflowing = folded;
         _folded.Clear();
