@@ -32,6 +32,9 @@ public sealed class ScaleTable : Card
 
   private readonly List<Row> _rows = [];
 
+  // Every row ever made, by name, so a row dropped by ShowRows keeps its tick and figure.
+  private readonly Dictionary<string, Row> _kept = new(StringComparer.Ordinal);
+
   public ScaleTable(IEnumerable<string> rows)
   {
     ArgumentNullException.ThrowIfNull(rows);
@@ -86,7 +89,7 @@ public sealed class ScaleTable : Card
 
     // Figures keyed in survive the table moving on and coming back; a new name gets an
     // unticked "not priced" row.
-    var kept = _rows.ToDictionary(r => r.Name, StringComparer.Ordinal);
+    var kept = _kept;
     _rows.Clear();
 
     // Duplicate names collapse to the first, so each name owns exactly one grid row.
@@ -180,6 +183,7 @@ public sealed class ScaleTable : Card
     };
 
     var row = new Row(name, tick, amount, notPriced);
+    _kept[name] = row;
 
     tick.CheckedChanged += _ =>
     {
