@@ -223,9 +223,9 @@ public static class SkeletonImporter
                 // Seat-to-middle may write "Host" where the toolkit renders a PageHost: accept
                 // the sugar for what the kit actually renders.
                 bool hostApi = IsHost(spec.Type);
-                // A Host or PageHost fill skips the accepts test entirely and is resolved as a
-                // PageHost below.
-                if (!hostApi && !skeletonFills.Accepts.Contains(spec.Type, StringComparer.OrdinalIgnoreCase))
+                // A Host or PageHost fill is tested against the accepts list as a PageHost and is
+                // resolved as a PageHost below.
+                if (!skeletonFills.Accepts.Contains(hostApi ? HostControl : spec.Type, StringComparer.OrdinalIgnoreCase))
                     Error($"contract {control}", $"is a {spec.Type}; slot {slot} accepts {string.Join(", ", skeletonFills.Accepts)}");
 
                 // A host fill resolves as PageHost, whichever spelling the contract used.
@@ -245,9 +245,8 @@ public static class SkeletonImporter
             foreach (var (slot, spec) in skeleton.Slots)
             {
                 if (!spec.Required) continue;
-                // Presence of the key is enough, so a required slot listed with an empty fill list
-                // counts as filled.
-                if (!contract.Slots.ContainsKey(slot))
+                // A required slot listed with an empty fill list does not count as filled.
+                if (!contract.Slots.TryGetValue(slot, out var filled) || filled.Count == 0)
                     Error($"contract slot {slot}", "required by the skeleton and not filled");
             }
 
