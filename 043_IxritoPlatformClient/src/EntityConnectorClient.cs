@@ -116,7 +116,9 @@ public sealed class EntityConnectorClient
         try
         {
             using JsonDocument document = JsonDocument.Parse(body);
-            if (document.RootElement.TryGetProperty("error", out JsonElement error) &&
+            if (document.RootElement.ValueKind == JsonValueKind.Object &&
+                document.RootElement.TryGetProperty("error", out JsonElement error) &&
+                error.ValueKind == JsonValueKind.String &&
                 error.GetString() is { Length: > 0 } message)
             {
                 // "missing" wins over "unknown" when both are present. The value is appended as
