@@ -197,10 +197,10 @@ public sealed class MakerClient
 	public async Task<(SolutionFileView? File, string? Why)> PutSolutionFileAsync(
 		string solutionId, string path, string content, int? baseRev, CancellationToken ct = default)
 	{
-		// Only the leading slash is trimmed and the path is not escaped, so "/a/b c.txt" goes out
-		// as files/a/b c.txt, and its inner slashes become separate URL segments.
+		// Only the leading slash is trimmed and each segment is escaped, so "/a/b c.txt" goes out
+		// as files/a/b%20c.txt, and its inner slashes stay separate URL segments.
 		using var res = await http.PutAsJsonAsync(
-			$"solutions/{Uri.EscapeDataString(solutionId)}/files/{path.TrimStart('/')}",
+			$"solutions/{Uri.EscapeDataString(solutionId)}/files/{string.Join("/", path.TrimStart('/').Split('/').Select(s => Uri.EscapeDataString(s)))}",
 			new { Content = content, BaseRev = baseRev }, ct);
 		if (res.IsSuccessStatusCode) return (await res.Content.ReadFromJsonAsync<SolutionFileView>(ct), null);
 		return (null, await Refusal(res, ct));
