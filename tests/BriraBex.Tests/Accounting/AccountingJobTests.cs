@@ -130,6 +130,30 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
     }
 
     [Fact]
+    public async Task A_pay_run_that_cannot_claim_every_bill_leaves_the_others_free_for_the_next_run()
+    {
+        using var books = await OpenAsync(mongo);
+        var vendor = await books.PartyAsync("Dray Carriers", PartyRoleKind.Vendor);
+        var bills = new BillService(books.Book);
+        var first = await books.ApprovedBillAsync(vendor.Id, Line("DRY-100-LH", 1, 80m));
+        var second = await books.ApprovedBillAsync(vendor.Id, Line("DRY-100-LH", 1, 20m));
+        Assert.Equal("PR-0001", (await bills.CommitPayRunAsync([second])).Number);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => bills.CommitPayRunAsync([first, second]));
+        Assert.Equal("PR-0003", (await bills.CommitPayRunAsync([first])).Number);
+    }
+
+    [Fact]
+    public async Task A_payment_recorded_against_a_void_invoice_leaves_it_void()
+    {
+        using var books = await OpenAsync(mongo);
+        var customer = await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
+        var number = (await books.SentInvoiceAsync(customer.Id, Line("DRY-100-LH", 1, 300m))).Summary.Number;
+        var invoices = books.Get<InvoiceService>();
+        await invoices.VoidAsync(number);
+        Assert.Equal(InvoiceStatus.Void, (await invoices.RecordPaymentAsync(number, 300m)).Summary.Status);
+    }
+
+    [Fact]
     public async Task An_offset_nets_a_partners_invoice_against_its_bill_through_the_contra_account()
     {
         using var books = await OpenAsync(mongo);

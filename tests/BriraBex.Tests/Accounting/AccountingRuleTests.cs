@@ -117,6 +117,15 @@ public sealed class AccountingRuleTests(MongoFixture mongo) : IClassFixture<Mong
     }
 
     [Fact]
+    public void A_rate_typed_with_a_decimal_point_reads_the_same_where_the_point_groups_thousands()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.True(RateService.TryParseRate("455.50", out var rate)); Assert.Equal(455.50m, rate); }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public async Task Enum_aliases_print_and_are_stored_under_their_original_names()
     {
         Assert.Equal(["ToApprove", "Approved", "Scheduled", "Paid"], Enum.GetValues<BillStatus>().Distinct().Select(s => s.ToString()));

@@ -114,4 +114,12 @@ public sealed class ChatStoreTests(MongoFixture mongo) : IClassFixture<MongoFixt
         Assert.False((await schedules.RetryAsync("no-such-run")).Started);
         Assert.Equal(["s1", "s1"], launcher.Started);
     }
+
+    [Fact]
+    public void An_interval_schedule_idle_for_hours_runs_its_latest_window_within_the_grace()
+    {
+        var schedule = ChatScheduleData.Create("s1", "dispatcher", "Check lanes", Monday);
+        var decision = SchedulePolicy.Decide(schedule, Monday.AddHours(3).AddMinutes(1), null, isRunning: false);
+        Assert.Equal(ScheduleDecision.Run(Monday.AddHours(3)), decision);
+    }
 }

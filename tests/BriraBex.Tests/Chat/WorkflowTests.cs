@@ -64,6 +64,23 @@ public sealed class WorkflowTests
     }
 
     [Fact]
+    public async Task A_condition_reached_from_two_steps_routes_the_message_of_each()
+    {
+        var document = Routing();
+        document.Nodes.InsertRange(1, [Node("split", WorkflowNodeKind.Condition, "Split"),
+            Node("a", WorkflowNodeKind.SetVariable, "Path A", ("name", "amount")),
+            Node("b", WorkflowNodeKind.SetVariable, "Path B", ("name", "amount"))]);
+        document.Edges[0].To = "split";
+        document.Edges.AddRange([
+            new WorkflowEdge { Id = "e4", From = "split", To = "a", When = "amount > 100", Order = 0 },
+            new WorkflowEdge { Id = "e5", From = "split", To = "b", Order = 1 },
+            new WorkflowEdge { Id = "e6", From = "a", To = "route" },
+            new WorkflowEdge { Id = "e7", From = "b", To = "route" }]);
+
+        Assert.Equal(["Read amount", "Path B", "Small order"], Finished(await RunAsync(document, "40")));
+    }
+
+    [Fact]
     public async Task A_workflow_drawn_on_the_canvas_starts_at_its_first_step_and_runs()
     {
         var canvas = new WorkflowCanvas();

@@ -97,6 +97,24 @@ public sealed class DrayageJobTests(MongoFixture mongo) : IClassFixture<MongoFix
     }
 
     [Fact]
+    public async Task A_removed_container_line_a_charge_still_names_is_not_handed_to_a_new_line()
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var bookings = desk.Get<BookingService>();
+        var booking = (await bookings.SaveAsync(new Booking("", "PO-9", await desk.OrganizationAsync("Acme Imports")), create: true)).Booking!;
+        await bookings.SaveContainersAsync(booking.Ref, [("", "40HC", ""), ("", "20GP", "")]);
+        var lines = await bookings.ContainersAsync(booking.Ref);
+        var storage = (await desk.Get<IChargeCodeDirectory>().LiveAsync()).Single(c => c.Code == "DRY-500-ST");
+        Assert.Null(await bookings.SaveChargesAsync(booking.Ref,
+            [new(null!, storage.Id, "Storage", 1, "day", 40m, Scope: ChargeScope.PerContainer, ContainerLineId: lines[1].Id)]));
+
+        await bookings.SaveContainersAsync(booking.Ref, [(lines[0].Id, "40HC", "")]);
+        await bookings.SaveContainersAsync(booking.Ref, [(lines[0].Id, "40HC", ""), ("", "45HC", "")]);
+
+        Assert.DoesNotContain(lines[1].Id, (await bookings.ContainersAsync(booking.Ref)).Select(l => l.Id));
+    }
+
+    [Fact]
     public async Task A_trip_taken_and_completed_moves_its_container_into_the_yard_and_a_held_container_stops_it()
     {
         var desk = await DrayageDesk.OpenAsync(mongo);
@@ -167,6 +185,26 @@ public sealed class DrayageJobTests(MongoFixture mongo) : IClassFixture<MongoFix
         Assert.StartsWith("R-1 already prices", (await rates.SaveAsync(rate with { Id = "R-2" }, create: true)).Refusal);
         Assert.Equal(RateService.FlatNeedsPrice, (await rates.SaveAsync(rate with { Id = "R-3", ChargeCode = "DRY-200-FS", Price = new(PriceBasis.Flat) }, create: true)).Refusal);
         Assert.Equal(TariffService.RatesOnIt(1), await tariffs.DeleteAsync(tariff.Id));
+    }
+
+    [Fact]
+    public async Task Editing_a_rate_that_is_not_on_file_fails_and_stores_nothing()
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var rate = DrayageDesk.LineHaul("R-9", await desk.LaneAsync("SAV-1"), new RatePrice(PriceBasis.Flat, 300m));
+        await Assert.ThrowsAsync<System.ComponentModel.DataAnnotations.ValidationException>(
+            () => desk.Get<RateService>().SaveAsync(rate, create: false));
+        Assert.DoesNotContain(await desk.Get<IRateStore>().ListAsync(), r => r.Id == "R-9");
+    }
+
+    [Fact]
+    public async Task A_customer_tariff_saved_without_a_market_or_a_note_stores_both_empty()
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var saved = await desk.Get<TariffService>().SaveAsync(new TariffDraft(null, TariffDirection.Income,
+            await desk.OrganizationAsync("Acme Imports"), null, null, null, null), create: true);
+
+        Assert.Equal(("", ""), (saved.Tariff.Market, saved.Tariff.Note));
     }
 
     [Fact]

@@ -89,6 +89,15 @@ public sealed class MarkupTests
     }
 
     [Fact]
+    public void A_control_whose_bindings_are_all_empty_projects_under_its_own_name()
+    {
+        var box = new MarkupNode { Type = "TextBox", Name = "itemNameBox" };
+        box.Bindings["text"] = "";
+        var form = new FormDocument { Root = new MarkupNode { Type = "StackPanel", Children = { box } } };
+        Assert.Equal("itemName", Assert.Single(FormEntityProjection.Project(form, "Item").Fields).Attribute.Name);
+    }
+
+    [Fact]
     public void A_contract_without_its_required_names_is_refused()
     {
         Assert.ThrowsAny<Exception>(() => MainView.Load("""{ "columns": [] }""", new Contacts()));

@@ -109,4 +109,65 @@ public sealed class ToolkitTests
         scene.TextInput('!');
         Assert.Equal("hi\n!", area.Text);
     }
+
+    [Fact]
+    public void A_command_added_once_all_fit_again_gets_its_own_button()
+    {
+        var bar = new CommandBar { Bounds = SKRect.Create(0, 0, 80, 40) };
+        bar.PrimaryItems.AddRange([new CommandBarItem { Name = "a", Text = "Alpha" }, new CommandBarItem { Name = "b", Text = "Beta" }]);
+        var root = new Panel { Bounds = SKRect.Create(0, 0, 600, 100) };
+        root.Children.Add(bar);
+        var scene = new UiScene { Root = root };
+        SceneDriver.Render(scene, 600, 100);
+        Assert.NotEmpty(bar.OverflowedItems);
+        string? invoked = null;
+        bar.ItemInvoked += key => invoked = key;
+        bar.PrimaryItems.Add(new CommandBarItem { Name = "c", Text = "Gamma" });
+        bar.Bounds = SKRect.Create(0, 0, 600, 40);
+        SceneDriver.Render(scene, 600, 100);
+        Assert.Empty(bar.OverflowedItems);
+        SceneDriver.Click(scene, bar.Children[2]);
+        Assert.Equal("c", invoked);
+    }
+
+    [Fact]
+    public void A_lookup_drops_an_id_set_in_code_once_the_user_picks_a_row()
+    {
+        var box = new LookupBox();
+        box.Rows.AddRange([new Dictionary<string, object> { ["_id"] = "A" }, new Dictionary<string, object> { ["_id"] = "B" }]);
+        box.SelectedId = "A";
+        box.SelectedIndex = 1;
+        box.Rows.RemoveAt(1);
+        Assert.Null(box.SelectedId);
+    }
+
+    [Fact]
+    public void A_range_slider_takes_a_range_above_its_default_upper_value()
+    {
+        var slider = new RangeSlider { Minimum = 200, Maximum = 500 };
+        slider.LowerValue = 250;
+        slider.UpperValue = 400;
+        slider.LowerValue = 250;
+        Assert.Equal((250f, 400f), (slider.LowerValue, slider.UpperValue));
+    }
+
+    [Fact]
+    public void A_segmented_control_draws_after_its_selected_last_item_is_removed()
+    {
+        var control = new SegmentedControl { Bounds = SKRect.Create(10, 10, 300, 32) };
+        control.Items.AddRange(["Day", "Week", "Month"]);
+        control.SelectedIndex = 2;
+        control.Items.RemoveAt(2);
+        var root = new Panel { Bounds = SKRect.Create(0, 0, 400, 100) };
+        root.Children.Add(control);
+        SceneDriver.Render(new UiScene { Root = root }, 400, 100);
+    }
+
+    [Fact]
+    public void A_theme_preset_file_with_a_mistyped_field_is_skipped()
+    {
+        Assert.False(ThemeJson.TryDeserializePreset("""{ "Name": 7 }""", out _));
+        Assert.False(ThemeJson.TryDeserializePreset("""{ "Name": "Mine", "Dark": { "Shadow": { "Rest": { "KeyBlur": "8" } } } }""", out _));
+        Assert.True(ThemeJson.TryDeserializePreset(ThemeJson.SerializePreset("Mine", ThemeData.Dark(), ThemeData.Light()), out _));
+    }
 }
