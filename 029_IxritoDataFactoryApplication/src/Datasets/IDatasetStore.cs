@@ -1,30 +1,22 @@
 namespace Ixrito.DataFactory.Application.Datasets;
 
 /// <summary>
-/// How stale a feed is allowed to be before it shows as late.
+/// Where datasets are kept — and, crucially, how a write is recorded against the ones deployed here.
 /// </summary>
-public enum Freshness
+public interface IDatasetStore
 {
-    /// <summary>Within a day. Still ticking.</summary>
-    Fresh,
+    /// <summary>Every known dataset.</summary>
+    Task<IReadOnlyList<DatasetSummary>> ListAsync(CancellationToken ct = default);
 
-    /// <summary>Past a day, inside two. Not yet a failure, already worth watching.</summary>
-    Ageing,
+    /// <summary>One dataset's schema and sample rows.</summary>
+    Task<DatasetDetail> DetailAsync(string id, CancellationToken ct = default);
 
-    /// <summary>Past two days, or never written at all. The "feed is late" state.</summary>
-    Stale,
+    /// <summary>The write-confirmation reverse-lookup: which pipelines produce this dataset.</summary>
+    Task<IReadOnlyList<string>> UsedInAsync(string id, CancellationToken ct = default);
 
-    /// <summary>The storage's name for <see cref="Stale"/>.</summary>
-    Critical = Stale,
-}
-
-/// <summary>Which datasets to show.</summary>
-public enum DatasetFilter
-{
     /// <summary>
-    /// The filter values match Freshness by name, except Ageing, which has no filter of its own.
+    /// A pipeline just wrote this dataset: move its last-written forward to <paramref name="at"/> and log the run.
+    /// Returns false, without writing anything, if the id is not a deployed dataset.
     /// </summary>
-    All,
-    Fresh,
-    Stale,
+    Task<bool> RecordWriteAsync(string id, DateTimeOffset at, CancellationToken ct = default);
 }
