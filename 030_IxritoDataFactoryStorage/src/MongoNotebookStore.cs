@@ -1,55 +1,91 @@
 using Ixrito.DataFactory.Application.Notebooks;
-using MongoDB.Bson;
-using MongoDB.Bson.Serialization.Attributes;
 using MongoDB.Driver;
+
+using Ixrito.Persistence;
 
 namespace Ixrito.DataFactory.Storage;
 
-/// <summary>One saved notebook in the <c>notebooks</c> collection.</summary>
-[BsonIgnoreExtraElements]
-public sealed class NotebookDocumentRecord
+/// <summary>
+/// Also reads the "linkedServices" collection, but only for ids, to offer connection names.
+/// </summary>
+public sealed class MongoNotebookStore : INotebookStore
 {
-    [BsonId] public string Id { get; set; } = "";
-    public string Title { get; set; } = "";
-    public string Folder { get; set; } = "";
-    /// <summary>
-    /// Owner is stored as the NotebookOwner name and parsed back by name in ToSummary, so an
-    /// unknown name throws when the notebook is read.
-    /// </summary>
-    public string Owner { get; set; } = nameof(NotebookOwner.Agent);
-    public List<string> Tags { get; set; } = [];
-    public string Connection { get; set; } = "";
-    public List<NotebookCellDocument> Cells { get; set; } = [];
-    public DateTime? LastRun { get; set; }
-    public DateTime Updated { get; set; }
-    public DateTime? Committed { get; set; }
+    private readonly TimeProvider _clock;
+    private readonly IMongoCollection<NotebookDocumentRecord> _notebooks;
+    private readonly IMongoCollection<SnippetDocument> _snippets;
+    private readonly IMongoCollection<LinkedServiceDocument> _services;
+
+    public MongoNotebookStore(FactoryDatabase database)
+    {
+        _clock = database.Clock;
+        _notebooks = database.Db.GetCollection<NotebookDocumentRecord>("notebooks");
+        _snippets = database.Db.GetCollection<SnippetDocument>("snippets");
+        _services = database.Db.GetCollection<LinkedServiceDocument>("linkedServices");
+    }
+
+    public async Task<IReadOnlyList<NotebookSummary>> ListAsync(CancellationToken ct = default)
+    {
+        List<NotebookDocumentRecord> docs = await _notebooks
+            .Find(Builders<NotebookDocumentRecord>.Filter.Empty)
+            .SortBy(n => n.Folder)
+            .ThenBy(n => n.Title)
+            .ToListAsync(ct).ConfigureAwait(false);
+        return [.. docs.Select(d => d.ToSummary())];
+    }
+
+    public async Task<NotebookDocument?> OpenAsync(string id, CancellationToken ct = default)
+    {
+        NotebookDocumentRecord? record =
+            await _notebooks.Find(n => n.Id == id).FirstOrDefaultAsync(ct).ConfigureAwait(false);
+        return record?.ToDomain();
+    }
+
+    public async Task<IReadOnlyList<NotebookSnippet>> SnippetsAsync(CancellationToken ct = default)
+    {
+        List<SnippetDocument> docs = await _snippets.Find(Builders<SnippetDocument>.Filter.Empty)
+            .SortBy(s => s.Group)
+            .ThenBy(s => s.Label)
+            .ToListAsync(ct).ConfigureAwait(false);
+        return [.. docs.Select(d => d.ToDomain())];
+    }
 
     /// <summary>
-    /// Tags are copied into a new collection, so the summary does not share the document's list.
+    /// Connection ids are sorted the same way as in the connection list.
     /// </summary>
-    public NotebookSummary ToSummary() =>
-        new(Id, Title, Folder, Enum.Parse<NotebookOwner>(Owner), [.. Tags], Connection,
-            Ixrito.Persistence.StoredTime.ToUtc(LastRun), Ixrito.Persistence.StoredTime.ToUtc(Updated), Ixrito.Persistence.StoredTime.ToUtc(Committed));
+    public async Task<IReadOnlyList<string>> ConnectionsAsync(CancellationToken ct = default)
+    {
+        return await _services.Find(Builders<LinkedServiceDocument>.Filter.Empty)
+            .SortBy(s => s.Id)
+            .Project(s => s.Id)
+            .ToListAsync(ct).ConfigureAwait(false);
+    }
 
-    public NotebookDocument ToDomain() => new(ToSummary(), [.. Cells.Select(c => c.ToDomain())]);
-}
-
-/// <summary>One cell within a saved notebook.</summary>
-[BsonIgnoreExtraElements]
-public sealed class NotebookCellDocument
-{
-    public bool IsMarkdown { get; set; }
-    public string Source { get; set; } = "";
-    public string? ConnectionOverride { get; set; }
     /// <summary>
-    /// A cell stored without a timeout reads back as 60 seconds because BsonIgnoreExtraElements
-    /// tolerates absent fields and the default stays.
+    /// Replaces the whole record, so cells or fields left out of the notebook are removed. Updated
+    /// is always stamped from the store clock, and any value carried in the notebook is ignored. A
+    /// missing id inserts a new record.
     /// </summary>
-    public int TimeoutSeconds { get; set; } = 60;
-    public bool Cache { get; set; }
+    public Task SaveAsync(NotebookDocument notebook, CancellationToken ct = default)
+    {
+        NotebookSummary summary = notebook.Summary;
+        NotebookDocumentRecord doc = new NotebookDocumentRecord
+        {
+            Id = summary.Id,
+            Title = summary.Title,
+            Folder = summary.Folder,
+            Owner = summary.Owner.ToString(),
+            Tags = summary.Tags.ToList(),
+            Connection = summary.Connection,
+            LastRun = StoredTime.Store(summary.LastRun),
+            Updated = _clock.GetUtcNow().UtcDateTime,
+            Committed = summary.Committed?.UtcDateTime,
+            Cells = notebook.Cells.Select(NotebookCellDocument.From).ToList()
+        };
 
-    public NotebookCellSeed ToDomain() => new(IsMarkdown, Source, ConnectionOverride, TimeoutSeconds, Cache);
-
-    public static NotebookCellDocument From(NotebookCellSeed c) =>
-        new() { IsMarkdown = c.IsMarkdown, Source = c.Source, ConnectionOverride = c.ConnectionOverride, TimeoutSeconds = c.TimeoutSeconds, Cache = c.Cache };
+        return _notebooks.ReplaceOneAsync(
+            n => n.Id == doc.Id,
+            doc,
+            new ReplaceOptions { IsUpsert = true },
+            ct);
+    }
 }
