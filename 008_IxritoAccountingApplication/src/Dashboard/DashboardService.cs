@@ -10,7 +10,7 @@ public sealed class DashboardService
 {
     public const int CashflowMonths = 6;
     public const int ActivityRows = 5;
-    private IBook book;
+    private readonly IBook book;
 
     public DashboardService(IBook book)
     {
@@ -23,25 +23,24 @@ public sealed class DashboardService
       DateOnly asAt, AccountingPeriod period,
       CancellationToken ct = default)
     {
-      BookProfile profile = await this.book.ProfileAsync(ct).ConfigureAwait(false);
+      BookProfile profile = await book.ProfileAsync(ct).ConfigureAwait(false);
       // Checked before any other query, so a book with no chart is never asked for balances or
       // entries; zeros dated asAt and empty lists let the view show the unset state.
       if (!profile.HasChart)
         return new DashboardSnapshot(profile, new Balances(0.0M, 0.0M, 0.0M, asAt), new ProfitAndLoss(period, 0.0M),
-          (IReadOnlyList<UnbalancedEntry>)Array.Empty<UnbalancedEntry>(),
-          (IReadOnlyList<AttentionItem>)Array.Empty<AttentionItem>(),
-          (IReadOnlyList<CashflowMonth>)Array.Empty<CashflowMonth>(),
-          (IReadOnlyList<ActivityEntry>)Array.Empty<ActivityEntry>());
+          Array.Empty<UnbalancedEntry>(),
+          Array.Empty<AttentionItem>(),
+          Array.Empty<CashflowMonth>(),
+          Array.Empty<ActivityEntry>());
       // Queries run one after another, so the book never serves two reads from this service at
       // once.
-      Balances balances = await this.book.BalancesAsync(asAt, ct).ConfigureAwait(false);
-      ProfitAndLoss pnl = await this.book.ProfitAndLossAsync(period, ct).ConfigureAwait(false);
-      IReadOnlyList<UnbalancedEntry> unbalanced = await this.book.UnbalancedAsync(ct).ConfigureAwait(false);
-      IReadOnlyList<AttentionItem> attention = await this.book.AttentionAsync(ct).ConfigureAwait(false);
-      // The count matches CashflowMonths; the book decides which months those are.
-      IReadOnlyList<CashflowMonth> cashflow = await this.book.CashflowAsync(6, ct).ConfigureAwait(false);
-      // The count matches ActivityRows.
-      IReadOnlyList<ActivityEntry> activity = await this.book.ActivityAsync(5, ct).ConfigureAwait(false);
+      Balances balances = await book.BalancesAsync(asAt, ct).ConfigureAwait(false);
+      ProfitAndLoss pnl = await book.ProfitAndLossAsync(period, ct).ConfigureAwait(false);
+      IReadOnlyList<UnbalancedEntry> unbalanced = await book.UnbalancedAsync(ct).ConfigureAwait(false);
+      IReadOnlyList<AttentionItem> attention = await book.AttentionAsync(ct).ConfigureAwait(false);
+      // The book decides which months those are.
+      IReadOnlyList<CashflowMonth> cashflow = await book.CashflowAsync(CashflowMonths, ct).ConfigureAwait(false);
+      IReadOnlyList<ActivityEntry> activity = await book.ActivityAsync(ActivityRows, ct).ConfigureAwait(false);
       return new DashboardSnapshot(profile, balances, pnl, unbalanced, attention, cashflow, activity);
     }
 
@@ -50,7 +49,7 @@ public sealed class DashboardService
     {
       // Only profit and loss is re-read; balances and every other section keep their earlier
       // values.
-      return this.book.ProfitAndLossAsync(period, ct);
+      return book.ProfitAndLossAsync(period, ct);
     }
 
     /// <summary>
