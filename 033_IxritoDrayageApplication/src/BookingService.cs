@@ -75,7 +75,7 @@ public sealed class BookingService
     {
         IReadOnlyList<Booking> all = await _bookings.ListAsync(ct).ConfigureAwait(false);
         // Blank organisation ids are skipped so that only real ids are looked up.
-        var ids = all.SelectMany(b => (IEnumerable<string>)new[] { b.CustomerOrganizationId, b.SteamshipLineOrganizationId })
+        var ids = all.SelectMany(b => new[] { b.CustomerOrganizationId, b.SteamshipLineOrganizationId })
             .Where(id => id.Length > 0)
             .Distinct(StringComparer.Ordinal)
             .ToList();

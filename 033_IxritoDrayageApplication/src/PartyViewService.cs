@@ -23,7 +23,7 @@ public sealed class PartyViewService(IOrganizationDirectory organizations, ICont
         var terminalList = terminals is null ? [] : await terminals.ListAsync(ct).ConfigureAwait(false);
         var driverList = drivers is null ? [] : await drivers.ListAsync(ct).ConfigureAwait(false);
 
-        return all.Select<OrganizationSummary, OrganizationRow>(o =>
+        return all.Select(o =>
         {
             // Only the first matching line or driver is kept; a second one naming the same
             // organization is not shown.
@@ -53,7 +53,7 @@ public sealed class PartyViewService(IOrganizationDirectory organizations, ICont
         // fallback affiliation, with an empty role and false, only applies if ActsFor lacks the
         // id, which PeopleAsync's filter should rule out.
         return all.SelectMany(o => people[o.Id].Select(p => (Person: p, Affiliation: p.ActsFor.FirstOrDefault(a => a.OrganizationId == o.Id) ?? new ContactAffiliation(o.Id, o.Name, "", false))))
-            .Select<(ContactRecord Person, ContactAffiliation Affiliation), ContactRow>(x =>
+            .Select(x =>
                 new ContactRow(x.Person.Contact, x.Affiliation, byId.GetValueOrDefault(x.Affiliation.OrganizationId), nominations.GetValueOrDefault(x.Person.Contact.Id) ?? []))
             .OrderBy(r => r.Contact.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
