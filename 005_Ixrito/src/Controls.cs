@@ -326,14 +326,14 @@ public class TextBox : UiElement
         get => _text;
         set
         {
-            string value2 = value ?? "";
-            if (_text == value2) return;
-            _text = value2;
+            string text = value ?? "";
+            if (_text == text) return;
+            _text = text;
             // Replacing Text clamps the caret to the new length and collapses any selection onto
             // it.
-            _caret = System.Math.Min(_caret, value2.Length);
+            _caret = System.Math.Min(_caret, text.Length);
             _anchor = _caret;
-            TextChanged?.Invoke(value2);
+            TextChanged?.Invoke(text);
         }
     }
 

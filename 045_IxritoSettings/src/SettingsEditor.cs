@@ -141,7 +141,7 @@ public sealed class SettingsEditor : Panel
 		_rows.SuppliedEditor = _suppliedEditor;
 		// A blank or whitespace-only query shows every setting; otherwise the Id or Description
 		// must contain it, ignoring case.
-		_rows.Show(_schema.All.Where((SettingDefinition def) => query.Length == 0 || def.Id.Contains(query, StringComparison.OrdinalIgnoreCase) || def.Description.Contains(query, StringComparison.OrdinalIgnoreCase)));
+		_rows.Show(_schema.All.Where(def => query.Length == 0 || def.Id.Contains(query, StringComparison.OrdinalIgnoreCase) || def.Description.Contains(query, StringComparison.OrdinalIgnoreCase)));
 	}
 
 	private void OnEdited()
@@ -167,10 +167,10 @@ public sealed class SettingsEditor : Panel
 		_close.ArrangeExact(SKRect.Create(base.Bounds.Right - 14f - 64f, base.Bounds.Top + 14f, 64f, 26f));
 		// With Top at 0 and Bottom at 300, the search box sits at 44 and the scroller at 80 with
 		// height 206, clamped to zero when space runs out.
-		float num = base.Bounds.Top + 14f + 30f;
-		_search.ArrangeExact(SKRect.Create(base.Bounds.Left + 14f, num, base.Bounds.Width - 28f, 28f));
-		float num2 = num + 28f + 8f;
-		_scroller.ArrangeExact(SKRect.Create(base.Bounds.Left + 14f, num2, base.Bounds.Width - 28f, Math.Max(0f, base.Bounds.Bottom - 14f - num2)));
+		float searchTop = base.Bounds.Top + 14f + 30f;
+		_search.ArrangeExact(SKRect.Create(base.Bounds.Left + 14f, searchTop, base.Bounds.Width - 28f, 28f));
+		float scrollerTop = searchTop + 28f + 8f;
+		_scroller.ArrangeExact(SKRect.Create(base.Bounds.Left + 14f, scrollerTop, base.Bounds.Width - 28f, Math.Max(0f, base.Bounds.Bottom - 14f - scrollerTop)));
 		base.Layout();
 	}
 }
