@@ -14,7 +14,7 @@ public static class DrayageAppComposition
     /// The user host's modules, registered, before anything seeds.
     ///
     /// The manifest defaults to the user host's so the overloads that predate
-    /// the two-host split still register what the user host uses (AB#3393).
+    /// the two-host split still register what the user host uses.
     /// </summary>
     public static IServiceCollection BuildServices(DrayageAppOptions options, HomeShell home,
         IHostSettingsStore? hostSettings = null) =>
@@ -22,10 +22,10 @@ public static class DrayageAppComposition
 
     /// <summary>
     /// The host's services for the given manifest: the shared core, then
-    /// exactly that manifest's own entries (AB#3393).
+    /// exactly that manifest's own entries.
     /// </summary>
     public static IServiceCollection BuildServices(DrayageAppManifest manifest, DrayageAppOptions options, HomeShell home, IHostSettingsStore? hostSettings = null,
-    // An already-held sign-in (AB#3595): relayed data modules run on it.
+    // An already-held sign-in: relayed data modules run on it.
     Ixrito.Identity.MsalSignInSession? signedIn = null)
     {
         // The manifest decides which modules register; every overload funnels here, so a null
@@ -123,7 +123,7 @@ public static class DrayageAppComposition
 
     /// <summary>
     /// The Settings surface over every contributor, its store seeded with what
-    /// the host settings store already holds (AB#3311).
+    /// the host settings store already holds.
     /// </summary>
     public static Ixrito.Settings.Ui.SettingsSurface BuildSettingsSurface(IServiceProvider services)
     {
@@ -246,11 +246,11 @@ public static class DrayageAppComposition
         scene.OnDispatchError = home.ReportDispatchError;
 
         // A key press goes to the current content's accelerators when that
-        // content is the data-factory module (AB#3374).
+        // content is the data-factory module.
         scene.AcceleratorHandler = key => host.Current is Ixrito.DataFactory.DataFactoryHostedModule d && d.App.Accelerators(key);
 
         // The host's operations are classified per module, from the tools each
-        // module's toolbar offers (AB#3336): bound here, after the host exists.
+        // module's toolbar offers: bound here, after the host exists.
         provider.GetRequiredService<DrayageHostServices>().Attach(host.Footer, scene);
 
         var app = new DrayageApp(scene, host, host, options.DataDir, home, watcher, provider)
@@ -267,7 +267,7 @@ public static class DrayageAppComposition
         watcher.Start(dispatcher);
 
         // Seeding and every module's startup run on a Task, tracked as pending
-        // work; boot fans out over the modules' own storage connections (AB#3325).
+        // work; boot fans out over the modules' own storage connections.
         app.Pending.Track(StartModulesAsync(app.Services, app.Modules,
             module => DrayageStorage.ComposedConnection(module, options),
             app.Booted, app.RecordLoadFailure, app.Closing.Token));
@@ -291,7 +291,7 @@ public static class DrayageAppComposition
         ArgumentNullException.ThrowIfNull(booted);
         ArgumentNullException.ThrowIfNull(failed);
 
-        // Sign in before any module loads, so the platform data API is reachable (AB#3177).
+        // Sign in before any module loads, so the platform data API is reachable.
         var signIn = services.GetService<Ixrito.Identity.MsalSignInSession>();
         // A session already authenticated, for example one passed in as signedIn, is not
         // initialised again.
@@ -363,7 +363,7 @@ public static class DrayageAppComposition
 
     /// <summary>
     /// Each module's <see cref="Ixrito.IHostedModule.LoadAsync"/>, a failure isolated per module: one
-    /// module failing here must not leave its siblings not loading (AB#3360).
+    /// module failing here must not leave its siblings not loading.
     /// </summary>
     public static Task LoadModulesAsync(DrayageApp app, CancellationToken ct)
     {

@@ -3,7 +3,7 @@ using Ixrito.Chat.Application;
 namespace BriraBex;
 
 /// <summary>
-/// The two hosted applications' startup descriptions (AB#3393): the same
+/// The two hosted applications' startup descriptions: the same
 /// installation composes differently for its two audiences.
 /// </summary>
 public static class DrayageApps
@@ -12,7 +12,7 @@ public static class DrayageApps
     public const string AdminTitle = "BriraBex Admin";
 
     /// <summary>
-    /// The user host (AB#3368).
+    /// The user host.
     /// </summary>
     public static DrayageAppManifest User { get; } = new(
         Title: "BriraBex",
@@ -21,8 +21,8 @@ public static class DrayageApps
         Headless: [HeadlessModules.Communications, HeadlessModules.MonitorStorage]);
 
     /// <summary>
-    /// The administration host (AB#3368): its module set, its home folder,
-    /// the shared data-factory content (AB#3349/#3354/#3357), and nothing of
+    /// The administration host: its module set, its home folder,
+    /// the shared data-factory content, and nothing of
     /// the user host's.
     /// </summary>
     public static DrayageAppManifest Admin { get; } = new(

@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace BriraBex;
 
 /// <summary>
-/// The native relay (AB#3595): brings this host an
+/// The native relay: brings this host an
 /// <see cref="IDrayageClient"/> over <c>{data-api}/relay/{environment}/</c>,
 /// behind a signed-in session; the <see cref="DrayageModules.Drayage"/>
 /// module registers the client instead of the local drayage store.
@@ -20,8 +20,8 @@ public static class DrayageDataApi
     /// service rather than its local profile store:
     ///
     /// - An installation connection is stored: its session and data address,
-    ///   with the configured environment (AB#3601).
-    /// - <c>host.dataApiUrl</c> is set (AB#3595): the plain relay, needing a
+    ///   with the configured environment.
+    /// - <c>host.dataApiUrl</c> is set: the plain relay, needing a
     ///   signin.json and an environment.
     ///
     /// Without either the host opens the store itself. A half-configured
@@ -32,7 +32,7 @@ public static class DrayageDataApi
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(context);
 
-        // An installation (AB#3601): its published connection and its
+        // An installation: its published connection and its
         // signed-in session lead.
         var installed = InstallConnectionStore.Read(context.Options);
         // A stored installation connection leads; host.dataApiUrl is then not read.
@@ -49,7 +49,7 @@ public static class DrayageDataApi
                 environment);
         }
 
-        // host.dataApiUrl (AB#3595): the plain relay, a signin.json and an
+        // host.dataApiUrl: the plain relay, a signin.json and an
         // environment the whole data path's own prerequisites.
         var dataApiUrl = context.HostSettings.Get("host.dataApiUrl");
         // Unset or blank means the local store opens; only a set value makes the checks below
@@ -79,7 +79,7 @@ public static class DrayageDataApi
 
     /// <summary>Registers the relay module client over one signed-in session —
     /// the plain relay path and an installation's both end here, so the two
-    /// sources cannot drift into separate client wiring (AB#3601).</summary>
+    /// sources cannot drift into separate client wiring.</summary>
     private static bool AddRelayClient(IServiceCollection services,
         MsalSignInSession session, Uri dataApi, string environment)
     {
@@ -99,7 +99,7 @@ public static class DrayageDataApi
     /// <summary>
     /// The platform environment the store relay runs against: the process
     /// variable when set, otherwise the profile's, or null when the value is
-    /// not a valid environment (AB#3087).
+    /// not a valid environment.
     /// </summary>
     public static string? Environment(CompositionContext context)
     {

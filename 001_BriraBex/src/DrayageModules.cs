@@ -46,11 +46,11 @@ namespace BriraBex;
 public static class DrayageModules
 {
     // The accounting configuration's default seed: the freight-standard chart
-    // and payment terms (AB#3340).
+    // and payment terms.
     public const string AccountingSeed = "freight-standard";
 
     /// <summary>The drayage collections the reference tier holds, for a relay host's
-    /// identity check (AB#3595).</summary>
+    /// identity check.</summary>
     public static IReadOnlyList<string> ReferenceCollections => DrayageStorageRegistration.ReferenceCollections;
 
     /// <summary>
@@ -69,14 +69,14 @@ public static class DrayageModules
             // The drayage domain module: the drayage menus and routes, the
             // drayage route tools, the reference data's agent tools.
             DrayageModuleRegistration.AddDrayageModule(services);
-            // The aerial map tiles, cached under the data folder (AB#3307). TryAdd keeps a tile
+            // The aerial map tiles, cached under the data folder. TryAdd keeps a tile
             // source someone registered earlier instead of adding a second one.
             DrayageMapTilesRegistration.AddDrayageAerials(services, MapTilesHttp, context.Options.DataDir);
-            // The domain's accounting integration (AB#3341).
+            // The domain's accounting integration.
             DrayageAccountingRegistration.AddDrayageAccounting(services);
 
             // A host with an installation connection or `host.dataApiUrl`
-            // configured relays instead of opening the store itself (AB#3595).
+            // configured relays instead of opening the store itself.
             if (DrayageDataApi.TryAddClient(services, context))
             {
                 // A relay host registers no local drayage storage and no reference tier; the
@@ -87,7 +87,7 @@ public static class DrayageModules
             var storage = context.StorageFor("drayage");
             DrayageStorageRegistration.AddDrayageStorage(services, storage.Connection, storage.Database);
 
-            // The reference tier over the drayage reference collections (AB#3383).
+            // The reference tier over the drayage reference collections.
             ReferenceTierRegistration.AddReferenceTier(services, storage.Connection, ReferenceCollections);
         });
 
@@ -104,18 +104,18 @@ public static class DrayageModules
                 shell => new AccountingShellNavigator(shell));
             AccountingModuleRegistration.AddAccountingModule(services);
 
-            // The Accounting module's reusable services (AB#3202).
+            // The Accounting module's reusable services.
             AccountingServiceRegistration.AddAccountingServices(services);
 
             var storage = context.StorageFor("accounting");
             AccountingStorageRegistration.AddAccountingStorage(services, storage.Connection, storage.Database,
                 DrayageModules.AccountingSeed);
 
-            // The delivery adapter (AB#3200): invoice artifacts reach
+            // The delivery adapter: invoice artifacts reach
             // customers through the host's communications module.
             CommunicationsAdapterRegistration.AddInvoiceDeliveryOverCommunications(services);
 
-            // Agent tools exposed to the chat assistant (AB#3216).
+            // Agent tools exposed to the chat assistant.
             AccountingAgentToolRegistration.AddAccountingAgentTools(services);
 
             // Drayage's organizations and contacts open in Accounting's own editors, in place of
@@ -136,7 +136,7 @@ public static class DrayageModules
             ChatModuleRegistration.AddChatModule(services,
                 new ChatAppOptions(Array.Empty<string>(), context.Options.DataDir, context.Options.ReachesRemote));
 
-            // Chat storage opens only where remote use is reachable (AB#3360).
+            // Chat storage opens only where remote use is reachable.
             if (context.Options.ReachesRemote)
             {
                 // Registers the drayage assistant as the chat store's only seed agent.
@@ -145,13 +145,13 @@ public static class DrayageModules
         });
 
     // The Administration module over its own storage, reaching the platform
-    // service through an installation connection or a signed-in profile (AB#3163).
+    // service through an installation connection or a signed-in profile.
     public static readonly ModuleComposition Administration =
         new("administration", (services, context) =>
         {
             AdministrationModuleRegistration.AddAdministrationModule(services, AdministrationEdition.Headless);
 
-            // Environment memory over this host's profile-backed host settings (AB#3311).
+            // Environment memory over this host's profile-backed host settings.
             services.AddSingleton<IEnvironmentMemory>(new ProfileEnvironmentMemory(context.HostSettings));
 
             var storage = context.StorageFor("administration");
@@ -159,7 +159,7 @@ public static class DrayageModules
 
             // A host whose create flow carried a published installation
             // connection signs in against it and reaches its platform service
-            // through it (AB#3601).
+            // through it.
             var connection = InstallConnectionStore.Read(context.Options);
             // Needs a non-empty ApiUrl that PlatformAddress accepts; otherwise the installation
             // connection is ignored here and the signin.json path is tried.
@@ -179,7 +179,7 @@ public static class DrayageModules
                 return;
             }
 
-            // The home folder's signin.json (AB#3111): present, the host signs
+            // The home folder's signin.json: present, the host signs
             // in and reaches the platform service with a bearer token.
             var signIn = SignInProfile.Read(context.Options.DataDir);
             // An absent signin.json leaves ISignIn unregistered.
@@ -190,7 +190,7 @@ public static class DrayageModules
             }
 
             // Without a sign-in profile the platform service is reached
-            // unauthenticated (AB#3154).
+            // unauthenticated.
             var platform = HostSettingKeys.PlatformAddress(context.HostSettings.Get("administration.platformUrl"));
             // An absent or unacceptable platformUrl registers no platform client at all, signed in
             // or not.
@@ -208,7 +208,7 @@ public static class DrayageModules
         });
 
     // The data-factory module over its own storage: the hosted reference
-    // data content (AB#3349/#3354/#3357) with its agent tools.
+    // data content with its agent tools.
     public static readonly ModuleComposition DataFactory =
         new("datafactory", (services, context) =>
         {
@@ -224,11 +224,11 @@ public static class DrayageModules
             var storage = context.StorageFor("datafactory");
             DataFactoryStorageRegistration.AddDataFactoryStorage(services, storage.Connection, storage.Database);
 
-            // The data-factory agent tools (AB#3349/#3354/#3357).
+            // The data-factory agent tools.
             DataFactoryAgentToolRegistration.AddDataFactoryAgentTools(services);
         });
 
-    // The monitoring module over its own storage (AB#3322).
+    // The monitoring module over its own storage.
     public static readonly ModuleComposition Monitor =
         new("monitor", (services, context) =>
         {
@@ -239,12 +239,12 @@ public static class DrayageModules
             var storage = context.StorageFor("monitor");
             MonitorStorageRegistration.AddMonitorStorage(services, storage.Connection, storage.Database);
 
-            // Agent tools exposed to the chat assistant (AB#3322).
+            // Agent tools exposed to the chat assistant.
             MonitorAgentToolRegistration.AddMonitorAgentTools(services);
         });
 
     // The shared communications module, exposed to the assistant through its
-    // agent tool providers (AB#3200).
+    // agent tool providers.
     public static readonly ModuleComposition Communications =
         new("communications", (services, context) =>
         {

@@ -61,7 +61,7 @@ public sealed record DrayageAppManifest(
 
     /// <summary>
     /// Composed, but never served and never shown — a consumer like the cleanup that composes the
-    /// miner just to create its stores, so composing stays the one place stores are made (#220).
+    /// miner just to create its stores, so composing stays the one place stores are made.
     /// </summary>
     public IReadOnlyList<ModuleComposition> HeadlessModules => Headless ?? [];
 }
@@ -75,7 +75,7 @@ public sealed record ModuleComposition(string Key, Action<IServiceCollection, Co
 /// <summary>
 /// What an app registers with the host container, and what its external dependencies point at.
 /// Settings belong to this app and not to the host, because the host gives every hosted app its
-/// own copy of the host (#220) and each keeps its own database — the two numbers in appsettings
+/// own copy of the host and each keeps its own database — the two numbers in appsettings
 /// belong together.
 /// </summary>
 public sealed record CompositionContext(DrayageAppOptions Options, IHostSettingsStore HostSettings,
@@ -83,14 +83,14 @@ public sealed record CompositionContext(DrayageAppOptions Options, IHostSettings
 {
     /// <summary>
     /// Where a module keeps its storage — arguments win, then the process's variables, then its own
-    /// appsettings section, then an offline file in the profile directory (#219).
+    /// appsettings section, then an offline file in the profile directory.
     /// </summary>
     public StorageTarget StorageFor(string module) => DrayageStorage.For(module, Options);
 }
 
 /// <summary>
 /// Which store a module gets: a ixrito connection, or an offline SQLite file in its profile
-/// directory. A connection string and a separate database can ride together (#219) — same server,
+/// directory. A connection string and a separate database can ride together — same server,
 /// other database — which ixrito's environment variables never could, since they carry one link.
 /// </summary>
 public sealed record StorageTarget(string Connection, string Database, bool Remote, string? OfflineReason);
