@@ -4,7 +4,7 @@ using SkiaSharp;
 namespace Ixrito;
 
 /// <summary>
-/// Monospaced JSON viewer/editor body with a real line-number gutter (AB#2885).
+/// Monospaced JSON viewer/editor body with a real line-number gutter.
 /// Tokenizes <see cref="Text"/> into keys, strings, numbers, keywords and
 /// punctuation at assignment time; <see cref="OnDraw"/> paints from the cached
 /// tokens. Colors switch between two hand-tuned palettes by the current theme's
@@ -58,7 +58,7 @@ public class JsonView : Panel
     [System.ComponentModel.Description("Shows the muted line-number gutter.")]
     public bool ShowLineNumbers { get; set; } = true;
 
-    /// <summary>Show fold triangles in the gutter and let regions collapse (AB#2886).</summary>
+    /// <summary>Show fold triangles in the gutter and let regions collapse.</summary>
     [System.ComponentModel.Description("Show fold triangles in the gutter and let regions collapse (AB#2886).")]
     public bool ShowFolding { get; set; }
 

@@ -16,7 +16,7 @@ public static class FrameDispatcherRegistration
     /// </summary>
     /// <remarks>
     /// A second registration is refused: two instances means two queues, and a frame drains only one of them. Registering from a
-    /// thread-pool thread is refused too, because the thread that registers the dispatcher owns it (AB#3246).
+    /// thread-pool thread is refused too, because the thread that registers the dispatcher owns it.
     /// </remarks>
     public static FrameDispatcher AddFrameDispatcher(this IServiceCollection services)
     {

@@ -8,7 +8,7 @@ namespace Ixrito.Hosting;
 
 /// <summary>
 /// Awaiting work that finishes on the scene's <see cref="FrameDispatcher"/>: its completion is posted there, and only a drain of the
-/// dispatcher runs posted work (AB#3283).
+/// dispatcher runs posted work.
 /// <para>
 /// Every dispatcher overload runs on the thread that owns the dispatcher — the frame thread for a host, the thread that built the scene
 /// for a test.
@@ -20,7 +20,7 @@ public static class FrameDrain
     public static TimeSpan DefaultTimeout { get; } = TimeSpan.FromSeconds(30);
 
     /// <summary>
-    /// Completes when <paramref name="work"/> does, <b>draining</b> the dispatcher's posted continuations while it waits (AB#3283).
+    /// Completes when <paramref name="work"/> does, <b>draining</b> the dispatcher's posted continuations while it waits.
     /// </summary>
     /// <remarks>
     /// <para>
@@ -76,7 +76,7 @@ public static class FrameDrain
                 await Task.Delay(1);
                 if (Environment.CurrentManagedThreadId != owner)
                 {
-                    // A context that resumes elsewhere walks the drain off the thread that owns the dispatcher (AB#3304).
+                    // A context that resumes elsewhere walks the drain off the thread that owns the dispatcher.
                     throw new InvalidOperationException(
                         $"FrameDrain.DrainUntilAsync yielded through {context.GetType().Name} and resumed on another thread. It drains only on the thread that owns the " +
                         "dispatcher, so the caller's synchronization context must resume on that thread, as HostThread's does (AB#3304).");

@@ -5,7 +5,7 @@ using SkiaSharp;
 namespace Ixrito.Hosting;
 
 /// <summary>
-/// Keeps one failing scene from taking the window down (AB#3315). The canvas's save depth is captured on entry and the scene is drawn;
+/// Keeps one failing scene from taking the window down. The canvas's save depth is captured on entry and the scene is drawn;
 /// when it throws, the canvas is restored to that depth and the exception is handed to a sink, so the frame is lost and the loop keeps
 /// going. Each distinct fault is reported once; repeats are counted in <see cref="Suppressed"/>.
 /// </summary>

@@ -26,11 +26,10 @@ public sealed class IxritoHostOptions
     /// <summary>Called once after the window and input exist; receives the host window (e.g. to wire CloseRequested → Close).</summary>
     [Description("Called once after the window and input exist; receives the host window (e.g. to wire CloseRequested → Close).")]
     public Action<IIxritoHostWindow>? Ready { get; set; }
-    /// <summary>When set, the window can never be resized to smaller than (width, height): any resize below the floor is grown to it
-    /// (AB#2100).</summary>
+    /// <summary>When set, the window can never be resized to smaller than (width, height): any resize below the floor is grown to it.</summary>
     public (int Width, int Height)? MinimumSize { get; set; }
 
-    /// <summary>Hands each distinct per-frame fault to this sink instead of standard error (<see cref="FrameGuard"/>, AB#3315).</summary>
+    /// <summary>Hands each distinct per-frame fault to this sink instead of standard error (<see cref="FrameGuard"/>).</summary>
     public Action<Exception>? RenderFault { get; set; }
 }
 
@@ -44,7 +43,7 @@ public static class IxritoHost
     private const int GlRgba8 = 0x8058; // GL_RGBA8
 
     /// <summary>
-    /// Throws when the scene's <see cref="FrameDispatcher"/> is owned by a thread other than the calling one (AB#3246): the thread that
+    /// Throws when the scene's <see cref="FrameDispatcher"/> is owned by a thread other than the calling one: the thread that
     /// builds the scene and registers the dispatcher must be the one that opens the window. Passes when the scene has no dispatcher.
     /// </summary>
     public static void EnsureDispatcherOwnedByThisThread(UiScene scene)
@@ -154,7 +153,7 @@ public static class IxritoHost
             options.Ready?.Invoke(new HostWindow(window));
         };
 
-        // Minimum window size (AB#2100): any resize below the floor is grown back to it.
+        // Minimum window size: any resize below the floor is grown back to it.
         if (options.MinimumSize is (int minW, int minH))
         {
             // Setting Size inside Resize raises Resize again. That second pass is already at or
@@ -186,7 +185,7 @@ public static class IxritoHost
             // even if Render never draws.
             if (hiddenTime > 0.5) { window.IsVisible = true; shown = true; }
         };
-        // Every scene render is contained (AB#3315): a fault loses the frame, not the loop. An out-of-memory is the process and not the
+        // Every scene render is contained: a fault loses the frame, not the loop. An out-of-memory is the process and not the
         // frame, and is not caught.
         var frames = new FrameGuard(options.RenderFault);
         window.Render += delta =>
@@ -353,7 +352,7 @@ public static class IxritoHost
     }
 }
 
-/// <summary>Exposes Silk.NET's keyboard clipboard as the Ixrito clipboard (AB#1776).</summary>
+/// <summary>Exposes Silk.NET's keyboard clipboard as the Ixrito clipboard.</summary>
 internal sealed class SilkClipboard(IKeyboard keyboard) : IClipboard
 {
     public string GetText() => keyboard.ClipboardText;
