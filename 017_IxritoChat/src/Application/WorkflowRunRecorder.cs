@@ -19,7 +19,7 @@ public sealed class WorkflowRunRecorder : IWorkflowRunSink
     /// <param name="clock">TEST SEAM — see <see cref="AgentRunRecorder"/>.</param>
     public WorkflowRunRecorder(IChatStore store, TimeProvider? clock = null) => _runs = new(store, clock);
 
-    /// <summary>Null for a tool run at the Launcher — a complete Run, never an empty placeholder (issue #133).</summary>
+    /// <summary>Null for a tool run at the Launcher — a complete Run, never an empty placeholder.</summary>
     public string? SessionId { get => _runs.SessionId; set => _runs.SessionId = value; }
     public string? ProjectId { get => _runs.ProjectId; set => _runs.ProjectId = value; }
     public AgentRunData? Current => _runs.Current;
@@ -41,7 +41,7 @@ public sealed class WorkflowRunRecorder : IWorkflowRunSink
     /// the failure shows only in EndAsync's status and failing step.
     /// </summary>
     public Task FailStepAsync(string nodeId, string title, string message, CancellationToken ct) => _runs.CompleteTaskAsync(title, 0, 0, ct);
-    public Task WaitingAsync(string nodeId, string title, CancellationToken ct) => Task.CompletedTask; // a Run is finished or not started; awaiting a Person has no RunTask home yet (issue #132)
+    public Task WaitingAsync(string nodeId, string title, CancellationToken ct) => Task.CompletedTask; // a Run is finished or not started; awaiting a Person has no RunTask home yet
 
     /// <summary>
     /// A failed run always reads "Workflow failed" whatever the outcome; a successful one reads

@@ -1,7 +1,7 @@
 namespace Ixrito.Chat.Storage;
 
 /// <summary>
-/// Why an agent's Delete says what it says (issue #135), computed at the Manage-agents
+/// Why an agent's Delete says what it says, computed at the Manage-agents
 /// sheet's judgement point from what the Machine already holds — the same
 /// snapshot-at-judgement-point rule as every consequence preview. A reference here is, at
 /// most, what this Machine KNOWS at that moment: a chat or project last touched on another

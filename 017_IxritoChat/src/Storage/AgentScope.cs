@@ -2,7 +2,7 @@
 
 namespace Ixrito.Chat.Storage;
 
-/// <summary>Which agents a project is offered and where each may act (issue #1083).</summary>
+/// <summary>Which agents a project is offered and where each may act.</summary>
 public static class AgentScope
 {
     /// <summary>
@@ -60,7 +60,7 @@ public static class AgentScope
 
     /// <summary>
     /// The agent's must-mount set: its effective grants (explicit, else the project's
-    /// defaults — issue #1012) filtered through the scope (<see cref="MayHold"/>).
+    /// defaults) filtered through the scope (<see cref="MayHold"/>).
     /// </summary>
     public static IReadOnlyList<string> MountedGrants(
         ChatAgentData agent, IReadOnlyList<string> enabledDefaults) =>
@@ -80,7 +80,7 @@ public static class AgentScope
 
     /// <summary>
     /// Grants the agent would lose by unticking a project in their scope — the picker's
-    /// out-of-scope warning (issue #1085).
+    /// out-of-scope warning.
     /// </summary>
     public static IReadOnlyList<string> GrantsLostByUnticking(ChatAgentData agent,
         string projectId, IReadOnlyList<string> defaultGrants) =>
@@ -100,7 +100,7 @@ public static class AgentScope
 
     /// <summary>
     /// Ticks/unticks a project in an agent and re-derives the explicit grants against the
-    /// new scope (issue #1085). Grants that are neither a catalog grant nor contributed
+    /// new scope. Grants that are neither a catalog grant nor contributed
     /// survive.
     /// </summary>
     public static ChatAgentData WithProject(
