@@ -161,7 +161,7 @@ public sealed partial class BillingPage : Grid, ICollapseAware
         ArgumentNullException.ThrowIfNull(rows);
 
         // An empty queue on a page with a service is not a missing connection —
-        // say so rather than repeating NoStore (AB#2435).
+        // say so rather than repeating NoStore.
         View.List.EmptyMessage = _service is null
                 ? NoStore
                 : "Nothing in this state.";

@@ -158,7 +158,7 @@ public sealed class CitiesPage : Grid, ICollapseAware
         }
     }
 
-    /// <summary>Whether a city is in the segment (AB#3570 f): UN/LOCODE = a city with a locode;
+    /// <summary>Whether a city is in the segment: UN/LOCODE = a city with a locode;
     /// incorporated = not a CDP; unincorporated = the CDPs. Pure.</summary>
     public static bool InSegment(CityView city, string segment)
     {
@@ -172,7 +172,7 @@ public sealed class CitiesPage : Grid, ICollapseAware
         };
     }
 
-    /// <summary>The selection screen's segments (AB#3570 f).</summary>
+    /// <summary>The selection screen's segments.</summary>
     public static IReadOnlyList<string> Segments { get; } = ["All", "UN/LOCODE", "Incorporated", "Unincorporated"];
 
     /// <summary>What is still missing, each named where it lands.</summary>

@@ -108,7 +108,7 @@ public static class DrayageContracts
         }
 
         // The relationship field that shares PostalCodeList's component name:
-        // Markup's AB#3622 types it first, then the toolkit's AB#3581 shares it.
+        // Markup types it first, then the toolkit shares it.
         if (row.Contains(".component:", StringComparison.Ordinal))
         {
             return row + " — the shared PostalCodeList: Markup's AB#3622, then AB#3581";

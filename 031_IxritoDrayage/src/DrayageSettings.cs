@@ -4,7 +4,7 @@ using Ixrito.Settings;
 namespace Ixrito.Drayage;
 
 /// <summary>
-/// The drayage module's own settings, declared and contributed (#2134 item 7):
+/// The drayage module's own settings, declared and contributed:
 /// <see cref="DrayageContracts"/> declares the contract, and this class
 /// transcribes it into the settings schema so a generic settings renderer draws
 /// the drayage values. The posting ledger is read by
@@ -18,10 +18,10 @@ public sealed class DrayageSettings : ISettingsContributor
     /// <summary>The category the posting-ledger setting belongs to.</summary>
     public const string GeneralLedgerCategory = "General ledger";
 
-    /// <summary>The per-diem charge code setting (Settings › Automatic charges • Drayage, #2333).</summary>
+    /// <summary>The per-diem charge code setting (Settings › Automatic charges • Drayage).</summary>
     public const string PerDiemChargeCode = "drayage.auto.perDiem.chargeCodeId";
 
-    /// <summary>The warn-before-last-free-day setting (Settings › Defaults, #3696).</summary>
+    /// <summary>The warn-before-last-free-day setting (Settings › Defaults).</summary>
     public const string WarnBeforeLfdDays = "drayage.defaults.warnBeforeLfdDays";
 
     public string Module => "drayage";
@@ -29,7 +29,7 @@ public sealed class DrayageSettings : ISettingsContributor
     /// <summary>The settings contract — the single definition the schema draws from.</summary>
     public static RecordFormContract Contract => DrayageContracts.Form("drayage.settings.json");
 
-    /// <summary>The contract lines the surface does not yet draw (AB#3522): the form's own shortfalls, then the settings surface's.</summary>
+    /// <summary>The contract lines the surface does not yet draw: the form's own shortfalls, then the settings surface's.</summary>
     public static IReadOnlyList<string> NotDrawn =>
     [
         .. DrayageContracts.FormNotDrawn(Contract),

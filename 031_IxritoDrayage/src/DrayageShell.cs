@@ -3,7 +3,7 @@ using Ixrito.Markup;
 namespace Ixrito.Drayage;
 
 /// <summary>
-/// The drayage shell (#2225): <see cref="ModuleShell"/>'s template with a grouped
+/// The drayage shell: <see cref="ModuleShell"/>'s template with a grouped
 /// rail. Content mounts in a single page slot.
 /// </summary>
 public sealed class DrayageShell : ModuleShell
@@ -97,7 +97,7 @@ public sealed class DrayageShell : ModuleShell
 
     /// <summary>
     /// Rail group names — the <see cref="NavigationItem.Group"/> strings, spelled
-    /// once (AB#3588).
+    /// once.
     /// </summary>
     public static class Groups
     {

@@ -3,7 +3,7 @@ using Ixrito.Markup;
 namespace Ixrito.Drayage;
 
 /// <summary>
-/// The drayage module's shell document (AB#2125) beside its content
+/// The drayage module's shell document beside its content
 /// directory.
 /// </summary>
 public static class DrayageShellDocument

@@ -84,7 +84,7 @@ public sealed class OrganizationsPage : Grid, ICollapseAware
     /// <summary>
     /// The contract promises (<see cref="DrayageContracts.ViewNotDrawn"/>) this surface does
     /// NOT draw — friendly names, so an excused promise reads as a decision, not a miss:
-    /// the subsection is <b>AB#3380</b>'s shared group section, the filter <b>AB#3382</b>'s
+    /// the subsection is the shared group section, the filter the
     /// class filter.
     /// </summary>
     public IReadOnlyList<string> NotDrawn =>

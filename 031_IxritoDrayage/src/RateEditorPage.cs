@@ -82,11 +82,11 @@ public sealed class RateEditorPage : Grid
         _service = service ?? throw new ArgumentNullException(nameof(service));
         Editing = rate;
         // Only a new rate carries a tariff in; when editing, the rate's own tariff is used.
-        CarriedTariff = rate is null ? tariffId : null; // AB#3557: New rate follows Filing (tariff.id)
+        CarriedTariff = rate is null ? tariffId : null; // New rate follows Filing (tariff.id)
         Form = RecordForm.Build(DrayageContracts.Form("rates.form.json"), rate is null);
         Form.Frame.RecordNoun = "rate";
         // Cancel and Back both close without saving, with false.
-        Form.Frame.CancelRequested += () => Closed?.Invoke(false);   // no chrome (AB#3486): the window's Cancel button
+        Form.Frame.CancelRequested += () => Closed?.Invoke(false);   // no chrome: the window's Cancel button
         Form.Frame.BackRequested += () => Closed?.Invoke(false);     // Back is the window's too (undrawn on a page)
         // With no Working handler the null-conditional call skips its argument too, so SaveAsync
         // is never started; the host must subscribe for Save to do anything.
@@ -258,7 +258,7 @@ public sealed class RateEditorPage : Grid
     public string HeaderSubline { get; private set; } = "";
 
     /// <summary>What the contract has no control for in this slice (contract/rates.form.json#notDrawn)
-    /// — plain words, no ND (AB#3487): the contract's own list, then this page's three.</summary>
+    /// — plain words, no ND: the contract's own list, then this page's three.</summary>
     public IReadOnlyList<string> NotDrawn
     {
         get

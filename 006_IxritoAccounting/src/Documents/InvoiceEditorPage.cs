@@ -14,7 +14,7 @@ namespace Ixrito.Accounting.Documents;
 /// never hidden buttons.
 public sealed class InvoiceEditorPage : Grid
 {
-    /// Payment reads and records arrive with AB#3173.
+    /// Payment reads and records arrive later.
     public const string PaymentNotice =
         "Recording a payment opens the receipt form, which arrives with AB#3173. Use Receive payments meanwhile.";
 
@@ -100,7 +100,7 @@ public sealed class InvoiceEditorPage : Grid
         Lines.Changed += () => Form.RefreshSave();
 
         // Commands: the draft is the self transition, status commands enable
-        // by state, payment answers with a notice since its surface is AB#3173.
+        // by state, payment answers with a notice since its surface is not built yet.
         Form.TransitionRequested += to => Working?.Invoke(MoveAsync(to));
         // Any command other than send or void, including recordPayment, maps to "Paid", which
         // MoveAsync answers with the payment notice.

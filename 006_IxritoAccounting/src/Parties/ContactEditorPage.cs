@@ -6,7 +6,7 @@ using Ixrito.Markup;
 namespace Ixrito.Accounting.Parties;
 
 /// <summary>
-/// Contact editor (AB#3341, FAB#3435), loader-driven with no code-behind: the frame, the
+/// Contact editor, loader-driven with no code-behind: the frame, the
 /// three field tabs, the LINKS tab's grid columns, and its read-only cells all come from
 /// contacts.form.json.
 /// </summary>
@@ -85,7 +85,7 @@ public sealed class ContactEditorPage : Grid
     public string? Refusal { get; private set; }
 
     /// <summary>
-    /// The refusal while the page has no picker-bearing host to link through (AB#3390): the
+    /// The refusal while the page has no picker-bearing host to link through: the
     /// tests read the forward here, and the host catches up to the same words by notice.
     /// </summary>
     public string? LinkRefusal { get; private set; }

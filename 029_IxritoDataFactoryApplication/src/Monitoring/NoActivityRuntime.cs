@@ -8,7 +8,7 @@ namespace Ixrito.DataFactory.Application.Monitoring;
 public sealed class ActivityRuntimeUnavailableException(string message) : Exception(message);
 
 /// <summary>The activity runtime waiting for the one thing it lacks. Sharing a Storage Queue is DECIDED
-/// — AB#3415, at <c>/data-factory/storage/shared-queues</c> — but that does not build the queues, so
+/// — at <c>/data-factory/storage/shared-queues</c> — but that does not build the queues, so
 /// running here is still over. When the queues exist, this body posts the queue messages the
 /// event-triggered pipelines are waiting for — the very messages the .NET function publisher posts
 /// today (roadmap §8) — and a run becomes real.</summary>

@@ -7,7 +7,7 @@ namespace Ixrito.DataFactory.Application.Monitoring;
 /// pipeline's graph, orders the activity bodies (contract §3.7 — "activity bodies run in order per
 /// pipeline"), and runs each through an activity runtime, completing the run exactly once — succeeded,
 /// failed, or cancelled. The runtime is injected; this verb wires the no-runtime seam
-/// (<see cref="NoActivityRuntime"/>) until sharing a Storage Queue exists as a building blueprint (AB3415).</summary>
+/// (<see cref="NoActivityRuntime"/>) until sharing a Storage Queue exists as a building blueprint.</summary>
 public sealed class PipelineExecutor(IPipelineGraphStore graphs, IMonitoringStore runs, IActivityRunner runner,
     IDatasetStore? datasets = null)
 {
