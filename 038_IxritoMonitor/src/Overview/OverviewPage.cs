@@ -54,7 +54,7 @@ public sealed class OverviewPage : Grid, ICollapseAware
     public Card CriticalCard => _surface.CriticalCard;
 
     /// <summary>The critical band's three parts, for tests.</summary>
-    public (UiElement Figure, UiElement Word, UiElement Girl) CriticalPartsForTest => _surface.CriticalPartsForTest;
+    public (UiElement Figure, UiElement Word, UiElement Phrase) CriticalPartsForTest => _surface.CriticalPartsForTest;
 
     /// <summary>[All faults].</summary>
     public Button AllFaults => _allFaults;

@@ -67,7 +67,7 @@ public sealed class OverviewSurface : Panel, ICollapseAware
     public Card CriticalCard => _critical;
 
     /// <summary>The critical band's figure, word and phrase.</summary>
-    public (UiElement Figure, UiElement Word, UiElement Girl) CriticalPartsForTest =>
+    public (UiElement Figure, UiElement Word, UiElement Phrase) CriticalPartsForTest =>
         (_criticalBand.Figure, _criticalBand.Word, _criticalBand.Phrase);
 
     /// <summary>The tiles after the critical band, in <see cref="Figures"/> order.</summary>
