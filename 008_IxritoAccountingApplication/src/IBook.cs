@@ -212,14 +212,14 @@ public interface IBook
 		// A new kind is appended exactly as passed. An existing kind keeps its own fields and is
 		// only re-enabled and set Active, so the passed role's other values are discarded. Every
 		// role of that kind is changed.
-		IEnumerable<PartyRole> udpate = existing is null
+		IEnumerable<PartyRole> updated = existing is null
 			? org.Roles.Append(role)
 			: org.Roles.Select(r => r.Kind == role.Kind
 				? r with { IsEnabled = true, Status = PartyStatus.Active }
 				: r);
 		// Sorting by Kind gives the saved list one order however the role got in, so a newcomer
 		// does not simply trail at the end. The organization's own status is left as it was.
-		var next = org with { Roles = [.. udpate.OrderBy(r => r.Kind)] };
+		var next = org with { Roles = [.. updated.OrderBy(r => r.Kind)] };
 		await SaveOrganizationAsync(next, ct).ConfigureAwait(false);
 		return true;
 	}

@@ -567,18 +567,18 @@ public class ChatAgentEditor : Panel
             // Blocking reasons are ranked: module, then app-wide defaults, then project. Only the
             // first one that applies is shown on the row, but any of them blocks it.
             var offWithModule = module is not null && !tickedModules.Contains(module);
-            var offwithApp = !_appWideEnabled.Contains(grant.Name);
+            var offWithApp = !_appWideEnabled.Contains(grant.Name);
             // Read-only tools never need a project. The contributed list is passed so that plugin
             // tools can be classed as read-only too.
             var offWithProject = !anyProject && !ChatToolPolicy.IsReadOnly(grant.Name, contributed);
 
             var risk = grant.ApprovalQuestion is null ? grant.Risk : grant.Risk + " · asks first";
             string? readsAs = offWithModule ? $"{risk} · module not ticked"
-                            : offwithApp ? $"{risk} · not in your defaults"
+                            : offWithApp ? $"{risk} · not in your defaults"
                             : offWithProject ? $"{risk} · needs a project"
                             : risk;
-            _grantRows[i].Gate(readsAs, blocked: offWithModule || offwithApp || offWithProject,
-                offerAppWide: !offWithModule && offwithApp);
+            _grantRows[i].Gate(readsAs, blocked: offWithModule || offWithApp || offWithProject,
+                offerAppWide: !offWithModule && offWithApp);
         }
 
         // Exactly one ticked project is needed, since the toggle makes this agent the default in a
