@@ -137,12 +137,12 @@ public sealed class MapPage : Grid
             // Any road kind not named here becomes a gate pin from zoom 9.
             MapLayer layer = kind.Id switch
             {
-                "hazmat" => new LineLayer(kind.Id, RoadSource(kind.Kind, 6.0, PinGlyph.Round, MapTone.Danger)) { MinZoom = 6.0 },
-                "truck" => new LineLayer(kind.Id, RoadSource(kind.Kind, 6.0, PinGlyph.Round, MapTone.Highlight, new[] { 2f, 3f })) { MinZoom = 6.0 },
-                "bridges" => new PointLayer(kind.Id, RoadSource(kind.Kind, 9.0, PinGlyph.Round, MapTone.Duration)) { MinZoom = 9.0, PinRadius = 4f, LabelMinZoom = SinglePinZoom },
-                "rail" => new PointLayer(kind.Id, RoadSource(kind.Kind, 9.0, PinGlyph.Dot, MapTone.Primary)) { MinZoom = 9.0, PinRadius = 3.5f, LabelMinZoom = 13.0 },
-                "parking" => new PointLayer(kind.Id, RoadSource(kind.Kind, 9.0, PinGlyph.Gate, MapTone.CrumbTertiary)) { MinZoom = 9.0, PinRadius = 4f, LabelMinZoom = SinglePinZoom },
-                _ => new PointLayer(kind.Id, RoadSource(kind.Kind, 9.0, PinGlyph.Gate, MapTone.Primary)) { MinZoom = 9.0, PinRadius = 4f, LabelMinZoom = SinglePinZoom },
+                "hazmat" => new LineLayer(kind.Id, RoadSource(kind.Kind, LineLayerMinZoom, PinGlyph.Round, MapTone.Danger)) { MinZoom = LineLayerMinZoom },
+                "truck" => new LineLayer(kind.Id, RoadSource(kind.Kind, LineLayerMinZoom, PinGlyph.Round, MapTone.Highlight, new[] { 2f, 3f })) { MinZoom = LineLayerMinZoom },
+                "bridges" => new PointLayer(kind.Id, RoadSource(kind.Kind, PointLayerMinZoom, PinGlyph.Round, MapTone.Duration)) { MinZoom = PointLayerMinZoom, PinRadius = 4f, LabelMinZoom = SinglePinZoom },
+                "rail" => new PointLayer(kind.Id, RoadSource(kind.Kind, PointLayerMinZoom, PinGlyph.Dot, MapTone.Primary)) { MinZoom = PointLayerMinZoom, PinRadius = 3.5f, LabelMinZoom = 13.0 },
+                "parking" => new PointLayer(kind.Id, RoadSource(kind.Kind, PointLayerMinZoom, PinGlyph.Gate, MapTone.CrumbTertiary)) { MinZoom = PointLayerMinZoom, PinRadius = 4f, LabelMinZoom = SinglePinZoom },
+                _ => new PointLayer(kind.Id, RoadSource(kind.Kind, PointLayerMinZoom, PinGlyph.Gate, MapTone.Primary)) { MinZoom = PointLayerMinZoom, PinRadius = 4f, LabelMinZoom = SinglePinZoom },
             };
             layer.Label = kind.Label;
             layer.SourceName = kind.SourceName;
@@ -352,7 +352,7 @@ public sealed class MapPage : Grid
         Map.Center = bounds.Center;
         // Bounds narrower than 1e-6 degrees both ways count as one point, which would otherwise
         // run the fit loop to 12 and drop to the 5 fallback.
-        if (bounds.North - bounds.South < 1e-6 && bounds.East - bounds.West < 1e-6) { Map.Zoom = 11.0; return; }   // one point: city detail, not a whole-country view
+        if (bounds.North - bounds.South < 1e-6 && bounds.East - bounds.West < 1e-6) { Map.Zoom = SinglePinZoom; return; }   // one point: city detail, not a whole-country view
         // Before the first layout the map has no size, so the fit uses a 960 × 600 frame instead.
         var (w, h) = Map.Bounds.Width > 0 && Map.Bounds.Height > 0 ? (Map.Bounds.Width, Map.Bounds.Height) : (960f, 600f);
         const float pad = 48f;
