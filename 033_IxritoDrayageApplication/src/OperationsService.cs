@@ -36,7 +36,7 @@ public sealed class OperationsService(
             onBoard = board.OnBoard; withoutDriver = board.WithoutDriver.Count;
             // Only the first five trips without a driver are listed, while NeedingDriver keeps the
             // full count.
-            needing = new List<BoardTrip>(board.WithoutDriver.Take(5).Select(x =>
+            needing = new List<BoardTrip>(board.WithoutDriver.Take(OperationsSnapshot.TripsListed).Select(x =>
             {
                 var (o, line, status, drivers) = x;
                 return new BoardTrip(o.Ref, line.Route,
