@@ -30,8 +30,8 @@ public static class ChatSettingsSanitiser
 
         DefaultInteractionMode = s.DefaultInteractionMode is "manual" or "auto" or "plan" ? s.DefaultInteractionMode : "manual",
         HistoryBudgetChars = SettingsBounds.Clamp(s.HistoryBudgetChars, 4000, 2_000_000),
-        KeepSessionDays = SettingsBounds.Clamp(s.KeepSessionDays, 0, 36500),
-        AttachmentCacheMb = SettingsBounds.Clamp(s.AttachmentCacheMb, 0, 512 * 1024),
+        KeepSessionDays = SettingsBounds.Clamp(s.KeepSessionDays, 0, RetentionSettings.MaxKeepDays),
+        AttachmentCacheMb = SettingsBounds.Clamp(s.AttachmentCacheMb, 0, RetentionSettings.MaxCacheMb),
 
         LogLevel = AdvancedSettings.NormaliseLevel(s.LogLevel),
         KeepLogsDays = SettingsBounds.Clamp(s.KeepLogsDays, 0, 36500),
