@@ -7,16 +7,16 @@ namespace Ixrito.Accounting.Application.Books;
 /// </summary>
 public sealed class ReportService
 {
-	private IBook book;
+	private readonly IBook book;
 
 	public ReportService(IBook book)
 	{
 		this.book = book;
 	}
 
-	public Task<Report> RunAsync(ReportStatement statement, string period, ReportBasis basis, bool comparative, CancellationToken ct = default(CancellationToken))
+	public Task<Report> RunAsync(ReportStatement statement, string period, ReportBasis basis, bool comparative, CancellationToken ct = default)
 	{
-		return this.book.ReportAsync(statement, period, basis, comparative, ct);
+		return book.ReportAsync(statement, period, basis, comparative, ct);
 	}
 
 	/// <summary>
@@ -39,10 +39,10 @@ public sealed class ReportService
 	public static IReadOnlyList<string> Export(Report report)
 	{
 		// The basis line always comes first, even when the report has no lines.
-		List<string> list = new List<string>(new string[1] { report.BasisLine });
+		List<string> list = [report.BasisLine];
 		// Each depth level indents two spaces, so depth 2 gives four leading spaces; label and
 		// amount are tab-separated with two decimals in the current culture.
-		list.AddRange(Enumerable.Select(report.Lines, (ReportLine l) => $"{new string(' ', l.Depth * 2)}{l.Label}\t{l.Amount:N2}"));
+		list.AddRange(report.Lines.Select(l => $"{new string(' ', l.Depth * 2)}{l.Label}\t{l.Amount:N2}"));
 		return list.AsReadOnly();
 	}
 }
