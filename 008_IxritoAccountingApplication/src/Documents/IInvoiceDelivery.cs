@@ -5,5 +5,5 @@ namespace Ixrito.Accounting.Application.Documents;
 /// </summary>
 public interface IInvoiceDelivery
 {
-	Task<DeliveryOutcome> SendAsync(InvoiceDetail invoice, string toAddress, CancellationToken ct = default(CancellationToken));
+	Task<DeliveryOutcome> SendAsync(InvoiceDetail invoice, string toAddress, CancellationToken ct = default);
 }

@@ -7,7 +7,7 @@ public interface IAccountingHostServices
 {
 	void Notify(string message, AccountingNoticeSeverity severity = AccountingNoticeSeverity.Info);
 
-	Task<bool> ConfirmAsync(string title, string body, string confirmLabel, CancellationToken ct = default(CancellationToken));
+	Task<bool> ConfirmAsync(string title, string body, string confirmLabel, CancellationToken ct = default);
 
 	void SetStatus(string text);
 }

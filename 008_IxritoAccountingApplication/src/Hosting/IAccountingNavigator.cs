@@ -5,5 +5,5 @@ namespace Ixrito.Accounting.Application.Hosting;
 /// </summary>
 public interface IAccountingNavigator
 {
-	Task<NavigationOutcome> RequestAsync(AccountingDestination destination, CancellationToken ct = default(CancellationToken));
+	Task<NavigationOutcome> RequestAsync(AccountingDestination destination, CancellationToken ct = default);
 }
