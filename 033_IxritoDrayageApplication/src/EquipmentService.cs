@@ -63,16 +63,15 @@ public sealed class EquipmentService(IEquipmentStore units, IContainerStore? con
         List<EquipmentRow> rows = [];
         // Each unit is taken as of today before its days on hire are counted, so the status and
         // count agree for the same day.
-        rows.AddRange(all.Select(u => u.AsOf(today)).Select((EquipmentUnit u) =>
+        rows.AddRange(all.Select(u => u.AsOf(today)).Select(u =>
         {
-            EquipmentUnit row = u;
             int? days = u.DaysOnHire(today);
             List<Container> on = [];
             // Both sides are compared normalised, matching how SaveAsync stores Num. A container
             // naming the unit as both chassis and genset is still listed once, since each
             // container is tested once.
             on.AddRange(boxes.Where(c => Container.Normalise(c.Chassis) == u.Num || Container.Normalise(c.Genset) == u.Num));
-            return new EquipmentRow(row, days, on);
+            return new EquipmentRow(u, days, on);
         }));
         return rows;
     }
