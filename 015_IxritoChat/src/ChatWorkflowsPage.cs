@@ -164,11 +164,11 @@ namespace Ixrito.Chat;
             UpdateZoomLabel();
         }
 
-        public void SetValidation(System.Collections.Generic.IReadOnlyList<WorkflowIssue> issues)
+        public void SetValidation(IReadOnlyList<WorkflowIssue> issues)
         {
             Footer.SetValidation(issues);
             // The warning count must be updated before RefreshSummary, which reads it.
-            _warningCount = System.Linq.Enumerable.Count(issues, i => i.Severity == WorkflowIssueSeverity.Warning);
+            _warningCount = issues.Count(i => i.Severity == WorkflowIssueSeverity.Warning);
             RefreshSummary();
         }
 
