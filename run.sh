@@ -17,8 +17,8 @@ model_port=${MODEL_PORT:-8011}
 install_port=${INSTALL_PORT:-5443}
 
 case "$program" in
-  brirabex) out=003_part/bin/Debug/net10.0; dll=brirabex.dll; profile=drayage ;;
-  brirabex-admin) out=002_part/bin/Debug/net10.0; dll=brirabex-admin.dll; profile=drayage-admin ;;
+  brirabex) out=BriraBex.User/bin/Debug/net10.0; dll=brirabex.dll; profile=drayage ;;
+  brirabex-admin) out=BriraBex.Admin/bin/Debug/net10.0; dll=brirabex-admin.dll; profile=drayage-admin ;;
   drayage-service) out=service/bin/Debug/net10.0; dll=drayage-service.dll; profile=drayage-service ;;
   *) echo "unknown program '$program'" >&2; exit 2 ;;
 esac

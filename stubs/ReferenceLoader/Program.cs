@@ -1,7 +1,7 @@
 // A stand-in for the outside loader that fills Drayage's reference collections, for running this project here: not
 // that loader, which is not part of this project and cannot be had. It reads reference-data.json beside it (a few
 // public facts: countries, UN/LOCODE places, SMDG terminals, cities around Los Angeles/Long Beach with their postal
-// codes), each collection's rows in the shape the readers of 034_IxritoDrayageStorage map, and writes every one of
+// codes), each collection's rows in the shape the readers of Ixrito.Drayage.Storage map, and writes every one of
 // DrayageStorageRegistration.ReferenceCollections into the reference master database
 // (DocumentDatabaseName.ResolveReferenceMaster: the database the reference tier copies from, and the one a run
 // without a product reads), replacing what the collection held.

@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.Input package (not served by NuGet here): the input types 035_IxritoHosting uses — the input
+// Stand-in for the Silk.NET.Input package (not served by NuGet here): the input types Ixrito.Hosting uses — the input
 // context of a window with its mouse and keyboard, their events, key and button names, the clipboard and standard cursors.
 // Key and MouseButton values are GLFW's key and button numbers (see GlfwInput.cs).
 using System.Numerics;

@@ -1,4 +1,4 @@
-// Stand-in for the Silk.NET.Windowing package (not served by NuGet here): the window types 035_IxritoHosting uses —
+// Stand-in for the Silk.NET.Windowing package (not served by NuGet here): the window types Ixrito.Hosting uses —
 // Window.Create, WindowOptions, IWindow and IGLContext — with windows made by GLFW (see GlfwWindow.cs).
 using Silk.NET.Maths;
 
