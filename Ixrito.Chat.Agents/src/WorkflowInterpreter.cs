@@ -199,14 +199,7 @@ public static class WorkflowInterpreter
 							// are the same either way — but only once.
 							break;
 						}
-						if (string.IsNullOrWhiteSpace(edge.When))
-						{
-							AddSwitch(document, bindings, builder, source, target);
-						}
-						else
-						{
-							AddGatedSwitch(document, bindings, builder, source, target, edge.When!);
-						}
+						AddSwitch(document, bindings, builder, source, target, edge.When);
 						break;
 					case "fanIn":
 						// Fan-in edges were already added as a barrier in WireFanIns; adding them
@@ -235,38 +228,31 @@ public static class WorkflowInterpreter
 	/// of ours — an answer to an unrelated approval pause — is safe: see
 	/// <see cref="Predicate"/>.
 	/// </summary>
-	private static void AddSwitch(WorkflowDocument document, Dictionary<string, ExecutorBinding> bindings, WorkflowBuilder builder, ExecutorBinding source, WorkflowNode condition)
+	private static void AddSwitch(WorkflowDocument document, Dictionary<string, ExecutorBinding> bindings, WorkflowBuilder builder, ExecutorBinding source, WorkflowNode condition, string? when)
 	{
-		List<WorkflowEdge> cases = document.EdgesFrom(condition.Id).ToList();
-		builder.AddSwitch(source, branch =>
-		{
-			foreach (WorkflowEdge edge in cases.Where(c => !string.IsNullOrWhiteSpace(c.When)))
-			{
-				branch.AddCase<WorkflowMessage>(Predicate(edge.When!, document), [Resolve(document, bindings, edge.To)]);
-			}
-
-			// First throws if no edge out of the condition lacks a predicate, so a condition needs
-			// at least one unconditioned edge to serve as default.
-			WorkflowEdge fallback = cases.First(c => string.IsNullOrWhiteSpace(c.When));
-			branch.WithDefault([Resolve(document, bindings, fallback.To)]);
-		});
-	}
-
-	private static void AddGatedSwitch(WorkflowDocument document, Dictionary<string, ExecutorBinding> bindings, WorkflowBuilder builder, ExecutorBinding source, WorkflowNode condition, string when)
-	{
-		// The predicate on the edge into the condition guards every case, the default included.
-		Func<WorkflowMessage, bool> gate = Predicate(when, document);
+		// A predicate on the edge into the condition guards every case, the default included.
+		Func<WorkflowMessage, bool>? gate = string.IsNullOrWhiteSpace(when) ? null : Predicate(when, document);
 		List<WorkflowEdge> cases = document.EdgesFrom(condition.Id).ToList();
 		builder.AddSwitch(source, branch =>
 		{
 			foreach (WorkflowEdge edge in cases.Where(c => !string.IsNullOrWhiteSpace(c.When)))
 			{
 				Func<WorkflowMessage, bool> test = Predicate(edge.When!, document);
-				branch.AddCase<WorkflowMessage>(m => gate(m) && test(m), [Resolve(document, bindings, edge.To)]);
+				branch.AddCase<WorkflowMessage>(gate is null ? test : m => gate(m) && test(m), [Resolve(document, bindings, edge.To)]);
 			}
 
+			// First throws if no edge out of the condition lacks a predicate, so a condition needs
+			// at least one unconditioned edge to serve as default.
 			WorkflowEdge fallback = cases.First(c => string.IsNullOrWhiteSpace(c.When));
-			branch.AddCase<WorkflowMessage>(gate, [Resolve(document, bindings, fallback.To)]);
+			ExecutorBinding[] otherwise = [Resolve(document, bindings, fallback.To)];
+			if (gate is null)
+			{
+				branch.WithDefault(otherwise);
+			}
+			else
+			{
+				branch.AddCase<WorkflowMessage>(gate, otherwise);
+			}
 		});
 	}
 
