@@ -40,37 +40,26 @@ public sealed class SolutionToolset : IAsyncDisposable
 
         // Probe before listing tools: a server that failed to open the solution still starts and
         // advertises tools, so the failure only shows when a tool is called.
-        CallToolResult probe;
-        try
-        {
-            probe = await client.CallToolAsync("describe_solution", new Dictionary<string, object?>(),
-                cancellationToken: ct).ConfigureAwait(false);
-        }
-        catch
-        {
-            await client.DisposeAsync().ConfigureAwait(false);
-            throw;
-        }
-        if (probe.IsError == true)
-        {
-            // The error text is whatever text blocks the tool returned; with no content the
-            // message still throws, just with an empty reason.
-            var why = string.Join(" ", probe.Content?.OfType<TextContentBlock>().Select(c => c.Text) ?? Array.Empty<string>());
-            // The client is disposed here because the caller never receives it on failure, and the
-            // server process would otherwise outlive the exception.
-            await client.DisposeAsync().ConfigureAwait(false);
-            throw new InvalidOperationException(
-                $"ixrito-mcp did not open '{solutionPath}': {why} " +
-                $"(pass the .solution.json file, not the folder)");
-        }
-
         IList<McpClientTool> advertised;
         try
         {
+            var probe = await client.CallToolAsync("describe_solution", new Dictionary<string, object?>(),
+                cancellationToken: ct).ConfigureAwait(false);
+            if (probe.IsError == true)
+            {
+                // The error text is whatever text blocks the tool returned; with no content the
+                // message still throws, just with an empty reason.
+                var why = string.Join(" ", probe.Content?.OfType<TextContentBlock>().Select(c => c.Text) ?? Array.Empty<string>());
+                throw new InvalidOperationException(
+                    $"ixrito-mcp did not open '{solutionPath}': {why} " +
+                    $"(pass the .solution.json file, not the folder)");
+            }
             advertised = await client.ListToolsAsync(cancellationToken: ct).ConfigureAwait(false);
         }
         catch
         {
+            // The client is disposed here because the caller never receives it on failure, and the
+            // server process would otherwise outlive the exception.
             await client.DisposeAsync().ConfigureAwait(false);
             throw;
         }
