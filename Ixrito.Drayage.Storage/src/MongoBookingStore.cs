@@ -54,7 +54,7 @@ public sealed class BookingDocument
         SteamshipLineOrganizationId: SteamshipLineOrganizationId,
         Vessel: Vessel,
         Mbl: Mbl,
-        Eta: Eta is not null && DateOnly.TryParseExact(Eta, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var eta) ? eta : null,
+        Eta: ContainerDocument.Day(Eta),
         Status: Enum.TryParse<BookingStatus>(Status, out var status) ? status : BookingStatus.Booked,
         ChangedAt: ChangedAt is { } c ? new DateTimeOffset(DateTime.SpecifyKind(c, DateTimeKind.Utc)) : null,
         Parties: Parties.Select(p => new RecordParty(p.Role, p.OrganizationId, p.ContactId)).ToList());

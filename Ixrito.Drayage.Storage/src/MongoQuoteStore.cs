@@ -38,11 +38,7 @@ public sealed class QuoteDocument
         new(Id, CustomerRef,
             Enum.TryParse<QuoteKind>(Kind, out var k) ? k : QuoteKind.Quote,
             CustomerOrganizationId,
-            ValidUntil is not null &&
-            DateOnly.TryParseExact(ValidUntil, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture,
-                System.Globalization.DateTimeStyles.None, out var until)
-                ? until
-                : null,
+            ContainerDocument.Day(ValidUntil),
             LaneCode, Equipment, ContainersExpected,
             Enum.TryParse<QuoteStatus>(Status, out var s) ? s : QuoteStatus.Draft,
             BookingRef,

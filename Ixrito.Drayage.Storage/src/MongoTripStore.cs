@@ -148,7 +148,7 @@ public sealed class TripDocument
         Enum.TryParse<TripType>(Type, out var type) ? type : TripType.PullFromTerminal,
         new TripEnd(Kind(FromKind), FromId),
         new TripEnd(Kind(ToKind),   ToId),
-        Date  is { } d && DateOnly.TryParseExact(d, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date) ? date : null,
+        ContainerDocument.Day(Date),
         Start is { } s && TimeOnly.TryParseExact(s, "HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var startAt) ? startAt : null,
         End   is { } e && TimeOnly.TryParseExact(e, "HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var endAt)   ? endAt   : null,
         DriverId,

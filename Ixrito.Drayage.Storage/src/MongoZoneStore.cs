@@ -36,7 +36,7 @@ public sealed class ZoneDocument
     public Zone ToDomain() => new(Id, Name,
         Enum.TryParse<ZoneKind>(Kind, out var kind) ? kind : ZoneKind.Zone,
         LinkedPlaceId,
-        Created is null ? null : DateOnly.TryParseExact(Created, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) ? day : null,
+        ContainerDocument.Day(Created),
         Basis);
 
     public static ZoneDocument From(Zone z) => new()
