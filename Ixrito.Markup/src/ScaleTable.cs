@@ -89,13 +89,12 @@ public sealed class ScaleTable : Card
 
     // Figures keyed in survive the table moving on and coming back; a new name gets an
     // unticked "not priced" row.
-    var kept = _kept;
     _rows.Clear();
 
     // Duplicate names collapse to the first, so each name owns exactly one grid row.
     foreach (var name in rows.Distinct(StringComparer.Ordinal))
     {
-      var row = kept.GetValueOrDefault(name) ?? NewRow(name);
+      var row = _kept.GetValueOrDefault(name) ?? NewRow(name);
 
       _grid.Rows.Add(GridLength.Pixels(RowHeight));
 
