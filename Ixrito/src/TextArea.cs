@@ -209,13 +209,8 @@ public class TextArea : UiElement
     public SKPoint CaretBottom()
     {
         using var font = EditorFont();
-        float gutter = GutterWidth(font);
-        EnsureRows(font, Bounds.Right - Pad - (Bounds.Left + Pad + gutter));
-        int line = RowOf(_caret);
-        int col = _caret - _rows[line].Start;
-        float x = Bounds.Left + Pad + gutter + font.MeasureText(RowText(_rows[line]).AsSpan(0, col));
-        float y = Bounds.Top + Pad + line * font.Spacing - _scrollY + font.Spacing;
-        return new SKPoint(x, y);
+        var top = PointAtIndex(_caret);
+        return new SKPoint(top.X, top.Y + font.Spacing);
     }
 
     private bool HasSelection => _caret != _anchor;
