@@ -29,8 +29,8 @@ public sealed class SmtpTransport : IMessageTransport
 		}
 		catch (SmtpCommandException rejected) { return Classify(rejected); }
 		catch (Exception unexpected) when (unexpected is SmtpProtocolException
-			or AuthenticationException or System.Net.Sockets.SocketException
-			or System.IO.IOException or TimeoutException)
+			or AuthenticationException or SslHandshakeException or NotSupportedException
+			or System.Net.Sockets.SocketException or System.IO.IOException or TimeoutException)
 		{
 			// The connection itself is what failed, which is reachability,
 			// not a rejection. Saying so is the whole office's job: "the

@@ -162,6 +162,21 @@ public sealed class CommunicationsTests(MongoFixture mongo) : IClassFixture<Mong
     }
 
     [Fact]
+    public async Task A_failed_tls_handshake_fails_the_send_instead_of_the_pass()
+    {
+        await using var host = await ComposeAsync(mongo.ConnectionString);
+        var channels = host.GetRequiredService<ChannelService>();
+        var current = await channels.ConnectionAsync(Seed);
+        // TLS from the first byte against the relay's plain port: the handshake cannot succeed.
+        Assert.True((await channels.SaveConnectionAsync(Seed, current with { Out = current.Out! with { Encryption = Encryption.SslOnConnect } })).Saved);
+        var message = await FileAsync(host, Address(Token()), "Handshake");
+
+        Assert.Null((await PassAsync(host)).Error);
+        var failed = (await host.GetRequiredService<IMessageStore>().AttemptsAsync(message.Id)).Single();
+        Assert.Equal(MessageState.Failed, failed.Outcome);
+    }
+
+    [Fact]
     public async Task An_accounting_invoice_filed_through_the_delivery_adapter_arrives_in_the_mailbox()
     {
         await using var host = await ComposeAsync(mongo.ConnectionString);
