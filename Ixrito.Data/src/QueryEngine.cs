@@ -268,11 +268,13 @@ public sealed class QueryEngine : IQueryExecutor
             case IComparable comparable:
                 try
                 {
-                    var converted = Convert.ChangeType(condition, value.GetType(), CultureInfo.InvariantCulture);
+                    var converted = value is IConvertible
+                        ? Convert.ChangeType(condition, value.GetType(), CultureInfo.InvariantCulture)
+                        : TypeDescriptor.GetConverter(value.GetType()).ConvertFromInvariantString(condition);
                     result = comparable.CompareTo(converted);
                     return true;
                 }
-                catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException) { return false; }
+                catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException or NotSupportedException) { return false; }
             default:
                 result = string.Compare(ToText(value), condition, StringComparison.OrdinalIgnoreCase);
                 return true;

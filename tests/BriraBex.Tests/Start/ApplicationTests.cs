@@ -70,6 +70,18 @@ public sealed class ApplicationTests
         Assert.Throws<InvalidOperationException>(() => new QueryEngine(schema).Execute(Query.From("trips")));
     }
 
+    [Fact]
+    public void Query_engine_matches_a_guid_or_offset_date_attribute_by_its_text()
+    {
+        var id = Guid.NewGuid();
+        var at = new DateTimeOffset(2026, 3, 1, 8, 0, 0, TimeSpan.FromHours(2));
+        var schema = new QuerySchema();
+        schema.Register("loads", new object[] { new { Id = id, At = at }, new { Id = Guid.NewGuid(), At = at.AddDays(1) } });
+        var engine = new QueryEngine(schema);
+        Assert.Equal(1, engine.Execute(Query.From("loads").Where(f => f.Condition("id", QueryOperator.Equal, id.ToString()))).TotalCount);
+        Assert.Equal(1, engine.Execute(Query.From("loads").Where(f => f.Condition("at", QueryOperator.NotEqual, "2026-03-01T08:00:00+02:00"))).TotalCount);
+    }
+
     private sealed class Answer(HttpStatusCode status, string body) : HttpMessageHandler
     {
         public Uri? Asked { get; private set; }
