@@ -134,7 +134,9 @@ public sealed class EquipmentService(IEquipmentStore units, IContainerStore? con
     /// not.</summary>
     /// <remarks>Moving into <see cref="EquipmentStatus.InShop"/> sets <see cref="EquipmentUnit.InShopSince"/> to
     /// today. Moving from <see cref="EquipmentStatus.Idle"/> to <see cref="EquipmentStatus.OnHire"/> sets
-    /// <see cref="EquipmentUnit.OnHireSince"/> to today. Every other move keeps both dates as they were.</remarks>
+    /// <see cref="EquipmentUnit.OnHireSince"/> to today. Moving to <see cref="EquipmentStatus.OnHire"/> clears a
+    /// <see cref="EquipmentUnit.ReturnBy"/> that has passed, so the unit does not read off-hire due at once. Every
+    /// other move keeps the dates as they were.</remarks>
     public async Task<EquipmentSaved> TransitionAsync(string num, EquipmentStatus to, CancellationToken ct = default)
     {
         EquipmentUnit? row = await units.GetAsync(Container.Normalise(num), ct).ConfigureAwait(false);
@@ -153,6 +155,7 @@ public sealed class EquipmentService(IEquipmentStore units, IContainerStore? con
             Status = to,
             InShopSince = to == EquipmentStatus.InShop ? today : at.InShopSince,
             OnHireSince = to == EquipmentStatus.OnHire && at.Status == EquipmentStatus.Idle ? today : at.OnHireSince,
+            ReturnBy = to == EquipmentStatus.OnHire && at.ReturnBy <= today ? null : at.ReturnBy,
             ChangedAt = _clock.GetUtcNow()
         };
         // Saved as a correction (create is false), since the unit was just read from the store.

@@ -46,6 +46,18 @@ public sealed class DrayageJobTests(MongoFixture mongo) : IClassFixture<MongoFix
     }
 
     [Fact]
+    public async Task A_unit_past_its_return_date_moved_back_on_hire_stays_on_hire()
+    {
+        var desk = await DrayageDesk.OpenAsync(mongo);
+        var equipment = desk.Get<EquipmentService>();
+        await equipment.SaveAsync(new EquipmentUnit("DCLI400123", "40ft chassis", "DCLI", EquipmentStatus.OnHire,
+            ReturnBy: equipment.Today.AddDays(-1)), create: true);
+
+        Assert.Null((await equipment.TransitionAsync("DCLI400123", EquipmentStatus.OnHire)).Refusal);
+        Assert.Equal(EquipmentStatus.OnHire, Assert.Single(await equipment.ListAsync()).Unit.Status);
+    }
+
+    [Fact]
     public async Task A_quote_on_a_known_lane_is_saved_and_its_charge_is_rated_from_the_rate_book()
     {
         var desk = await DrayageDesk.OpenAsync(mongo);
