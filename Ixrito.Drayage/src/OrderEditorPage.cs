@@ -271,7 +271,8 @@ public sealed class OrderEditorPage : Grid
     /// </summary>
     private async Task<string?> SaveTripsAsync(string orderRef, CancellationToken ct)
     {
-        var rows = Trips.Values;
+        // A copy, since a raised trip's reference is written back to the tab as the pass goes.
+        var rows = Trips.Values.ToList();
         var held = rows.Select(v => v.GetValueOrDefault("ref")).OfType<string>().ToHashSet(StringComparer.Ordinal);
         // A loaded trip whose reference no longer appears on any row was struck off the order, so
         // it is removed. Removals all run before any raise or edit. Rows without a reference never
@@ -282,6 +283,8 @@ public sealed class OrderEditorPage : Grid
             // The first refusal stops the whole pass. Removals, raises and edits already made
             // before it stay stored, and nothing after it is attempted.
             if (refusal is not null) return refusal;
+            // A removed trip is no longer loaded, so a save after a later refusal does not remove it again.
+            _legs = [.. _legs.Where(l => l != leg)];
         }
         foreach (var row in rows)
         {
@@ -290,8 +293,15 @@ public sealed class OrderEditorPage : Grid
             // against the order.
             if (reference is null || reference.Length == 0)
             {
-                var refusal = (await _trips!.RaiseAsync(orderRef, Draft(row), ct).ConfigureAwait(false)).Refusal;
-                if (refusal is not null) return refusal;
+                var raised = await _trips!.RaiseAsync(orderRef, Draft(row), ct).ConfigureAwait(false);
+                if (raised.Refusal is not null) return raised.Refusal;
+                // The row takes the raised trip's reference and the trip counts as loaded, so a save
+                // after a later refusal edits or removes it rather than raising it again.
+                _legs = [.. _legs, new TripRow(raised.Trip, "", "")];
+                _loadedTrips[raised.Trip.Ref] = row;
+                await FrameSwitch.SwitchTo(Ui);
+                Trips.Show(Trips.Values.Select((r, i) => i != rows.IndexOf(row) ? r
+                    : new Dictionary<string, string>(r, StringComparer.Ordinal) { ["ref"] = raised.Trip.Ref }));
                 continue;
             }
             // A reference that was not among the trips loaded for this order is left untouched.

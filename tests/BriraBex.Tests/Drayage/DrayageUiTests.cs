@@ -168,6 +168,41 @@ public sealed class DrayageUiTests(MongoFixture mongo) : IClassFixture<MongoFixt
     });
 
     [Fact]
+    public void A_trip_raised_by_a_refused_order_save_is_not_raised_again_by_the_next_save() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        var desk = await DrayageDesk.OpenAsync(mongo, (services, _, _) => frame = services.AddFrameDispatcher());
+        var bookings = desk.Get<BookingService>();
+        var booking = (await bookings.SaveAsync(new Booking("", "PO-9", await desk.OrganizationAsync("Acme Imports")), create: true)).Booking!;
+        await bookings.SaveContainersAsync(booking.Ref, [("", "40HC", "MSCU1234567")]);
+        var orders = desk.Get<OrderService>();
+        var order = (await orders.RaiseAsync(new Order("", booking.Ref, "", ContainerLineId: (await bookings.ContainersAsync(booking.Ref))[0].Id))).Order;
+        var editor = new OrderEditorPage(orders, order, trips: desk.Get<TripService>()) { Ui = frame!, OpenOn = "Trips", Bounds = SKRect.Create(0, 0, 1280, 800) };
+        var scene = new UiScene { Root = editor, Dispatcher = frame };
+        await frame!.DrainUntilAsync(editor.LoadAsync());
+        SceneDriver.Render(scene, 1280, 800, passes: 4);
+        void Trip(int row, string? date)
+        {
+            editor.Trips.OpenDialog(row);
+            foreach (var (key, value) in new[] { ("type", "Pull from terminal"), ("from", "terminal:GCT"), ("to", "yard:Y-1"), ("window.date", date) })
+                editor.Trips.DialogForm!.SetValue(key, value);
+            SceneDriver.Render(scene, 1280, 800, passes: 4);
+            SceneDriver.Click(scene, editor.Trips.OpenDialogView!.Buttons.Single(b => b.Text == "Save"));
+        }
+
+        Trip(-1, "2026-03-10");
+        Trip(-1, null);
+        await frame.DrainUntilAsync(editor.SaveAsync());
+        Assert.Equal(TripService.Incomplete, editor.Refusal);
+        Trip(1, "2026-03-11");
+        await frame.DrainUntilAsync(editor.SaveAsync());
+
+        Assert.Null(editor.Refusal);
+        Assert.Equal(2, (await orders.TripsAsync(order.Ref)).Count);
+        return 0;
+    });
+
+    [Fact]
     public void A_drivers_new_person_dialog_gives_its_name_box_a_line_to_type_in() => HostThread.RunOnDedicatedThread(async () =>
     {
         var desk = await DrayageDesk.OpenAsync(mongo);
