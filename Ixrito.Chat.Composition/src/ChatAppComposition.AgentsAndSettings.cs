@@ -404,7 +404,7 @@ internal static partial class ChatAppComposition
 				work.Track(TestProviderAsync(new ChatProviderProfile
 				{
 					Kind = ChatProviderKind.Http,
-					BaseUrl = url.Text.Trim() == "" ? null : new Uri(url.Text.Trim()),
+					BaseUrl = Uri.TryCreate(url.Text.Trim(), UriKind.Absolute, out var baseUrl) ? baseUrl : null,
 					ApiKey = apiKey.Text.Trim() == "" ? null : apiKey.Text.Trim(),
 				}, _ => { }));
 			settingsView.CancelRequested += CancelSettingsEdit;

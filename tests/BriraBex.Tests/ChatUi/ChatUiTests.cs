@@ -144,4 +144,17 @@ public sealed class ChatUiTests(MongoFixture mongo) : IClassFixture<MongoFixture
         Assert.Equal("New account", settings.EditorTitle);
         Assert.True(settings.DisplayName.IsEnabled && settings.BaseUrl.IsEnabled);
     }
+
+    [Fact]
+    public void Test_connection_with_a_malformed_base_url_shows_the_failure_on_the_form()
+    {
+        using var chat = new ChatHost();
+        chat.Navigate("Settings");
+        var settings = chat.Shell.Settings;
+        SceneDriver.Click(chat.Scene, settings.AddAccountBoundsForTest.MidX, settings.AddAccountBoundsForTest.MidY);
+
+        chat.Type(settings.BaseUrl, "http://localhost:port");
+        chat.Click(settings.TestConnection);
+        chat.Until(() => settings.ProbeTextForTest == "· no URL to test");
+    }
 }
