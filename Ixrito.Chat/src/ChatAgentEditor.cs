@@ -91,6 +91,15 @@ public class ChatAgentEditor : Panel
             Severity = InfoBarSeverity.Warning,
             Message = "",
         };
+        // A runner picked in the combo shows its own reach caption and refusal, as SetRunners does.
+        Runner.SelectionChanged += index =>
+        {
+            var picked = _runners.ElementAtOrDefault(index);
+            _runnerReach.Text = picked?.ReachNote ?? "";
+            _runnerRefusal.Message = picked?.Refusal ?? "";
+            _refusalShown = picked?.Refusal is { Length: > 0 };
+            Layout();
+        };
 
         _projectsLabel = SectionLabel("PROJECTS");
         _projectTicks = new StackPanel { Spacing = 0, AutoSize = true, StretchCross = true };

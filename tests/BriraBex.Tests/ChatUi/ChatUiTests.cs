@@ -157,4 +157,16 @@ public sealed class ChatUiTests(MongoFixture mongo) : IClassFixture<MongoFixture
         chat.Click(settings.TestConnection);
         chat.Until(() => settings.ProbeTextForTest == "· no URL to test");
     }
+
+    [Fact]
+    public void A_runner_picked_in_the_agent_editor_shows_its_own_refusal()
+    {
+        var editor = new ChatAgentEditor { Bounds = SKRect.Create(0, 0, 600, 700) };
+        editor.SetRunners([new("local", "This Mac", "Sees /srv.", ""), new("yard", "Yard box", "Sees /yard.", "Yard box cannot reach /srv/app.")], "local");
+        Assert.False(editor.RefusalShownForTest);
+
+        editor.Runner.SelectedIndex = 1;
+        Assert.True(editor.RefusalShownForTest);
+        Assert.Equal("Yard box cannot reach /srv/app.", editor.RefusalTextForTest);
+    }
 }
