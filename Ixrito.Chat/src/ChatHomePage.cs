@@ -333,9 +333,9 @@ public class ChatHomePage : Panel, IDictationSurface
     {
         ScopedProjectId = projectId;
         // A null projectId here clears the scope, which makes the Link folders button leave the
-        // ribbon.
-        ProjectLabel = Name(_projectOptions, projectId) ?? "No project";
+        // ribbon; the label's layout then places the ribbon as it now stands.
         ApplyContentChrome();
+        ProjectLabel = Name(_projectOptions, projectId) ?? "No project";
     }
 
     /// <summary>Scope the draft to an agent by id.</summary>

@@ -169,4 +169,16 @@ public sealed class ChatUiTests(MongoFixture mongo) : IClassFixture<MongoFixture
         Assert.True(editor.RefusalShownForTest);
         Assert.Equal("Yard box cannot reach /srv/app.", editor.RefusalTextForTest);
     }
+
+    [Fact]
+    public void Scoping_the_home_draft_to_a_project_places_the_link_folders_button()
+    {
+        var home = new ChatHomePage { Bounds = SKRect.Create(0, 0, 1280, 800) };
+        home.ShowScopeOptions([("yard", "Yard")], []);
+        home.Layout();
+
+        home.ScopeToProject("yard");
+        Assert.Equal("Yard", home.ProjectLabel);
+        Assert.True(home.LinkFoldersButtonForTest.Bounds.Width > 0);
+    }
 }
