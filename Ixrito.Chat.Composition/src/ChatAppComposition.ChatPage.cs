@@ -527,6 +527,8 @@ internal static partial class ChatAppComposition
 			}
 			return false;
 		};
+		// The scene offers its chords to the hook before the focused control sees them.
+		scene.AcceleratorHandler = pageHook;
 		return page;
 	}
 }
