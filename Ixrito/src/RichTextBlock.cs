@@ -216,7 +216,17 @@ public class RichTextBlock : UiElement
             {
                 return "";
             }
-            var text = Render().Text;
+            var (rendered, mapped) = Render();
+            // A wrap line's newline stands for the space the wrapper consumed, so it copies as one.
+            var chars = rendered.ToCharArray();
+            foreach (var (seg, start) in mapped)
+            {
+                if (seg.Wrapped)
+                {
+                    chars[start - 1] = ' ';
+                }
+            }
+            var text = new string(chars);
             // Clamped because the anchor and caret index this rendered string and can lie past its
             // end.
             int lo = Math.Clamp(Math.Min(_anchor, _caret), 0, text.Length);
@@ -464,7 +474,7 @@ public class RichTextBlock : UiElement
         return null;
     }
 
-    private readonly record struct Segment(string Text, int RunIndex, int Line, float X, float Width);
+    private readonly record struct Segment(string Text, int RunIndex, int Line, float X, float Width, bool Wrapped = false);
 
     /// <summary>
     /// Greedy word wrap into per-fragment segments with measured x offsets.
@@ -543,12 +553,13 @@ public class RichTextBlock : UiElement
                     float wordWidth = GlyphFallback.Measure(word, font);
                     // The x > 0 guard places a word wider than the whole width alone on its line,
                     // overflowing; words are never split.
-                    if (x > 0f && x + wordWidth > Bounds.Width)
+                    bool wrapped = x > 0f && x + wordWidth > Bounds.Width;
+                    if (wrapped)
                     {
                         line++;
                         x = 0f;
                     }
-                    _segments.Add(new Segment(word, i, line, x, wordWidth));
+                    _segments.Add(new Segment(word, i, line, x, wordWidth, wrapped));
                     x += wordWidth;
                     pos = end;
                 }

@@ -111,6 +111,30 @@ public sealed class ToolkitTests
     }
 
     [Fact]
+    public void A_rich_text_block_copies_a_wrap_line_break_as_its_source_space()
+    {
+        var block = new RichTextBlock { Text = "alpha beta", Selectable = true, Bounds = SKRect.Create(10, 10, 40, 80) };
+        var root = new Panel { Bounds = SKRect.Create(0, 0, 200, 100) };
+        root.Children.Add(block);
+        var clipboard = new Clipboard();
+        var scene = new UiScene { Root = root, Clipboard = clipboard };
+        SceneDriver.Render(scene, 200, 100);
+        scene.PointerMove(new SKPoint(block.Bounds.Left + 1, block.Bounds.Top + 1));
+        scene.PointerDown(new PointerEvent(new SKPoint(block.Bounds.Left + 1, block.Bounds.Top + 1), PointerButton.Left));
+        scene.PointerMove(new SKPoint(block.Bounds.Right - 1, block.Bounds.Bottom - 1));
+        scene.PointerUp(new PointerEvent(new SKPoint(block.Bounds.Right - 1, block.Bounds.Bottom - 1), PointerButton.Left));
+        scene.KeyDown(new KeyEvent(Key.C, KeyModifiers.Control));
+        Assert.Equal("alpha beta", clipboard.Text);
+    }
+
+    private sealed class Clipboard : IClipboard
+    {
+        public string? Text;
+        public string? GetText() => Text;
+        public void SetText(string text) => Text = text;
+    }
+
+    [Fact]
     public void A_command_added_once_all_fit_again_gets_its_own_button()
     {
         var bar = new CommandBar { Bounds = SKRect.Create(0, 0, 80, 40) };
