@@ -97,6 +97,16 @@ public sealed class MarkupTests
         Assert.Equal("itemName", Assert.Single(FormEntityProjection.Project(form, "Item").Fields).Attribute.Name);
     }
 
+    private static string EmitClient(ConnectorEndpoint endpoint) => ConnectorEmitter.Emit(
+        new ConnectorDocument { Name = "Shop", BaseUrl = "https://shop.example", Endpoints = { endpoint } }, "ShopConnector", "Gen").Source;
+
+    [Fact]
+    public void A_connector_client_encodes_its_query_values()
+    {
+        var source = EmitClient(new ConnectorEndpoint { Path = "/search", Parameters = { new EndpointParameter { Name = "q", In = "query" } } });
+        Assert.Contains("query.Add(\"q=\" + global::System.Uri.EscapeDataString($\"{q}\"));", source);
+    }
+
     [Fact]
     public void A_contract_without_its_required_names_is_refused()
     {
