@@ -556,8 +556,7 @@ public static class CodeEmitter
         var args = new List<string>();
         foreach (EndpointParameter p in binding.PathParams)
         {
-            string pp = ConnectorEmitter.PascalOf(p.Name);
-            pp = char.ToLowerInvariant(pp[0]) + pp[1..];
+            string pp = ConnectorEmitter.CamelOf(p.Name);
             if (action.Inputs.TryGetValue(p.Name, out string? src))
             {
                 args.Add($"{pp}: {ConvertTo(p.Type, resolveExpr(src))}");
@@ -579,8 +578,7 @@ public static class CodeEmitter
         {
             if (action.Inputs.TryGetValue(p.Name, out string? src))
             {
-                string qp = ConnectorEmitter.PascalOf(p.Name);
-                qp = char.ToLowerInvariant(qp[0]) + qp[1..];
+                string qp = ConnectorEmitter.CamelOf(p.Name);
                 args.Add($"{qp}: {ConvertTo(p.Type, resolveExpr(src))}");
             }
         }

@@ -108,6 +108,15 @@ public sealed class MarkupTests
     }
 
     [Fact]
+    public void A_connector_client_escapes_parameters_named_like_keywords()
+    {
+        var source = EmitClient(new ConnectorEndpoint { OperationId = "list", Path = "/events/{event}", Parameters =
+            { new EndpointParameter { Name = "event", In = "path" }, new EndpointParameter { Name = "default", In = "query" } } });
+        Assert.Contains("List(string @event, string? @default = default, CancellationToken cancel = default)", source);
+        Assert.Contains("$\"/events/{@event}\"", source);
+    }
+
+    [Fact]
     public void A_contract_without_its_required_names_is_refused()
     {
         Assert.ThrowsAny<Exception>(() => MainView.Load("""{ "columns": [] }""", new Contacts()));
