@@ -117,6 +117,15 @@ public sealed class MarkupTests
     }
 
     [Fact]
+    public void A_connector_client_parameter_never_takes_a_name_its_method_declares_itself()
+    {
+        var source = EmitClient(new ConnectorEndpoint { OperationId = "find", Path = "/find/{url}", Parameters =
+            { new EndpointParameter { Name = "url", In = "path" }, new EndpointParameter { Name = "cancel", In = "query" } } });
+        Assert.Contains("Find(string url_, string? cancel_ = default, CancellationToken cancel = default)", source);
+        Assert.Contains("var url = BaseUrl + $\"/find/{url_}\";", source);
+    }
+
+    [Fact]
     public void A_contract_without_its_required_names_is_refused()
     {
         Assert.ThrowsAny<Exception>(() => MainView.Load("""{ "columns": [] }""", new Contacts()));
