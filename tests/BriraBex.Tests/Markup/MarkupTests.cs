@@ -126,6 +126,13 @@ public sealed class MarkupTests
     }
 
     [Fact]
+    public void A_connector_client_keeps_every_line_of_a_summary_in_its_doc_comment()
+    {
+        var source = EmitClient(new ConnectorEndpoint { Path = "/items", Summary = "Lists the items.\nNewest first." });
+        Assert.Contains("    /// <summary>GET /items — Lists the items." + Environment.NewLine + "    /// Newest first.</summary>", source);
+    }
+
+    [Fact]
     public void A_contract_without_its_required_names_is_refused()
     {
         Assert.ThrowsAny<Exception>(() => MainView.Load("""{ "columns": [] }""", new Contacts()));
