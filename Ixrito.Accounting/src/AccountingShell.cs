@@ -128,13 +128,16 @@ public sealed class AccountingShell : ModuleShell
     protected override void UnmountPage(UiElement page) => _content.Children.Remove(page);
 
     /// <summary>
-    /// Pages arrange before base.Layout so the base pass sees their final bounds.
+    /// Pages arrange after base.Layout, so they fill the content panel's new bounds.
     /// </summary>
     public override void Layout()
     {
-        // Fill each mounted page into the content panel before the base pass.
-        foreach (var page in _content.Children)
-            page.Arrange(_content.Bounds);
         base.Layout();
+        // Fill each mounted page into the content panel the base pass has just placed.
+        foreach (var page in _content.Children)
+        {
+            page.Arrange(_content.Bounds);
+            page.Layout();
+        }
     }
 }

@@ -410,6 +410,21 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
         return 0;
     });
 
+    [Fact]
+    public async Task The_shell_fills_its_page_to_the_frame_in_the_layout_that_sizes_it_and_again_after_a_resize()
+    {
+        using var books = await OpenAsync(mongo);
+        var module = books.Get<AccountingHostedModule>();
+        await module.LoadAsync();
+        foreach (var frame in new[] { SKRect.Create(0, 0, 1280, 800), SKRect.Create(0, 0, 1000, 600) })
+        {
+            module.Shell.Bounds = frame;
+            module.Shell.Layout();
+            var page = module.Shell.CurrentPage!.Bounds;
+            Assert.Equal((frame.Right, frame.Bottom), (page.Right, page.Bottom));
+        }
+    }
+
     /// <summary>The loaded module on a 1280×800 scene, shown on one rail page by a press of its row; each press settles.</summary>
     private sealed class Screen(AccountingHostedModule module, FrameDispatcher frame)
     {
