@@ -206,10 +206,13 @@ public sealed class AdministrationShell : ModuleShell
 
     public override void Layout()
     {
-        // Every mounted page is arranged to the full page slot before the base lays out the rest.
-        foreach (var page in _content.Children)
-            page.Arrange(_content.Bounds);
         base.Layout();
+        // Every mounted page is arranged to the full page slot the base pass has just placed.
+        foreach (var page in _content.Children)
+        {
+            page.Arrange(_content.Bounds);
+            page.Layout();
+        }
     }
 }
 

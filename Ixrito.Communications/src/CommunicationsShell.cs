@@ -73,11 +73,14 @@ public sealed class CommunicationsShell : ModuleShell
 
     public override void Layout()
     {
-        // Every mounted page fills the whole content area, and children are arranged before the
-        // base layout runs.
-        foreach (var child in _content.Children)
-            child.Arrange(_content.Bounds);
         base.Layout();
+        // Every mounted page fills the whole content area, and children are arranged after the
+        // base layout has placed it.
+        foreach (var child in _content.Children)
+        {
+            child.Arrange(_content.Bounds);
+            child.Layout();
+        }
     }
 
     /// <summary>

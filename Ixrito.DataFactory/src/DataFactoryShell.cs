@@ -112,13 +112,16 @@ public sealed class DataFactoryShell : ModuleShell
 
     public override void Layout()
     {
+        // The base pass runs first and places the content panel, so the pages below fill its new
+        // bounds rather than the previous ones.
+        base.Layout();
         // Pages are stacked inside the content panel but always fill it; only the active
         // one is visible. Giving the rest the same deliberate rect means the layout
         // survives a page being switched to for the first time after construction.
         foreach (var child in _content.Children)
+        {
             child.Arrange(_content.Bounds);
-        // Children are arranged before base layout runs, so the base pass sees pages that already
-        // fill the content panel.
-        base.Layout();
+            child.Layout();
+        }
     }
 }

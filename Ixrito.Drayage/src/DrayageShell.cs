@@ -155,8 +155,8 @@ public sealed class DrayageShell : ModuleShell
 
     public override void Layout()
     {
-        // Children are arranged to the panel's current bounds before the base layout runs.
-        foreach (var child in _content.Children) child.Arrange(_content.Bounds);
         base.Layout();
+        // Children are arranged to the panel's bounds once the base layout has placed it.
+        foreach (var child in _content.Children) { child.Arrange(_content.Bounds); child.Layout(); }
     }
 }

@@ -56,10 +56,10 @@ public sealed class MonitorShell : ModuleShell
 
 	public override void Layout()
 	{
-		// Every mounted page is given the whole content bounds before the base layout runs.
-		foreach (var page in _content.Children) page.Arrange(_content.Bounds);
-
 		base.Layout();
+
+		// Every mounted page is given the whole content bounds once the base layout has placed it.
+		foreach (var page in _content.Children) { page.Arrange(_content.Bounds); page.Layout(); }
 	}
 
 	/// <summary>The rail items in order.</summary>

@@ -251,6 +251,21 @@ public sealed class DataFactoryTests(MongoFixture mongo) : IClassFixture<MongoFi
     }
 
     [Fact]
+    public async Task The_shell_fills_its_page_to_the_frame_in_the_layout_that_sizes_it_and_again_after_a_resize()
+    {
+        using var sp = await ComposeAsync();
+        var module = sp.GetRequiredService<DataFactoryHostedModule>();
+        await module.LoadAsync();
+        foreach (var frame in new[] { SKRect.Create(0, 0, 1400, 860), SKRect.Create(0, 0, 1000, 600) })
+        {
+            module.Shell.Bounds = frame;
+            module.Shell.Layout();
+            var page = module.Shell.CurrentPage!.Bounds;
+            Assert.Equal((frame.Right, frame.Bottom - DataFactoryShell.StatusBarHeight), (page.Right, page.Bottom));
+        }
+    }
+
+    [Fact]
     public void A_run_refreshes_the_monitoring_page_only_on_the_frame() => HostThread.RunOnDedicatedThread(async () =>
     {
         FrameDispatcher? frame = null;
