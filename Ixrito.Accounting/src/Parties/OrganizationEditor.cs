@@ -152,9 +152,6 @@ public sealed class OrganizationEditor : Panel, ICollapseAware
     {
         Editing = organization;
         IsCreate = isCreate;
-        // IsDirty is reset after the assignments below would normally mark it, so it is cleared
-        // here first. Setting the Text values may still raise TextChanged and set it back to true.
-        IsDirty = false;
         Name.Text = organization.Name;
         TradingName.Text = organization.TradingName;
         TaxId.Text = organization.TaxId;
@@ -165,6 +162,9 @@ public sealed class OrganizationEditor : Panel, ICollapseAware
         Status.SelectedIndex = organization.Status == PartyStatus.Inactive ? 1 : 0;
         _crumbs.Text = isCreate ? "Organizations · New" : "Organizations · " + organization.Name;
         BindRoleControls();
+        // The assignments above raise TextChanged and SelectionChanged, which mark the editor
+        // dirty, so it is cleared only once the loaded organization is bound.
+        IsDirty = false;
         Layout();
     }
 

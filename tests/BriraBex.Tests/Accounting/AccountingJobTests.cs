@@ -373,6 +373,20 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
     });
 
     [Fact]
+    public void An_organization_opened_in_the_editor_and_left_untouched_has_nothing_to_discard() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
+        var screen = await Screen.OpenAsync(books, frame!, "Organizations");
+        var (page, editor) = (screen.Module.App.Organizations, screen.Module.App.OrganizationEditor);
+        screen.Row(page.Grid, 0);
+        screen.Action(page.Frame, OrganizationsPage.EditCommand);
+        Assert.Equal(("Harbor Foods", false), (editor.Name.Text, editor.IsDirty));
+        return 0;
+    });
+
+    [Fact]
     public void An_invoice_sent_paid_or_voided_from_its_detail_shows_its_new_status_in_the_list() => HostThread.RunOnDedicatedThread(async () =>
     {
         FrameDispatcher? frame = null;
