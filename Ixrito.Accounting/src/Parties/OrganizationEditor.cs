@@ -115,6 +115,13 @@ public sealed class OrganizationEditor : Panel, ICollapseAware
             Editing = OrganizationService.ApplyStatus(Editing, Status.SelectedIndex == 1 ? PartyStatus.Inactive : PartyStatus.Active);
             BindRoleControls();
         };
+        // The customer role's own status: index 1 means Inactive, any other index Active.
+        CustomerStatus.SelectionChanged += _ =>
+        {
+            IsDirty = true;
+            var status = CustomerStatus.SelectedIndex == 1 ? PartyStatus.Inactive : PartyStatus.Active;
+            Editing = Editing with { Roles = [.. Editing.Roles.Select(r => r.Kind == PartyRoleKind.Customer ? r with { Status = status } : r)] };
+        };
         EnableCustomer.Clicked += () => EnableRole(PartyRoleKind.Customer);
         EnableVendor.Clicked += () => EnableRole(PartyRoleKind.Vendor);
         CopyToCustomer.Clicked += () =>

@@ -387,6 +387,26 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
     });
 
     [Fact]
+    public void A_customer_role_set_inactive_in_the_organization_editor_is_saved_so() => HostThread.RunOnDedicatedThread(async () =>
+    {
+        FrameDispatcher? frame = null;
+        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
+        var party = await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
+        var screen = await Screen.OpenAsync(books, frame!, "Organizations");
+        var (page, editor) = (screen.Module.App.Organizations, screen.Module.App.OrganizationEditor);
+        screen.Row(page.Grid, 0);
+        screen.Action(page.Frame, OrganizationsPage.EditCommand);
+        var inactive = editor.CustomerStatus.SegmentRect(1);
+        screen.Click(inactive.MidX, inactive.MidY);
+        Assert.True(editor.IsDirty);
+        screen.Click(editor.Save);
+
+        var stored = (await books.Get<OrganizationService>().OpenAsync(party.Id))!;
+        Assert.Equal(PartyStatus.Inactive, Assert.Single(stored.Roles, r => r.Kind == PartyRoleKind.Customer).Status);
+        return 0;
+    });
+
+    [Fact]
     public void An_invoice_sent_paid_or_voided_from_its_detail_shows_its_new_status_in_the_list() => HostThread.RunOnDedicatedThread(async () =>
     {
         FrameDispatcher? frame = null;
