@@ -89,6 +89,9 @@ public sealed class TriggerEditorDialog : Dialog
         // after the store call completes. If SaveAsync throws, the dialog stays open and Saved is
         // not raised.
         var saved = await _service.SaveAsync(summary, ct);
+        // A renamed trigger is stored under its new name, so the one under its old name is removed
+        // rather than left to keep firing.
+        if (_original is not null && _original.Id != summary.Id) await _service.DeleteAsync(_original.Id, ct);
         await FrameSwitch.SwitchTo(Scene?.Dispatcher);
         Saved?.Invoke(saved);
         Close();

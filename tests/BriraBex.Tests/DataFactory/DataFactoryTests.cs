@@ -13,6 +13,7 @@ using Ixrito.DataFactory.Application.Monitoring;
 using Ixrito.DataFactory.Application.Pipelines;
 using Ixrito.DataFactory.Application.Triggers;
 using Ixrito.DataFactory.Storage;
+using Ixrito.DataFactory.Triggers;
 using Ixrito.Hosting;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.DependencyInjection;
@@ -135,6 +136,21 @@ public sealed class DataFactoryTests(MongoFixture mongo) : IClassFixture<MongoFi
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             triggers.SaveAsync(new TriggerSummary("broken", TriggerKind.Schedule, "Daily 25:00 UTC", true, ["orders-load"], null)));
         Assert.Single(await triggers.ListAsync());
+    }
+
+    [Fact]
+    public async Task A_trigger_renamed_in_its_editor_is_stored_under_the_new_name_only()
+    {
+        using var sp = await ComposeAsync();
+        var triggers = sp.GetRequiredService<TriggerService>();
+        var nightly = await triggers.SaveAsync(new TriggerSummary("nightly", TriggerKind.Schedule, "Daily 02:15 UTC", true, ["orders-load"], null));
+        var editor = new TriggerEditorDialog(triggers, new PendingWork(), nightly);
+        editor.Content!.Children.OfType<TextBox>().First().Text = "nightly-orders";
+
+        await editor.SubmitAsync();
+
+        var stored = Assert.Single(await triggers.ListAsync());
+        Assert.Equal(("nightly-orders", "orders-load"), (stored.Id, Assert.Single(stored.Pipelines)));
     }
 
     [Fact]
