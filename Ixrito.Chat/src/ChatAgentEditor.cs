@@ -92,14 +92,7 @@ public class ChatAgentEditor : Panel
             Message = "",
         };
         // A runner picked in the combo shows its own reach caption and refusal, as SetRunners does.
-        Runner.SelectionChanged += index =>
-        {
-            var picked = _runners.ElementAtOrDefault(index);
-            _runnerReach.Text = picked?.ReachNote ?? "";
-            _runnerRefusal.Message = picked?.Refusal ?? "";
-            _refusalShown = picked?.Refusal is { Length: > 0 };
-            Layout();
-        };
+        Runner.SelectionChanged += _ => ShowSelectedRunner();
 
         _projectsLabel = SectionLabel("PROJECTS");
         _projectTicks = new StackPanel { Spacing = 0, AutoSize = true, StretchCross = true };
@@ -491,7 +484,12 @@ public class ChatAgentEditor : Panel
             ? 0
             : runners.ToList().FindIndex(r => r.Id == selectedId);
         Runner.SelectedIndex = Math.Max(0, index);
+        ShowSelectedRunner();
+    }
 
+    /// <summary>The selected runner's reach caption and refusal, laid out.</summary>
+    private void ShowSelectedRunner()
+    {
         var selected = _runners.ElementAtOrDefault(Runner.SelectedIndex);
         _runnerReach.Text = selected?.ReachNote ?? "";
         _runnerRefusal.Message = selected?.Refusal ?? "";
