@@ -373,21 +373,7 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
     });
 
     [Fact]
-    public void An_organization_opened_in_the_editor_and_left_untouched_has_nothing_to_discard() => HostThread.RunOnDedicatedThread(async () =>
-    {
-        FrameDispatcher? frame = null;
-        using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
-        await books.PartyAsync("Harbor Foods", PartyRoleKind.Customer);
-        var screen = await Screen.OpenAsync(books, frame!, "Organizations");
-        var (page, editor) = (screen.Module.App.Organizations, screen.Module.App.OrganizationEditor);
-        screen.Row(page.Grid, 0);
-        screen.Action(page.Frame, OrganizationsPage.EditCommand);
-        Assert.Equal(("Harbor Foods", false), (editor.Name.Text, editor.IsDirty));
-        return 0;
-    });
-
-    [Fact]
-    public void A_customer_role_set_inactive_in_the_organization_editor_is_saved_so() => HostThread.RunOnDedicatedThread(async () =>
+    public void An_organization_opened_untouched_has_nothing_to_discard_and_its_customer_role_set_inactive_is_saved_so() => HostThread.RunOnDedicatedThread(async () =>
     {
         FrameDispatcher? frame = null;
         using var books = await OpenAsync(mongo, services => frame = FrameDispatcherRegistration.AddFrameDispatcher(services));
@@ -396,6 +382,7 @@ public sealed class AccountingJobTests(MongoFixture mongo) : IClassFixture<Mongo
         var (page, editor) = (screen.Module.App.Organizations, screen.Module.App.OrganizationEditor);
         screen.Row(page.Grid, 0);
         screen.Action(page.Frame, OrganizationsPage.EditCommand);
+        Assert.Equal(("Harbor Foods", false), (editor.Name.Text, editor.IsDirty));
         var inactive = editor.CustomerStatus.SegmentRect(1);
         screen.Click(inactive.MidX, inactive.MidY);
         Assert.True(editor.IsDirty);
